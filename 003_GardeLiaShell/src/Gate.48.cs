@@ -1,0 +1,153 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+using ClosedXML.Excel;
+using System.Runtime.CompilerServices;
+using GardeLia.Banking;
+using GardeLia.ContractScan;
+using GardeLia.Kernel;
+using GardeLia.RealEstate;
+using GardeLia.Rendering;
+using GardeLia.Statutory;
+using System.Security.Cryptography;
+
+namespace GardeLia.Shell;
+
+// The shell gate's helpers: driving the window, reading its controls and faking its seams.
+internal static partial class Gate
+{
+    /// <summary>The text of the block the shown border holds, or empty when it holds none.</summary>
+    private static string ShownText(ref mg a) =>
+        ((Decorator?)aiz(ref a))?.Child is TextBlock b ? b.Text : "";
+
+    /// <summary>Fires a button the way a click does, then lets the dispatcher settle.</summary>
+    internal static void Fire(ButtonBase b)
+    {
+        b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+        Settle();
+    }
+
+    private sealed record ListingFeature(
+        int No, string Opens, string NoAction, params (Section Where, string State, string[] Does)[] Where);
+
+    private static bool ViaLibrary(string title, ref mg t)
+    {
+        t.window.RouteToTab(Section.Leases, title);
+        // True only when the route actually landed on the named tab; an unknown title leaves some
+        // other tab chosen.
+        return t.window.ChosenTab(Section.Leases) == title;
+    }
+
+    private static bool ApartColumns(ref mg t)
+    {
+        // Routing to Home first forces the Leases section to be rebuilt on return rather than
+        // reused as it was.
+        t.window.RouteToSection(Section.Home);
+        t.window.RouteToSection(Section.Leases);
+        return true;
+    }
+
+    /// <summary>Lets the app's own dispatcher run everything queued above application-idle priority.</summary>
+    internal static void Settle() =>
+        Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
+
+    internal static void SettleIdle() =>
+        Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
+
+    /// <summary>A contract source that answers every path with the same scanned contract,
+    /// stamped with that path.</summary>
+    internal sealed class FixedContract(ScannedContract doc) : IContractSource
+    {
+        /// <summary>
+        /// Each read returns a copy of the one contract with SourceFile set to the asked path; the
+        /// shared instance itself is never changed.
+        /// </summary>
+        public ScannedContract Read(string path) => doc with { SourceFile = path };
+    }
+
+    /// <summary>The wrap a column was declared with — read off the declared style.</summary>
+    internal static System.Windows.TextWrapping Wrapping(System.Windows.Controls.DataGridColumn c) =>
+        c is System.Windows.Controls.DataGridTextColumn { ElementStyle: { } style }
+            && style.Setters.OfType<System.Windows.Setter>()
+                .FirstOrDefault(s => s.Property == System.Windows.Controls.TextBlock.TextWrappingProperty)
+                ?.Value is System.Windows.TextWrapping w
+            ? w
+            : System.Windows.TextWrapping.NoWrap;
+
+    private static System.Collections.Generic.List<System.Windows.Controls.DataGrid> ReadOnlyGrids(Section s, ref mg t)
+    {
+        t.shown.RouteToSection(s);
+        Settle();
+        // Settling first lets the section's content build before the tree is measured and
+        // searched; only read-only grids are kept.
+        return System.Linq.Enumerable.Where(VisualAll<System.Windows.Controls.DataGrid>(Measured(t.shown.RoutedContent)), g => g.IsReadOnly).ToList();
+    }
+
+    private static System.Windows.FrameworkElement SettledContent(ref mi t)
+    {
+        Settle();
+        return Measured(t.window.RoutedContent);
+    }
+
+    /// <summary>
+    /// Matches only backups of the demo book; files for other books in the folder are ignored.
+    /// </summary>
+    private static string[] BackupFiles(ref mi t) =>
+        System.IO.Directory.GetFiles(t.folder, "demo.backup-*.books");
+
+    private static string HashOf(ref mi t)
+    {
+        // FileShare.ReadWrite and Delete let the hash be taken while the app still holds the
+        // backup open or is rotating it, so the read does not fail with a sharing violation.
+        using var stream = new System.IO.FileStream(t.path, System.IO.FileMode.Open,
+            System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
+        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+    }
+
+    private static System.Windows.Controls.PasswordBox? PasswordNamed(string label, ref mi t)
+        => System.Linq.Enumerable.FirstOrDefault(VisualAll<System.Windows.Controls.PasswordBox>(SettledContent(ref t)), b => AutomationProperties.GetName(b) == label);
+
+    private static System.Windows.Controls.Primitives.ButtonBase? SaveButton(ref mg t)
+        => System.Linq.Enumerable.FirstOrDefault(VisualAll<System.Windows.Controls.Button>(aix(ref t)), b => LabelOf(b) == "Save this lease");
+
+    private sealed class BlockedSettingsVm : SettingsVm
+    {
+        public override IReadOnlyList<SettingsGroup> Groups() =>
+            [new("Display formats", "blocked", "a deliberately blocked group, for the gate's control arm",
+                SettingsGroupKind.DisplayFormats)];
+    }
+
+    private sealed class GateStore : IStoreLicence
+    {
+        public StoreOutcome OnPurchase = StoreOutcome.Success;
+        public bool Reachable = true;
+        public HashSet<string> Owned = new(StringComparer.Ordinal);
+        public int Reads;
+
+        public string StoreName => "Gate Store";
+        public Task<IReadOnlySet<string>> ReadGrantsAsync()
+        {
+            // Reads counts every grant query, whether or not the store was reachable, so a test
+            // can assert how often the app asked.
+            Reads++;
+            // When the store is unreachable the grants come back as null rather than an empty set,
+            // so callers see "could not ask" apart from "owns nothing"; a copy of Owned is handed
+            // out so later purchases do not change a set already returned.
+            return Task.FromResult<IReadOnlySet<string>>(Reachable ? new HashSet<string>(Owned, StringComparer.Ordinal) : null!);
+        }
+        public Task<(StoreOutcome, string?)> PurchaseAsync()
+        {
+            // Only a successful purchase grants "caps.remove"; any other outcome leaves Owned
+            // untouched, so a later restore still reports Nothing.
+            if (OnPurchase == StoreOutcome.Success) Owned.Add("caps.remove");
+            return Task.FromResult((OnPurchase, (string?)null));
+        }
+        public Task<(StoreOutcome, string?)> RestoreAsync() =>
+            Task.FromResult((Owned.Count > 0 ? StoreOutcome.Success : StoreOutcome.Nothing, (string?)null));
+        public Task<string?> DisplayPriceAsync() => Task.FromResult<string?>("USD 269.00");
+    }
+}

@@ -1,0 +1,92 @@
+using System.Windows.Controls;
+using GardeLia.Banking;
+using GardeLia.Kernel;
+
+namespace GardeLia.Shell;
+
+internal static partial class Gate
+{
+    private sealed partial class ot
+    {
+        /// <summary>
+        /// Opens one destination and reports every Cancel or Back button it
+        /// leaves on screen.
+        /// </summary>
+        internal void Check(string where, Action open)
+        {
+            open();
+            foreach (var label in VisualAll<Button>(Content())
+                .Select(LabelOf)
+                .Where(l => l is "Cancel" or "Back"))
+            {
+                bare.Add($"{where}: {label}");
+            }
+        }
+
+        /// <summary>
+        /// Opens the export destination for the trial balance report, so the check can scan what
+        /// that screen leaves visible.
+        /// </summary>
+        internal void OpenExport() => window.RouteToExport("Trial balance");
+
+        /// <summary>
+        /// Takes the first charge code listed for "PCP"; throws if that company has none, since
+        /// First has no fallback.
+        /// </summary>
+        internal void OpenChargeCode() => window.RouteToChargeCode(
+            books.GetChargeCodes("PCP").First().Code);
+
+        internal void OpenLease() => window.RouteToLease(leaseId);
+    }
+
+    private sealed class NewMasterScope
+    {
+        public MasterKind kind;
+        public ot owner;
+
+        /// <summary>
+        /// Routes through the owning ot's window, so owner must be set before Open is called.
+        /// </summary>
+        internal void Open() => owner.window.RouteToNewMasterEntry(kind);
+    }
+
+    private sealed class BankScope
+    {
+        public PostingEngine eng;
+        public BankAccount pool;
+        public BankAccount dep;
+
+        /// <summary>Posts a receipt into the bank, balanced against the throwaway debit.</summary>
+        internal long Post(string doc, DateOnly on, string gl, decimal amount) =>
+            eng.Post(new JournalDraft(doc, on, on, "manual", doc, "Received into the bank", new[]
+            {
+                new LineDraft("PCP", gl, "PCP-01",
+                    Fils.FromMajor(amount), Fils.Zero, "Received"),
+                new LineDraft("PCP", ThrowawayDebit, "PCP-01",
+                    Fils.Zero, Fils.FromMajor(amount), "Received"),
+            }));
+
+        /// <summary>
+        /// A ledger entry counts as the pool's when its account code equals the pool account's GL
+        /// code, compared exactly.
+        /// </summary>
+        internal bool IsPoolLedger(BankLedgerEntry l) => l.AccountCode == pool.GlAccountCode;
+
+        /// <summary>
+        /// Matches on the text suffix of MatchedTo, ordinal and case-sensitive, so a change in that
+        /// wording breaks the match.
+        /// </summary>
+        internal bool IsMatchedToPool(ReconRowVm r) =>
+            r.MatchedTo.EndsWith("ledger " + pool.GlAccountCode, StringComparison.Ordinal);
+
+        /// <summary>
+        /// Period and line count are compared as display strings, so both must match exactly as the
+        /// row formats them.
+        /// </summary>
+        internal bool IsPoolStatement(StatementRowVm s) =>
+            s.BankAccount == pool.Id && s.Period == "2025-07-01 to 2025-07-05" && s.Lines == "4";
+
+        internal bool IsDepositStatement(StatementRowVm s) =>
+            s.BankAccount == dep.Id && s.Lines == "2";
+    }
+}
