@@ -97,7 +97,7 @@ public static class ChargeCodes
         VatTreatment.Standard => "SR",
         VatTreatment.ZeroRated => "ZR",
         VatTreatment.Exempt => "EX",
-        VatTreatment.OutsideScope => "OS",
+        VatTreatment.OutOfScope => "OS",
         _ => throw new PostingException($"no tax code for treatment {t}"),
     };
 
@@ -111,11 +111,11 @@ public static class ChargeCodes
         (Maintenance, "Maintenance recharge", "إعادة تحميل الصيانة", VatTreatment.Standard, "4610", false, false),
         (Commission, "Agency commission", "عمولة الوساطة", VatTreatment.Standard, "4620", false, false),
         (AdminFee, "Administrative fee", "رسوم إدارية", VatTreatment.Standard, "4630", false, false),
-        (RegistrationRecoveryCode, "Registration fee recovery", "استرداد رسوم التسجيل", VatTreatment.OutsideScope, "4640", false, false),
-        (Penalty, "Termination penalty", "غرامة الإنهاء", VatTreatment.OutsideScope, "4500", false, false),
-        (BounceCharge, "Cheque bounce charge", "رسوم ارتداد الشيك", VatTreatment.OutsideScope, "4300", false, false),
-        (Forfeiture, "Deposit forfeiture", "مصادرة الوديعة", VatTreatment.OutsideScope, "4400", false, false),
+        (RegistrationRecoveryCode, "Registration fee recovery", "استرداد رسوم التسجيل", VatTreatment.OutOfScope, "4640", false, false),
+        (Penalty, "Termination penalty", "غرامة الإنهاء", VatTreatment.OutOfScope, "4500", false, false),
+        (BounceCharge, "Cheque bounce charge", "رسوم ارتداد الشيك", VatTreatment.OutOfScope, "4300", false, false),
+        (Forfeiture, "Deposit forfeiture", "مصادرة الوديعة", VatTreatment.OutOfScope, "4400", false, false),
         (ManagementFee, "Management fee", "رسوم الإدارة", VatTreatment.Standard, "4200", false, false),
-        (SecurityDeposit, "Security deposit", "وديعة تأمين", VatTreatment.OutsideScope, "2400", false, false),
+        (SecurityDeposit, "Security deposit", "وديعة تأمين", VatTreatment.OutOfScope, "2400", false, false),
     };
 }

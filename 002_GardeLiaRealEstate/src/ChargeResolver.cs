@@ -36,7 +36,7 @@ public static class ChargeResolver
 
         // Zero-rated goes through the rate lookup too, so a missing zero-rated row still refuses
         // rather than passing as nil.
-        if (code.Treatment is VatTreatment.StandardRated or VatTreatment.ZeroRated)
+        if (code.Treatment is VatTreatment.Standard or VatTreatment.ZeroRated)
         {
             var row = books.GetTaxRate(entityId, taxCode, on) ?? throw new PostingException(
                 $"no {taxCode} rate is in force on {on:yyyy-MM-dd} for {entityId}; a missing rate read as " +
@@ -49,7 +49,7 @@ public static class ChargeResolver
 
         // The emirate check runs only for UAE entities; elsewhere a blank emirate passes through
         // onto the terms unchanged.
-        if (code.Treatment is VatTreatment.StandardRated or VatTreatment.ZeroRated or VatTreatment.Exempt
+        if (code.Treatment is VatTreatment.Standard or VatTreatment.ZeroRated or VatTreatment.Exempt
             && string.IsNullOrWhiteSpace(property.Emirate)
             && EntityJurisdiction.IsUae(books, entityId))
         {

@@ -84,7 +84,7 @@ public static class CoaTemplate
     public const string AdminFeeIncome         = "4630";
     /// <summary>
     /// Named as a recovery, not as income, but the catalogue still seeds it with
-    /// AccountType.Revenue.
+    /// AccountType.Income.
     /// </summary>
     public const string RegistrationRecovery   = "4640";
 
@@ -255,17 +255,17 @@ public static class CoaTemplate
         (RetainedEarnings,    "Retained earnings",                         "أرباح مُبقاة",                     AccountType.Equity,    false),
         (OpeningBalanceEquity, "Opening balance equity",                   "حقوق ملكية الأرصدة الافتتاحية",   AccountType.Equity,    false),
 
-        (RentalIncome,        "Rental income",                             "إيرادات الإيجار",                  AccountType.Revenue,   false),
-        (ManagementFeeIncome, "Management fee income",                     "إيرادات رسوم الإدارة",            AccountType.Revenue,   false),
-        (BounceChargeIncome,  "Bounce charge income",                      "إيرادات رسوم ارتداد الشيكات",     AccountType.Revenue,   false),
-        (ForfeitureIncome,    "Deposit forfeiture income",                 "إيرادات مصادرة الودائع",          AccountType.Revenue,   false),
-        (PenaltyIncome,       "Termination penalty income",                "إيرادات غرامات الإنهاء",          AccountType.Revenue,   false),
+        (RentalIncome,        "Rental income",                             "إيرادات الإيجار",                  AccountType.Income,   false),
+        (ManagementFeeIncome, "Management fee income",                     "إيرادات رسوم الإدارة",            AccountType.Income,   false),
+        (BounceChargeIncome,  "Bounce charge income",                      "إيرادات رسوم ارتداد الشيكات",     AccountType.Income,   false),
+        (ForfeitureIncome,    "Deposit forfeiture income",                 "إيرادات مصادرة الودائع",          AccountType.Income,   false),
+        (PenaltyIncome,       "Termination penalty income",                "إيرادات غرامات الإنهاء",          AccountType.Income,   false),
         (InputVat,            "Input VAT (recoverable)",                   "ضريبة القيمة المضافة على المدخلات", AccountType.Asset, false),
-        (ServiceChargeIncome, "Service charge income",                     "إيرادات رسوم الخدمة",             AccountType.Revenue,   false),
-        (MaintenanceIncome,   "Maintenance recharge income",               "إيرادات إعادة تحميل الصيانة",     AccountType.Revenue,   false),
-        (CommissionIncome,    "Commission income",                         "إيرادات العمولة",                  AccountType.Revenue,   false),
-        (AdminFeeIncome,      "Administrative fee income",                 "إيرادات الرسوم الإدارية",         AccountType.Revenue,   false),
-        (RegistrationRecovery, "Registration fee recovery",                "استرداد رسوم التسجيل",            AccountType.Revenue,   false),
+        (ServiceChargeIncome, "Service charge income",                     "إيرادات رسوم الخدمة",             AccountType.Income,   false),
+        (MaintenanceIncome,   "Maintenance recharge income",               "إيرادات إعادة تحميل الصيانة",     AccountType.Income,   false),
+        (CommissionIncome,    "Commission income",                         "إيرادات العمولة",                  AccountType.Income,   false),
+        (AdminFeeIncome,      "Administrative fee income",                 "إيرادات الرسوم الإدارية",         AccountType.Income,   false),
+        (RegistrationRecovery, "Registration fee recovery",                "استرداد رسوم التسجيل",            AccountType.Income,   false),
 
         (OtherReceivables,      "Other receivables",                       "حسابات مدينة أخرى",               AccountType.Asset, false),
         (PrepaidExpenses,       "Prepaid expenses",                        "مصروفات مدفوعة مقدماً",           AccountType.Asset, false),
@@ -296,14 +296,14 @@ public static class CoaTemplate
 
         (OwnersDrawings,       "Owner's drawings",                          "مسحوبات المالك",                  AccountType.Equity,    false),
 
-        (ParkingIncome,        "Parking income",                            "إيرادات مواقف السيارات",          AccountType.Revenue,   false),
-        (StorageIncome,        "Storage income",                            "إيرادات التخزين",                  AccountType.Revenue,   false),
-        (AmenityIncome,        "Amenity and facility income",               "إيرادات المرافق والمنشآت",        AccountType.Revenue,   false),
-        (ApplicationFeeIncome, "Application and screening fee income",      "إيرادات رسوم طلب الاستئجار والفحص", AccountType.Revenue, false),
-        (LatePaymentFeeIncome, "Late payment fee income",                   "إيرادات رسوم التأخير في السداد",   AccountType.Revenue, false),
-        (InterestIncome,       "Interest income",                           "إيرادات الفوائد",                  AccountType.Revenue, false),
-        (OtherIncome,          "Other income",                              "إيرادات أخرى",                    AccountType.Revenue, false),
-        (GainOnDisposal,       "Gain on disposal of fixed assets",         "أرباح استبعاد أصول ثابتة",          AccountType.Revenue, false),
+        (ParkingIncome,        "Parking income",                            "إيرادات مواقف السيارات",          AccountType.Income,   false),
+        (StorageIncome,        "Storage income",                            "إيرادات التخزين",                  AccountType.Income,   false),
+        (AmenityIncome,        "Amenity and facility income",               "إيرادات المرافق والمنشآت",        AccountType.Income,   false),
+        (ApplicationFeeIncome, "Application and screening fee income",      "إيرادات رسوم طلب الاستئجار والفحص", AccountType.Income, false),
+        (LatePaymentFeeIncome, "Late payment fee income",                   "إيرادات رسوم التأخير في السداد",   AccountType.Income, false),
+        (InterestIncome,       "Interest income",                           "إيرادات الفوائد",                  AccountType.Income, false),
+        (OtherIncome,          "Other income",                              "إيرادات أخرى",                    AccountType.Income, false),
+        (GainOnDisposal,       "Gain on disposal of fixed assets",         "أرباح استبعاد أصول ثابتة",          AccountType.Income, false),
 
         (RepairsAndMaintenance, "Repairs and maintenance",                   "إصلاحات وصيانة",                  AccountType.Expense, false),
         (CleaningServices,     "Cleaning services",                         "خدمات التنظيف",                    AccountType.Expense, false),
@@ -385,7 +385,7 @@ public static class CoaTemplate
             // The English and Arabic names both come from the catalogue. Only BankOperating and
             // BankDeposits are marked as bank or cash.
             books.AddAccount(new Account(entityId, a.Code, a.NameEn, a.NameAr, a.Type,
-                eliminates: a.Eliminates, isBankOrCash: isCashBank));
+                IsClearing: a.Eliminates, IsBank: isCashBank));
         }
 
         // Runs only after every account in the catalogue has been added. The tax setup is passed

@@ -37,7 +37,7 @@ public static class LeaseCap
     /// bounced cheque is open; any other state, or an unknown one, is closed.
     /// </summary>
     public static bool IsOpenCheque(string state) =>
-        Enum.TryParse<PdcState>(state, out var parsed) && parsed is PdcState.Received or PdcState.Deposited or PdcState.Bounced;
+        Enum.TryParse<PdcState>(state, out var parsed) && parsed is PdcState.OnHand or PdcState.Deposited or PdcState.Bounced;
 
     /// <summary>
     /// Ids of every lease still active at <paramref name="today"/>.

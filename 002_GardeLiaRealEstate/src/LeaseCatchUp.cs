@@ -121,7 +121,7 @@ public static class LeaseCatchUp
             // ones; a cheque whose period is already invoiced or pending counts as already handled.
             foreach (Pdc pdc in pdcsByLease[lease.Id]
                 .Select(p => p.ToPdc())
-                .Where(p => p.Direction == PdcDirection.Collected && p.DueDate <= upTo && p.CoveredFrom <= lease.LastDay)
+                .Where(p => p.Direction == PdcDirection.Received && p.DueDate <= upTo && p.CoveredFrom <= lease.LastDay)
                 .OrderBy(p => p.State == PdcState.Replaced ? 1 : 0)
                 .ThenBy(p => p.DueDate)
                 .ThenBy(p => p.ChequeNo, StringComparer.Ordinal))
@@ -129,7 +129,7 @@ public static class LeaseCatchUp
                 // The index is built once before the loop and updated by MarkPending, so two
                 // cheques covering one period cannot both be invoiced in a single run.
                 RentPeriodState state = periods.StateOf(pdc);
-                if (state is RentPeriodState.Invoiced or RentPeriodState.Pending)
+                if (state is RentPeriodState.Posted or RentPeriodState.Pending)
                 {
                     already++;
                     continue;

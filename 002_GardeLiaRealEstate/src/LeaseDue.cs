@@ -40,7 +40,7 @@ public static partial class LeaseDue
         {
             // An issued cheque due by asOf fails the whole derivation rather than being skipped,
             // unlike in the catch-up, which filters them out.
-            if (pdc.Direction != PdcDirection.Collected)
+            if (pdc.Direction != PdcDirection.Received)
             {
                 // The whole derivation stops on the first such cheque, so no drafts are returned
                 // for the lease.
@@ -99,6 +99,27 @@ public static partial class LeaseDue
         }
 
         return queue.Enqueue(draft);
+    }
+
+    /// <summary>
+    /// The rent invoice for one received cheque, raised on its due date as <c>INV-</c> and its cheque
+    /// number. The VAT is worked out at the rate in force; where the cheque's face agrees with net plus
+    /// that VAT within <see cref="ChequeVatTolerance"/>, the cheque's own split is used, so the invoice's
+    /// receivable is exactly what the cheque settles. Otherwise the computed VAT stands and what could not
+    /// be read off the cheque is returned beside the draft.
+    /// </summary>
+    public static (JournalDraft Draft, string? Unread) Invoice(BooksFile books, Lease lease, Pdc pdc,
+        Property property, string? rentCode = null)
+    {
+        ChargeTerms terms = ChargeResolver.Resolve(books, lease.EntityId, rentCode ?? ChargeCodes.RentFor(lease.Type),
+            pdc.NetAmount, pdc.DueDate, property);
+        string? unread = null;
+        if (Math.Abs((pdc.GrossAmount - terms.Gross).Value) <= ChequeVatTolerance.Value)
+            terms = terms with { Vat = pdc.GrossAmount - pdc.NetAmount };
+        else
+            unread = $"cheque {pdc.ChequeNo}: its face value {pdc.GrossAmount} is not its net {pdc.NetAmount} "
+                + $"plus {terms.Vat} VAT at the rate in force, so the invoice raises {terms.Gross}";
+        return (PostingRules.InvoiceOnDue(lease, pdc, terms), unread);
     }
 
     /// <summary>The rounding allowance of the cheque VAT consistency check: one fil.</summary>

@@ -16,7 +16,7 @@ public static class LeaseTermination
             return schedule;
         // Cutting with a zero contractual figure keeps the months; any true-up revenue the cut
         // computes is discarded here.
-        return StraightLineEngine.Terminate(schedule, TermIndex(schedule, ended), Fils.Zero).Kept;
+        return StraightLineEngine.Terminate(schedule, TermIndex(schedule, ended), Fils.Zero).Schedule;
     }
 
     /// <summary>How many months of <paramref name="schedule"/> start on or before

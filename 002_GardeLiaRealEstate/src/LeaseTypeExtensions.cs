@@ -29,6 +29,6 @@ public static class LeaseTypeExtensions
     /// A stored string that parses to a LeaseType gets that type's display name. Any other string
     /// is returned as it was stored.
     /// </summary>
-    public static string DisplayName(string stored) =>
+    public static string DisplayName(this string stored) =>
         Enum.TryParse<LeaseType>(stored, out var t) ? t.DisplayName() : stored;
 }

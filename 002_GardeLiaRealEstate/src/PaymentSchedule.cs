@@ -45,6 +45,16 @@ public static partial class PaymentSchedule
     public static readonly Fils FlatRentTolerance = new Fils(1);
 
     /// <summary>
+    /// Whether the rent periods together are one flat rent: every period pays the same rent a month,
+    /// its amount over the months it covers, to within <see cref="FlatRentTolerance"/>.
+    /// </summary>
+    private static bool IsOneFlatRent(List<SchedulePayment> rent, Dictionary<int, int> monthsOf)
+    {
+        var perMonth = rent.Select(p => (decimal)p.Amount!.Value.Value / monthsOf[p.Row]).ToList();
+        return perMonth.Max() - perMonth.Min() <= FlatRentTolerance.Value;
+    }
+
+    /// <summary>
     /// Works out the schedule with the standard VAT rate on a given date for every charge.
     /// </summary>
     /// <param name="header">Who the lease is for, and when it runs.</param>
@@ -427,7 +437,7 @@ public static partial class PaymentSchedule
             }
             cheques.Add(new Pdc(
                 reference, header.LeaseId, header.EntityId, header.PropertyId,
-                PdcDirection.Incoming, amount, nets[p.Row], p.Due!.Value,
+                PdcDirection.Received, amount, nets[p.Row], p.Due!.Value,
                 p.CoveredFrom!.Value, p.CoveredTo!.Value,
                 PdcState.OnHand, null));
         }

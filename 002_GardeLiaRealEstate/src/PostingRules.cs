@@ -251,7 +251,7 @@ public static class PostingRules
 
     /// <summary>
     /// A lease-bound journal: the header and every line are narrated with the lease's tenant, which is
-    /// also set as <see cref="JournalDraft.TenantLabel"/>.
+    /// also set as <see cref="JournalDraft.CounterpartyName"/>.
     /// </summary>
     static JournalDraft Journal(Lease lease, string docNo, DateOnly date, string? src, string? srcDoc,
         string desc, IReadOnlyList<LineDraft> lines)
@@ -261,7 +261,7 @@ public static class PostingRules
         var tenant = NonBlank(lease.TenantName);
         return new JournalDraft(docNo, date, date, src, srcDoc,
             WithTenant(desc, tenant), lines.Select(l => l with { Description = WithTenant(l.Description, tenant) }).ToList(),
-            TenantLabel: tenant);
+            CounterpartyName: tenant);
     }
 
     /// <summary>The narration rule: the tenant is appended where one is known; a missing label, or one
@@ -271,7 +271,7 @@ public static class PostingRules
             ? $"{description}, {t}" : description;
 
     /// <summary>
-    /// This overload skips the tenant narration and sets no TenantLabel; only IssuedChequePresented
+    /// This overload skips the tenant narration and sets no CounterpartyName; only IssuedChequePresented
     /// uses it.
     /// </summary>
     static JournalDraft Journal(string docNo, DateOnly date, string? src, string? srcDoc, string desc,

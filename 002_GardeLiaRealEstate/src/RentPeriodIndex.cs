@@ -50,7 +50,7 @@ public sealed class RentPeriodIndex
             if (item.Draft.SourceType == RentInvoiceSource)
                 index.Note(item.Draft.SourceDocumentId, item.Draft.DocNo,
                     item.State == ReviewState.Rejected ? RentPeriodState.None
-                    : item.State == ReviewState.Approved ? RentPeriodState.Posted
+                    : item.State == ReviewState.Accepted ? RentPeriodState.Posted
                     : RentPeriodState.Pending);
 
         return index;

@@ -52,7 +52,7 @@ public sealed record TaxSetup(
     /// charge the commercial one.
     /// </summary>
     public VatTreatment TreatmentFor(string code, VatTreatment ruled)
-        => ruled is VatTreatment.OutsideScope
-            ? VatTreatment.OutsideScope
+        => ruled is VatTreatment.OutOfScope
+            ? VatTreatment.OutOfScope
             : code == ChargeCodes.RentResidential ? Residential : Commercial;
 }

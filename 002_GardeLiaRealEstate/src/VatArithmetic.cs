@@ -21,5 +21,5 @@ public static class VatArithmetic
     /// standard-rated figure is VAT-inclusive, so its revenue is the net at the standard rate; every
     /// other status books the figure itself.</summary>
     public static Fils NetOf(VatTreatment treatment, Fils figure, int standardRateBasisPoints)
-        => treatment == VatTreatment.StandardRated ? NetOfGross(figure, standardRateBasisPoints) : figure;
+        => treatment == VatTreatment.Standard ? NetOfGross(figure, standardRateBasisPoints) : figure;
 }

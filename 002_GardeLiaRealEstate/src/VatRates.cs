@@ -21,7 +21,7 @@ public static class VatRates
     /// other charge keeps the treatment's own code.
     /// </summary>
     public static string TaxCodeFor(ChargeCode code, bool hasSecondRate) =>
-        hasSecondRate && code.Treatment == VatTreatment.StandardRated && code.Code == "rent_residential"
+        hasSecondRate && code.Treatment == VatTreatment.Standard && code.Code == "rent_residential"
             ? ResidentialStandard
             : ChargeCodes.TaxCodeFor(code.Treatment);
 
@@ -30,7 +30,7 @@ public static class VatRates
     /// here.
     /// </summary>
     public static string TaxCodeFor(BooksFile books, string entityId, ChargeCode code) =>
-        TaxCodeFor(code, code.Treatment == VatTreatment.StandardRated && HasSecondRate(books, entityId));
+        TaxCodeFor(code, code.Treatment == VatTreatment.Standard && HasSecondRate(books, entityId));
 
     /// <summary>A file stamps a second positive rate by adding its code; nothing else changes.</summary>
     public static bool HasSecondRate(BooksFile books, string entityId) =>
@@ -49,7 +49,7 @@ public static class VatRates
     {
         // Exempt and other unrated treatments return zero rather than null, so only a missing row
         // for a rated code yields null.
-        if (code.Treatment is not (VatTreatment.StandardRated or VatTreatment.ZeroRated))
+        if (code.Treatment is not (VatTreatment.Standard or VatTreatment.ZeroRated))
         {
             return 0;
         }
@@ -82,14 +82,14 @@ public static class VatRates
         // A code with no built-in treatment is read as exempt, so it gets a zero rate rather than
         // failing.
         var treatment = ChargeCodes.BuiltInTreatment(code) ?? VatTreatment.Exempt;
-        return TaxSetup.Uae.TreatmentFor(code, treatment) == VatTreatment.StandardRated
+        return TaxSetup.Uae.TreatmentFor(code, treatment) == VatTreatment.Standard
             ? TaxSetup.Uae.StandardRateBasisPoints
             : 0;
     }
 
     /// <summary>A charge's rate under the UAE's setup.</summary>
     public static int UaeRateFor(ChargeCode code) =>
-        code.Treatment == VatTreatment.StandardRated
+        code.Treatment == VatTreatment.Standard
             ? TaxSetup.Uae.StandardRateBasisPoints
             : 0;
 

@@ -24,9 +24,9 @@ public static class AdvanceRules
             $"Advance received from {a.Counterparty}: {a.Description}",
             [
                 new LineDraft(a.EntityId, bankAccountCode, a.PropertyId, a.Amount, Fils.Zero,
-                    Narration: a.Description),
+                    Description: a.Description),
                 new LineDraft(a.EntityId, a.AdvanceAccountCode, a.PropertyId, Fils.Zero, a.Amount,
-                    Narration: $"Advance from {a.Counterparty}"),
+                    Description: $"Advance from {a.Counterparty}"),
             ],
             a.Counterparty);
 
@@ -40,9 +40,9 @@ public static class AdvanceRules
             $"Advance {a.Id} applied to {app.InvoiceDocNo}",
             [
                 new LineDraft(a.EntityId, a.AdvanceAccountCode, a.PropertyId, app.Amount, Fils.Zero,
-                    Narration: $"Advance applied to {app.InvoiceDocNo}"),
+                    Description: $"Advance applied to {app.InvoiceDocNo}"),
                 new LineDraft(a.EntityId, receivableAccountCode, a.PropertyId, Fils.Zero, app.Amount,
-                    Narration: $"Settled by advance {a.Id}"),
+                    Description: $"Settled by advance {a.Id}"),
             ],
             a.Counterparty);
 }

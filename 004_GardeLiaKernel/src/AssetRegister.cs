@@ -1,28 +1,5 @@
 namespace GardeLia.Kernel;
 
-/// <summary>A month range's fixed-asset roll-forward — the data behind the fixed asset register section of a statement of financial position. Immutable.</summary>
-/// <param name="Start">The first month covered, always the first of a month.</param>
-/// <param name="End">The last month covered, always the first of a month.</param>
-/// <param name="Groups">One roll-forward row per asset kind present among the entity's assets — "Tangible assets", "Intangible assets"; empty when the entity has no assets.</param>
-/// <param name="Total">Grand total across every asset in scope, whatever the kind.</param>
-/// <param name="CostLedgerBalance">The net balance, <c>Debit − Credit</c> up to the range's last day, of the entity's ledger accounts whose code an asset's <see cref="Asset.CostAccountCode"/> names — a check against <see cref="Total"/>'s <see cref="AssetMovementRow.Closing"/>, the gross cost the asset subledger holds. The two drift apart whenever cost moves through ledger lines that have no asset behind them.</param>
-/// <param name="DepreciationLedgerBalance">The same, for the contra-asset balance — <c>Credit − Debit</c> up to the range's last day across lines whose account an asset's <see cref="Asset.AccumulatedAccountCode"/> names — against <see cref="Total"/>'s <see cref="AssetMovementRow.AccumulatedAtEnd"/>, the asset subledger's own running balance.</param>
-public sealed record AssetMovement(DateOnly Start, DateOnly End,
-    IReadOnlyList<AssetMovementRow> Groups, AssetMovementRow Total, Fils? CostLedgerBalance, Fils? DepreciationLedgerBalance);
-
-/// <summary>One row — one asset kind's opening, movements and closing. Immutable.</summary>
-/// <param name="Label">"Total" for the grand total row, otherwise the kind's own label — "Tangible assets" or "Intangible assets".</param>
-/// <param name="OpeningCost">The cost of acquisition held just before the range start — every asset first charged on or before the month before it, less any disposed by then.</param>
-/// <param name="AdditionsInRange">The cost of acquisition of assets first charged within the range.</param>
-/// <param name="DisposalsInRange">The cost of acquisition of assets disposed within the range.</param>
-/// <param name="Closing">The cost of acquisition held at the range end — assets first charged on or before it, less any disposed on or before it. For a tangible asset this is the gross carrying amount rather than net.</param>
-/// <param name="AccumulatedAtStart">The accumulated depreciation (tangible) or amortisation (intangible) just before the range start, over the assets held then.</param>
-/// <param name="DepreciationExpenseInRange">The depreciation or amortisation charged within the range, per schedule, up to each asset's disposal month.</param>
-/// <param name="AccumulatedOnDisposals">The accumulated depreciation or amortisation of the assets disposed within the range, as at their disposal month.</param>
-/// <param name="AccumulatedAtEnd">The same as <see cref="AccumulatedAtStart"/>, at the range end, over the assets held then.</param>
-public sealed record AssetMovementRow(string Label, Fils OpeningCost, Fils AdditionsInRange, Fils DisposalsInRange, Fils Closing,
-    Fils AccumulatedAtStart, Fils DepreciationExpenseInRange, Fils AccumulatedOnDisposals, Fils AccumulatedAtEnd);
-
 /// <summary>Builds the fixed-asset movement table from an entity's own Assets rows and per-asset depreciation schedule over a month range. Nothing here posts a ledger line.</summary>
 public static class AssetRegister
 {

@@ -70,7 +70,7 @@ public sealed partial class BooksFile : IDisposable
     // The latest posting date on a control account, counting only lines on the given side.
     public DateOnly? LatestControlDate(string entityId, string controlAccount, ControlSide side) =>
         LatestDate("SELECT max(posting_date) FROM journal_line WHERE entity_id=$e AND account_code="
-            + "$control AND " + (side == ControlSide.DebitSide ? "debit_fils<>0;" : "credit_fils<>0;"),
+            + "$control AND " + (side == ControlSide.Debit ? "debit_fils<>0;" : "credit_fils<>0;"),
             entityId, ("$control", controlAccount));
 
     // The latest cheque due date.

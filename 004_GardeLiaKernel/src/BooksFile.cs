@@ -11,6 +11,9 @@ public sealed partial class BooksFile : IDisposable
 {
     public const int SchemaVersion = 18;
 
+    /// <summary>The books file's extension; backups and replaced copies keep it too.</summary>
+    public const string Extension = ".books";
+
     // One live connection per open file.
     private readonly SqliteConnection _conn;
     private readonly string _path;

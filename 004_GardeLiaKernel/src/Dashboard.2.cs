@@ -2,11 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace GardeLia.Kernel;
 
-/// What is pinned to an office's dashboard: one figure from one report,
-/// for one entity or the whole office, and for a period only where that
-/// report (Owner statement) needs one.
-public sealed record DashboardTile(string Report, string? EntityId, string? PropertyId, string Figure, DateOnly? From, DateOnly? To);
-
 /// The tile catalogue: one entry per figure the dashboard offers, per
 /// report, with the label shown. A tile names its figure and is
 /// resolved from here.

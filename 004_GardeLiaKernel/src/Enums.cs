@@ -1,17 +1,5 @@
 namespace GardeLia.Kernel;
 
-/// <summary>
-/// The explicit values keep each member's number fixed even if members are reordered.
-/// </summary>
-public enum AccountType
-{
-    Asset = 0,
-    Liability = 1,
-    Equity = 2,
-    Income = 3,
-    Expense = 4,
-}
-
 public enum AssetKind
 {
     Tangible = 0,
@@ -42,13 +30,6 @@ public enum DepreciationMethod
 {
     StraightLine = 0,
     ReducingBalance = 1,
-}
-
-public enum LocationKind
-{
-    ThisPc = 0,
-    NetworkDrive = 1,
-    SyncedFolder = 2,
 }
 
 public enum MasterFieldRule

@@ -94,9 +94,9 @@ public sealed class PostingEngine
         // the mirror balances exactly as the original did.
         var lines = original.Lines
             .Select(l => new LineDraft(l.EntityId, l.AccountCode, l.PropertyId,         // reversal hits the SAME property
-                debit: l.Credit, credit: l.Debit,                                        // sides swapped
-                description: $"REVERSAL: {l.Description}",
-                taxCode: l.TaxCode, emirate: l.Emirate))
+                Debit: l.Credit, Credit: l.Debit,                                        // sides swapped
+                Description: $"REVERSAL: {l.Description}",
+                TaxCode: l.TaxCode, Emirate: l.Emirate))
             .ToList();
 
         // The reversal is dated by the caller, so a closed month of the original does not block
@@ -104,17 +104,17 @@ public sealed class PostingEngine
         var draft = new JournalDraft(
             DocNo: $"REV-{original.DocNo}",
             PostingDate: postingDate,
-            DocumentDate: postingDate,
-            DocType: "reversal",
-            Ref: original.DocNo,
-            Narration: $"Reversal of {original.DocNo}: {reason}",
+            DocDate: postingDate,
+            SourceType: "reversal",
+            SourceDocumentId: original.DocNo,
+            Description: $"Reversal of {original.DocNo}: {reason}",
             Lines: lines,
-            Counterparty: original.Counterparty);
+            CounterpartyName: original.Counterparty);
 
         // The reversal passes the full gate, so a property or account that is gone since the
         // original refuses it.
         Validate(draft, allowReservedUnallocatedExempt: true);
-        return _books.AppendJournal(draft, isReversal: true, reversalOf: journalId, _now(), _user());
+        return _books.AppendJournal(draft, isReversal: true, reverses: journalId, _now(), _user());
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ public sealed class PostingEngine
         if (draft is null) return null;
         Validate(draft, allowReservedUnallocatedExempt: true);
         // The year close is stored with a null user, unlike posts and reversals.
-        return _books.AppendJournal(draft, isReversal: false, reversalOf: null, _now(), null);
+        return _books.AppendJournal(draft, isReversal: false, reverses: null, _now(), null);
     }
 
     /// <summary>

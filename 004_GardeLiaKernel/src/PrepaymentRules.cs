@@ -26,10 +26,10 @@ public static class PrepaymentRules
             // The key suffix is the schedule index padded to three digits (0 gives 000), so the
             // keys stay stable only while the schedule's order and length do not change.
             drafts.Add(new JournalDraft(
-                IdempotencyKey: $"PRE-{p.Id}-{i:D3}",
-                PostingDate: r.Month, DocumentDate: r.Month,
-                SourceKind: "prepayment_release", SourceId: p.Id,
-                Narration: $"{p.Description} {r.Month:yyyy-MM}{note}",
+                DocNo: $"PRE-{p.Id}-{i:D3}",
+                PostingDate: r.Month, DocDate: r.Month,
+                SourceType: "prepayment_release", SourceDocumentId: p.Id,
+                Description: $"{p.Description} {r.Month:yyyy-MM}{note}",
                 Lines: new[]
                 {
                     new LineDraft(p.EntityId, p.ExpenseAccountCode, p.PropertyId, r.Amount, Fils.Zero, p.Description),
@@ -47,10 +47,10 @@ public static class PrepaymentRules
         // The fixed OPEN suffix gives one opening key per prepayment, whatever the credit account
         // or date.
         return new JournalDraft(
-            IdempotencyKey: $"PRE-{p.Id}-OPEN",
-            PostingDate: on, DocumentDate: on,
-            SourceKind: "prepayment_opening", SourceId: p.Id,
-            Narration: $"{p.Description} prepaid {p.CoversFrom:yyyy-MM-dd} to {p.CoversTo:yyyy-MM-dd}",
+            DocNo: $"PRE-{p.Id}-OPEN",
+            PostingDate: on, DocDate: on,
+            SourceType: "prepayment_opening", SourceDocumentId: p.Id,
+            Description: $"{p.Description} prepaid {p.CoversFrom:yyyy-MM-dd} to {p.CoversTo:yyyy-MM-dd}",
             Lines: new[]
             {
                 new LineDraft(p.EntityId, p.PrepaidAccountCode, p.PropertyId, p.Amount, Fils.Zero, p.Description),

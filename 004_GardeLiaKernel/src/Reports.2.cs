@@ -14,8 +14,8 @@ public static class Reports
         var typeByAcct = accts.ToDictionary(a => a.Code, a => a.Type);
         var nameByAcct = accts.ToDictionary(a => a.Code, a => a.NameEn);
         var totals = books.PostedTotalsByAccount(entityId)
-            .OrderBy(t => t.AccountCode, StringComparer.Ordinal)
-            .Select(t => new TrialBalanceRow(entityId, t.AccountCode, typeByAcct[t.AccountCode], t.Debit, t.Credit, nameByAcct[t.AccountCode]))
+            .OrderBy(t => t.Account, StringComparer.Ordinal)
+            .Select(t => new TrialBalanceRow(entityId, t.Account, typeByAcct[t.Account], t.Debit, t.Credit, nameByAcct[t.Account]))
             .ToList();
         var td = new Fils(totals.Sum(r => r.Debit.Value));
         var tc = new Fils(totals.Sum(r => r.Credit.Value));
@@ -149,12 +149,12 @@ public static class Reports
     public static IReadOnlySet<long> ClosingJournals(BooksFile books)
     {
         var headers = books.GetJournalHeaders();
-        var closing = headers.Where(h => h.Type == "year_end_close").ToList();
+        var closing = headers.Where(h => h.SourceType == "year_end_close").ToList();
         // A reversal belongs to a close only when its number is exactly "REV-" plus the close's
         // number, compared ordinally.
-        var reversalNos = closing.Select(h => "REV-" + h.JournalNo).ToHashSet(StringComparer.Ordinal);
+        var reversalNos = closing.Select(h => "REV-" + h.DocNo).ToHashSet(StringComparer.Ordinal);
         return closing.Select(h => h.Id)
-            .Concat(headers.Where(h => h.Type == "reversal" && reversalNos.Contains(h.JournalNo)).Select(h => h.Id))
+            .Concat(headers.Where(h => h.SourceType == "reversal" && reversalNos.Contains(h.DocNo)).Select(h => h.Id))
             .ToHashSet();
     }
 
@@ -180,8 +180,8 @@ public static class Reports
         var closing = ClosingJournalsOn(books, asAt);
         var totals = books.PostedTotalsByAccount(entityId, asAt, closing.ToArray())
             .Where(t => t.Debit.Value != 0 || t.Credit.Value != 0)
-            .OrderBy(t => t.AccountCode, StringComparer.Ordinal)
-            .Select(t => new TrialBalanceRow(entityId, t.AccountCode, typeByAcct[t.AccountCode], t.Debit, t.Credit, nameByAcct[t.AccountCode]))
+            .OrderBy(t => t.Account, StringComparer.Ordinal)
+            .Select(t => new TrialBalanceRow(entityId, t.Account, typeByAcct[t.Account], t.Debit, t.Credit, nameByAcct[t.Account]))
             .ToList();
         var td = new Fils(totals.Sum(r => r.Debit.Value));
         var tc = new Fils(totals.Sum(r => r.Credit.Value));
@@ -241,7 +241,7 @@ public static class Reports
                 $"statement period ends ({to:yyyy-MM-dd}) before it starts ({from:yyyy-MM-dd})", nameof(to));
 
         var codes = ownerAccountCodes.ToHashSet(StringComparer.Ordinal);
-        var headers = books.GetJournalHeaders().ToDictionary(h => h.Id, h => (h.JournalNo, h.Description));
+        var headers = books.GetJournalHeaders().ToDictionary(h => h.Id, h => (h.DocNo, h.Description));
         var accountNames = books.GetAccounts(entityId).ToDictionary(a => a.Code, a => a.NameEn, StringComparer.Ordinal);
 
         var owner = books.GetAllPostedLines()

@@ -78,7 +78,7 @@ public static class FafBuilder
 
             fil.AppendLine(String.Join(",", new[]
             {
-                San(h.Reference ?? ""), "", Dmy(h.Item3), San(h.Description), "", "1",
+                San(h.DocNo ?? ""), "", Dmy(h.Item3), San(h.Description), "", "1",
                 San(repLine.Description),
                 M(outVat), M(inVat), taxCode, "XXX", "0.00", "0.00",
             }));
@@ -114,7 +114,7 @@ public static class FafBuilder
                 ?? group.First(IsOutputVatLine).TaxCode;
             fil.AppendLine(String.Join(",", new[]
             {
-                San(h.Reference ?? ""), "", Dmy(h.Item3), San(h.Description), "1",
+                San(h.DocNo ?? ""), "", Dmy(h.Item3), San(h.Description), "1",
                 San(rep.Description), M(debit), M(credit), reportablTax,
                 "", "XXX", "0.00", "0.00",
             }));
@@ -130,7 +130,7 @@ public static class FafBuilder
             fil.AppendLine(String.Join(",", new[]
             {
                 Dmy(l.PostingDate), l.AccountCode, San(books.GetAccount(entity.Id, l.AccountCode).NameEn),
-                San(l.Description), San(h.Reference ?? ""), h.Item5, San(h.Description),
+                San(l.Description), San(h.DocNo ?? ""), h.Item5, San(h.Description),
                 M(l.Debit), M(l.Credit),
             }));
             glDebit += l.Debit; glCredit += l.Credit; glCount++;

@@ -49,13 +49,13 @@ public static class Vat201Builder
         // Net credits on non-VAT revenue accounts for one colour of supply.
         long Revenue(Func<PostedLine, bool> p) => Sum(l =>
             l.AccountCode != outputVatAccount && l.AccountCode != inputVatAccount
-            && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Revenue or AccountType.OtherIncome
+            && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Income
             && p(l));
 
         // Net debits on cost and expense accounts for one colour of input.
         long Outlay(Func<PostedLine, bool> p) => lines
             .Where(l => l.AccountCode != outputVatAccount && l.AccountCode != inputVatAccount
-                        && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Cost or AccountType.Expense
+                        && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Expense
                         && p(l))
             .Sum(l => l.Debit.Value - l.Credit.Value);
 

@@ -69,10 +69,10 @@ public static class VatSummaryBuilder
         // whatever type they carry.
         bool IsTurnover(PostedLine l) => l.AccountCode != outputVatAccount
             && l.AccountCode != inputVatAccount
-            && Type(l) is AccountType.Revenue or AccountType.Contra;
+            && Type(l) is AccountType.Income;
         bool IsCost(PostedLine l) => l.AccountCode != outputVatAccount
             && l.AccountCode != inputVatAccount
-            && Type(l) is AccountType.Expense or AccountType.CostOfSales;
+            && Type(l) is AccountType.Expense;
 
         // Net credit for turnover and output VAT, net debit for cost and input
         // VAT, so both read as what they are with no sign juggling later.

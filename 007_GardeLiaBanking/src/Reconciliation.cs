@@ -36,9 +36,9 @@ public static class Reconciliation
     public static IReadOnlyList<BankLedgerEntry> BankLedger(BooksFile books, string entityId, string glAccountCode)
     {
         // ToDictionary throws if two headers share a JournalId.
-        var headers = books.GetJournalHeaders().ToDictionary(h => h.JournalId);
+        var headers = books.GetJournalHeaders().ToDictionary(h => h.Id);
         var reversed = headers.Values
-            .Where(h => h.DocType == "reversal" && h.DocNo.StartsWith("REV-", StringComparison.Ordinal))
+            .Where(h => h.SourceType == "reversal" && h.DocNo.StartsWith("REV-", StringComparison.Ordinal))
             .Select(h => h.DocNo[4..]).ToHashSet(StringComparer.Ordinal);
 
         return books.GetAllPostedLines()
@@ -49,10 +49,10 @@ public static class Reconciliation
                 // Every posted line's JournalId must have a header, or this lookup throws.
                 var h = headers[g.Key];
                 return (h, new BankLedgerEntry(g.Key, h.DocNo, h.PostingDate,
-                    new Fils(g.Sum(l => l.Debit.Value - l.Credit.Value)), glAccountCode, h.Memo));
+                    new Fils(g.Sum(l => l.Debit.Value - l.Credit.Value)), glAccountCode, h.Description));
             })
             .Where(x => x.Item2.MoneyIn.Value != 0)
-            .Where(x => x.h.DocType != "reversal" || !x.h.DocNo.StartsWith("REV-", StringComparison.Ordinal))
+            .Where(x => x.h.SourceType != "reversal" || !x.h.DocNo.StartsWith("REV-", StringComparison.Ordinal))
             .Where(x => !reversed.Contains(x.h.DocNo))
             .Select(x => x.Item2)
             .OrderBy(e => e.Date).ThenBy(e => e.JournalId)
@@ -113,7 +113,9 @@ public static class Reconciliation
         // most once.
         var receipts = MatchReceipts(statement with { Lines = unmatched }, openItems);
         matches.AddRange(receipts.Matches);
-        return new ReconResult(matches, receipts.Unmatched);
+        // Receipt matching takes credits only: an unmatched debit stays in suspense beside the
+        // credits it left.
+        return new ReconResult(matches, [.. unmatched.Where(l => !l.IsCredit || receipts.Unmatched.Contains(l))]);
     }
 
     /// <summary>

@@ -70,8 +70,8 @@ public static class Subledger
         {
             // Throws if a posted line refers to a journal id with no header.
             var h = headers[l.JournalId];
-            var cp = !string.IsNullOrWhiteSpace(h.Counterparty)
-                ? h.Counterparty!
+            var cp = !string.IsNullOrWhiteSpace(h.CounterpartyName)
+                ? h.CounterpartyName!
                 : namedLater.TryGetValue(l.JournalId, out var fromLease) ? fromLease : "(unknown)";
             var net = kind == SubledgerKind.Receivable
                 ? l.Debit.Value - l.Credit.Value
@@ -81,7 +81,7 @@ public static class Subledger
             if (!items.TryGetValue(cp, out var d)) d = (new(), 0);
             // A line with zero net counts as paid zero and opens no item.
             if (net > 0)
-                d.Charges.Add((h.DocRef, l.PostingDate, net));
+                d.Charges.Add((h.DocNo, l.PostingDate, net));
             else
                 d.Paid += -net;
             items[cp] = d;
