@@ -21,6 +21,142 @@ public static partial class ContractMapper
     /// <summary>The tolerance when reconciling printed figures: one major unit.</summary>
     private static readonly Fils ReconcileTolerance = Fils.FromMajor(1m);
 
+    /// <summary>
+    /// Maps a scanned contract onto a lease for <paramref name="ctx"/>: the lease, its rent cheques and its
+    /// charge lines, or every reason it cannot at once. Nothing the contract does not carry is filled in.
+    /// </summary>
+    public static MappingResult Map(ScannedContract doc, MappingContext ctx)
+    {
+        var refusals = new List<string>();
+        var warnings = new List<string>();
+        var rates = ctx.Rates ?? ScanRates.Uae;
+
+        // Each blank field a posting depends on is refused with its own reason.
+        foreach (var field in ContractFields.PostingCritical.Where(f => doc.Value(f) == null))
+        {
+            refusals.Add(BlankFieldRefusal(doc, field));
+        }
+
+        DateOnly? ReadDate(string field)
+        {
+            var text = doc.Value(field);
+            var date = text == null ? null : ParseDate(text.Trim());
+            if (text != null && date == null)
+            {
+                refusals.Add($"{field} reads '{text}', which is not a date in the form yyyy-MM-dd");
+            }
+            return date;
+        }
+        var start = ReadDate(ContractFields.StartDate);
+        var end = ReadDate(ContractFields.EndDate);
+
+        var annualText = doc.Value(ContractFields.AnnualRent);
+        var annual = ParseMoney(annualText);
+        if (annualText != null && annual == null)
+        {
+            refusals.Add($"annual_rent reads '{annualText}', which is not an amount");
+        }
+
+        var currency = doc.Value(ContractFields.Currency)?.Trim();
+        if (currency != null && !string.Equals(currency, ctx.BaseCurrency, StringComparison.OrdinalIgnoreCase))
+        {
+            refusals.Add($"the contract is in {currency} and the books of {ctx.EntityId} are kept in {ctx.BaseCurrency}, "
+                       + "so its amounts cannot be entered as they are");
+        }
+
+        // The lease type is read off the property usage, else the property type, the same as LeaseTypeField.
+        var typeText = doc.Value(ContractFields.PropertyUsage) ?? doc.Value(ContractFields.PropertyType);
+        var type = MapLeaseType(typeText);
+        if (type == null)
+        {
+            refusals.Add(typeText == null
+                ? "property_usage and property_type are both absent from the document, so the lease type is not known"
+                : $"the property is '{typeText.Trim()}', which is not one lease type this build maps; picking one would be a guess");
+        }
+
+        var (months, stubDays) = start is { } s && end is { } e ? LeaseTerm.Split(s, e) : (0, 0);
+        if (start != null && end != null && months == 0)
+        {
+            refusals.Add($"the lease runs {start:yyyy-MM-dd} to {end:yyyy-MM-dd}, which is not a term of at least one whole month");
+        }
+
+        // A row per payment. A rent row that cannot be read is refused, because the rent cheques must
+        // cover the term; any other such row is left off the lease and named.
+        var rentRows = new List<Row>();
+        var otherRows = new List<Row>();
+        foreach (var p in doc.Payments.OrderBy(p => p.Sequence))
+        {
+            var due = ParseDate(p.DueDate);
+            var row = due == null ? null : new Row(p, ParseMoney(p.Amount), ParseMoney(p.VatAmount), ParseMoney(p.TotalAmount),
+                due.Value, p.CoveredFrom == null ? null : ParseDate(p.CoveredFrom), p.CoveredTo == null ? null : ParseDate(p.CoveredTo));
+            if (row == null || (row.Net == null && row.Total == null))
+            {
+                var unread = $"payment {p.Sequence} ({p.ChargeType}) could not be read: it is due '{p.DueDate}' for '{p.Amount}'";
+                if (ScanChargeTypes.IsRent(p.ChargeType))
+                {
+                    refusals.Add(unread);
+                }
+                else
+                {
+                    warnings.Add(unread + ". It is not on the lease; enter it separately if it belongs there");
+                }
+                continue;
+            }
+            (ScanChargeTypes.IsRent(p.ChargeType) ? rentRows : otherRows).Add(row);
+        }
+
+        // Rent rows are netted at the rent rate in force when the lease starts, unless they print their VAT.
+        var vatIsPrinted = rentRows.Count > 0 && rentRows.All(r => r.SeparatesVat);
+        var rentBp = type is { } t && start is { } on ? rates.Rent(t, on) : 0;
+        if (rentBp == null && rentRows.Count > 0 && !vatIsPrinted)
+        {
+            refusals.Add($"no VAT rate is in force on {start:yyyy-MM-dd} for this lease's rent and the cheques do not print "
+                       + "their VAT, so their net cannot be read");
+        }
+        if (refusals.Count > 0)
+        {
+            return new MappingResult(null, refusals);
+        }
+
+        // The term is known from here on; the rent steps are filled in below.
+        var lease = new Lease(ctx.LeaseId, ctx.EntityId, ctx.PropertyId, doc.Value(ContractFields.TenantNameEn)!.Trim(), type!.Value,
+            start!.Value, [new RentSegment(months, Fils.Zero)], Stub: stubDays > 0 ? new LeaseStub(stubDays, Fils.Zero) : null);
+        var pdcs = BuildPdcs(rentRows, lease, rentBp ?? 0, vatIsPrinted, months, ctx, warnings, out var refusal);
+        if (refusal != null)
+        {
+            return new MappingResult(null, [refusal]);
+        }
+
+        // The rent steps are the cheques' own where they run month by month from the start; otherwise
+        // the printed annual rent is spread over the term, which cannot say how a part month is paid.
+        if ((pdcs.Count > 0 ? ChequeSteps(pdcs, lease.StartDate, months, stubDays) : null) is { } steps)
+        {
+            lease = lease with { Segments = steps.Steps, Stub = stubDays > 0 ? new LeaseStub(stubDays, steps.Stub) : null };
+        }
+        else if (stubDays == 0)
+        {
+            warnings.Add((pdcs.Count == 0 ? "the schedule lists no rent cheque" : "the rent cheques do not each cover whole months")
+                       + ", so the rent steps were spread evenly from the printed annual rent");
+            lease = lease with { Segments = BuildSegments(new Fils(annual!.Value.Value * months / 12), months) };
+        }
+        else
+        {
+            return new MappingResult(null, [$"the term runs {months} months and {stubDays} days, and no rent cheque "
+                + "covering whole months says how the part month is paid. Enter the lease by hand"]);
+        }
+
+        // The steps' rent over a year of whole months is checked against the printed annual rent.
+        var annualised = new Fils(lease.Segments.Sum(x => x.MonthlyCashRent.Value * x.Months) * 12 / months);
+        if (Abs(annualised - annual!.Value).Value > ReconcileTolerance.Value)
+        {
+            warnings.Add($"the rent cheques come to {Major(annualised)} a year net of VAT and the contract prints an annual rent of "
+                       + $"{Major(annual.Value)}. The lease follows the cheques; check them against the contract");
+        }
+
+        var chargeLines = BuildChargeLines(otherRows, lease, ctx, rates, warnings);
+        return new MappingResult(new ContractProposal(lease, pdcs, warnings, doc, chargeLines), []);
+    }
+
     /// <summary>A reason an amount is needed, naming the flag that withheld it when that is why.</summary>
     /// <remarks>
     /// RF23 means the value was not withheld: it is in the file, in another document bound in.
@@ -397,18 +533,18 @@ public static partial class ContractMapper
             }
 
             pdcs.Add(new Pdc(
-                ChequeNumber: f.Src.ChequeNumber ?? $"{ctx.LeaseId}-{f.Src.Sequence:D2}",
+                ChequeNo: f.Src.ChequeNumber ?? $"{ctx.LeaseId}-{f.Src.Sequence:D2}",
                 LeaseId: ctx.LeaseId,
                 EntityId: ctx.EntityId,
                 PropertyId: ctx.PropertyId,
-                Direction: PdcDirection.Receivable,
-                TotalAmount: total,
+                Direction: PdcDirection.Received,
+                GrossAmount: total,
                 NetAmount: net,
-                MaturityDate: f.Due,
+                DueDate: f.Due,
                 CoveredFrom: spans[i].From,
                 CoveredTo: spans[i].To,
-                State: PdcState.Collected,
-                BankAccountGlCode: null));
+                State: PdcState.OnHand,
+                ReplacesChequeNo: null));
         }
 
         return pdcs;
@@ -429,17 +565,17 @@ public static partial class ContractMapper
             case "flat":
             case "apartment":
             case "villa":
-                return LeaseType.Residential;
+                return LeaseType.ResidentialExempt;
             case "shop":
             case "warehouse":
             case "commercial":
             case "office":
             case "retail":
-                return LeaseType.Commercial;
+                return LeaseType.CommercialStandard;
             case "short stay":
             case "short-stay":
             case "hotel apartment":
-                return LeaseType.ShortStay;
+                return LeaseType.ShortStayStandard;
             default:
                 return null;
         }
@@ -489,6 +625,9 @@ public static partial class ContractMapper
     {
         /// <summary>What the document PRINTED: the cheque total, or the net where it was all there was.</summary>
         public Fils Printed => Total ?? Net!.Value;
+
+        /// <summary>Whether the form printed the net and its VAT separately.</summary>
+        public bool SeparatesVat => Net != null && Vat != null;
 
         /// <summary>Whether the row was read from the document or entered by a person.</summary>
         public bool IsEvidence => Src.Origin is ScanPaymentOrigin.Extracted or ScanPaymentOrigin.Manual;

@@ -2,7 +2,6 @@ namespace GardeLia.ContractScan;
 
 using GardeLia.Kernel;
 using GardeLia.RealEstate;
-using LeaseRail.Ocr;
 
 /// <summary>The GardeLia-side context needed to map a scan onto a lease.</summary>
 public sealed record MappingContext(string EntityId, string PropertyId, string LeaseId,

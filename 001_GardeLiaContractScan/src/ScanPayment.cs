@@ -43,11 +43,11 @@ public sealed record ScanPayment(
 // withhold (`Manual`). `Unknown` is the default when the origin is not stated.
 public enum ScanPaymentOrigin { Extracted, Derived, Manual, Unknown }
 
-public enum ScanTier { TemplateText, TemplateOcr, Generic, Unknown }
+public enum ScanTier { TemplateText, TemplateOcr, Generic, Unknown, Validated }
 
 // Which input route produced a scan (lease ADR 53 + the template route). `Unknown` = legacy
 // constructions that named only the reading provenance.
-public enum ScanRoute { Text, Ocr, Unknown }
+public enum ScanRoute { Text, Ocr, Unknown, CommercialLease }
 
 /// <summary>
 /// Fields are found by name, not by position, so a field missing from the list reads as null rather

@@ -28,4 +28,7 @@ public readonly record struct Fils(long Value)
     /// prints "-0.05".
     /// </summary>
     public override string ToString() => ToMajor().ToString("0.00", CultureInfo.InvariantCulture);
+
+    /// <summary>The same two decimals, with the given culture's decimal point.</summary>
+    public string ToString(IFormatProvider provider) => ToMajor().ToString("0.00", provider);
 }
