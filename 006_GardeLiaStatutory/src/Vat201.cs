@@ -49,7 +49,7 @@ public static class Vat201Builder
         // Net credits on non-VAT revenue accounts for one colour of supply.
         long Revenue(Func<PostedLine, bool> p) => Sum(l =>
             l.AccountCode != outputVatAccount && l.AccountCode != inputVatAccount
-            && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Income
+            && books.GetAccount(entityId, l.AccountCode).Type is AccountType.Income or AccountType.Liability
             && p(l));
 
         // Net debits on cost and expense accounts for one colour of input.

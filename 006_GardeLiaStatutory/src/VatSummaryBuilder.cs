@@ -69,7 +69,7 @@ public static class VatSummaryBuilder
         // whatever type they carry.
         bool IsTurnover(PostedLine l) => l.AccountCode != outputVatAccount
             && l.AccountCode != inputVatAccount
-            && Type(l) is AccountType.Income;
+            && Type(l) is AccountType.Income or AccountType.Liability;
         bool IsCost(PostedLine l) => l.AccountCode != outputVatAccount
             && l.AccountCode != inputVatAccount
             && Type(l) is AccountType.Expense;
