@@ -22,34 +22,6 @@ public sealed record SettingsGroup(
 }
 
 /// <summary>
-/// IsEditable treats only ReadOnly as non-editable, so a new kind added here becomes editable by
-/// default.
-/// </summary>
-public enum SettingsGroupKind
-{
-    /// Names what would be edited and where you would be sent.
-    ReadOnly,
-    /// Backup folder, retention, backup on closing.
-    BackupPolicy,
-    /// Open the last books at start. One boolean, so the toggle IS the control.
-    LastBooks,
-}
-
-/// How a stored <see cref="DateOrder"/> is read and typed back.
-public enum DateOrder { ISO, DayMonthYear, MonthDayYear }
-
-/// The decimal separator money is shown in. Digit grouping is a
-/// separate, independent switch, so "1.234,56" and "1234.56" are both reachable.
-public enum DecimalSeparator { Point, Comma }
-
-/// How money is prefixed: the ISO code, or the symbol where the UI font
-/// has a glyph for it.
-public enum CurrencyDisplay { Code, Symbol }
-
-/// The app's theme.
-public enum ThemeChoice { System, Light, Dark }
-
-/// <summary>
 /// The shell's own settings. Per-user, stored in local AppData.
 /// Everything here is a PREFERENCE, so none of it is encrypted.
 /// </summary>
@@ -57,7 +29,7 @@ public sealed record AppSettings
 {
     /// Date order for typed dates AND the display format. ISO 8601 by
     /// default: dd/MM and MM/dd silently swap days above twelve.
-    public DateOrder DateOrder { get; init; } = DateOrder.ISO;
+    public DateOrder DateOrder { get; init; } = DateOrder.Iso;
 
     /// Thousands grouping in displayed amounts (1,234.56). Independent of
     /// <see cref="DecimalSeparator"/>. This is display-only, so changing it
@@ -68,7 +40,7 @@ public sealed record AppSettings
     /// to read and fall back to defaults.
     /// </summary>
     public DecimalSeparator DecimalSeparator { get; init; } = DecimalSeparator.Point;
-    public CurrencyDisplay CurrencyDisplay { get; init; } = CurrencyDisplay.Code;
+    public CurrencyDisplay CurrencyDisplay { get; init; } = CurrencyDisplay.IsoCode;
     public ThemeChoice Theme { get; init; } = ThemeChoice.System;
 
     /// <summary>

@@ -288,12 +288,12 @@ public sealed class ContractScanVm
             var rows = new List<(string, string, string)>();
             foreach (var name in ContractFields.All)
             {
-                var field = scanned.Field(name);
+                var scanField = scanned.Field(name);
                 // The value is asked for only when the field has one, so a field with a null value
                 // is shown as not on the contract.
-                var value = field?.Value is null ? null : scanned.Value(name);
-                if (field is not null && value is not null)
-                    rows.Add((Label(name), value, Sure(field)));
+                var value = scanField?.Value is null ? null : scanned.Value(name);
+                if (scanField is not null && value is not null)
+                    rows.Add((Label(name), value, Sure(scanField)));
                 else if (name == "building_name"
                          && scanned.Field(PropertyLocationField) is { Value.Length: > 0 } location)
                     rows.Add(("Property", location.Value!, Sure(location)));
@@ -682,9 +682,9 @@ public sealed class ContractScanVm
 
     private static string TypeWords(LeaseType t) => t switch
     {
-        LeaseType.Residential => "Residential",
-        LeaseType.Commercial => "Commercial",
-        LeaseType.ShortStay => "Short stay",
+        LeaseType.ResidentialExempt => "Residential",
+        LeaseType.CommercialStandard => "Commercial",
+        LeaseType.ShortStayStandard => "Short stay",
         _ => t.ToString(),
     };
 }

@@ -30,8 +30,8 @@ public static class DemoBooks
         books.AddProperty(new Property("PCP-02", "PCP", "Cedar Court Residences", "Dubai", 'R'));
         CoaTemplate.SeedInto(books, "PCP");
 
-        books.AddBankAccount(new BankAccount("BK-POOL-1", "PCP", "1100", BankArchetype.Pool, null, "Demo Bank", "AE32" + "9990000012345678901"));
-        books.AddBankAccount(new BankAccount("BK-DEP-1", "PCP", "1150", BankArchetype.Deposit, "PCP-01", "Demo Bank", "AE82" + "9990000098765432101"));
+        books.AddBankAccount(new BankAccount("BK-POOL-1", "PCP", "1100", BankArchetype.Pooled, null, "Demo Bank", "AE32" + "9990000012345678901"));
+        books.AddBankAccount(new BankAccount("BK-DEP-1", "PCP", "1150", BankArchetype.Dedicated, "PCP-01", "Demo Bank", "AE82" + "9990000098765432101"));
 
         // The financial year is set before anything is posted, since postings fall under the year
         // this defines.
@@ -41,7 +41,7 @@ public static class DemoBooks
         books.AddLease(lease);
         books.AddLease(ReMasters.ToMaster(new Lease(
             Id: "L-CEDAR-14", EntityId: "PCP", PropertyId: "PCP-02", TenantName: "Harbour Point Cafe LLC",
-            Type: LeaseType.NonCommercial, CommenceDate: new DateOnly(2025, 5, 1),
+            Type: LeaseType.CommercialStandard, StartDate: new DateOnly(2025, 5, 1),
             Segments: new RentSegment[] { new(10, new Fils(740_000)) })));
         // Charge lines name lease ids already added above, so the leases go in first.
         books.SetLeaseChargeLines("PCP", "L-MARINA-07", new[]
@@ -56,16 +56,16 @@ public static class DemoBooks
 
         // Each cheque's rent amount is its cheque amount plus 5% VAT, for example 12,600,000 +
         // 630,000 = 13,230,000 fils, matching the invoice that names it as source document.
-        var pdc1 = new Pdc("CHQ-004182", "L-MARINA-07", "PCP", "PCP-01", PdcDirection.Receivable, rentAmount: new Fils(13_230_000), chequeAmount: new Fils(12_600_000),
-            since: new DateOnly(2025, 4, 1), from: new DateOnly(2025, 4, 1), to: new DateOnly(2025, 9, 30), state: PdcState.Bounced);
-        var pdc2 = new Pdc("CHQ-004183", "L-MARINA-07", "PCP", "PCP-01", PdcDirection.Receivable, rentAmount: new Fils(14_490_000), chequeAmount: new Fils(13_800_000),
-            since: new DateOnly(2025, 10, 1), from: new DateOnly(2025, 10, 1), to: new DateOnly(2026, 3, 31), state: PdcState.Held);
-        var pdc3 = new Pdc("CHQ-771904", "L-CEDAR-14", "PCP", "PCP-02", PdcDirection.Receivable, rentAmount: new Fils(7_770_000), chequeAmount: new Fils(7_400_000),
-            since: new DateOnly(2025, 5, 1), from: new DateOnly(2025, 5, 1), to: new DateOnly(2026, 2, 28), state: PdcState.Replaced);
+        var pdc1 = new Pdc("CHQ-004182", "L-MARINA-07", "PCP", "PCP-01", PdcDirection.Received, GrossAmount: new Fils(13_230_000), NetAmount: new Fils(12_600_000),
+            DueDate: new DateOnly(2025, 4, 1), CoveredFrom: new DateOnly(2025, 4, 1), CoveredTo: new DateOnly(2025, 9, 30), State: PdcState.Bounced);
+        var pdc2 = new Pdc("CHQ-004183", "L-MARINA-07", "PCP", "PCP-01", PdcDirection.Received, GrossAmount: new Fils(14_490_000), NetAmount: new Fils(13_800_000),
+            DueDate: new DateOnly(2025, 10, 1), CoveredFrom: new DateOnly(2025, 10, 1), CoveredTo: new DateOnly(2026, 3, 31), State: PdcState.OnHand);
+        var pdc3 = new Pdc("CHQ-771904", "L-CEDAR-14", "PCP", "PCP-02", PdcDirection.Received, GrossAmount: new Fils(7_770_000), NetAmount: new Fils(7_400_000),
+            DueDate: new DateOnly(2025, 5, 1), CoveredFrom: new DateOnly(2025, 5, 1), CoveredTo: new DateOnly(2026, 2, 28), State: PdcState.Replaced);
         // The cheques reference leases by id, so they are added after both leases exist.
         foreach (var p in new[] { pdc1, pdc2, pdc3 }) books.AddPdc(ReMasters.ToMaster(p));
 
-        var eng = new PostingEngine(books, poster: () => DemoPoster);
+        var eng = new PostingEngine(books, user: () => DemoPoster);
         void Post(string doc, DateOnly d, string src, string desc, string cp, LineDraft[] lines, string? srcDoc = null) =>
             eng.Post(new JournalDraft(doc, d, d, src, srcDoc ?? doc, desc, lines, cp));
 
@@ -75,14 +75,14 @@ public static class DemoBooks
         {
             new LineDraft("PCP", "1200", "PCP-01", new Fils(13_230_000), Fils.Zero, "Rent invoice"),
             new LineDraft("PCP", "2200", "PCP-01", Fils.Zero, new Fils(12_600_000), "Unearned rental income"),
-            new LineDraft("PCP", "2300", "PCP-01", Fils.Zero, new Fils(630_000), "Output VAT 5%", tax: "SR", taxJurisdiction: "Dubai")
+            new LineDraft("PCP", "2300", "PCP-01", Fils.Zero, new Fils(630_000), "Output VAT 5%", TaxCode: "SR", Emirate: "Dubai")
         }, srcDoc: "CHQ-004182");
 
         Post("INV-2025-0402", new DateOnly(2025, 5, 1), "rent_invoice", "Rent invoice", "Harbour Point Cafe LLC", new[]
         {
             new LineDraft("PCP", "1200", "PCP-02", new Fils(7_770_000), Fils.Zero, "Rent invoice"),
             new LineDraft("PCP", "2200", "PCP-02", Fils.Zero, new Fils(7_400_000), "Unearned rental income"),
-            new LineDraft("PCP", "2300", "PCP-02", Fils.Zero, new Fils(370_000), "Output VAT 5%", tax: "SR", taxJurisdiction: "Dubai")
+            new LineDraft("PCP", "2300", "PCP-02", Fils.Zero, new Fils(370_000), "Output VAT 5%", TaxCode: "SR", Emirate: "Dubai")
         }, srcDoc: "CHQ-771904");
 
         // The receipt settles the whole invoiced receivable, VAT included.
@@ -102,8 +102,8 @@ public static class DemoBooks
         Post("MGT-202505", new DateOnly(2025, 5, 31), "management_fee", "Monthly management fee", null, new[]
         {
             new LineDraft("PCP", "1800", "PCP-01", new Fils(1_050_000), Fils.Zero, "Fee due from owner"),
-            new LineDraft("PCP", "4200", "PCP-01", Fils.Zero, new Fils(1_000_000), "Management fee income", tax: "SR", taxJurisdiction: "Dubai"),
-            new LineDraft("PCP", "2300", "PCP-01", Fils.Zero, new Fils(50_000), "Output VAT 5%", tax: "SR", taxJurisdiction: "Dubai")
+            new LineDraft("PCP", "4200", "PCP-01", Fils.Zero, new Fils(1_000_000), "Management fee income", TaxCode: "SR", Emirate: "Dubai"),
+            new LineDraft("PCP", "2300", "PCP-01", Fils.Zero, new Fils(50_000), "Output VAT 5%", TaxCode: "SR", Emirate: "Dubai")
         });
 
         Post("BILL-8841", new DateOnly(2025, 6, 3), "supplier_bill", "Lift maintenance contract Q2", "Vertex Elevator Services LLC", new[]
@@ -117,10 +117,10 @@ public static class DemoBooks
         // shorter life, and an annual insurance premium spread evenly across its cover.
         foreach (var asset in new[]
         {
-            new Asset("FA-0007", "PCP", "PCP-01", "Chiller plant replacement", AssetKind.FixedAsset,
+            new Asset("FA-0007", "PCP", "PCP-01", "Chiller plant replacement", AssetKind.Tangible,
                 "1955", "1956", "5500", new Fils(9_600_000), Fils.Zero,
                 new DateOnly(2025, 4, 15), 120, DepreciationMethod.StraightLine),
-            new Asset("IA-0002", "PCP", "PCP-01", "Property management software licence", AssetKind.IntangibleAsset,
+            new Asset("IA-0002", "PCP", "PCP-01", "Property management software licence", AssetKind.Intangible,
                 "1990", "1991", "5510", new Fils(2_400_000), Fils.Zero,
                 new DateOnly(2025, 5, 10), 24, DepreciationMethod.StraightLine)
         })
@@ -182,13 +182,13 @@ public static class DemoBooks
     // A lease that opens with three months rent-free and then steps up to two annual rents.
     static readonly Lease RentFreeLease = new(
         Id: "L-MARINA-11", EntityId: "PCP", PropertyId: "PCP-01", TenantName: "Kestrel Analytics LLC",
-        Type: LeaseType.NonCommercial, CommenceDate: new DateOnly(2025, 7, 1),
+        Type: LeaseType.CommercialStandard, StartDate: new DateOnly(2025, 7, 1),
         Segments: new RentSegment[] { new(3, Fils.Zero), new(12, new Fils(1_600_000)), new(12, new Fils(1_680_000)) });
 
     // The main demo lease: twelve months from 1 April 2025, with the rent stepping up after six months.
     static readonly Lease DemoLease = new(
         Id: "L-MARINA-07", EntityId: "PCP", PropertyId: "PCP-01", TenantName: "Northwind Interiors LLC",
-        Type: LeaseType.NonCommercial, CommenceDate: new DateOnly(2025, 4, 1),
+        Type: LeaseType.CommercialStandard, StartDate: new DateOnly(2025, 4, 1),
         Segments: new RentSegment[] { new(6, new Fils(2_100_000)), new(6, new Fils(2_300_000)) });
 
     // A cash recognition for the third month of the demo lease and, where one is due, its straight-line
@@ -211,7 +211,7 @@ public static class DemoBooks
     /// </summary>
     internal static BankStatement DemoStatement(BooksFile books, string entityId)
     {
-        var open = Subledger.OpenItems(books, entityId, SubledgerKind.Customer, "1200").Where(i => i.IsOpen).ToList();
+        var open = Subledger.OpenItems(books, entityId, SubledgerKind.Receivable, "1200").Where(i => i.IsOpen).ToList();
         var lines = new List<BankStatementLine>();
         // At most two open items are matched, and with none open the statement holds only the
         // charge and the untraced transfer.

@@ -57,7 +57,7 @@ public sealed class DisplayFormat
     public string Currency(string isoCode)
     {
         // Code mode never consults the glyph probe.
-        if (_settings.CurrencyDisplay == CurrencyDisplay.Code) return isoCode;
+        if (_settings.CurrencyDisplay == CurrencyDisplay.IsoCode) return isoCode;
         string? symbol = SymbolFor(isoCode);
         return symbol is not null && _glyph(symbol) ? symbol : isoCode;
     }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using GardeLia.Kernel;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -146,7 +146,7 @@ public sealed partial class FirstRunVm : ObservableObject
         ["Abu Dhabi", "Dubai", "Sharjah", "Ajman", "Umm Al Quwain", "Ras Al Khaimah", "Fujairah"];
 
     public static readonly System.Collections.Generic.IReadOnlyList<string> Currencies =
-        [.. System.Linq.Enumerable.Select(GardeLia.Kernel.Countries.Currencies, c => c.Code)];
+        [.. System.Linq.Enumerable.Select(GardeLia.Kernel.Countries.Currencies, c => c.Iso)];
 
     /// <summary>
     /// The country lookup's list, built once: a widget measures whatever
@@ -158,7 +158,7 @@ public sealed partial class FirstRunVm : ObservableObject
             .Select(c => new LookupItem(c.Name, c.Code))];
     private static readonly System.Collections.Generic.IReadOnlyList<LookupItem> CurrencyItems
         = [.. GardeLia.Kernel.Countries.Currencies
-            .Select(c => new LookupItem(c.Code, c.Currency))];
+            .Select(c => new LookupItem(c.Iso, c.Name))];
 
     /// <summary>What the lookups list: every country, and every currency.</summary>
     public static System.Collections.Generic.IReadOnlyList<LookupItem> CountryLookup() => CountryItems;

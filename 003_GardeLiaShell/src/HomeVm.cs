@@ -97,6 +97,6 @@ namespace GardeLia.Shell
         string Why,
         Section Target,
         string LinkText,
-        bool? Done,
+        bool? Done = null,
         MasterKind? Kind = null);
 }

@@ -465,7 +465,7 @@ public sealed partial class JournalEntryVm : ObservableObject
         var n = int.Parse(books.NextDocumentNumber(ManualSeries)[(ManualSeries.Length + 1)..],
             CultureInfo.InvariantCulture);
         // A queued spreadsheet import already holds its number: issue past it.
-        foreach (var item in books.GetReviewItems(ReviewState.Queued))
+        foreach (var item in books.GetReviewItems(ReviewState.Pending))
         {
             // Queued imports hold numbers not yet posted, so without this scan a manual journal
             // could reuse one. Example: engine offers JV-00012, queue holds JV-00015 → JV-00016.

@@ -170,16 +170,16 @@ public sealed partial class LeaseEntryVm : ObservableObject
     /// Resolves every row's charge, then fills in each payment's period. The rent payments, in due
     /// date order, share the term evenly in whole months, the last period running to the end of the
     /// term; every other payment with a known charge covers the whole term. A row whose period may
-    /// not be filled keeps what it has, unless <paramref name="respread"/> asks for the rent rows to
+    /// not be filled keeps what it has, unless <paramref name="overwrite"/> asks for the rent rows to
     /// be spread again.
     /// </summary>
-    public void FillPeriods(bool respread = false)
+    public void FillPeriods(bool overwrite = false)
     {
         // Charges are resolved before the date check, so the rows' charges are still resolved
         // while either lease date does not read yet.
         for (var i = 0; i < Payments.Count; i++) ResolveCharge(i);
         if (StartDate is not { } start || EndDate is not { } end) return;
-        var months = Split(start, end).CompletedMonths;
+        var months = Split(start, end).WholeMonths;
         // A term shorter than one whole month gives no spans, so every row keeps what it has.
         if (months <= 0) return;
         // The rent rows in due date order; an undated row goes last, rows keep their order on a tie.
@@ -196,16 +196,16 @@ public sealed partial class LeaseEntryVm : ObservableObject
         // Only the last span is widened, and only when it ends before the term does, so the
         // leftover days after the last whole month fall to the last rent payment. With no rent
         // rows there are no spans and nothing is widened.
-        if (periods.Count is > 0 && periods[^1].end < end)
-            periods[^1] = (periods[^1].start, end);
+        if (periods.Count is > 0 && periods[^1].To < end)
+            periods[^1] = (periods[^1].From, end);
         // The spans are indexed alongside the rent rows in due-date order: the i-th rent row by
         // date gets the i-th span, whatever its position in the grid.
         for (var i = 0; i < dated.Count; i++)
         {
             // A row whose period may not be filled keeps the From and To it has, so typed periods
             // survive every refill. Only an explicit respread overwrites them.
-            if (respread || dated[i].PeriodMayBeFilled)
-                dated[i].FillPeriod(Show(periods[i].start), Show(periods[i].end));
+            if (overwrite || dated[i].PeriodMayBeFilled)
+                dated[i].FillPeriod(Show(periods[i].From), Show(periods[i].To));
         }
         // A payment that is not rent gets the whole term only once its charge has resolved. A row
         // with an unknown charge is left alone.
@@ -262,7 +262,7 @@ public sealed partial class LeaseEntryVm : ObservableObject
     public DateOnly? StartDate => ParseDate(StartDateText);
     public DateOnly? EndDate => ParseDate(EndDateText);
 
-    [ObservableProperty] private LeaseType _leaseType = LeaseType.Residential;
+    [ObservableProperty] private LeaseType _leaseType = LeaseType.ResidentialExempt;
     [ObservableProperty] private string _leaseId = "";
     [ObservableProperty] private string _propertyId = "";
     [ObservableProperty] private string _tenantName = "";
@@ -563,8 +563,8 @@ public sealed partial class LeaseEntryVm : ObservableObject
                 ScheduleField.Due => (LeasePart.Payment, nameof(PaymentEntryVm.DueText)),
                 ScheduleField.Cheque => (LeasePart.Payment, nameof(PaymentEntryVm.ChequeText)),
                 ScheduleField.Amount => (LeasePart.Payment, nameof(PaymentEntryVm.AmountText)),
-                ScheduleField.PeriodFrom => (LeasePart.Payment, nameof(PaymentEntryVm.FromText)),
-                ScheduleField.PeriodTo => (LeasePart.Payment, nameof(PaymentEntryVm.ToText)),
+                ScheduleField.From => (LeasePart.Payment, nameof(PaymentEntryVm.FromText)),
+                ScheduleField.To => (LeasePart.Payment, nameof(PaymentEntryVm.ToText)),
                 _ => (LeasePart.Payment, "Payments"),
             };
             // An unreadable cell is already reported above; the schedule's refusal of the same cell

@@ -18,10 +18,10 @@ public sealed class NoStore : IStoreLicence
     public Task<IReadOnlySet<string>?> ReadGrantsAsync()
         => Task.FromResult<IReadOnlySet<string>?>(null);
 
-    public Task<(StoreOutcome Outcome, string? Detail)> PurchaseAsync()
+    public Task<(StoreOutcome Outcome, string? Message)> PurchaseAsync()
         => Task.FromResult<(StoreOutcome, string?)>((StoreOutcome.Unavailable, Why));
 
-    public Task<(StoreOutcome Outcome, string? Detail)> RestoreAsync()
+    public Task<(StoreOutcome Outcome, string? Message)> RestoreAsync()
         => Task.FromResult<(StoreOutcome, string?)>((StoreOutcome.Unavailable, Why));
 
     public Task<string?> DisplayPriceAsync() => Task.FromResult<string?>(null);

@@ -57,7 +57,7 @@ public sealed class MasterEntryVm
     public bool IsEdit => EditingKey != null;
     /// <summary>True for the record's immutable ledger id - locked on an edit, the one way a kept
     /// csv row can tell two records of a register apart.</summary>
-    public bool IsLocked(int index) => IsEdit && Columns[index].Rule == MasterFieldRule.RecordId;
+    public bool IsLocked(int index) => IsEdit && Columns[index].Rule == MasterFieldRule.Key;
 
     /// <summary>A field set by the form itself; not counted as typed.</summary>
     public void Set(int index, string value) => Values[index] = value;

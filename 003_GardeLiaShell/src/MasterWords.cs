@@ -19,8 +19,8 @@ public static class MasterWords
     /// <summary>The treatment's English name as the register shows it.</summary>
     public static string Treatment(string stored) => stored switch
     {
-        nameof(ChargeTreatment.ZeroRated) => "Zero-rated",
-        nameof(ChargeTreatment.OutOfScope) => "Out of scope",
+        nameof(VatTreatment.ZeroRated) => "Zero-rated",
+        nameof(VatTreatment.OutOfScope) => "Out of scope",
         _ => stored,
     };
 

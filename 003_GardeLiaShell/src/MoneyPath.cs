@@ -131,13 +131,13 @@ public static class MoneyPath
                 "Every line in these books is posted to a property, so the buildings come first.",
                 Section.MasterData, "Add properties",
                 Done: books.GetProperties(entityId).Count > 0,
-                NewKind: MasterKind.Property),
+                Kind: MasterKind.Property),
 
             new StartStep("Add your bank accounts",
                 "Each account your money moves through, so a statement can be reconciled against it.",
                 Section.MasterData, "Add bank accounts",
                 Done: books.GetBankAccounts(entityId).Count > 0,
-                NewKind: MasterKind.BankAccount),
+                Kind: MasterKind.BankAccount),
 
             new StartStep("Enter your opening balances as one journal",
                 "Every balance brought forward in a single entry dated the day before you start. Already ticked if you entered them when you set up these books.",
@@ -201,7 +201,7 @@ public static class MoneyPath
         }
         // Open items are taken over the receivables control as a whole and are not limited to
         // asOf. The date passed to this method applies only to the VAT and advances sections.
-        var open = Subledger.OpenItems(books, entityId, SubledgerKind.Customer, arAccount);
+        var open = Subledger.OpenItems(books, entityId, SubledgerKind.Receivable, arAccount);
         // The total comes from the history page read. It covers the debit lines of the control
         // within the history filter, not only the open items.
         vm.TotalInvoicedText = MoneyRowVm.Money(total);

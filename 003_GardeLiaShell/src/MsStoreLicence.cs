@@ -81,7 +81,7 @@ internal sealed class MsStoreLicence : IStoreLicence
         catch { return null; }   // the Store is no answer
     }
 
-    public async Task<(StoreOutcome Outcome, string? Reason)> PurchaseAsync()
+    public async Task<(StoreOutcome Outcome, string? Message)> PurchaseAsync()
     {
         try
         {
@@ -102,7 +102,7 @@ internal sealed class MsStoreLicence : IStoreLicence
     }
 
     /// <summary>Restore: the grants read afresh from the Store.</summary>
-    public async Task<(StoreOutcome Outcome, string? Reason)> RestoreAsync()
+    public async Task<(StoreOutcome Outcome, string? Message)> RestoreAsync()
     {
         // A restore is just a fresh read of the licence, so it has the same null rule as
         // ReadGrantsAsync.

@@ -542,14 +542,14 @@ public sealed partial class PurchaseEntryVm : ObservableObject
         {
             var engine = new PostingEngine(books, clock);
             var id = engine.Post(new JournalDraft(
-                JournalCode: InvoiceNo.Trim(),
-                DocumentDate: InvoiceDate!.Value,
+                DocNo: InvoiceNo.Trim(),
+                DocDate: InvoiceDate!.Value,
                 PostingDate: PostOn!.Value,
                 SourceType: SourceType,
-                EnteredBy: null,
-                Narration: Description.Trim(),
+                SourceDocumentId: null,
+                Description: Description.Trim(),
                 Lines: derived,
-                PartnerRef: Supplier.Trim()));
+                CounterpartyName: Supplier.Trim()));
 
             // What is owed is read off the payable credit line, so the confirmation shows exactly
             // the amount that was posted.

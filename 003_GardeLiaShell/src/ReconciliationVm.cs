@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using GardeLia.Kernel.Identity;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace GardeLia.Shell;

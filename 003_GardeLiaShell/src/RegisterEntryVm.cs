@@ -227,13 +227,13 @@ public sealed class RegisterEntryVm
     /// </summary>
     public static readonly IReadOnlyList<(string Label, string Cost, string Accumulated, AssetKind Kind)> Categories =
         [
-            ("Furniture and fittings", "1900", "1901", AssetKind.FixedAsset),
-            ("Office equipment", "1910", "1911", AssetKind.FixedAsset),
-            ("Computer equipment", "1920", "1921", AssetKind.FixedAsset),
-            ("Motor vehicles", "1930", "1931", AssetKind.FixedAsset),
-            ("Leasehold improvements", "1940", "1941", AssetKind.FixedAsset),
-            ("Investment property, buildings", "1955", "1956", AssetKind.FixedAsset),
-            ("Investment property, land (not depreciated)", "1950", "1956", AssetKind.FixedAsset),
+            ("Furniture and fittings", "1900", "1901", AssetKind.Tangible),
+            ("Office equipment", "1910", "1911", AssetKind.Tangible),
+            ("Computer equipment", "1920", "1921", AssetKind.Tangible),
+            ("Motor vehicles", "1930", "1931", AssetKind.Tangible),
+            ("Leasehold improvements", "1940", "1941", AssetKind.Tangible),
+            ("Investment property, buildings", "1955", "1956", AssetKind.Tangible),
+            ("Investment property, land (not depreciated)", "1950", "1956", AssetKind.Tangible),
             ("Intangible assets (software, licences)", "1990", "1991", AssetKind.Intangible),
         ];
 
@@ -445,7 +445,7 @@ public sealed class RegisterEntryVm
     /// number with its customer and what it still owes.
     /// </summary>
     public static IReadOnlyList<LookupItem> OpenInvoices(BooksFile books, string entityId) =>
-        [.. Subledger.OpenItems(books, entityId, SubledgerKind.Customer, "1200")
+        [.. Subledger.OpenItems(books, entityId, SubledgerKind.Receivable, "1200")
             .Where(i => i.Outstanding.Value > 0)
             .Select(i => new LookupItem(i.DocNo, $"{i.Counterparty}, {JournalEntryVm.Money(i.Outstanding)} outstanding"))];
 
@@ -671,8 +671,8 @@ public sealed class RegisterEntryVm
 
         // Fixed assets and intangibles are numbered in separate series, FA and IA, but both are
         // counted against every asset in the register.
-        string assetId = NextId(kind == AssetKind.FixedAsset ? "FA" : "IA", _books.GetAssets(EntityId).Select(a => a.Id));
-        string chargeAccount = kind == AssetKind.FixedAsset ? "5500" : "5510";
+        string assetId = NextId(kind == AssetKind.Tangible ? "FA" : "IA", _books.GetAssets(EntityId).Select(a => a.Id));
+        string chargeAccount = kind == AssetKind.Tangible ? "5500" : "5510";
         var asset = new Asset(assetId, EntityId, propertyId, V("Description"), kind,
             costAccount, accumulatedAccount, chargeAccount, cost, residual,
             inService!.Value, life, method, rateBps);
@@ -789,7 +789,7 @@ public sealed class RegisterEntryVm
         // The outstanding is the invoice's as the sales ledger reads it, so an
         // application never asks for more than the invoice still owes.
         OpenItem? invoice = Subledger.OpenItems(
-                _books, EntityId, SubledgerKind.Customer, "1200")
+                _books, EntityId, SubledgerKind.Receivable, "1200")
             .FirstOrDefault(i => string.Equals(i.DocNo, V("Invoice"), StringComparison.OrdinalIgnoreCase));
         if (invoice is null)
         {

@@ -238,8 +238,8 @@ public partial class SettingsVm : ObservableObject
             // Reversals are matched by number, not by id: a close numbered J-7 counts as reversed
             // when a header numbered REV-J-7 exists among the closing journals.
             var reversed = _books.GetJournalHeaders()
-                .Where(h => h.SourceType == "reversal" && closing.Contains(h.JournalId))
-                .Select(h => h.Number)
+                .Where(h => h.SourceType == "reversal" && closing.Contains(h.Id))
+                .Select(h => h.DocNo)
                 .ToHashSet(StringComparer.Ordinal);
             // This entity's own lines: another company's close would
             // otherwise count as this company's.
@@ -250,8 +250,8 @@ public partial class SettingsVm : ObservableObject
             // Ordered by posting date so the last element is the most recent close still standing.
             var live = _books.GetJournalHeaders()
                 .Where(h => h.SourceType == "year_end_close"
-                       && ours.Contains(h.JournalId) && !reversed.Contains("REV-" + h.Number))
-                .OrderBy(h => h.PostingPeriodDate).ToList();
+                       && ours.Contains(h.Id) && !reversed.Contains("REV-" + h.DocNo))
+                .OrderBy(h => h.PostingDate).ToList();
             if (live.Count == 0)
             {
                 return null;
@@ -259,7 +259,7 @@ public partial class SettingsVm : ObservableObject
             var last = live[^1];
             // A close posted in the year end month already agrees with the current setting, so no
             // warning is given; only the month is compared, not the day.
-            if (last.PostingPeriodDate.Month == YearEndMonth)
+            if (last.PostingDate.Month == YearEndMonth)
             {
                 return null;
             }
@@ -267,8 +267,8 @@ public partial class SettingsVm : ObservableObject
             // The next year to close is the one holding the day after the last close. For example,
             // a close on 31 December with the year end moved to March gives a next end of 31 March
             // of the following year.
-            var nextEnd = FinancialYear.YearContaining(last.PostingPeriodDate.AddDays(1), YearEndMonth).through;
-            return $"The year was last closed at {format.Date(last.PostingPeriodDate)} ({last.Number}). " +
+            var nextEnd = FinancialYear.YearContaining(last.PostingDate.AddDays(1), YearEndMonth).To;
+            return $"The year was last closed at {format.Date(last.PostingDate)} ({last.DocNo}). " +
                    $"Changing the year end moves no journal: that close stays where it is, and the next " +
                    $"year to close ends on {format.Date(nextEnd)}. To close at the new year end " +
                    $"instead, reverse that close first.";

@@ -128,11 +128,11 @@ public static class SurfaceData
 
         static string? Explain(MatchReason r) => r switch
         {
-            MatchReason.ReferenceAndAmount => "exact amount; invoice number on the line",
-            MatchReason.PartyAndAmount => "exact amount; customer named on the line",
-            MatchReason.OnlyOpenAtAmount => "exact amount; the only open invoice at it",
-            MatchReason.LedgerReferenceAndAmount => "exact amount; entry number on the line",
-            MatchReason.OnlyEntryAtAmount => "exact amount; the only entry at it in this period",
+            MatchReason.ExactAmountAndReference => "exact amount; invoice number on the line",
+            MatchReason.ExactAmountAndCounterparty => "exact amount; customer named on the line",
+            MatchReason.ExactAmount => "exact amount; the only open invoice at it",
+            MatchReason.InBankLedgerByReference => "exact amount; entry number on the line",
+            MatchReason.InBankLedger => "exact amount; the only entry at it in this period",
             _ => "no rule matched",
         };
 
@@ -420,7 +420,7 @@ public static class SurfaceData
     {
         PurchasesVm vm = new() { History = history };
         (HistoryPage<ControlLineRow> page, Fils total) = HistoryRead.Page(
-            history, c => (books.QueryControlLines(entityId, apAccount, ControlSide.Payable, c, out Fils t), t), () => books.LatestControlDate(entityId, apAccount, ControlSide.Payable));
+            history, c => (books.QueryControlLines(entityId, apAccount, ControlSide.Credit, c, out Fils t), t), () => books.LatestControlDate(entityId, apAccount, ControlSide.Credit));
         foreach (ControlLineRow line in page.Rows)
         {
             vm.Rows.Add(new MoneyRowVm

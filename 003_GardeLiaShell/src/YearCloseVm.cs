@@ -88,7 +88,7 @@ public sealed class YearCloseVm
         ? null
         : "No financial year has ended yet: the first ends on " +
           _format.Date(FinancialYear.YearContaining(
-              _books.EarliestPostingDate(_entityId) ?? _today, _endMonth).End) +
+              _books.EarliestPostingDate(_entityId) ?? _today, _endMonth).To) +
           ". The year end is set under Financial year above.";
 
     /// <summary>The text for a choice row: the date, and the month it is the year end of.</summary>

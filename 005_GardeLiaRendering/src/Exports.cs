@@ -285,7 +285,7 @@ public static class Exports
         var headers = new[] { "Account", "Name", "Type", "Amount" };
         var rows = pnl.Select(r => new[] { r.AccountCode, r.NameEn, r.Type.ToString(), r.PresentationAmount.ToString() }).ToList();
         // The bottom line: revenue less expenses.
-        var revenue = pnl.Where(r => r.Type == AccountType.Revenue).Aggregate(Fils.Zero, (a, r) => a + r.PresentationAmount);
+        var revenue = pnl.Where(r => r.Type == AccountType.Income).Aggregate(Fils.Zero, (a, r) => a + r.PresentationAmount);
         var expense = pnl.Where(r => r.Type == AccountType.Expense).Aggregate(Fils.Zero, (a, r) => a + r.PresentationAmount);
         // Net profit is revenue less expenses, using the presentation amounts. Revenue of 1,000.00
         // and expenses of 400.00 give 600.00. Any other account type in the list is shown but left
