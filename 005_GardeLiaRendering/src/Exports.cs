@@ -101,7 +101,7 @@ public static class Exports
                 // A cell in a money column becomes a number only if it parses. Anything else, such
                 // as a blank in a label row, stays text, so a total row with empty money cells
                 // still writes.
-                if (numericCols != null && numericCols.Contains(c) && decimal.TryParse(rows[r][c], out var n))
+                if (numericCols != null && numericCols.Contains(c) && decimal.TryParse(rows[r][c], NumberStyles.Number, CultureInfo.InvariantCulture, out var n))
                 { cell.Value = n; cell.Style.NumberFormat.Format = MoneyFormat; }
                 else cell.Value = rows[r][c];
             }
@@ -182,7 +182,7 @@ public static class Exports
                 var cell = ws.Cell(row, c + 1);
                 // The same parse rule as the plain table: a money cell that does not parse keeps
                 // its text and gets no money format or right alignment.
-                if (numericCols != null && numericCols.Contains(c) && decimal.TryParse(rows[r][c], out var n))
+                if (numericCols != null && numericCols.Contains(c) && decimal.TryParse(rows[r][c], NumberStyles.Number, CultureInfo.InvariantCulture, out var n))
                 {
                     cell.Value = n;
                     cell.Style.NumberFormat.Format = MoneyFormat;
