@@ -3,8 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using GardeLia.Books;
-using GardeLia.Engine;
 using GardeLia.RealEstate;
 
 namespace GardeLia.Shell;

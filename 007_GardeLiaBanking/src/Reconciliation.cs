@@ -115,7 +115,8 @@ public static class Reconciliation
         matches.AddRange(receipts.Matches);
         // Receipt matching takes credits only: an unmatched debit stays in suspense beside the
         // credits it left.
-        return new ReconResult(matches, [.. unmatched.Where(l => !l.IsCredit || receipts.Unmatched.Contains(l))]);
+        var left = receipts.Unmatched.ToHashSet(ReferenceEqualityComparer.Instance);
+        return new ReconResult(matches, [.. unmatched.Where(l => !l.IsCredit || left.Contains(l))]);
     }
 
     /// <summary>

@@ -54,6 +54,18 @@ public class StatementTests
     }
 
     [Fact]
+    public void OfTwoLikeReceiptsOnlyTheOneLeftOverIsSuspense()
+    {
+        var receipt = new BankStatementLine(D(2025, 7, 2), new Fils(50_000), "NTRF", "NONREF", "TFR IN");
+        var statement = new BankStatement("AE070331234567890123456", "AED", Fils.Zero, new Fils(100_000), [receipt, receipt with { }]);
+
+        var result = Reconciliation.Reconcile(statement, [], [new OpenItem("Tenant", "INV-1", D(2025, 7, 1), new Fils(50_000), Fils.Zero)]);
+
+        Assert.Single(result.Matches);
+        Assert.Single(result.Unmatched);
+    }
+
+    [Fact]
     public void Mt940MessageThatDoesNotTieOrLacksABalanceIsRejectedWhole()
     {
         string Message(string reference, string closing) =>
