@@ -52,7 +52,7 @@ public sealed partial class AboutVm : ObservableObject
 
     /// <summary>A test seam only: used verbatim when set, so Mac wording can be
     /// asserted from a Windows test host.</summary>
-    public IReadOnlyList<string>? TouchpointsOverride { get; init; }
+    public IReadOnlyList<string>? TouchpointsOverride { get; set; }
 
     /// <summary>
     /// The store line names the store of the platform it runs on: the Microsoft

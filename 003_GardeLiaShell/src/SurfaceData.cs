@@ -456,6 +456,10 @@ public static class SurfaceData
         return vm;
     }
 
+    /// <summary>An enum value as a picker shows it: a lease type by its display name, any other written out.</summary>
+    internal static string EnumWords<T>(T value) where T : struct, Enum
+        => value is LeaseType type ? type.DisplayName() : SplitCamel(value.ToString());
+
     /// <summary>
     /// The machine code behind an enum's display, written out: "DueBy" is "due by", "CostRecovery" is
     /// "cost recovery". The raw member names would otherwise show on screen.
