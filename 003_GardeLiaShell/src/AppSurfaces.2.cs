@@ -186,7 +186,7 @@ public static partial class AppSurfaces
                 // Fields with an Act are never given the error border or the Redraws refresh.
                 // Those only apply in the else branch.
                 var row = FieldRow(Stretched(WizardControl(field)));
-                var act = Button(field.ActLabel ?? "Remove", okStyle: false, () => field.Act());
+                var act = Button(field.ActLabel ?? "Remove", primary: false, () => field.Act());
                 // The accessible name repeats the field label, so several Remove buttons on one
                 // step can still be told apart by a screen reader.
                 AutomationProperties.SetName(act, (field.ActLabel ?? "Remove") + " " + field.Label);
@@ -233,15 +233,15 @@ public static partial class AppSurfaces
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 8) };
             foreach (var action in actions)
             {
-                buttons.Children.Add(Button(action.Label, okStyle: false, () => action.Run()));
+                buttons.Children.Add(Button(action.Label, primary: false, () => action.Do()));
             }
             // The spreadsheet buttons are added only when both callbacks are given, and only
             // inside the actions block. An Opening step with no actions therefore shows neither
             // button.
             if (vm.Step == WizardStep.Opening && onDownloadTemplate is not null && onImportSpreadsheet is not null)
             {
-                buttons.Children.Add(Button("Download template", okStyle: false, onDownloadTemplate));
-                buttons.Children.Add(Button("Import from spreadsheet", okStyle: false, onImportSpreadsheet));
+                buttons.Children.Add(Button("Download template", primary: false, onDownloadTemplate));
+                buttons.Children.Add(Button("Import from spreadsheet", primary: false, onImportSpreadsheet));
             }
             content.Children.Add(buttons);
         }
@@ -282,11 +282,11 @@ public static partial class AppSurfaces
         // The Welcome step has no Back button. Every other step has one, even when onBack is null.
         if (vm.Step != WizardStep.Welcome)
         {
-            nav.Children.Add(Button("Back", okStyle: false, onBack));
+            nav.Children.Add(Button("Back", primary: false, onBack));
         }
         // The Security step's primary button reads "Create my books"; every other step reads
         // "Continue".
-        nav.Children.Add(Button(vm.Step == WizardStep.Security ? "Create my books" : "Continue", okStyle: true, onNext));
+        nav.Children.Add(Button(vm.Step == WizardStep.Security ? "Create my books" : "Continue", primary: true, onNext));
         notices.Children.Add(nav);
 
         // The scroller must be the last child added, because LastChildFill gives the remaining

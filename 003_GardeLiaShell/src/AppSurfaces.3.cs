@@ -170,23 +170,23 @@ public static partial class AppSurfaces
                     // A COUNTRY is a lookup like every other value with a list behind it: the shopper
                     // types part of its name or its code and picks from the matches.
                     new WizardField("Country", vm.CountryShown, v => vm.CountryShown = v, Lookup: FirstRunVm.CountryLookup,
-                        Advice: "Type part of its name or its two-letter code. The questions that follow depend on it.", Required: true),
+                        Rule: "Type part of its name or its two-letter code. The questions that follow depend on it."),
                     // The regional question, named the local way: a dropdown of emirates for the UAE,
                     // otherwise a free answer under the country's own label.
                     .. (vm.IsUae
                         ? new[] { new WizardField("Emirate", vm.Region, v => vm.Region = v, FirstRunVm.Emirates) }
-                        : new[] { new WizardField(vm.RegionLabel, vm.Region, v => vm.Region = v, Advice: "Optional.") }),
-                    new WizardField("City", vm.City, v => vm.City = v, Advice: "Optional."),
+                        : new[] { new WizardField(vm.RegionLabel, vm.Region, v => vm.Region = v, Rule: "Optional.") }),
+                    new WizardField("City", vm.City, v => vm.City = v, Rule: "Optional."),
                     // The code is FORMATTED WHILE IT IS TYPED and held to six characters.
                     new WizardField("Company Code", vm.EntityId, v => vm.EntityId = FirstRunVm.NormaliseCompanyCode(v),
                         Typed: FirstRunVm.CompanyCodeTyped, MaxLength: 6,
-                        Advice: "3 to 6 letters or digits. It is stored in upper case and labels every posting."),
-                    new WizardField(vm.NameLabel, vm.NameEn, v => vm.NameEn = v, Advice: vm.NameRule),
+                        Rule: "3 to 6 letters or digits. It is stored in upper case and labels every posting."),
+                    new WizardField(vm.NameLabel, vm.NameEn, v => vm.NameEn = v, Rule: vm.NameRule),
                     .. (vm.OffersArabic
-                        ? new[] { new WizardField("Name (Arabic)", vm.NameAr, v => vm.NameAr = v, Advice: "Optional. Left blank, only the English name is shown.") }
+                        ? new[] { new WizardField("Name (Arabic)", vm.NameAr, v => vm.NameAr = v, Rule: "Optional. Left blank, only the English name is shown.") }
                         : []),
                     new WizardField("Type", vm.Kind is { } k ? SurfaceData.SplitCamel(k.ToString()) : "", v => vm.Kind = ParseKind(v),
-                        EntityKindOptions, Advice: "Optional. Who keeps these books; it changes no posting.")
+                        EntityKindOptions, Rule: "Optional. Who keeps these books; it changes no posting.")
                 ]),
 
             WizardStep.Tax => (
@@ -194,28 +194,28 @@ public static partial class AppSurfaces
                 vm.TaxBlurb,
                 [
                     new WizardField(vm.RegisteredLabel, vm.VatRegistered ? "Yes" : "No", v => vm.VatRegistered = v == "Yes",
-                        YesNo, Advice: vm.VatRegistered ? null : vm.NotRegisteredRule, Required: true),
+                        YesNo, Rule: vm.VatRegistered ? null : vm.NotRegisteredRule),
                     // The registration number and the lease questions, asked only once VAT is switched on.
                     .. (vm.VatRegistered ? TaxAnswerFields(vm) : []),
                     new WizardField("Base currency", vm.BaseCurrency, v => vm.BaseCurrency = v.Trim().ToUpperInvariant(),
                         Lookup: FirstRunVm.CurrencyLookup,
-                        Advice: "Opens on your country's currency. It cannot be changed once the books carry transactions."),
+                        Rule: "Opens on your country's currency. It cannot be changed once the books carry transactions."),
                     // The year end is one dropdown, so picking is never typing.
                     new WizardField(YearEndLabel, vm.YearEndText, v => vm.YearEndText = v,
                         FirstRunVm.YearEndOptions.ToArray(),
-                        Advice: "31 December unless your books run to another month end. You can change it later in Settings.")
+                        Rule: "31 December unless your books run to another month end. You can change it later in Settings.")
                 ]),
 
             WizardStep.Properties => (
                 "Your properties",
                 "Type one, press Add property, and repeat for each. To skip, leave the boxes empty and press Continue; you can add them later. A property is where a posting lands, so your first entries need at least one.",
                 [
-                    .. vm.Properties.Select(p => new WizardField(p.Id, FirstRunVm.PropertySummary(p), null, Remove: () => vm.RemoveProperty(p.Id), RemoveText: "Remove")),
-                    new WizardField("Property code", vm.DraftPropertyId, v => vm.DraftPropertyId = v, Advice: vm.PropertyCodeRule),
-                    new WizardField("Property name", vm.DraftPropertyName, v => vm.DraftPropertyName = v, Advice: vm.PropertyNameRule),
+                    .. vm.Properties.Select(p => new WizardField(p.Id, FirstRunVm.PropertySummary(p), null, Act: () => vm.RemoveProperty(p.Id), ActLabel: "Remove")),
+                    new WizardField("Property code", vm.DraftPropertyId, v => vm.DraftPropertyId = v, Rule: vm.PropertyCodeRule),
+                    new WizardField("Property name", vm.DraftPropertyName, v => vm.DraftPropertyName = v, Rule: vm.PropertyNameRule),
                     vm.IsUae
                         ? new WizardField("Emirate", vm.DraftPropertyEmirate, v => vm.DraftPropertyEmirate = v, FirstRunVm.Emirates)
-                        : new WizardField("Region", vm.DraftPropertyEmirate, v => vm.DraftPropertyEmirate = v, Advice: "Optional: the state, province or region it is in."),
+                        : new WizardField("Region", vm.DraftPropertyEmirate, v => vm.DraftPropertyEmirate = v, Rule: "Optional: the state, province or region it is in."),
                     // A CLOSED list, so the shopper CHOOSES the use rather than typing one.
                     new WizardField("Use", vm.DraftPropertyUse, v => vm.DraftPropertyUse = v, FirstRunVm.UseClassOptions)
                 ]),
@@ -226,15 +226,15 @@ public static partial class AppSurfaces
                 "If it is not what you expect, the balances are wrong.",
                 [
                     new WizardField("Opening balances dated", vm.OpeningDateText, v => vm.OpeningDateText = v,
-                        Advice: "The date the balances are carried in at: the day before your first entry here."),
+                        Rule: "The date the balances are carried in at: the day before your first entry here."),
                     .. vm.Opening.Select((o, i) => new WizardField(FirstRunVm.OpeningAccountLabel(o.AccountCode),
-                        o.Debit.IsZero ? $"{o.Credit} Cr" : $"{o.Debit} Dr", null, Remove: () => vm.RemoveOpeningLine(i), RemoveText: "Remove")),
+                        o.Debit.IsZero ? $"{o.Credit} Cr" : $"{o.Debit} Dr", null, Act: () => vm.RemoveOpeningLine(i), ActLabel: "Remove")),
                     .. (vm.Opening.Count == 0 ? [] : new[] { new WizardField("Balancing equity", vm.OpeningEquity().ToString()) }),
                     // A CLOSED list: the account and the side are chosen, the amount a typed figure.
                     new WizardField("Account", vm.DraftOpeningAccount, v => vm.DraftOpeningAccount = v, FirstRunVm.OpeningAccountOptions),
                     new WizardField("Debit or credit", vm.DraftOpeningSide, v => vm.DraftOpeningSide = v, FirstRunVm.OpeningSides),
                     new WizardField("Amount", vm.DraftOpeningAmount, v => vm.DraftOpeningAmount = v,
-                        Advice: "The figure in your base currency, for example 250000 or 250000.00.")
+                        Rule: "The figure in your base currency, for example 250000 or 250000.00.")
                 ]),
 
             WizardStep.Security => (
@@ -242,12 +242,12 @@ public static partial class AppSurfaces
                 "Your books file is encrypted with this password. It is not sent anywhere.",
                 [
                     new WizardField("Password", vm.Password, v => vm.Password = v, Masked: true,
-                        Advice: "At least 8 characters, including a letter and a digit."),
+                        Rule: "At least 8 characters, including a letter and a digit."),
                     new WizardField("Confirm password", vm.PasswordConfirm, v => vm.PasswordConfirm = v, Masked: true,
-                        Advice: "Type the same password again."),
+                        Rule: "Type the same password again."),
                     new WizardField("Open these books when GardeLia starts",
                         vm.OpenAtStart is { } start ? start ? "Yes" : "No" : "", v => vm.OpenAtStart = v == "Yes",
-                        YesNo, Advice: "Optional. Yes goes straight to the password for these books each time GardeLia starts. You can change it in Settings."),
+                        YesNo, Rule: "Optional. Yes goes straight to the password for these books each time GardeLia starts. You can change it in Settings."),
                     .. DestinationFields(vm)
                 ]),
 
@@ -270,21 +270,20 @@ public static partial class AppSurfaces
         List<WizardField> fields =
         [
             new WizardField("Tax registration number", vm.Trn, v => vm.Trn = v.Trim(),
-                Advice: vm.TrnRule),
+                Rule: vm.TrnRule),
 
             new WizardField(vm.LeaseVatLabel("commercial"), vm.CommercialVat, v => vm.CommercialVat = v,
                 FirstRunVm.LeaseVatOptions,
-                Required: true, Advice: "Service charges, maintenance, commission, fees and short-stay rent are charged the way commercial rent is."),
+                Rule: "Service charges, maintenance, commission, fees and short-stay rent are charged the way commercial rent is."),
             .. vm.CommercialVat == "Charged at a rate"
                 ? new[] { new WizardField("Commercial lease rate (%)", vm.CommercialRate, v => vm.CommercialRate = v,
-                    Advice: "A percentage, for example 5 or 20. Nought is zero-rated, which is not the same as exempt.") }
+                    Rule: "A percentage, for example 5 or 20. Nought is zero-rated, which is not the same as exempt.") }
                 : [],
             new WizardField(vm.LeaseVatLabel("residential"), vm.ResidentialVat, v => vm.ResidentialVat = v,
-                FirstRunVm.LeaseVatOptions,
-                Required: true),
+                FirstRunVm.LeaseVatOptions),
             .. vm.ResidentialVat == "Charged at a rate"
                 ? new[] { new WizardField("Residential lease rate (%)", vm.ResidentialRate, v => vm.ResidentialRate = v,
-                    Advice: "A percentage, for example 5 or 20. Nought is zero-rated, which is not the same as exempt.") }
+                    Rule: "A percentage, for example 5 or 20. Nought is zero-rated, which is not the same as exempt.") }
                 : [],
         ];
         // The list is copied to an array so the result can be spread into the step's field array.

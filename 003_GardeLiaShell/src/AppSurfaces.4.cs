@@ -147,7 +147,7 @@ public static partial class AppSurfaces
 
     /// <summary>One field on a wizard page, with the action that may answer it.</summary>
     public sealed record WizardField(
-        string Label, string Value, Action<string> Set,
+        string Label, string Value, Action<string>? Set = null,
         IReadOnlyList<string>? Options = null, bool Masked = false, string? Rule = null,
         Action? Act = null, string? ActLabel = null,
         bool Redraws = false,

@@ -77,7 +77,7 @@ public static partial class AppSurfaces
             if (card.RegistrationPending)
             {
                 holder.Children.Add(Surfaces.Hint(card.RegisterSays, WizardFieldW));
-                Button button = Button(card.RegisterLabel, preferred: true, () =>
+                Button button = Button(card.RegisterLabel, primary: true, () =>
                 {
                     (bool saved, string problem) = card.Register();
                     // The outcome of the last Register or Correct is kept outside Build, so it is
@@ -107,7 +107,7 @@ public static partial class AppSurfaces
             if (card.CanCorrectDate)
             {
                 holder.Children.Add(Surfaces.Hint(card.CorrectSays, WizardFieldW));
-                Button button = Button("Correct the date", preferred: false, () =>
+                Button button = Button("Correct the date", primary: false, () =>
                 {
                     (bool done, string problem) = card.CorrectDate();
                     said = problem;

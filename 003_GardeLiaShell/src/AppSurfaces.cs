@@ -20,52 +20,52 @@ public static partial class AppSurfaces
         // The list order is the order on the card.
         var fields = new List<WizardField>
         {
-            new(c.NameLabel, c.NameEn, v => c.NameEn = v, rule: c.NameRule),
+            new(c.NameLabel, c.NameEn, v => c.NameEn = v, Rule: c.NameRule),
         };
         // Empty arrays keep each optional field's place in the fixed order without branching
         // around Add.
         fields.AddRange(c.OffersArabic
             ? new[] { new WizardField("Name (Arabic)", c.NameAr, v => c.NameAr = v,
-                rule: "Optional. Left blank, only the English name is shown.") }
+                Rule: "Optional. Left blank, only the English name is shown.") }
             : Array.Empty<WizardField>());
         // A recorded registration is shown, not asked again.
         fields.Add(c.RegistrationRecorded
             ? new WizardField(c.RegisteredLabel, c.RegisteredShown, null,
-                rule: c.CorrectLockedRule)
+                Rule: c.CorrectLockedRule)
             : new WizardField(c.RegisteredLabel, c.Registered ? "Yes" : "No",
-                v => c.Registered = v == "Yes", choices: YesNo,
-                rule: c.Registered ? null : c.NotRegisteredRule));
+                v => c.Registered = v == "Yes", Options: YesNo,
+                Rule: c.Registered ? null : c.NotRegisteredRule));
         fields.AddRange(c.CanCorrectDate
             ? new[] { new WizardField(c.CorrectFromLabel, c.CorrectFromText,
-                v => c.CorrectFromText = v, rule: c.RegisteredFromRule) }
+                v => c.CorrectFromText = v, Rule: c.RegisteredFromRule) }
             : Array.Empty<WizardField>());
         // The registration number field appears only while Registered is true, and its input is
         // trimmed.
         fields.AddRange(c.Registered
             ? new[] { new WizardField("Tax registration number", c.Trn,
-                v => c.Trn = v.Trim(), rule: c.TrnRule) }
+                v => c.Trn = v.Trim(), Rule: c.TrnRule) }
             : Array.Empty<WizardField>());
         fields.AddRange(c.RegistrationPending
             ? new[] { new WizardField(c.RegisteredFromLabel, c.RegisteredFromText,
-                v => c.RegisteredFromText = v, rule: c.RegisteredFromRule) }
+                v => c.RegisteredFromText = v, Rule: c.RegisteredFromRule) }
             : Array.Empty<WizardField>());
         // The rate is asked only for a pending registration outside the UAE.
         fields.AddRange(c.RegistrationPending && !c.IsUae
             ? new[] { new WizardField("Standard rate (%)", c.RateText, v => c.RateText = v,
-                rule: "A percentage above nought, for example 5 or 20: charged on commercial rent" +
+                Rule: "A percentage above nought, for example 5 or 20: charged on commercial rent" +
                       " and services from that day.") }
             : Array.Empty<WizardField>());
         // Country and base currency have no setter, so they are read-only on this card.
         fields.Add(new WizardField("Country", c.CountryName, null,
-            rule: "Set when the books were created."));
+            Rule: "Set when the books were created."));
         // In the UAE the region is picked from the emirates list. Elsewhere it is free text.
         fields.AddRange(c.IsUae
             ? new[] { new WizardField("Emirate", c.Region, v => c.Region = v,
-                choices: FirstRunVm.Emirates, rule: c.EmirateRule) }
-            : new[] { new WizardField(c.RegionLabel, c.Region, v => c.Region = v, rule: "Optional.") });
-        fields.Add(new WizardField("City", c.City, v => c.City = v, rule: "Optional."));
+                Options: FirstRunVm.Emirates, Rule: c.EmirateRule) }
+            : new[] { new WizardField(c.RegionLabel, c.Region, v => c.Region = v, Rule: "Optional.") });
+        fields.Add(new WizardField("City", c.City, v => c.City = v, Rule: "Optional."));
         fields.Add(new WizardField("Base currency", c.BaseCurrency, null,
-            rule: "Set when the books were created. It cannot be changed once the books carry" +
+            Rule: "Set when the books were created. It cannot be changed once the books carry" +
                   " transactions."));
         return fields.ToArray();
     }
@@ -260,7 +260,7 @@ public static partial class AppSurfaces
         // It is set on the next statement, before any click can run.
         System.Windows.Controls.Button button = null!;
         button = Button(vm.ForgetLabel, false, () =>
-            AppSurfaces.ForgetRememberedPasswordVoiced(vm.ForgetRememberedPassword, out _,
+            AppSurfaces.ForgetRememberedPasswordVoiced(vm.RevokeRememberedPasswords, out _,
                 () => button.Content = vm.ForgetLabel));
         again = () => { button.Content = vm.ForgetLabel; button.ToolTip = AppSurfaces.ForgetButtonTooltip(vm);
             // This touches row.Children[1] only when the row holds a second child. Its visibility
@@ -305,6 +305,9 @@ public static partial class AppSurfaces
             "What these books will open with from now on. Keep it safe: GardeLia cannot recover it.");
         var confirm = ChangePasswordField("Confirm new password",
             "The new password again, so a slip of the keyboard is caught.");
+        // Each box stands in its labelled block, the block holding the box's reveal wrapper.
+        foreach (var box in new[] { current, next, confirm })
+            area.Children.Add((UIElement)((FrameworkElement)box.Parent).Parent);
         var said = Surfaces.Line("", Colors.Transparent);
         said.Tag = ChangePasswordNoticeTag;
         said.Visibility = Visibility.Collapsed;
@@ -316,8 +319,8 @@ public static partial class AppSurfaces
             // Flag tint is the default for any outcome. It turns jade only when ok comes back
             // true.
             said.Foreground = new SolidColorBrush(Surfaces.FlagTint);
-            said.Text = vm.ChangePassword!(current.Password, next.Password, confirm.Password, out bool ok);
-            if (ok)
+            said.Text = vm.ChangePasswordNow(current.Password, next.Password, confirm.Password);
+            if (said.Text.StartsWith("Password changed", StringComparison.Ordinal))
             {
                 // The boxes are cleared only on success. After a refusal the typed passwords stay
                 // in place so they can be corrected.

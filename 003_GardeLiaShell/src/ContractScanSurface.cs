@@ -57,7 +57,7 @@ internal static class ContractScanSurface
             panel.Children.Add(Part("What the contract says"));
             // Columns are 170, 330 and 70 wide; each field row gives its name, value and where it
             // came from.
-            panel.Children.Add(Table(vm.FieldRows.Select(r => new[] { r.field, r.value, r.from }).ToList(), [170, 330, 70]));
+            panel.Children.Add(Table(vm.FieldRows.Select(r => new[] { r.Label, r.Value, r.Sure }).ToList(), [170, 330, 70]));
 
             if (vm.FlagRows.Count > 0)
             {
@@ -89,7 +89,7 @@ internal static class ContractScanSurface
                     // Table style row 0 as a heading.
                     panel.Children.Add(Table(
                         new List<string[]> { new[] { "Cheque", "Due", "Amount", "Covers" } }
-                            .Concat(vm.ChequeRows.Select(c => new[] { c.label, c.due, c.amount, c.covers })).ToList(),
+                            .Concat(vm.ChequeRows.Select(c => new[] { c.ChequeNo, c.Due, c.Amount, c.Covers })).ToList(),
                         [120, 100, 110, 220], header: true));
                 }
 

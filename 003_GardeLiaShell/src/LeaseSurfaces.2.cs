@@ -103,7 +103,7 @@ internal static partial class LeaseSurfaces
             // With lookups the box gains a type-ahead over accounts; without them it stays a plain
             // box.
             fields.Children.Add(TextField("Posts to", nameof(ChargeCodeEditVm.AccountCode), 130, e.CanEditAccount,
-                pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Accounts, orderedTopics: true),
+                pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Accounts),
                 hint: lookups?.Accounts().FirstOrDefault(a => string.Equals(a.Code, e.AccountCode.Trim(), StringComparison.OrdinalIgnoreCase))?.Name
                     ?? "Account code or name, e.g. 4600"));
             // The text fields bind by path to the edit model; the enum field and checkbox write to

@@ -26,7 +26,7 @@ internal static partial class LeaseSurfaces
         var when = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 0, 0, 8) };
         who.Children.Add(TextField("Lease", nameof(LeaseEntryVm.LeaseId), 130, hint: "e.g. L-T1-08"));
         who.Children.Add(TextField("Property", nameof(LeaseEntryVm.PropertyId), 130,
-            pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Properties, orderedTopics: true), hint: "Its code or name"));
+            pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Properties), hint: "Its code or name"));
         who.Children.Add(TextField("Tenant", nameof(LeaseEntryVm.TenantName), 205,
             pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Counterparties), hint: "Type the name, or pick one used before"));
         who.Children.Add(EnumField("Type", () => vm.LeaseType, v => vm.LeaseType = v, 170, hint: "Decides the rent's VAT and how it is recognised"));
@@ -35,7 +35,7 @@ internal static partial class LeaseSurfaces
         when.Children.Add(TextField("Ends", nameof(LeaseEntryVm.EndDateText), 120,
             pick: box => Pickers.DateBox(box, () => vm.DateFormat), hint: $"Last day, e.g. {vm.Show(new DateOnly(2027, 3, 14))}"));
         when.Children.Add(TextField("Renewal of", nameof(LeaseEntryVm.PredecessorLeaseId), 130,
-            pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Leases, orderedTopics: true), hint: "Blank unless a renewal"));
+            pick: lookups is null ? null : box => Pickers.TypeAhead(box, lookups.Leases), hint: "Blank unless a renewal"));
         // Setting DataContext on this container lets every header field resolve its path against
         // the view model.
         var facts = new StackPanel { DataContext = vm }; // the header fields bind to vm
@@ -92,6 +92,19 @@ internal static partial class LeaseSurfaces
         grid.Width += grid.Columns[^1].Width.Value;           // the remove column added after the grid was sized
         stack.Children.Add(grid);
 
+        // The derived steps, the preview and the status lines are made before the buttons that
+        // refresh them, and placed below them.
+        var derived = new StackPanel();
+        var preview = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 10, 0, 0) };
+        var months = Surfaces.Pair("Months", ""); var contracted = Surfaces.Pair("Contracted rent, net", "");
+        preview.Children.Add(months);
+        preview.Children.Add(contracted);
+        var recognition = Surfaces.Line("", Colors.Transparent);
+        var straightLine = Surfaces.Line("", Colors.Transparent);
+        var warnings = Surfaces.Line("", Colors.Transparent);
+        var status = Surfaces.Line("", Colors.Transparent);
+        status.FontFamily = Surfaces.BodySemiBold;
+
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 6, 0, 4) };
         actions.Children.Add(AppSurfaces.Button("Add a payment", false, () =>
         {
@@ -120,20 +133,10 @@ internal static partial class LeaseSurfaces
         }
 
         stack.Children.Add(Surfaces.Heading("Rent steps GardeLia derived"));
-        var derived = new StackPanel();
         stack.Children.Add(derived);
 
-        var preview = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 10, 0, 0) };
-        var months = Surfaces.Pair("Months", ""); var contracted = Surfaces.Pair("Contracted rent, net", "");
-        preview.Children.Add(months);
-        preview.Children.Add(contracted);
         stack.Children.Add(preview);
 
-        var recognition = Surfaces.Line("", Colors.Transparent);
-        var straightLine = Surfaces.Line("", Colors.Transparent);
-        var warnings = Surfaces.Line("", Colors.Transparent);
-        var status = Surfaces.Line("", Colors.Transparent);
-        status.FontFamily = Surfaces.BodySemiBold;
         stack.Children.Add(recognition);
         stack.Children.Add(straightLine);
         stack.Children.Add(warnings);

@@ -511,7 +511,7 @@ internal sealed class MainWindow : Window
             {
                 // The location is classified a second time here only to tell a network path from
                 // other advice.
-                var onNetwork = GardeLia.Kernel.BooksLocations.Classify(chosen).Kind == GardeLia.Kernel.LocationKind.Unc;
+                var onNetwork = GardeLia.Kernel.BooksLocations.Classify(chosen).Kind == GardeLia.Kernel.LocationKind.NetworkDrive;
                 vm.Back();
                 if (onNetwork)
                     ShowOnNetwork(chosen, new BooksOnNetworkException(chosen));
@@ -836,7 +836,7 @@ internal sealed class MainWindow : Window
             Section.Leases => LeasesWithPanels(ctx),
             Section.Properties => AppSurfaces.Properties(
                 SurfaceData.BuildProperties(Books, _entityId, AsOf, "1230"), ctx, _nav, s => GoTo(s),
-                () => OpenStartStep(new StartStep("", "", Section.MasterData, "", null, MasterKind.Properties)),
+                () => OpenStartStep(new StartStep("", "", Section.MasterData, "", null, MasterKind.Property)),
                 Registers(Section.Properties)),
             Section.MonthlyRuns => MonthlyRunsScreen(ctx),
             Section.MasterData => MasterDataScreen(ctx),
@@ -973,7 +973,7 @@ internal sealed class MainWindow : Window
     {
         _heartbeat?.Stop();
         _heartbeat = null;
-        if (BooksLocations.Classify(books.Path).Kind != LocationKind.Private)
+        if (BooksLocations.Classify(books.Path).Kind != LocationKind.ThisPc)
             return;
         _heartbeat = new System.Windows.Threading.DispatcherTimer { Interval = BooksLock.HeartbeatEvery };
         _heartbeat.Tick += delegate
@@ -1065,7 +1065,7 @@ internal sealed class MainWindow : Window
         () => { _banking.ConfirmRemove(Books, _entityId); GoTo(Section.Banking); },
         () => { _banking.CancelRemove(); GoTo(Section.Banking); },
         (id, bank) => { _banking.SetBankAccount(Books, _entityId, id, bank); GoTo(Section.Banking); },
-        () => OpenStartStep(new StartStep("", "", Section.MasterData, "", null, MasterKind.BankAccounts)));
+        () => OpenStartStep(new StartStep("", "", Section.MasterData, "", null, MasterKind.BankAccount)));
 
     // Asks for a statement file once an account to import into is chosen.
     private void ImportStatement()

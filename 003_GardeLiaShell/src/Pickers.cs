@@ -70,12 +70,14 @@ internal static class Pickers
     /// already carries a picker is left as it is.
     /// </summary>
     internal static void TypeAheadInCell(
-        TextBox box, Func<IReadOnlyList<LookupItem>> source, bool closed = true)
+        TextBox box, Func<IReadOnlyList<LookupItem>> source, bool closed = true, bool opensOnFocus = false)
     {
         // One field carries one picker, so a cell reused for a second edit keeps its first list or
         // calendar.
         if (box.GetValue(AttachedProperty) is true) return;
         Attach(box, source, closed);
+        // A cell whose list opens on focus offers it as soon as the cell is entered.
+        if (opensOnFocus) box.GotKeyboardFocus += (_, _) => ShowFor(box);
     }
 
     /// <summary>

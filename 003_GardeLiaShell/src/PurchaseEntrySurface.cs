@@ -218,7 +218,7 @@ public static class PurchaseEntrySurface
             // sees the account name for the code just typed.
             entry.ResolveAccount(index);
             onChanged?.Invoke();
-        }, lookups == null ? null : box => Pickers.TypeAhead(box, lookups.Accounts, newLine: true)));
+        }, lookups == null ? null : box => Pickers.TypeAhead(box, lookups.Accounts)));
         var nameBlock = new TextBlock
         {
             Text = line.AccountName ?? "Shown once chosen",
@@ -234,7 +234,7 @@ public static class PurchaseEntrySurface
         };
         AutomationProperties.SetName(nameBlock, $"Line {index + 1} account name");
         row.Children.Add(nameBlock);
-        row.Children.Add(Placed(Box(line.PropertyId, WProperty, $"Line {index + 1} property"), v => { line.PropertyId = v; onChanged?.Invoke(); }, lookups == null ? null : box => Pickers.TypeAhead(box, lookups.Properties, newLine: true)));
+        row.Children.Add(Placed(Box(line.PropertyId, WProperty, $"Line {index + 1} property"), v => { line.PropertyId = v; onChanged?.Invoke(); }, lookups == null ? null : box => Pickers.TypeAhead(box, lookups.Properties)));
         row.Children.Add(Placed(Box(line.Description, WDescription, $"Line {index + 1} description"), v => { line.Description = v; onChanged?.Invoke(); }));
         var net = Box(line.NetText, WNet, $"Line {index + 1} net", figure: true);
         row.Children.Add(Placed(net, v => { line.NetText = v; onChanged?.Invoke(); }));

@@ -26,7 +26,7 @@ public sealed class RegisterHost
 
     /// <summary>The buttons that open each form. Below them comes the notice while no entry is open, or
     /// the open entry when it is one of these forms.</summary>
-    public void Draw(Panel body, IReadOnlyList<RegisterForm> forms)
+    public void Draw(Panel body, params IReadOnlyList<RegisterForm> forms)
     {
         // This shortcut applies only when the open entry belongs to this host's forms and a tab is
         // already in the body. Otherwise the full button row is drawn.

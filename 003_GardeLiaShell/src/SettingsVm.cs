@@ -79,6 +79,16 @@ public partial class SettingsVm : ObservableObject
     /// </summary>
     public int RememberedCount => PasswordVault.RememberedFiles().Count;
 
+    /// <summary>The password this computer remembers for the books that are open, or null.</summary>
+    public string? RememberedPassword => BooksPath is null ? null : PasswordVault.Recall(BooksPath);
+
+    /// <summary>Whether the tax registration date may still be corrected on the Company card.</summary>
+    public bool CanCorrectRegistrationDate => Company?.CanCorrectDate ?? false;
+
+    /// <summary>The day the open books start, their earliest posting, as dates are shown; blank without one.</summary>
+    public string GoLiveText => HasBooks && _books!.EarliestPostingDate(_entityId!) is { } start
+        ? new DisplayFormat(Settings).Date(start) : "";
+
     public string ForgetLabel
     {
         get

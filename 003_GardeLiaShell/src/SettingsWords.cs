@@ -24,6 +24,16 @@ public static class SettingsWords
     public static string Of(CurrencyDisplay v) => v == CurrencyDisplay.Symbol
         ? "Symbol" : "Code";
 
+    /// <summary>The words for any of the choices above, for a picker that is generic over them.</summary>
+    public static string Of<T>(T v) where T : struct, Enum => v switch
+    {
+        DateOrder d => Of(d),
+        DecimalSeparator s => Of(s),
+        CurrencyDisplay c => Of(c),
+        ThemeChoice t => Of(t),
+        _ => v.ToString(),
+    };
+
     /// <summary>
     /// Unknown values read as System, the default theme.
     /// </summary>

@@ -84,7 +84,7 @@ public static class MasterDataSurface
 
         Surfaces.PinTabs(page, banner, kinds);
 
-        if (vm.Selected == MasterKind.TaxCode)
+        if (vm.Selected == MasterKind.TaxRate)
         {
             stack.Children.Add(Surfaces.Wrap(
                 "Each row is the percentage a tax code charges from the date shown. Whether a "
@@ -574,7 +574,7 @@ public static class MasterDataSurface
 
         // Tax rates get an explanation in place of the buttons, so this column is filled on every
         // row either way.
-        if (vm.Selected == MasterKind.TaxCode)
+        if (vm.Selected == MasterKind.TaxRate)
         {
             // A rate keeps what was charged before it: revising it means adding a row with the later
             // date, so a rate has no actions of its own.

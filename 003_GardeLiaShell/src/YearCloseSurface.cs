@@ -62,7 +62,7 @@ internal static class YearCloseSurface
                 vm.Chosen = choices[picker.SelectedIndex];
         };
         rowButtons.Children.Add(picker);
-        var close = AppSurfaces.Button(YearCloseVm.CloseAction, accent: false, () => { vm.Ask(); redraw(); });
+        var close = AppSurfaces.Button(YearCloseVm.CloseAction, primary: false, () => { vm.Ask(); redraw(); });
         // Same rule as the picker: no second Ask while a confirmation is pending.
         close.IsEnabled = choices.Count > 0 && vm.Confirmation is null;
         rowButtons.Children.Add(close);
@@ -89,10 +89,10 @@ internal static class YearCloseSurface
             text.FontFamily = Surfaces.BodySemiBold;
             inner.Children.Add(text);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-            var post = AppSurfaces.Button(YearCloseVm.PostAction, accent: true, () => { vm.Post(); redraw(); });
+            var post = AppSurfaces.Button(YearCloseVm.PostAction, primary: true, () => { vm.Post(); redraw(); });
             post.Margin = new Thickness(0, 0, 8, 0);
             buttons.Children.Add(post);
-            buttons.Children.Add(AppSurfaces.SafeAnswer(AppSurfaces.Button(YearCloseVm.CancelAction, accent: false,
+            buttons.Children.Add(AppSurfaces.SafeAnswer(AppSurfaces.Button(YearCloseVm.CancelAction, primary: false,
                 () => { vm.Cancel(); redraw(); })));
             inner.Children.Add(buttons);
             box.Child = inner;
