@@ -10,8 +10,6 @@ using GardeLia.RealEstate;
 using GardeLia.Rendering;
 using GardeLia.Statutory;
 using ClosedXML.Excel;
-using LeaseRail.Ocr;
-using LeaseRail.Ocr.Windows;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 

@@ -3,9 +3,6 @@ using GardeLia.Banking;
 using GardeLia.ContractScan;
 using GardeLia.Kernel;
 using GardeLia.RealEstate;
-using LeaseRail.Ocr;
-using LeaseRail.Ocr.Windows;
-using Reporting = GardeLia.Rendering.Reporting;
 
 namespace GardeLia.Shell;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
@@ -9,8 +10,6 @@ using GardeLia.Kernel;
 using GardeLia.RealEstate;
 using GardeLia.Rendering;
 using GardeLia.Statutory;
-using LeaseRail.Ocr;
-using LeaseRail.Ocr.Windows;
 using Microsoft.Data.Sqlite;
 
 namespace GardeLia.Shell;
@@ -168,6 +167,20 @@ internal static partial class Gate
             if (child is not DependencyObject node) continue;
             if (node is T match) found.Add(match);
             found.AddRange(Descendants<T>(node));
+        }
+        return found;
+    }
+
+    // Every visual descendant of a type, depth-first: the parts a control's template builds,
+    // which the logical tree does not hold. Also read as an extension.
+    internal static List<T> VisualAll<T>(this DependencyObject root) where T : DependencyObject
+    {
+        var found = new List<T>();
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+        {
+            DependencyObject child = VisualTreeHelper.GetChild(root, i);
+            if (child is T match) found.Add(match);
+            found.AddRange(VisualAll<T>(child));
         }
         return found;
     }

@@ -8,7 +8,6 @@ namespace GardeLia.Shell
 {
     internal static partial class Gate
     {
-        private const string ScalePass = "gate";
 
         // D-296. The spreadsheet panel goes through the window's own seams, so
         // the gate picks a file and a save location without a dialog opening.

@@ -161,8 +161,6 @@ internal static partial class Gate
         return scope.session.Build(scope.books, "PCP", "1200", scope.filter);
     }
 
-    internal static void Fire(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-
     /// <summary>
     /// Invoking an empty action at ApplicationIdle returns only after every higher-priority queued
     /// item, such as layout, binding and focus changes, has run on this dispatcher.

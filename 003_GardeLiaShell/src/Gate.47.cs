@@ -207,12 +207,6 @@ internal static partial class Gate
     internal static List<string> TextsIn(FrameworkElement? el) =>
         el is null ? [] : Descendants<TextBlock>(Measured(el)).Select(t => t.Text).ToList();
 
-    /// <summary>
-    /// Substring match, ordinal and case-sensitive.
-    /// </summary>
-    internal static bool HasText(FrameworkElement? el, string text) =>
-        TextsIn(el).Any(t => t.Contains(text, StringComparison.Ordinal));
-
     /// <summary>The grid with a "Debit" column in the window's routed content, or null.</summary>
     internal static DataGrid? RegisterGrid(MainWindow mw)
     {

@@ -51,10 +51,6 @@ internal static partial class Gate
         return true;
     }
 
-    /// <summary>Lets the app's own dispatcher run everything queued above application-idle priority.</summary>
-    internal static void Settle() =>
-        Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
-
     internal static void SettleIdle() =>
         Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.ComponentModel;
 using System.Reflection;
 using System.Windows;
@@ -9,7 +10,6 @@ using GardeLia.ContractScan;
 using GardeLia.Kernel;
 using GardeLia.Rendering;
 using GardeLia.RealEstate;
-using OcrResult = LeaseRail.Ocr.OcrResult;
 
 namespace GardeLia.Shell;
 

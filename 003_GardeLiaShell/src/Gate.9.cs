@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using GardeLia.Banking;
 using GardeLia.ContractScan;

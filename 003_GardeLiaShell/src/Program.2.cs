@@ -1,22 +1,14 @@
+using System.IO;
 using GardeLia.Banking;
 using GardeLia.Kernel;
-using GardeLia.Locale;
-using GardeLia.Presentation;
 using GardeLia.Rendering;
 using GardeLia.Statutory;
-using GardeLia.StatutoryForms;
 using ClosedXML.Excel;
-using GovernedFiles;
-using LeaseRail.Ocr;
-using LeaseRail.Ocr.Windows;
 using System.IO.Compression;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using UiAutomationClient;
 using GardeLia.ContractScan;
-using GardeLia.Expenses;
-using GardeLia.Installer;
 using GardeLia.RealEstate;
 using GardeLia.Shell;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using GardeLia.Kernel;
 using GardeLia.RealEstate;

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using GardeLia.Kernel;
 using GardeLia.Rendering;
-using GardeLia.Rendering.Brand;
+using static GardeLia.Rendering.Brand;
 using GardeLia.RealEstate;
 
 namespace GardeLia.Shell;
