@@ -51,6 +51,40 @@ public static class DateInput
         return monthFirst ? Make(y, parts[0], parts[1]) : Make(y, parts[1], parts[0]);
     }
 
+    /// <summary>
+    /// The last day of a month typed with its year, in the same forms as a date: 0126, 012026,
+    /// 202601, 01/26, 1/2026, 2026-01, jan 26, January 2026. A month outside 1 to 12 is refused.
+    /// </summary>
+    public static DateOnly? ParseMonthEnd(string text)
+    {
+        var parts = (text ?? "").Trim().Split(['/', '-', '.', ' '], StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 1 && parts[0].All(char.IsAsciiDigit))
+        {
+            var d = parts[0];
+            // Six digits are a month then its year, unless the first two cannot be a month (202601).
+            parts = d.Length switch
+            {
+                4 => [d[..2], d[2..]],
+                6 when int.Parse(d[..2], CultureInfo.InvariantCulture) is >= 1 and <= 12 => [d[..2], d[2..]],
+                6 => [d[..4], d[4..]],
+                _ => [],
+            };
+        }
+        if (parts.Length != 2) return null;
+
+        string month, year;
+        if (MonthOf(parts[0]) is { } m0) (month, year) = (m0.ToString(CultureInfo.InvariantCulture), parts[1]);
+        else if (MonthOf(parts[1]) is { } m1) (month, year) = (m1.ToString(CultureInfo.InvariantCulture), parts[0]);
+        else if (parts[0].Length == 4) (month, year) = (parts[1], parts[0]);
+        else (month, year) = (parts[0], parts[1]);
+        if (!month.All(char.IsAsciiDigit) || !year.All(char.IsAsciiDigit) || month.Length is 0 or > 2) return null;
+        var m = int.Parse(month, CultureInfo.InvariantCulture);
+        if (m is < 1 or > 12) return null;
+        return Make(year, month, DateTime.DaysInMonth(YearOf(year), m).ToString(CultureInfo.InvariantCulture));
+
+        static int YearOf(string y) => y.Length is 2 or 4 ? int.Parse(y, CultureInfo.InvariantCulture) + (y.Length == 2 ? 2000 : 0) : 1;
+    }
+
     private static DateOnly? Make(string year, string month, string day)
     {
         if (year.Length is not (2 or 4) || month.Length > 2 || day.Length > 2) return null;

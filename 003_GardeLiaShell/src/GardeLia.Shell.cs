@@ -48,11 +48,11 @@ internal static partial class Gate
         var queue = new ReviewQueue(two);
 
         // Two leases, a fee apiece, the VAT ticking at the rate that lease actually charges.
-        var residential = fee("L-RES", LeaseType.Residential, 105000m);
+        var residential = fee("L-RES", LeaseType.ResidentialExempt, 105000m);
         // The amounts are gross, so the VAT is taken out of them: 120,000.00 at 20% is 100,000.00
         // net plus 20,000.00 VAT, and 105,000.00 at 5% below is 100,000.00 net plus 5,000.00 VAT.
         // Equal nets make any mix-up between the two rates show up in the VAT figure.
-        var commercial = fee("L-COM", LeaseType.Commercial, 120000m);
+        var commercial = fee("L-COM", LeaseType.CommercialStandard, 120000m);
         Check("two rates: a residential lease takes SR-RES at 5% (105,000.00 is 5,000.00 VAT), the line reading 'Output VAT 5%'",
             Vat(residential) is { TaxCode: "SR-RES" } v && v.Description.StartsWith("Output VAT 5%, ", StringComparison.Ordinal)
             && v.Credit == Fils.FromMajor(5000m), $"{Vat(residential).TaxCode} {Vat(residential).Credit} '{Vat(residential).Description}'");
@@ -162,6 +162,19 @@ internal static partial class Gate
         // This picks the line on 2300, the output VAT account. Single throws unless each lease
         // draft has exactly one such line.
         LineDraft Vat(JournalDraft d) => d.Lines.Single(l => l.AccountCode == "2300");
+
+        // A lease of the given type on TP, added to the books, and its rent invoice for the gross
+        // amount: the net is taken out at the rate the lease's rent code carries.
+        JournalDraft fee(string leaseId, LeaseType type, decimal gross)
+        {
+            var on = new DateOnly(2026, 1, 1);
+            var lease = new Lease(leaseId, "TWO", property.Id, "Tenant " + leaseId, type, on,
+                [new RentSegment(12, Fils.FromMajor(gross / 12))]);
+            two.AddLease(lease.ToMaster());
+            var code = codes[ChargeCodes.RentFor(type)];
+            var net = VatArithmetic.NetOfGross(Fils.FromMajor(gross), VatRates.RateFor(two, "TWO", code, on) ?? 0);
+            return PostingRules.InvoiceCharge(lease, ChargeResolver.Resolve(two, "TWO", code.Code, net, on, property), on, leaseId);
+        }
     }
 
     // [closing round 1 D-236] the minor rows: the setup wording off the UAE, a country typed but not
@@ -243,7 +256,7 @@ internal static partial class Gate
         perRent.LeaseId = "L-FLAT";
         perRent.PropertyId = "TP";
         perRent.TenantName = "Flat Tenant";
-        perRent.LeaseType = LeaseType.Commercial;
+        perRent.LeaseType = LeaseType.CommercialStandard;
         perRent.StartDateText = "2026-01-01";
         perRent.EndDateText = "2026-12-31";
         // Payments are keyed by the charge code's English label, not by its code.
@@ -258,7 +271,7 @@ internal static partial class Gate
         Check("[L9] the payment schedule shows the rate beside the treatment: commercial at 20%", perRent.Payments[0].Treatment == "Standard, 20%", perRent.Payments[0].Treatment);
 
         var flat = NewLease(books, "yyyy-MM-dd", "TWO");
-        flat.LeaseType = LeaseType.Residential;
+        flat.LeaseType = LeaseType.ResidentialExempt;
         Pay(flat, 0, books.GetChargeCode("TWO", "rent_residential").LabelEn, "2026-01-01", "R1", "105000");
         Check("[L9] ...and residential rent at the second rate, 5%", flat.Payments[0].Treatment == "Standard, 5%", flat.Payments[0].Treatment);
         // One rent means one derived step spanning all twelve months. A second row here would mean

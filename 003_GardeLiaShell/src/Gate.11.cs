@@ -180,16 +180,16 @@ internal static partial class Gate
 
         var pooled = books.GetBankAccounts("PCP").Single(b => b.Id == "BK-POOL-1");
         // Cells must produce one value per column, with the IBAN last and shown in groups of four.
-        var cells = GardeLia.Kernel.MasterCsv.Cells(GardeLia.Kernel.MasterKind.BankAccounts, pooled);
+        var cells = GardeLia.Kernel.MasterCsv.Cells(GardeLia.Kernel.MasterKind.BankAccount, pooled);
         Check("the demo's pooled account carries its bank name and an IBAN that passes its check digits (2.6)",
             pooled is { BankName: "Demo Bank" } && pooled.Iban is { } saved
             && GardeLia.Kernel.Iban.Problem(saved) is null
-            && cells.Count == GardeLia.Kernel.MasterCsv.Columns(GardeLia.Kernel.MasterKind.BankAccounts).Count
+            && cells.Count == GardeLia.Kernel.MasterCsv.Columns(GardeLia.Kernel.MasterKind.BankAccount).Count
             && cells[^1] == "AE32 9990 0000 1234 5678 901", string.Join(" | ", cells));
         // This is the same row as the pooled account with only the last two IBAN digits swapped.
         // The check digits then fail, which is the one refusal the check looks for.
-        var editForm = GardeLia.Kernel.MasterCsv.Parse(GardeLia.Kernel.MasterKind.BankAccounts, "PCP",
-            GardeLia.Kernel.MasterCsv.OneRow(GardeLia.Kernel.MasterKind.BankAccounts,
+        var editForm = GardeLia.Kernel.MasterCsv.Parse(GardeLia.Kernel.MasterKind.BankAccount, "PCP",
+            GardeLia.Kernel.MasterCsv.OneRow(GardeLia.Kernel.MasterKind.BankAccount,
                 [.. cells.Take(cells.Count - 1), "AE32 9990 0000 1234 5678 910"]));
         Check("...and the edit form refuses a mistyped IBAN by its check digits, writing nothing",
             !editForm.Accepted && editForm.Refusals.Any(r => r.Contains("check digits", StringComparison.Ordinal)),
@@ -233,8 +233,8 @@ internal static partial class Gate
     /// reads compare; where <paramref name="columnsOf"/> names a table's
     /// columns, only those are read.
     /// </summary>
-    private static Dictionary<string, (List<string> Columns, List<string> Rows)> RawTables(string path,
-        IReadOnlyDictionary<string, (List<string> Columns, List<string> Rows)>? columnsOf = null)
+    private static Dictionary<string, (List<string> Cols, List<string> Row)> RawTables(string path,
+        IReadOnlyDictionary<string, (List<string> Cols, List<string> Row)>? columnsOf = null)
     {
         // Identifiers are double-quoted with embedded quotes doubled, so table or column names
         // with spaces or quotes still parse.
@@ -264,7 +264,7 @@ internal static partial class Gate
             using var reader = list.ExecuteReader();
             while (reader.Read()) tables.Add(reader.GetString(0));
         }
-        var result = new Dictionary<string, (List<string> Columns, List<string> Rows)>(StringComparer.Ordinal);
+        var result = new Dictionary<string, (List<string> Cols, List<string> Row)>(StringComparer.Ordinal);
         foreach (var table in tables)
         {
             var columns = new List<string>();
@@ -277,7 +277,7 @@ internal static partial class Gate
             }
             // When columnsOf lists this table, the select reads those columns. The columns stored
             // in the result are still the file's own.
-            var read = columnsOf != null && columnsOf.TryGetValue(table, out var given) ? given.Columns : columns;
+            var read = columnsOf != null && columnsOf.TryGetValue(table, out var given) ? given.Cols : columns;
             var rows = new List<string>();
             using (var select = connection.CreateCommand())
             {

@@ -46,6 +46,15 @@ internal static partial class Gate
             // One receipt against each bank ledger, in one file, and a third
             // that is posted and then reversed.
             var eng = new GardeLia.Kernel.PostingEngine(fileA);
+            // A receipt into the given bank ledger against rent receivable, on the property the
+            // deposit account is locked to; the id of the posted journal.
+            long PostReceipt(string docNo, DateOnly on, string bankGl, decimal amount) =>
+                eng.Post(new JournalDraft(docNo, on, on, "bank_receipt", docNo, "Receipt " + docNo,
+                [
+                    new LineDraft("PCP", bankGl, "PCP-01", Fils.FromMajor(amount), Fils.Zero, "Receipt " + docNo),
+                    new LineDraft("PCP", "1200", "PCP-01", Fils.Zero, Fils.FromMajor(amount), "Receipt " + docNo),
+                ]));
+            bool IsOnOperatingLedger(BankLedgerEntry l) => l.AccountCode == pool.GlAccountCode;
             PostReceipt("RCT-D230-A", new(2025, 7, 2), pool.GlAccountCode, 4321m);
             PostReceipt("RCT-D230-B", new(2025, 7, 3), dep.GlAccountCode, 1234m);
             var rev = PostReceipt("RCT-D230-X", new(2025, 7, 4), pool.GlAccountCode, 777m);
@@ -253,7 +262,7 @@ internal static partial class Gate
 
             // And ONE bank account: no question is asked, and the import
             // reads from it.
-            fileC.AddBankAccount(new BankAccount("BK-ONLY", "E1", "1100", BankArchetype.OperatingBank));
+            fileC.AddBankAccount(new BankAccount("BK-ONLY", "E1", "1100", BankArchetype.Pooled, null));
             // With a single account, EffectiveImportBank fills in the choice, so a null selection
             // is no longer a refusal as it was with two.
             Check("control: with exactly one bank account the import needs no choice and goes to it",

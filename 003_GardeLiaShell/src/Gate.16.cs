@@ -153,7 +153,7 @@ internal static partial class Gate
             // The criteria fix the lease id and take rows 0 to int.MaxValue, so the only thing
             // that decides whether L-PART is listed is the from date.
             return books.QueryLeases("E1",
-                new HistoryCriteria(from, null, null, null, null, "L-PART", null, 0, int.MaxValue), ref total).Rows.Any(r => r.Id == "L-PART");
+                new HistoryCriteria(from, null, null, null, null, "L-PART", null, 0, int.MaxValue), out total).Rows.Any(r => r.Id == "L-PART");
         }
     }
 
@@ -162,7 +162,7 @@ internal static partial class Gate
         e.LeaseId = id;
         e.PropertyId = "P-TOWER";
         e.TenantName = "Tenant " + id;
-        e.LeaseType = LeaseType.Commercial;
+        e.LeaseType = LeaseType.CommercialStandard;
         e.StartDateText = start;
         e.EndDateText = end;
     }
@@ -223,7 +223,7 @@ internal static partial class Gate
 
         var six2 = NewLease(books, null, "E1");
         Header(six2, "L-C", "2026-02-10", "2027-02-09");
-        six2.LeaseType = LeaseType.Residential;
+        six2.LeaseType = LeaseType.ResidentialExempt;
         for (var m = 0; m < 4; m++)
         {
             Pay(six2, m, "rent_residential", new DateOnly(2026, 2, 10).AddMonths(3 * m).ToString("yyyy-MM-dd"),

@@ -39,7 +39,7 @@ internal static partial class Gate
             System.Windows.Controls.TextBox? on = VisualAll<System.Windows.Controls.TextBox>(p)
                 .FirstOrDefault(t => System.Windows.Automation.AutomationProperties.GetName(t) == "Up to");
             Check("Leases offers Run lease accounting, with an Up to date holding the books' date",
-                ade(p) is not null && on is not null && on.Text == "2025-06-30" && HasText(p, "Run lease accounting"),
+                RunButton(p) is not null && on is not null && on.Text == "2025-06-30" && HasText(p, "Run lease accounting"),
                 on?.Text ?? "no Up to box");
             Check("...and says BEFORE the click what it will do, that nothing posts, and that it has not run",
                 HasText(p, "Proposes to the review queue everything your leases have fallen due for up to 2025-06-30")
@@ -59,7 +59,7 @@ internal static partial class Gate
             // Taken as a baseline so the checks count only what this run files. For example, with
             // 3 pending before and 5 behind, 8 are expected afterwards.
             int before = new ReviewQueue(books).PendingCount("PCP");
-            var press = ade(p);
+            var press = RunButton(p);
             if (press is not null) Press(press);
 
             System.Windows.FrameworkElement after = Routed();
@@ -81,7 +81,7 @@ internal static partial class Gate
             Check("...and Home's prompt is gone", !HasText(Routed(), "fallen due and not yet proposed"), "");
 
             w.RouteTo(Section.Leases);
-            System.Windows.Controls.Button? again = ade(Routed());
+            System.Windows.Controls.Button? again = RunButton(Routed());
             if (again is not null) Press(again);
             // The second run must leave the count at before + behind. Postings already proposed
             // must not be filed twice.
@@ -94,7 +94,7 @@ internal static partial class Gate
             System.Windows.FrameworkElement p2 = Routed();
             System.Windows.Controls.TextBox? on2 = VisualAll<System.Windows.Controls.TextBox>(p2)
                 .FirstOrDefault(t => System.Windows.Automation.AutomationProperties.GetName(t) == "Up to");
-            System.Windows.Controls.Button? press2 = on2 is not null ? ade(p2) : null;
+            System.Windows.Controls.Button? press2 = on2 is not null ? RunButton(p2) : null;
             // Needs both the box and the button. Otherwise the else branch records the refusal
             // check as failed rather than skipping it.
             if (on2 is not null && press2 is not null)

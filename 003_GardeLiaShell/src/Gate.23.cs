@@ -121,7 +121,7 @@ internal static partial class Gate
         Console.WriteLine();
         Console.WriteLine("Pooled bank money allocated to its property (D-247 G10):");
         using var books = LeaseBooks(dir, "d247-allocation.books");
-        books.AddBankAccount(new BankAccount("BK-POOL", "E1", "1100", BankArchetype.SupportedManual));
+        books.AddBankAccount(new BankAccount("BK-POOL", "E1", "1100", BankArchetype.Pooled, null));
         var q = new ReviewQueue(books);
         var today = new DateOnly(2025, 6, 20);
 

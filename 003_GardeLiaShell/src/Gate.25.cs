@@ -39,7 +39,7 @@ internal static partial class Gate
         FrameworkElement Routed() => Measured(window.RoutedContent);
         void Type(string label, string text)
         {
-            var box = TextBoxNamed(Routed(), label);
+            var box = Field(Routed(), label);
             if (box != null) box.Text = text;
         }
 
@@ -69,7 +69,7 @@ internal static partial class Gate
         if (save != null) Press(save);
         Check("Save with no description is refused on the form, and what was typed is kept",
             HasText(Routed(), "Description is required.")
-                && TextBoxNamed(Routed(), "Cost") is { } c && c.Text is "4,800" or "4,800.00"
+                && Field(Routed(), "Cost") is { } c && c.Text is "4,800" or "4,800.00"
                 && new ReviewQueue(d247).PendingCount("PCP") == before, "");
         Type("Description", "Reception desk");
         var saved = FindButton(Routed(), "Save and propose");
@@ -113,7 +113,7 @@ internal static partial class Gate
             HasText(runs, "Everything that falls due month by month is proposed from here")
             && HasText(runs, LeaseCatchUpVm.DueLine(behind))
             && FindButton(runs, "Run lease accounting") != null
-            && TextBoxNamed(runs, "Up to") is { } up && up.Text == "2025-06-30",
+            && Field(runs, "Up to") is { } up && up.Text == "2025-06-30",
             "");
         // Baseline taken just before the click, so the check below needs the queue to grow by
         // exactly the number that was behind. DueLine(0) then confirms nothing is left waiting.
@@ -158,6 +158,9 @@ internal static partial class Gate
         // The card redraws after a year-end choice or a button press. Layout is updated before
         // measuring so the returned tree is the redrawn one.
         FrameworkElement Card() { window.UpdateLayout(); return Measured(window.RoutedContent); }
+        // The Financial year card's picker of the twelve year ends, found by the name Narrator reads.
+        static ComboBox? YearEndBox(FrameworkElement root)
+            => VisualAll<ComboBox>(root).FirstOrDefault(c => AutomationProperties.GetName(c) == AppSurfaces.YearEndLabel);
 
         var card = Card();
         Check("Settings shows Close the year, saying before the click that it posts at once and locks nothing",
@@ -249,8 +252,8 @@ internal static partial class Gate
         DemoBooks.SeedDemoBooks(open);
         // The backup is taken before the close itself, so the restore must also lose the
         // posting that was made afterwards.
-        Backups.Create(open, ScalePass, extension: null,
-            now: new System.DateTime(2025, 6, 30, 10, 0, 0, System.DateTimeKind.Utc));
+        Backups.Create(open, ScalePass, configuredFolder: null,
+            whenUtc: new System.DateTime(2025, 6, 30, 10, 0, 0, System.DateTimeKind.Utc));
         // Counted right after the backup, so it is the number the restored books must have.
         var sourcesInBackup = open.GetJournalSources().Count;
         // The close is posted through the view model before the window exists. The window

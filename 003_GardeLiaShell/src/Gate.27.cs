@@ -216,7 +216,7 @@ internal static partial class Gate
             shape.ReadBooksState(os, "PCP");
             var companyNow = shape.Groups()[0];
             Check("Settings carries Company first: read-only with no books, editable once they are open",
-                companyBefore is { Name: "Company", Kind: SettingsGroupKind.Plain, Value: "Set once a books file is open" }
+                companyBefore is { Name: "Company", Kind: SettingsGroupKind.ReadOnly, Value: "Set once a books file is open" }
                 && companyNow is { Name: "Company", Kind: SettingsGroupKind.Company, IsEditable: true }
                 && shape.Company is not null,
                 $"{companyBefore.Name} {companyBefore.Kind} / {companyNow.Name} {companyNow.Kind}");

@@ -41,7 +41,7 @@ internal static partial class Gate
         using BooksFile jb = BooksFile.Create(Path.Combine(wd, "demo.books"), ScalePass);
         DemoBooks.SeedDemoBooks(jb);
         MainWindow jw = new(jb, "PCP", ScalePass,
-            entryDate: new DateOnly(2025, 6, 30),
+            asOf: new DateOnly(2025, 6, 30),
             settingsPath: Path.Combine(wd, "settings-never-written.json"));
 
         FrameworkElement Shown() => Measured(jw.RoutedContent);
@@ -357,7 +357,7 @@ internal static partial class Gate
 
         // The one statement both checks import; only its currency differs.
         static string StatementIn(string currency, string tag) => Mt940Of(tag,
-            (new DateOnly(2025, 7, 1), 50045.67m, $"TFR-{tag}", $"TFR IN {tag}")).Replace("AED", currency);
+            [(new DateOnly(2025, 7, 1), 50045.67m, $"TFR-{tag}", $"TFR IN {tag}")]).Replace("AED", currency);
     }
 
     /// <summary>
@@ -378,7 +378,7 @@ internal static partial class Gate
         using BooksFile b = BooksFile.Create(Path.Combine(folder, "demo.books"), ScalePass);
         DemoBooks.SeedDemoBooks(b);
         MainWindow window = new(b, "PCP", ScalePass,
-            entryDate: new DateOnly(2025, 6, 30),
+            asOf: new DateOnly(2025, 6, 30),
             settingsPath: Path.Combine(folder, "settings-never-written.json"));
 
         FrameworkElement Shown()
@@ -432,7 +432,9 @@ internal static partial class Gate
         // "Today" is fixed, so that shorthand without a year resolves to 2026 however the checks
         // are run.
         DateOnly today = new(2026, 10, 13);
-        DateOnly? Read(string text, string order) => DateInput.Parse(text, order, today);
+        DateOnly? Read(string text, string order) => DateInput.ParseDate(text, order, today);
+        // A month and its year, read as its first day.
+        static DateOnly? ReadMonth(string text) => DateInput.ParseMonthEnd(text) is { } end ? new DateOnly(end.Year, end.Month, 1) : null;
 
         Check("N4: 010126 under dd/mm reads as 1 January 2026",
             Read("010126", "dd/MM/yyyy") is { } a1 && a1 == new DateOnly(2026, 1, 1), "");

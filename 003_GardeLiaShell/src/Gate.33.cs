@@ -208,7 +208,7 @@ internal static partial class Gate
         // A twelve-month lease with a step-up after six months; its first
         // scheduled month is the recognition under review.
         var lease = new GardeLia.RealEstate.Lease("L-1", "E1", "E1-P1", "Falcon Trading DMCC",
-            GardeLia.RealEstate.LeaseType.FixedMonthly, new DateOnly(2025, 1, 1),
+            GardeLia.RealEstate.LeaseType.CommercialStandard, new DateOnly(2025, 1, 1),
             new[] { new GardeLia.RealEstate.RentSegment(6, new Fils(1_000_000)), new GardeLia.RealEstate.RentSegment(6, new Fils(1_200_000)) });
         var months = GardeLia.RealEstate.StraightLineEngine.Generate(lease);
 
@@ -282,7 +282,7 @@ internal static partial class Gate
               outcomes.Count == 2 && outcomes.Count(r => r.Posted) == 1 && outcomes.Count(r => !r.Posted) == 1,
               $"{outcomes.Count(r => r.Posted)} posted of {outcomes.Count}");
         Check("the fee document posted; the closed-period one is still waiting",
-              file.GetReviewItem(feeId).State == ReviewState.Posted && file.GetReviewItem(lockedId).State == ReviewState.Pending, "");
+              file.GetReviewItem(feeId).State == ReviewState.Accepted && file.GetReviewItem(lockedId).State == ReviewState.Pending, "");
 
         // Rejection records a reason and posts nothing.
         var op = GardeLia.RealEstate.ChargeResolver.Resolve(file, "E1", "management_fee", new Fils(75_000),

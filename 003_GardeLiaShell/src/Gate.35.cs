@@ -32,7 +32,7 @@ internal static partial class Gate
 
         try
         {
-            file.AddEntity(new Entity("E1", "Entry Co", "شركة", "AED"));
+            file.AddEntity(new Entity("E1", "Entry Co", "شركة", "AED", null));
             file.AddProperty(new Property("E1-P1", "E1", "Tower", "Dubai", 'C'));
             file.AddProperty(new Property("E1-P2", "E1", "Court", "Dubai", 'R'));
             // The account codes used later (1100, 2500) come from this seeded chart; 9999 is
@@ -207,7 +207,7 @@ internal static partial class Gate
     private static BooksFile LeaseBooks(string dir, string name)
     {
         var file = BooksFile.Create(Path.Combine(dir, name), "gate-pass-phrase");
-        file.AddEntity(new Entity("E1", "Lease Co", "شركة", "AED"));
+        file.AddEntity(new Entity("E1", "Lease Co", "شركة", "AED", null));
         file.AddProperty(new Property("P-TOWER", "E1", "Tower", "Dubai", 'C'));
         // This property has a null city, so lease checks have one property with a location and one
         // without.

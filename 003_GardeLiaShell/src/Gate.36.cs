@@ -50,7 +50,7 @@ internal static partial class Gate
         flat.LeaseId = "L-1";
         flat.PropertyId = "P-TOWER";
         flat.TenantName = "Falcon Trading DMCC";
-        flat.LeaseType = LeaseType.Commercial;
+        flat.LeaseType = LeaseType.CommercialStandard;
         flat.StartDateText = "2026-03-15";
         flat.EndDateText = "2027-03-14";                           // twelve months from mid-month: thirteen calendar months
 
@@ -183,7 +183,7 @@ internal static partial class Gate
         {
             // The lease goes in through the kernel directly, not the form, so the refusal below is
             // the kernel's own and not form validation.
-            books.AddLease(ReMasters.ToMaster(new Lease("L-CTL", "E1", "P-TOWER", "T", LeaseType.Commercial,
+            books.AddLease(ReMasters.ToMaster(new Lease("L-CTL", "E1", "P-TOWER", "T", LeaseType.CommercialStandard,
                 new DateOnly(2026, 1, 1), [new RentSegment(12, Fils.FromMajor(5_000m))])));
 
             const string mustSay = "rent code";
@@ -303,7 +303,7 @@ internal static partial class Gate
         const string startNext = "starting the next lease clears the identity and the schedule but keeps the property and the type";
         Check(startNext,
             dup.LeaseId.Length == 0 && dup.Payments.All(p => p.IsBlank) && dup.PropertyId == "P-TOWER"
-                && dup.LeaseType == LeaseType.Commercial, "");
+                && dup.LeaseType == LeaseType.CommercialStandard, "");
     }
 
     /// <summary>Sets one schedule row as a person editing would, then lets the form settle it: the charge resolves, and the unfilled
@@ -398,10 +398,10 @@ internal static partial class Gate
 
         using var books = LeaseBooks(dir, "lease-review.books");
 
-        books.AddLease(ReMasters.ToMaster(new Lease("L-MID", "E1", "P-TOWER", "Falcon Trading DMCC", LeaseType.Commercial,
+        books.AddLease(ReMasters.ToMaster(new Lease("L-MID", "E1", "P-TOWER", "Falcon Trading DMCC", LeaseType.CommercialStandard,
             new DateOnly(2026, 3, 15), [new RentSegment(12, Fils.FromMajor(8_000m))])));
 
-        books.AddLease(ReMasters.ToMaster(new Lease("L-STEP", "E1", "P-TOWER", "Cedar FZE", LeaseType.Commercial,
+        books.AddLease(ReMasters.ToMaster(new Lease("L-STEP", "E1", "P-TOWER", "Cedar FZE", LeaseType.CommercialStandard,
             new DateOnly(2026, 1, 1), [new RentSegment(12, Fils.FromMajor(5_000m)), new RentSegment(12, Fils.FromMajor(6_000m))])));
 
         // One charge line on each lease, so the review has this lease's charges to show.

@@ -91,7 +91,7 @@ internal static partial class Gate
 
         // The lease exists only so a charge line can name PARKING; its rent figures play no part
         // in the checks.
-        var lease = new Lease("L-P", "E1", "P-TOWER", "T", LeaseType.Commercial,
+        var lease = new Lease("L-P", "E1", "P-TOWER", "T", LeaseType.CommercialStandard,
             new DateOnly(2026, 1, 1), [new RentSegment(12, Fils.FromMajor(5_000m))]);
         books.AddLease(ReMasters.ToMaster(lease));
         books.SetLeaseChargeLines("E1", "L-P",
@@ -354,7 +354,7 @@ internal static partial class Gate
 
         // Base currency is changeable only while no transaction has been posted (D-15).
         using var currencyBooks = BooksFile.Create(Path.Combine(dir, "currency.books"), "gate-pass-phrase");
-        currencyBooks.AddEntity(new Entity("E1", "Currency Co", "شركة", "AED"));
+        currencyBooks.AddEntity(new Entity("E1", "Currency Co", "شركة", "AED", null));
         currencyBooks.AddProperty(new Kernel.Property("E1-P1", "E1", "Tower", "Dubai", 'C'));
         CoaTemplate.SeedInto(currencyBooks, "E1");
         // Read again after the posting below; the lock is taken from the books at the time of each
@@ -363,8 +363,8 @@ internal static partial class Gate
         Check("base currency is still changeable on an empty set of books", !vm.BaseCurrencyLocked, "");
         // Post one transaction by hand.
         new Kernel.PostingEngine(currencyBooks).Post(new Kernel.JournalDraft(
-            JournalId: "J1", IssueDate: new DateOnly(2025, 1, 1), TaxDate: new DateOnly(2025, 1, 1),
-            SourceType: "manual", SourceId: null, Narration: "First entry", Lines:
+            DocNo: "J1", DocDate: new DateOnly(2025, 1, 1), PostingDate: new DateOnly(2025, 1, 1),
+            SourceType: "manual", SourceDocumentId: null, Description: "First entry", Lines:
             [
                 new Kernel.LineDraft("E1", "1100", "E1-P1", new Fils(10_000), Fils.Zero, Description: "in"),
                 new Kernel.LineDraft("E1", "2500", "E1-P1", Fils.Zero, new Fils(10_000), Description: "out"),

@@ -41,6 +41,13 @@ internal static partial class Gate
                 }
             }
 
+            // The window's focused box, wherever the redraw has put it; null when focus is not in a box.
+            static TextBox? At(MainWindow window) => FocusManager.GetFocusedElement(window) as TextBox;
+            // A field of the shown form, found by the name Narrator reads.
+            static TextBox? F(MainWindow window, string name) => window.RoutedContent is { } content
+                ? Descendants<TextBox>(Measured(content)).FirstOrDefault(b => AutomationProperties.GetName(b) == name)
+                : null;
+
             TextBox? invoice = F(w, "Invoice number");
             if (invoice is null)
             {

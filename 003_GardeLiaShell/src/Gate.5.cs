@@ -87,7 +87,7 @@ internal static partial class Gate
 
             // The entry is found by its narrative, and LastOrDefault takes the newest match if an
             // earlier run of the same description exists.
-            var entryRow = books.GetJournalHeaders().LastOrDefault(h => h.NarrativeEn == "Entered on screen, to be attributed");
+            var entryRow = books.GetJournalHeaders().LastOrDefault(h => h.Description == "Entered on screen, to be attributed");
             // Item2 being null means no header matched, since the tuple default carries null
             // fields.
             Check("an entry posted by pressing the window's own Post button is attributed",
@@ -96,8 +96,8 @@ internal static partial class Gate
                 entryRow.PostedBy == BooksLock.ThisUser,
                 $"entry says '{entryRow.PostedBy}', lock says '{BooksLock.ThisUser}'");
 
-            var firstId = new PostingEngine(books, postedBy: () => "a.clerk").Post(TwoLiner(entity.Id, "JV-ALI", "Posted by the first person"));
-            var secondId = new PostingEngine(books, postedBy: () => "b.clerk").Post(TwoLiner(entity.Id, "JV-BEA", "Posted by the second person"));
+            var firstId = new PostingEngine(books, user: () => "a.clerk").Post(TwoLiner(entity.Id, "JV-ALI", "Posted by the first person"));
+            var secondId = new PostingEngine(books, user: () => "b.clerk").Post(TwoLiner(entity.Id, "JV-BEA", "Posted by the second person"));
             var first = books.GetJournal(firstId);
             var second = books.GetJournal(secondId);
             Check("two people posting into one file leave two different names",
@@ -106,7 +106,7 @@ internal static partial class Gate
 
             // The reversal is posted under a different name from the original so the check can
             // tell the two attributions apart.
-            var reversalId = new PostingEngine(books, postedBy: () => "b.clerk").Reverse(firstId, new DateOnly(2025, 8, 1), "wrong property");
+            var reversalId = new PostingEngine(books, user: () => "b.clerk").Reverse(firstId, new DateOnly(2025, 8, 1), "wrong property");
             Check("a reversal names whoever reversed it, not whoever posted the original",
                 books.GetJournal(reversalId)?.PostedBy == "b.clerk" && books.GetJournal(firstId)?.PostedBy == "a.clerk",
                 $"reversal says '{books.GetJournal(reversalId)?.PostedBy}', original still says '{books.GetJournal(firstId)?.PostedBy}'");
@@ -114,7 +114,7 @@ internal static partial class Gate
 
             // An empty name from the delegate must be stored as null, not replaced by the current
             // user.
-            var anonymousId = new PostingEngine(books, postedBy: () => "").Post(TwoLiner(entity.Id, "JV-ANON", "No author recorded"));
+            var anonymousId = new PostingEngine(books, user: () => "").Post(TwoLiner(entity.Id, "JV-ANON", "No author recorded"));
             Check("an entry posted with nobody to name stores null, not the current user",
                 books.GetJournal(anonymousId)?.PostedBy is null,
                 books.GetJournal(anonymousId)?.PostedBy ?? "null");
@@ -142,7 +142,7 @@ internal static partial class Gate
 
             // Twenty characters is the longest name this check feeds through the posting engine;
             // the grid must show it whole and still fit the width below.
-            new PostingEngine(books, postedBy: () => "abcdefghijklmnopqrst").Post(TwoLiner(entity.Id, "JV-WIDE", "Posted by the longest name Windows allows"));
+            new PostingEngine(books, user: () => "abcdefghijklmnopqrst").Post(TwoLiner(entity.Id, "JV-WIDE", "Posted by the longest name Windows allows"));
             window.RouteTo(Section.Journals);
             window.HistoryOf(HistoryTab.Journals)?.Clear();
             var wideGrid = window.RoutedContent is { } rcWide ? Descendants<DataGrid>(Measured(rcWide)).FirstOrDefault() : null;
@@ -242,7 +242,7 @@ internal static partial class Gate
         Console.WriteLine("Master data can be created BY CLICKING, not only by calling (Rowan 2026-08-21):");
 
         using var books = BooksFile.Create(System.IO.Path.Combine(dir, "reachable.books"), "gate-pass-phrase");
-        books.AddEntity(new Entity("RE", "Reachable Co", "شركة", "AED"));
+        books.AddEntity(new Entity("RE", "Reachable Co", "شركة", "AED", null));
         CoaTemplate.SeedInto(books, "RE");
         var window = new MainWindow(books, "RE", "gate-pass-phrase");
 

@@ -77,20 +77,20 @@ internal static partial class Gate
         Check("...and Post is a real button", posted, "");
         // FirstOrDefault yields a default header when nothing matches, so the document number is
         // compared rather than the header tested for null.
-        var header = file.GetJournalHeaders().FirstOrDefault(h => h.DocumentNo == "INV-4471");
-        Check("...and the bill is in the books afterwards", header.DocumentNo == "INV-4471",
+        var header = file.GetJournalHeaders().FirstOrDefault(h => h.DocNo == "INV-4471");
+        Check("...and the bill is in the books afterwards", header.DocNo == "INV-4471",
               before + " lines before, " +
               file.GetAllPostedLines().Count + " after");
         // Without the posted header the line checks below would match nothing and report
         // misleading failures, so the journey stops here.
-        if (header.DocumentNo != "INV-4471")
+        if (header.DocNo != "INV-4471")
         {
             return;
         }
         Check("...carrying the SUPPLIER'S invoice number as the document number, which the FAF reports",
-              header.DocumentNo == "INV-4471", "");
+              header.DocNo == "INV-4471", "");
         Check("...and the supplier as the counterparty",
-              header.Reference == "Vertex Elevator Services LLC", header.Reference ?? "none");
+              header.CounterpartyName == "Vertex Elevator Services LLC", header.CounterpartyName ?? "none");
         Check("...and the source type the demo's own bill carries",
               header.SourceType == "supplier_bill", header.SourceType);
         Check("...dated on the invoice date rather than today",

@@ -25,7 +25,7 @@ internal static partial class Gate
         // and then breaks; a runner the catalogue does not name is one a
         // user can never reach. Neither set should have an element the
         // other lacks, or the screen and the exporter have drifted.
-        List<string> catalogued = MoneyPath.BuildReports(affordanceAvailable: true).Rows.Select(r => r.Name).ToList();
+        List<string> catalogued = MoneyPath.BuildReports(uaeStatutory: true).Rows.Select(r => r.Name).ToList();
         List<string> runners = ReportRunner.All.Select(r => r.Name).ToList();
         Check($"every report the catalogue offers has a runner ({catalogued.Count} offered)",
             catalogued.All(runners.Contains), string.Join(", ", catalogued.Except(runners)));

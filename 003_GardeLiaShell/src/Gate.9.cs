@@ -104,7 +104,7 @@ internal static partial class Gate
             // 5% of 1,000.00 gives the 50.00 VAT named here. The check only proves the held code
             // is Taxed, not the VAT figure itself.
             Check("[vat D13] the registration fee the sample prints with VAT is booked WITH it: a taxed fee at 1,000.00 net, so 50.00 VAT",
-                fee != null && codesHeld.TryGetValue(fee.ChargeCode, out var code) && code.Treatment == VatTreatment.Taxed,
+                fee != null && codesHeld.TryGetValue(fee.ChargeCode, out var code) && code.Treatment == VatTreatment.Standard,
                 string.Join(" | ", (proposal?.ChargeLines ?? []).Select(c => $"{c.ChargeCode} {c.Amount}")));
             // The mapped proposal's printed rent and the grand total read on the
             // sample's own face (136,200.00: 126,000.00 rent + 1,000.00 fee + 6,300.00
@@ -151,14 +151,14 @@ internal static partial class Gate
             DateOnly billDate = new(2025, 6, 10);
             // The bill balances: debits of 1,000.00 plus 50.00 equal the 1,050.00 credit. The
             // 50.00 on 2310 is the input VAT that the summary below must find as non-zero.
-            new PostingEngine(books, getUser: () => "Gate").Post(new JournalDraft("BILL-D6", billDate, billDate, "supplier_bill", null,
+            new PostingEngine(books, user: () => "Gate").Post(new JournalDraft("BILL-D6", billDate, billDate, "supplier_bill", null,
                 "Lift repair",
                 [
                     new LineDraft("PCP", "5195", "PCP-01", Fils.FromMajor(1000), Fils.Zero, "Lift repair", "SR", "Dubai"),
                     new LineDraft("PCP", "2310", "PCP-01", Fils.FromMajor(50), Fils.Zero, "Input VAT 5%", "SR", "Dubai"),
                     new LineDraft("PCP", "2100", "PCP-01", Fils.Zero, Fils.FromMajor(1050), "Supplier bill"),
                 ],
-                SupplierName: "Gate Lifts LLC"));
+                CounterpartyName: "Gate Lifts LLC"));
             DateOnly homeAsOf = new(2025, 6, 30);
             // The 2310 passed here must match the input VAT account given to VatSummaryBuilder
             // below. Otherwise the tile and the summary would net different accounts.
@@ -208,8 +208,8 @@ internal static partial class Gate
             // amounts, dates and covered span, so the posting rules treat it as a cheque in hand.
             var chq = new Pdc(pdc4183.ChequeNo, pdc4183.LeaseId, pdc4183.EntityId, pdc4183.PropertyId,
                 PdcDirection.Received, pdc4183.GrossAmount, pdc4183.NetAmount, pdc4183.DueDate,
-                pdc4183.CoveredFrom, pdc4183.CoveredTo, PdcState.Realised, null);
-            var posting = new PostingEngine(books, getUser: () => ScalePass);
+                pdc4183.CoveredFrom, pdc4183.CoveredTo, PdcState.OnHand, null);
+            var posting = new PostingEngine(books, user: () => ScalePass);
             // The deposit comes before the bounce: the deposit date becomes the Deposited column,
             // and the bounce reinstates what the deposit moved.
             posting.Post(PostingRules.PdcDeposit(lease, chq, new DateOnly(2025, 10, 2)));
@@ -247,12 +247,23 @@ internal static partial class Gate
             Pay(addLease, 0, "rent_commercial", "2025-07-01", "CHQ-HAND-01", "63000");
             // Periods are filled without replacing any already set, so the one cheque entered
             // above stays as entered.
-            addLease.FillPeriods(replaceExisting: false);
+            addLease.FillPeriods(overwrite: false);
             bool saved = addLease.Save(books);
             Check("(e) a lease entered by hand on the Leases form saves with its cheque, no scan involved",
                 saved && books.GetLeases("PCP").Any(l => l.Id == "L-HAND-01") &&
                 books.GetPdcs("PCP").Any(p => p.ChequeNo == "CHQ-HAND-01"), addLease.SaveError ?? "");
         }
+    }
+
+    /// <summary>What confirming a mapped contract would write, totalled: its cheques at their gross
+    /// and its charge lines at their net, in major units; an unmapped contract totals nothing.</summary>
+    private static class ContractMapResult
+    {
+        internal static decimal ChequeTotal(ContractProposal? proposal) =>
+            (proposal?.Pdcs ?? []).Sum(p => p.GrossAmount.ToMajor());
+
+        internal static decimal ChargesTotal(ContractProposal? proposal) =>
+            (proposal?.Charges ?? []).Sum(c => c.Amount.ToMajor());
     }
 
     /// <summary>The Apple plan's 1.0 items, a click each on the Windows shell (A).</summary>
@@ -279,7 +290,7 @@ internal static partial class Gate
         window.RouteTo(Section.ContractScan);
 
         // (a) the sample offered beside Choose, and a label that says what it does.
-        var screen = () => window.MainView!;
+        var screen = () => Measured(window.RoutedContent!);
         Check("(a) Contract scan offers Use the sample contract beside Choose, and says what it does before the click",
             FindButton(screen(), "Use the sample contract") is { IsEnabled: true } &&
             FindButton(screen(), "Choose a contract PDF") != null &&

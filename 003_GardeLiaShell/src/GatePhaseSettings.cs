@@ -43,7 +43,7 @@ internal static partial class Gate
       cards.Select(c => SectionCardHeading(c)?.Text).SequenceEqual(groups) && groups[0] == "Company");
     Check("...each heading is 13 pt semibold ink, as New journal's and New lease's are",
       all.Count > 0 && all.All(c =>
-      { var t = SectionCardHeading(c); return t != null && t.FontSize == 13 && t.FontFamily == Surfaces.BodySemiBold && SameBrush(t.Foreground, Surfaces.InkBrush); }));
+      { var t = SectionCardHeading(c); return t != null && t.FontSize == 13 && t.FontFamily == Surfaces.BodySemiBold && SameColor(t.Foreground, Surfaces.InkBrush); }));
     Check($"Close the year, Close months and Restore from a backup are cards too ({all.Count - cards.Count} of 3)",
       panels.All(id => all.Any(b => (string?)b.Tag == id)));
 
@@ -54,7 +54,7 @@ internal static partial class Gate
     var tops = all.Select(b => (Card: b, At: b.TranslatePoint(new Point(0, 0), root))).ToList();
     Check("...from the one left edge", tops.Select(p => Math.Round(p.At.X, 1)).Distinct().Count() == 1);
     Check("...with a hairline on the card ground, so the edge of a section is drawn",
-      all.All(b => SameBrush(b.Background, Surfaces.CardBrush) && SameBrush(b.BorderBrush, Surfaces.RuleBrush)
+      all.All(b => SameColor(b.Background, Surfaces.CardBrush) && SameColor(b.BorderBrush, Surfaces.RuleBrush)
         && b.BorderThickness.Left == 1));
     // Gap between each card's bottom and the next card's top, rounded to 0.1; for example a card
     // at 0 of height 100 and the next at 112 give 12.
@@ -77,5 +77,13 @@ internal static partial class Gate
     Check("...typing in it still writes the books at once, and the card says Saved",
       books.GetEntities().Single(e => e.Id == "PCP").NameEn == "Pearl Crescent Holdings LLC"
       && company != null && VisualAll<TextBlock>(company).Any(t => t.Text == "Saved" && t.Visibility == Visibility.Visible));
+
+    // A card is a border tagged as a group's card or as one of the named books panels.
+    static bool InCard(Border b, string tag, string[] panelTags) => b.Tag is string t && (t == tag || panelTags.Contains(t));
+    // A card's heading is the first text drawn in it, the group's name.
+    static TextBlock? SectionCardHeading(Border card) => VisualAll<TextBlock>(card).FirstOrDefault();
+    static bool SameText(string? a, string b) => string.Equals(a, b, StringComparison.Ordinal);
+    // The box's edit reaches the view model and the books once the dispatcher has run what it queued.
+    static void SettingsFlush() => Settle();
   }
 }
