@@ -1,3 +1,6 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using GardeLia.Kernel;
 using GardeLia.RealEstate;
 
@@ -314,5 +317,94 @@ internal static partial class Gate
 
         D320PartMonth(dir);
         D230LeaseScreens(dir);
+
+        // A cheque's net against the cash rent of the months it covers, on the lease it was
+        // derived with.
+        bool NetIsRecognisedRent(Pdc p) => p.NetAmount == CashOver(derived.Lease, p.CoveredFrom, p.CoveredTo);
+        bool ChequeTiesToMonths(Pdc p) => p.NetAmount == CashOver(stepped.Lease, p.CoveredFrom, p.CoveredTo);
+        bool NoFlatJournal(ScheduleMonth m) => PostingRules.StraightLineAdjustment(flat.Lease, m) is null;
+        bool NoMidMonthJournal(ScheduleMonth m) => PostingRules.StraightLineAdjustment(flatMid.Lease, m) is null;
+        bool SteppedMonthJournal(ScheduleMonth m) => PostingRules.StraightLineAdjustment(stepped.Lease, m) is not null;
+
+        // A residential (VAT-exempt) lease paid by the given cheques, spread evenly over the term,
+        // so each amount is its net.
+        ScheduleDerivation DeriveFromCheques(string id, string start, string end, string[] amounts)
+        {
+            var e = NewLease(books, null, "E1");
+            Header(e, id, start, end);
+            e.LeaseType = LeaseType.ResidentialExempt;
+            var from = DateOnly.ParseExact(start, "yyyy-MM-dd");
+            var after = DateOnly.ParseExact(end, "yyyy-MM-dd").AddDays(1);
+            var every = ((after.Year - from.Year) * 12 + after.Month - from.Month) / amounts.Length;
+            for (var i = 0; i < amounts.Length; i++)
+                Pay(e, i, "rent_residential", from.AddMonths(every * i).ToString("yyyy-MM-dd"), $"{id}-{i + 1}", amounts[i]);
+            return e.Derivation();
+        }
+
+        // The baseline every refusal changes one thing in: four quarterly cheques, Q1 to Q4, over
+        // 2026; each call builds it afresh.
+        Func<LeaseEntryVm> Variant(Action<LeaseEntryVm> change) => () =>
+        {
+            var v = NewLease(books, null, "E1");
+            Header(v, "L-VARIANT", "2026-01-01", "2026-12-31");
+            for (var i = 0; i < 4; i++)
+                Pay(v, i, "Commercial rent", $"2026-{1 + 3 * i:D2}-01", $"Q{i + 1}", "31500");
+            change(v);
+            return v;
+        };
+    }
+
+    /// <summary>The same lease on the screen (D-230(a), (i)): typed as its payment schedule on the New lease tab,
+    /// the step it derives drawn under it, saved by its button, then listed as Commercial with its cheques in the
+    /// register.</summary>
+    static void D230LeaseScreens(string dir)
+    {
+        Console.WriteLine();
+        Console.WriteLine("The lease entered as its payment schedule, on the Leases screen (D-230(a), D-230(i)):");
+        var folder = Path.Combine(dir, "d230-screens");
+        Directory.CreateDirectory(folder);
+        using var books = LeaseBooks(folder, "d230-screens.books");
+        // The books' date keeps all four cheques inside the register's opening window of three
+        // months; the settings path is never written, so this run leaves no settings file.
+        var window = new MainWindow(books, "E1", "gate-pass-phrase", new DateOnly(2026, 1, 31), Path.Combine(folder, "settings-never-written.json"));
+        FrameworkElement Page() => Measured(window.RoutedContent);
+        List<T> Rows<T>() => VisualAll<DataGrid>(Page()).SelectMany(g => g.Items.OfType<T>()).ToList();
+        try
+        {
+            OffScreen(window);
+            window.RouteToTab(Section.Leases, "New lease");
+            var type = VisualAll<ComboBox>(Page()).FirstOrDefault(c => c.Items.Contains("Commercial"));
+            var words = type?.Items.OfType<string>().ToList() ?? [];
+            Check("the New lease tab's Type picker reads Residential, Commercial and Short stay, never the stored codes (D-230(i))",
+                words.SequenceEqual(["Residential", "Commercial", "Short stay"]), string.Join(" | ", words));
+
+            // The schedule is typed into the form the tab shows, then the tab is drawn again over it.
+            var form = window.LiveLeaseEntry!;
+            Header(form, "L-SCREEN", "2026-01-01", "2026-12-31");
+            for (var i = 0; i < 4; i++)
+                Pay(form, i, "Commercial rent", $"2026-{1 + 3 * i:D2}-01", $"S{i + 1}", "31500");
+            window.RouteToTab(Section.Leases, "New lease");
+            var steps = Rows<RentStepRowVm>();
+            Check("four quarterly cheques of 31,500.00 show ONE derived rent step under the schedule: 12 months at 10,000.00 net",
+                steps is [{ Step: "1", Months: "12", MonthlyRent: "10,000.00", StepTotal: "120,000.00" }] && HasText(Page(), "Ready to save."),
+                string.Join(" | ", steps.Select(s => $"{s.Step}:{s.Months}@{s.MonthlyRent}={s.StepTotal}")));
+
+            var save = VisualAll<Button>(Page()).FirstOrDefault(b => LabelOf(b) == "Save this lease");
+            if (save is not null) Fire(save);
+            Check("Save this lease stores it, and the screen says what was saved: 1 rent step over 12 months, 4 cheques in the register",
+                books.GetLeases("E1").Any(l => l.Id == "L-SCREEN")
+                && HasText(Page(), "Lease L-SCREEN saved: 1 rent step over 12 months, 4 cheques in the register."),
+                save is null ? "no Save this lease button" : form.SaveError ?? "");
+            var listed = Rows<LeaseRowVm>().FirstOrDefault(r => r.Id == "L-SCREEN");
+            Check("...the Leases list says Commercial, while the books store CommercialStandard (D-230(i))",
+                listed?.Type == "Commercial" && books.GetLeases("E1").Single(l => l.Id == "L-SCREEN").LeaseType == "CommercialStandard",
+                listed?.Type ?? "not listed");
+
+            window.RouteTo(Section.PdcRegister);
+            var cheques = Rows<PdcRowVm>().Where(r => r.Lease == "L-SCREEN").Select(r => r.ChequeNo).Order(StringComparer.Ordinal).ToList();
+            Check("...and its four cheques stand in the PDC register, derived from the schedule",
+                cheques.SequenceEqual(["S1", "S2", "S3", "S4"]), string.Join(", ", cheques));
+        }
+        finally { window.Close(); }
     }
 }

@@ -27,7 +27,7 @@ internal static partial class Gate
         {
             DemoBooks.SeedDemoBooks(demo);
             var booksDate = new DateOnly(2025, 6, 30);
-            var pdcFilter = new HistoryFilterVm(HistoryTab.Pdc, booksDate);
+            var pdcFilter = new HistoryFilterVm(HistoryTab.Pdc, booksDate, "yyyy-MM-dd");
             // 2025-06-30 less three months is 2025-03-30. To stays empty so cheques due after the
             // books' date still fall inside the opening window.
             Check("every tab opens on the last three months: From is three months before the books' date, and To is EMPTY",
@@ -42,7 +42,7 @@ internal static partial class Gate
             Check("...and the filter in force says so, in words, with no end date",
                 pdcFilter.InForceText == "Filter in force, the last three months: due from 30 March 2025 on.", pdcFilter.InForceText);
 
-            var leaseFilter = new HistoryFilterVm(HistoryTab.Leases, booksDate);
+            var leaseFilter = new HistoryFilterVm(HistoryTab.Leases, booksDate, "yyyy-MM-dd");
             // A lease's last day is its start plus its term less one day; a 12-month lease from
             // 2025-01-01 runs to 2025-12-31. It is in the window when that last day is on or after
             // the window's start, even if it began before.
@@ -54,7 +54,7 @@ internal static partial class Gate
 
             // Month 31 makes this text unparseable as yyyy-MM-dd. A refused Apply must leave the
             // opening window in force rather than a half-applied filter.
-            var typed = new HistoryFilterVm(HistoryTab.Journals, booksDate) { FromText = "2025-31-12" };
+            var typed = new HistoryFilterVm(HistoryTab.Journals, booksDate, "yyyy-MM-dd") { FromText = "2025-31-12" };
             Check("a From that is not a date is refused, said, and the filter in force stays",
                 !typed.Apply() && typed.Problem.StartsWith("\"2025-31-12\" is not a date", StringComparison.Ordinal) && typed.IsOpeningWindow,
                 typed.Problem);
@@ -77,7 +77,7 @@ internal static partial class Gate
         var postedLines = books.GetAllPostedLines();
 
         // ===== Journals =====
-        var jf = new HistoryFilterVm(HistoryTab.Journals, asOf);
+        var jf = new HistoryFilterVm(HistoryTab.Journals, asOf, "yyyy-MM-dd");
         (double jMs, JournalsVm journals) = Timed(() => SurfaceData.BuildJournals(books, "PCP", jf));
         // This count comes straight from the headers, apart from the code under test, so the check
         // compares the view with an independent figure.
@@ -100,7 +100,7 @@ internal static partial class Gate
         // A journal is on the receivable account when any of its posted lines uses account 1200; a
         // set keeps the lookup per header cheap over 10,000 journals.
         var onReceivable = postedLines.Where(l => l.AccountCode == "1200").Select(l => l.JournalId).ToHashSet();
-        int expected = headers.Count(h => (h.Narration ?? "").Contains("Tenant 7", StringComparison.OrdinalIgnoreCase)
+        int expected = headers.Count(h => (h.CounterpartyName ?? "").Contains("Tenant 7", StringComparison.OrdinalIgnoreCase)
                                           && onReceivable.Contains(h.Id));
         // expected > 200 makes sure the match spans more than one page, so the count cannot come
         // from the page alone.
@@ -110,7 +110,7 @@ internal static partial class Gate
         Report("Journals", jMs, jFilterMs, jNextMs);
 
         // ===== Sales =====
-        var sf = new HistoryFilterVm(HistoryTab.Sales, asOf);
+        var sf = new HistoryFilterVm(HistoryTab.Sales, asOf, "yyyy-MM-dd");
         (double sMs, SalesVm sales) = Timed(() => MoneyPath.BuildSales(books, "PCP", "1200", "2210", asOf, sf));
         var saleLines = postedLines.Where(l => l.EntityId == "PCP" && l.AccountCode == "1200" && !l.Debit.IsZero && l.PostingDate >= from).ToList();
         var gatewayCredit = Fils.Zero;
@@ -140,7 +140,7 @@ internal static partial class Gate
         Report("Sales", sMs, sFilterMs, sNextMs);
 
         // ===== Purchases =====
-        var uf = new HistoryFilterVm(HistoryTab.Purchases, asOf);
+        var uf = new HistoryFilterVm(HistoryTab.Purchases, asOf, "yyyy-MM-dd");
         (double uMs, PurchasesVm purchases) = Timed(() => SurfaceData.BuildPurchases(books, "PCP", "2100", uf));
         var billLines = postedLines.Where(l => l.EntityId == "PCP" && l.AccountCode == "2100" && !l.Credit.IsZero && l.PostingDate >= from).ToList();
         Check("Purchases at scale: the total billed is every matching line's",
@@ -155,7 +155,7 @@ internal static partial class Gate
 
         // ===== PDC register =====
         var allPdcs = books.GetPdcs("PCP");
-        var pf = new HistoryFilterVm(HistoryTab.Pdc, asOf);
+        var pf = new HistoryFilterVm(HistoryTab.Pdc, asOf, "yyyy-MM-dd");
         (double pMs, PdcRegisterVm register) = Timed(() => SurfaceData.BuildPdcRegister(books, "PCP", pf));
         var windowPdcs = allPdcs.Where(p => p.DueDate >= from).ToList();
         // Cheques due after the books' date must all fall inside a window with no end date; a To
@@ -180,7 +180,7 @@ internal static partial class Gate
         Report("PDC register", pMs, pFilterMs, pNextMs);
 
         // ===== Leases =====
-        var lf = new HistoryFilterVm(HistoryTab.Leases, asOf);
+        var lf = new HistoryFilterVm(HistoryTab.Leases, asOf, "yyyy-MM-dd");
         (double lMs, LeasesVm leaseList) = Timed(() => SurfaceData.BuildLeases(books, "PCP", lf));
         int leaseCount = books.GetLeases("PCP").Count(l => l.StartDate.AddMonths(l.TotalMonths).AddDays(-1) >= from);
         Check("Leases at scale: every lease whose term runs into the window, a page of them, the contracted total over all",
@@ -193,7 +193,7 @@ internal static partial class Gate
         // ===== Banking: one statement's worth of lines =====
         var session = new BankingSession();
         session.Restore(books, "PCP");
-        var bf = new HistoryFilterVm(HistoryTab.Banking, asOf);
+        var bf = new HistoryFilterVm(HistoryTab.Banking, asOf, "yyyy-MM-dd");
         (double bMs, ReconciliationVm recon) = Timed(() => session.Build(books, "PCP", "1200", bf));
         // The matcher's three counts cover the whole statement, not the page; the sum is allowed
         // to fall one short of ScaleRows.
@@ -244,7 +244,7 @@ internal static partial class Gate
         // The books' date is more than a year past both statements, so a window counted back from
         // it would be empty; the checks that follow prove the window is counted back from the
         // shown statement's latest line instead.
-        var filter = new HistoryFilterVm(HistoryTab.Banking, new DateOnly(2026, 10, 18));
+        var filter = new HistoryFilterVm(HistoryTab.Banking, new DateOnly(2026, 10, 18), "yyyy-MM-dd");
         var session = new BankingSession();
 
         ReconciliationVm lateView = OpenStatement(books, session, filter, late);
@@ -294,6 +294,26 @@ internal static partial class Gate
             earlyFiltered.Rows.Count == 0 && filter.InForceText.StartsWith("Filter in force: ", StringComparison.Ordinal)
             && filter.EmptyText.Contains("This statement holds 210 ", StringComparison.Ordinal),
             filter.InForceText + " | " + filter.EmptyText);
+
+        /// <summary>
+        /// Saves one MT940 file as a statement for PCP; the import time is midnight UTC on the given
+        /// day of October 2025, so the day orders imports in a test.
+        /// </summary>
+        static string ImportStatement(BooksFile books, string tag, (DateOnly, decimal, string, string)[] lines, int day)
+        {
+            var sta = Mt940Of(tag, lines);
+            return StatementStore.Save(books, "PCP", Mt940Import.Parse(sta).Statements[0],
+                "account 1, from the file " + tag + ".sta", sta,
+                new DateTime(2025, 10, day, 0, 0, 0, DateTimeKind.Utc), "BK-POOL-1");
+        }
+
+        static ReconciliationVm OpenStatement(BooksFile books, BankingSession session, HistoryFilterVm filter, string id)
+        {
+            // The statement is shown before the view model is built, so the build sees it as the open
+            // statement.
+            session.Show(books, "PCP", id);
+            return session.Build(books, "PCP", "1200", filter);
+        }
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ static partial class Gate
             return path;
         using var b = BooksFile.Create(path, ScalePass);
         DemoBooks.SeedDemoBooks(b);
-        var engine = new PostingEngine(b, utcNow: null, currentActor: () => ScalePass);
+        var engine = new PostingEngine(b, clock: null, user: () => ScalePass);
         var start = new DateOnly(2024, 7, 1);
         // Spreads the rows evenly over 913 days from 1 July 2024: row 0 falls on the start, and
         // with 10,000 rows row 5,000 lands 456 days in. Several rows share a day, and the integer
@@ -203,5 +203,14 @@ static partial class Gate
                     && HasText(PanelOf("history-filter")!, "\"31/31/2026\" is not a date"), window.HistoryOf(HistoryTab.Pdc).Problem);
         }
         else Check("the PDC register panel carries a Due from field", false, "");
+
+        // The screen as it stands once the dispatcher has drained, measured.
+        FrameworkElement Settled() { Settle(); return Measured(window.RoutedContent); }
+        // The time an action takes, up to the screen it leaves having settled.
+        double TimeMs(Action act) { var sw = Stopwatch.StartNew(); act(); Settled(); return sw.Elapsed.TotalMilliseconds; }
+        // The history filter panel or the pager, by its tag.
+        StackPanel? PanelOf(string tag) => VisualAll<StackPanel>(Settled()).FirstOrDefault(p => p.Tag as string == tag);
+        TextBox? FieldOf(string name) => PanelOf("history-filter") is { } panel ? Field(panel, name) : null;
+        Button? ButtonOf(string tag, string label) => PanelOf(tag) is { } panel ? FindButton(panel, label) : null;
     }
 }

@@ -44,7 +44,7 @@ internal static partial class Gate
 
         var card = sut.Card();
         var browse = BrowseButton(card);
-        var box = FolderBox(card);
+        var box = BrowseInput(card);
         const string browseClaim = "the Backups card carries Browse…, in the button row under the backup folder box";
         Check(browseClaim,
             browse is not null && box is not null && browse.Parent is System.Windows.Controls.StackPanel row
@@ -71,18 +71,18 @@ internal static partial class Gate
         // The dialog was asked when offered is null; Choose is assumed to record the starting
         // folder there, and with no setting stored the box must read empty.
         var inert = sut.offered is null && sut.Returned() == before
-            && box.Text == (before ?? "") && !ShowsSaved(card) && Refusal(card) is { Visibility: not Visibility.Visible };
+            && box.Text == (before ?? "") && !SavedShown(card) && RefusalLabel(card) is { Visibility: not Visibility.Visible };
         Check("cancelling the dialog changes nothing: the setting, the box, no Saved mark and no refusal", inert,
             $"offered {sut.offered ?? "null"}, stored {sut.Returned() ?? "null"}");
         // A folder the gate cannot write in: the refusal names the folder and the fix, and nothing is saved.
         var refused = Path.Combine(flat, "no-such-folder");
         sut.pick = refused; Press(browse);
-        var stop = Refusal(card);
+        var stop = RefusalLabel(card);
         Check("a folder GardeLia cannot write in is refused on the card, naming the folder and the fix",
             stop is not null && stop.Visibility == Visibility.Visible && stop.Text.Contains(refused)
             && stop.Text.Contains("Choose a folder of your own"), stop?.Text ?? "no line");
         Check("...and the setting, and the box, are left as they were, with no Saved mark",
-            sut.Returned() == before && box.Text == (before ?? "") && !ShowsSaved(card), sut.Returned() ?? "null");
+            sut.Returned() == before && box.Text == (before ?? "") && !SavedShown(card), sut.Returned() ?? "null");
         // A folder on the disk, given with the dialog's trailing separator: it is written, saved and
         // shown, and the refusal from before is gone.
         sut.chosen = Path.Combine(flat, "chosen backups");
@@ -93,8 +93,8 @@ internal static partial class Gate
         Check("a folder chosen is written to the setting, without the dialog's trailing separator",
             sut.Returned() == sut.chosen, sut.Returned() ?? "null");
         Check("...shown in the box and on the card's value line, the card says Saved, and the refusal is gone",
-            box.Text == sut.chosen && ShowsSaved(card)
-            && Refusal(card) is { Visibility: not Visibility.Visible }
+            box.Text == sut.chosen && SavedShown(card)
+            && RefusalLabel(card) is { Visibility: not Visibility.Visible }
             && VisualAll<System.Windows.Controls.TextBlock>(card).Any(sut.NamesChosen));
         Check("...and the probe that checked it left nothing in the folder",
             Directory.GetFileSystemEntries(sut.chosen).Length == 0);
@@ -107,9 +107,34 @@ internal static partial class Gate
         // and leave the setting as it was.
         sut.pick = refused; if (browse is not null) Press(browse);
         Check("...and a refusal then says backups still go into it, the setting unchanged",
-            (Refusal(card)?.Text.Contains("still go into " + sut.chosen) ?? false)
-            && sut.Returned() == sut.chosen, Refusal(card)?.Text ?? "no line");
+            (RefusalLabel(card)?.Text.Contains("still go into " + sut.chosen) ?? false)
+            && sut.Returned() == sut.chosen, RefusalLabel(card)?.Text ?? "no line");
         sut.window.Close();
+    }
+
+    private sealed class BackupProbe
+    {
+        public string? offered;
+        public string pick;
+        public string settingsPath;
+        public MainWindow window;
+        public string chosen;
+        /// <summary>
+        /// The current folder that the dialog is given is recorded in offered, and the canned
+        /// choice in pick is returned in its place.
+        /// </summary>
+        internal string Choose(string current) { this.offered = current; return this.pick; }
+        internal string Returned() { SettingsVm vm = new(); vm.Load(this.settingsPath); return vm.Settings.BackupFolder; }
+        /// <summary>
+        /// The settings page is routed to before the search. The Backups card is the section
+        /// card whose heading text is "Backups".
+        /// </summary>
+        internal Border? Card() { this.window.RouteTo(Section.Settings); Gate.Settle(); return Gate.VisualAll<Border>(Gate.Measured(this.window.RoutedContent)).FirstOrDefault(b => b.Tag as string == "section-card" && Gate.CardValue(b)?.Text == "Backups"); }
+        /// <summary>
+        /// This match skips TextBlocks that carry a string Tag, so tagged captions that happen
+        /// to contain the folder path do not count as showing it.
+        /// </summary>
+        internal bool NamesChosen(TextBlock t) { return t.Text?.Contains(this.chosen) == true && t is not { Tag: string }; }
     }
 
     /// The brief's fix, measured: a single click on a Reports list row selects that whole row, the
@@ -202,7 +227,7 @@ internal static partial class Gate
                 rowStyle.Triggers.OfType<MultiTrigger>().Any(t =>
                     t.Conditions.Any(c => ReferenceEquals(c.Property, UIElement.IsKeyboardFocusWithinProperty))
                     && t.Conditions.Any(c => ReferenceEquals(c.Property, Surfaces.KeyboardCueProperty))
-                    && t.Setters.OfType<Setter>().Any(s => ReferenceEquals(s.Property, Control.BorderBrushProperty) && Outlined(s.Value as System.Windows.Media.Brush))));
+                    && t.Setters.OfType<Setter>().Any(s => ReferenceEquals(s.Property, Control.BorderBrushProperty) && IsAccent(s.Value as System.Windows.Media.Brush))));
 
             // Tab in from nothing chosen lands the keyboard on the first row and shows it; Down moves
             // it; and Export names the row.
@@ -217,9 +242,9 @@ internal static partial class Gate
             // and may not exist until the grid is laid out with focus in it.
             var row0 = RowFor(grid, rows[0]);
             Check("Tab into the list with nothing chosen puts the keyboard on its first row and the row shows it, in accent",
-                grid.SelectedItem is null && row0 is not null && row0.IsKeyboardFocusWithin && Outlined(row0.BorderBrush),
-                $"from {was}, focused {Keyboard.FocusedElement?.GetType().Name}, row border {Figure(row0?.BorderBrush)}");
-            Check("...and no cell on that row is boxed", row0 is not null && CellsOf(row0).All(c => !Outlined(c.BorderBrush)));
+                grid.SelectedItem is null && row0 is not null && row0.IsKeyboardFocusWithin && IsAccent(row0.BorderBrush),
+                $"from {was}, focused {Keyboard.FocusedElement?.GetType().Name}, row border {ColorName(row0?.BorderBrush)}");
+            Check("...and no cell on that row is boxed", row0 is not null && CellsOf(row0).All(c => !IsAccent(c.BorderBrush)));
 
             var row5 = RowFor(grid, cash)!;
             // The last cell in the row's visual order is taken as the Covers column, so the click
@@ -235,11 +260,11 @@ internal static partial class Gate
             Check("...the whole row lights in the selection colour, the cell clicked the same as the rest",
                 CellsOf(row5).All(c => c.Background is System.Windows.Media.SolidColorBrush b && Surfaces.SelectionBrush is System.Windows.Media.SolidColorBrush sel && b.Color == sel.Color));
             Check("...no box round the cell clicked: its border is the selection colour, not the accent, and it has no focus rectangle",
-                !Outlined(cell.BorderBrush) && cell.FocusVisualStyle is null, "cell border " + Figure(cell.BorderBrush));
+                !IsAccent(cell.BorderBrush) && cell.FocusVisualStyle is null, "cell border " + ColorName(cell.BorderBrush));
             // The row's border is compared with the row's own background: a border that matches
             // the ground draws nothing, so no outline shows after a mouse click.
             Check("...and no outline round the row after a click: the row's border is its own ground, not the accent",
-                !Outlined(row5.BorderBrush) && Figure(row5.BorderBrush) == Figure(row5.Background), "row border " + Figure(row5.BorderBrush));
+                !IsAccent(row5.BorderBrush) && ColorName(row5.BorderBrush) == ColorName(row5.Background), "row border " + ColorName(row5.BorderBrush));
             Check("...the click is answered: the line under the list and the button name Cash flow",
                 HasText(screen, "Selected: Cash flow") && name is not null && LabelOf(name) == "Export Cash flow", name is null ? "no button" : LabelOf(name));
             // A 32 px height confirms the outline's thickness is kept inside the row and does not
@@ -253,8 +278,8 @@ internal static partial class Gate
             var next = rows.IndexOf(cash) + 1;
             var row6 = next < rows.Count ? RowFor(grid, rows[next]) : null;
             Check("Down from there selects the next whole row and shows the keyboard on it, in accent, no cell boxed",
-                row6 is not null && row6.IsSelected && row6.IsKeyboardFocusWithin && Outlined(row6.BorderBrush) && CellsOf(row6).All(c => !Outlined(c.BorderBrush)) && !row5.IsSelected && !Outlined(row5.BorderBrush),
-                "selected " + ((grid.SelectedItem as ReportRowVm)?.Name ?? "none") + ", row border " + Figure(row6?.BorderBrush));
+                row6 is not null && row6.IsSelected && row6.IsKeyboardFocusWithin && IsAccent(row6.BorderBrush) && CellsOf(row6).All(c => !IsAccent(c.BorderBrush)) && !row5.IsSelected && !IsAccent(row5.BorderBrush),
+                "selected " + ((grid.SelectedItem as ReportRowVm)?.Name ?? "none") + ", row border " + ColorName(row6?.BorderBrush));
             w.RouteTo(Section.Journals); Pump();
             var asks = VisualAll<System.Windows.Controls.DataGrid>(w.RoutedContent).FirstOrDefault()!;
             Check("other screens' lists are unchanged: Journals' cells keep the accent caret border, its rows no keyboard outline",

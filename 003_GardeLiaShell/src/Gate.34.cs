@@ -179,7 +179,7 @@ internal static partial class Gate
             // The report catalogue (F3 / D-115): the movement schedule is an
             // ENTRY in Reports' left list and prepayment is a SURFACE of it
             // beside its siblings.
-            var reportNames = MoneyPath.BuildReports(includingRework: true).Rows.Select(r => r.Name).ToList();
+            var reportNames = MoneyPath.BuildReports(uaeStatutory: true).Rows.Select(r => r.Name).ToList();
             Check("the Reports catalogue names W6's two reports (D-115 put the movement schedule here)",
                 reportNames.Contains("Fixed asset movement schedule") && reportNames.Contains("Prepayment register"), string.Join("; ", reportNames));
             // ...and the Home chain too (PRD S5.2/S5.3 / D-117, D-119, D-120),
@@ -248,7 +248,7 @@ internal static partial class Gate
         {
             var rec = Posted(books, recoverableId);
             // 20,000 at 5% is 1,000 of VAT, so the supplier is owed 21,000.
-            Check("[Recoverable] the whole VAT reaches the input account", Amount(rec, "2310", null) == 1000.00m);
+            Check("[Recoverable] the whole VAT reaches the input account", DebitOn(rec, "2310", null) == 1000.00m);
             Check("[Recoverable] and the supplier is owed net plus VAT", Cr(rec, "2100") == 21000.00m);
         }
 
@@ -260,11 +260,11 @@ internal static partial class Gate
             // The same net and the same VAT booked into input would put that Box 13
             // figure on the same page as the Box 7 net above - which is exactly
             // what the blocked code changes about the return.
-            Check("[Blocked] nothing reaches the input account, so nothing reaches Box 13", Amount(blk, "2310", null) == 0m);
-            Check("[Blocked] the net carries SR-BLOCKED", Amount(blk, "5110", "SR-BLOCKED") == 10000.00m);
+            Check("[Blocked] nothing reaches the input account, so nothing reaches Box 13", DebitOn(blk, "2310", null) == 0m);
+            Check("[Blocked] the net carries SR-BLOCKED", DebitOn(blk, "5110", "SR-BLOCKED") == 10000.00m);
             // 10,000 at 5% is 500, expensed to 5110 under IRV rather than reaching 2310. The
             // payable stays at 10,500.
-            Check("[Blocked] and the VAT is expensed under IRV, which the FAF reads back as invoice VAT", Amount(blk, "5110", "IRV") == 500.00m);
+            Check("[Blocked] and the VAT is expensed under IRV, which the FAF reads back as invoice VAT", DebitOn(blk, "5110", "IRV") == 500.00m);
             Check("[Blocked] the supplier is still owed net plus VAT", Cr(blk, "2100") == 10500.00m);
         }
 
@@ -275,8 +275,8 @@ internal static partial class Gate
             var apr = Posted(books, apportionedId);
             // 12,000 at 5% is 600 of VAT. 60% of that, 360, is recovered and 240 is expensed. The
             // payable carries the full 12,600.
-            Check("[Apportioned] the recoverable share reaches the input account", Amount(apr, "2310", null) == 360.00m);
-            Check("[Apportioned] and the rest is expensed under IRV", Amount(apr, "5195", "IRV") == 240.00m);
+            Check("[Apportioned] the recoverable share reaches the input account", DebitOn(apr, "2310", null) == 360.00m);
+            Check("[Apportioned] and the rest is expensed under IRV", DebitOn(apr, "5195", "IRV") == 240.00m);
             Check("[Apportioned] the supplier is owed the WHOLE VAT either way", Cr(apr, "2100") == 12600.00m);
         }
 
@@ -293,8 +293,8 @@ internal static partial class Gate
             // so one share takes 8.34 and the other 8.33. The two shares must add back to 16.67,
             // not 16.68.
             Check("[Apportioned] ...the two shares add back to the whole VAT, to the fils",
-                Amount(odd, "2310", null) + Amount(odd, "5110", "IRV") == 16.67m,
-                $"{Amount(odd, "2310", null)} + {Amount(odd, "5110", "IRV")}");
+                DebitOn(odd, "2310", null) + DebitOn(odd, "5110", "IRV") == 16.67m,
+                $"{DebitOn(odd, "2310", null)} + {DebitOn(odd, "5110", "IRV")}");
             // The payable is the net plus the invoice VAT, 333.30 + 16.67 = 349.97. Two shares
             // rounded separately could drift by a fils from that.
             Check("[Apportioned] ...and the payable is the invoice, not the sum of two roundings", Cr(odd, "2100") == 349.97m, $"{Cr(odd, "2100")}");
@@ -309,7 +309,7 @@ internal static partial class Gate
             // 9,000 at 5% is 450, booked both as output on 2300 and as input on 2310. The two
             // offset, so the payable stays at the net.
             Check("[Reverse charge] the VAT is declared as output", Cr(rch, "2300") == 450.00m);
-            Check("[Reverse charge] and recovered as input in the same journal", Amount(rch, "2310", null) == 450.00m);
+            Check("[Reverse charge] and recovered as input in the same journal", DebitOn(rch, "2310", null) == 450.00m);
         }
 
         // No tax code on any line of this one: that is what keeps a
@@ -323,7 +323,7 @@ internal static partial class Gate
         {
             var non = Posted(books, noneId);
             // Exactly two lines means the cost and the payable, with no VAT line at all.
-            Check("[No VAT] two lines and no VAT anywhere", non.Count == 2 && Amount(non, "2310", null) == 0m);
+            Check("[No VAT] two lines and no VAT anywhere", non.Count == 2 && DebitOn(non, "2310", null) == 0m);
             Check("[No VAT] and no tax code, so the FAF purchase listing does not claim it",
                 non.All(l => l.TaxCode == null));
         }
@@ -371,5 +371,25 @@ internal static partial class Gate
         // too.
         Check("the VAT201 recovers exactly the input VAT these bills said was recoverable",
             vat.Box("13").Vat.ToMajor() == 1818.34m, $"{vat.Box("13").Vat.ToMajor()}");
+
+        // One bill of one line on BV's property, dated inside the quarter the VAT201 above reads,
+        // refreshed so it is ready to post.
+        static PurchaseEntryVm Bill(BooksFile books, string supplier, string invoiceNo, string account, string net,
+            PurchaseVatTreatment treatment, string recovery)
+        {
+            var vm = new PurchaseEntryVm("BV", books.GetAccounts("BV"), new[] { "BV-P1" })
+            {
+                Supplier = supplier, InvoiceNo = invoiceNo, Description = "Bill " + invoiceNo,
+                InvoiceDateText = "2025-02-08", PostOnText = "2025-02-08",
+            };
+            vm.Lines[0].AccountCode = account; vm.Lines[0].PropertyId = "BV-P1"; vm.Lines[0].NetText = net;
+            vm.Lines[0].Treatment = treatment; vm.Lines[0].RecoveryPercentText = recovery;
+            vm.Refresh(books);
+            return vm;
+        }
+
+        // The lines one journal posted.
+        static List<PostedLine> Posted(BooksFile books, long journalId) =>
+            books.GetAllPostedLines().Where(l => l.JournalId == journalId).ToList();
     }
 }

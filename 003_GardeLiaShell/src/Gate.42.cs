@@ -28,13 +28,13 @@ internal static partial class Gate
 
 		// 1.1: the Company step sits in a scroller, and Continue stays outside it, inside the window.
 		FirstRunVm entity = new() { Step = WizardStep.Entity };
-		FrameworkElement tall = Build(entity, 900, 420);
+		FrameworkElement tall = LaidOutWizard(entity, 900, 420);
 		ScrollViewer? scroller = Descendants<ScrollViewer>(tall).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
 		Check("1.1: the Company step sits in a scroller, which in a 900 x 420 window has more to show than fits",
 			scroller is not null && scroller.ScrollableHeight > 0, scroller is null ? "no scroller" : $"scrollable {scroller.ScrollableHeight:0}");
 		List<ButtonBase> tallButtons = new(); CollectButtons(tall, tallButtons);
 		ButtonBase? cont = tallButtons.FirstOrDefault(b => LabelOf(b) == "Continue");
-		ComboBox? type = Picker(tall, "Type");
+		ComboBox? type = Combo(tall, "Type");
 		// The bottom edge of Continue in window coordinates; NaN when there is no Continue, and
 		// every comparison with NaN is false, so the check below fails rather than passing on a
 		// missing button.
@@ -61,7 +61,7 @@ internal static partial class Gate
 			&& AppSurfaces.WizardSteps.Any(s => name.StartsWith(s.Item2 + ": ", StringComparison.Ordinal))).ToList();
 
 		// 1.1, the strip: in a narrow window the six bars share what is left; at full width each keeps 96.
-		FrameworkElement narrow = Build(new FirstRunVm { Step = WizardStep.Welcome }, 550, 380);
+		FrameworkElement narrow = LaidOutWizard(new FirstRunVm { Step = WizardStep.Welcome }, 550, 380);
 		List<Border> bars = Bars(narrow);
 		// NaN when no bars were found, which makes the edge comparison false, so an empty strip
 		// cannot pass.
@@ -69,36 +69,36 @@ internal static partial class Gate
 		Check("1.1: in a 550 x 380 window all six steps of the strip are drawn inside the window",
 			bars.Count == 6 && bars.All(b => b.ActualWidth > 0) && right <= 550,
 			$"{bars.Count} bars, last right edge {right:0} of 550");
-		List<Border> wide = Bars(Build(new FirstRunVm { Step = WizardStep.Welcome }, ClientW, ClientH));
+		List<Border> wide = Bars(LaidOutWizard(new FirstRunVm { Step = WizardStep.Welcome }, ClientW, ClientH));
 		// The half-pixel tolerance absorbs layout rounding; a bar that shrank to share the width
 		// would miss it.
 		Check("1.1: ...and at full width each bar is still 96 wide, as before the fix",
 			wide.Count == 6 && wide.All(b => Math.Abs(b.ActualWidth - 96) < 0.5), string.Join(", ", wide.Select(b => b.ActualWidth.ToString("0.#"))));
 
 		// 1.1: in a 480 wide window every Company field is drawn whole.
-		FrameworkElement snapped = Build(new FirstRunVm { Step = WizardStep.Entity }, 480, 420);
+		FrameworkElement snapped = LaidOutWizard(new FirstRunVm { Step = WizardStep.Entity }, 480, 420);
 		ScrollViewer? snapScroller = Descendants<ScrollViewer>(snapped).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
 		// Only named text boxes and pickers count as Company fields; at least six are expected, so
 		// a step that lost its fields cannot pass with an empty cut list.
 		List<Control> fields = Descendants<Control>(snapped).Where(c => c is TextBox or ComboBox && AutomationProperties.GetName(c) is { Length: > 0 }).ToList();
-		// A null scroller is handed on as it is, and Reaches decides what that means.
-		var cut = fields.Where(c => !Reaches(c, snapped, snapScroller)).Select(AutomationProperties.GetName).ToList();
+		// A null scroller is handed on as it is, and StaysInside decides what that means.
+		var cut = fields.Where(c => !StaysInside(c, snapped, snapScroller)).Select(AutomationProperties.GetName).ToList();
 		Check("1.1: in a 480 wide window every Company field is drawn whole, its picker arrows inside the window",
 			fields.Count >= 6 && cut.Count == 0, $"{fields.Count} fields; cut: {string.Join(", ", cut)}");
 
 		// 1.1: on the Properties step an added property's Remove is reachable.
-		FrameworkElement properties = Build(new FirstRunVm { Step = WizardStep.Properties,
+		FrameworkElement properties = LaidOutWizard(new FirstRunVm { Step = WizardStep.Properties,
 			Properties = { new("MARINA", "Marina Heights Tower", "Dubai", 'R') } }, ClientW, ClientH);
 		ScrollViewer? listScroller = Descendants<ScrollViewer>(properties).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
 		ButtonBase? remove = Descendants<ButtonBase>(properties).FirstOrDefault(b => AutomationProperties.GetName(b) == "Remove MARINA");
 		Check("1.1: an added property's Remove is drawn whole beside its row, not clipped past the field's edge",
-			remove is not null && remove.ActualWidth > 0 && Reaches(remove, properties, listScroller),
+			remove is not null && remove.ActualWidth > 0 && StaysInside(remove, properties, listScroller),
 			remove is null ? "no Remove MARINA" : $"right edge {remove.TranslatePoint(new Point(remove.ActualWidth, 0), properties).X:0}");
 
 		// 1.2: the code is upper-cased and clamped to six as it is typed; a refusal outlines that box and no other, its line
 		// sits beside Continue under the scroller, and the rule stays under the box it describes.
 		FirstRunVm entityM = new() { Step = WizardStep.Entity, NameEn = "Pearl Crescent Properties LLC" };
-		FrameworkElement entityView = Build(entityM, ClientW, ClientH);
+		FrameworkElement entityView = LaidOutWizard(entityM, ClientW, ClientH);
 		TextBox? codeBox = Field(entityView, "Company Code");
 		// Setting Text goes through the same path as typing, so the box's own upper-casing, length
 		// limit and binding must leave BOOKSR both in the box and in EntityId.
@@ -110,11 +110,11 @@ internal static partial class Gate
 		// is built; the outline is then read from the freshly built view.
 		FirstRunVm refused = new() { Step = WizardStep.Entity, EntityId = "AB", NameEn = entityM.NameEn };
 		refused.Next();
-		FrameworkElement refusedView = Build(refused, ClientW, ClientH);
+		FrameworkElement refusedView = LaidOutWizard(refused, ClientW, ClientH);
 		TextBox? refusedCode = Field(refusedView, "Company Code");
 		Check("1.2: a refused code is OUTLINED in the error colour, and the other boxes are not",
-			refusedCode is not null && HasErrorBorder(refusedCode)
-			&& Descendants<TextBox>(refusedView).Where(b => !ReferenceEquals(b, refusedCode)).All(b => !HasErrorBorder(b)),
+			refusedCode is not null && HasEndpaperBorder(refusedCode)
+			&& Descendants<TextBox>(refusedView).Where(b => !ReferenceEquals(b, refusedCode)).All(b => !HasEndpaperBorder(b)),
 			refusedCode is null ? "no box" : $"{refusedCode.BorderThickness.Top}");
 		ScrollViewer? refusedScroller = Descendants<ScrollViewer>(refusedView).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
 		// The rule's sentence is expected twice: once under the code box inside the scroller, and
@@ -131,30 +131,30 @@ internal static partial class Gate
 		// A short password matching its confirm is refused for its length, so only the first
 		// password box should carry the error border.
 		securityRefusal.Next();
-		var pBoxes = Descendants<PasswordBox>(Build(securityRefusal, ClientW, ClientH));
+		var pBoxes = Descendants<PasswordBox>(LaidOutWizard(securityRefusal, ClientW, ClientH));
 		// The order of Descendants is relied on: index 0 is the password and index 1 is the
 		// confirm box.
 		Check("1.2: the Password step outlines the password box its refusal is about, and not the confirm box",
-			pBoxes.Count == 2 && HasErrorBorder(pBoxes[0]) && !HasErrorBorder(pBoxes[1]),
+			pBoxes.Count == 2 && HasEndpaperBorder(pBoxes[0]) && !HasEndpaperBorder(pBoxes[1]),
 			string.Join(", ", pBoxes.Select(m => m.BorderThickness.Top)));
 		// And when the two differ, the confirm box is outlined.
 		FirstRunVm mismatch = new() { Step = WizardStep.Security, Password = "goodpass1", PasswordConfirm = "goodpass2" };
 		// Both passwords are long enough but differ, so the refusal is about the confirm box.
 		mismatch.Next();
-		var mBoxes = Descendants<PasswordBox>(Build(mismatch, ClientW, ClientH));
+		var mBoxes = Descendants<PasswordBox>(LaidOutWizard(mismatch, ClientW, ClientH));
 		Check("1.2: ...and two that differ outline the confirm box, not the first",
-			mBoxes.Count == 2 && !HasErrorBorder(mBoxes[0]) && HasErrorBorder(mBoxes[1]),
+			mBoxes.Count == 2 && !HasEndpaperBorder(mBoxes[0]) && HasEndpaperBorder(mBoxes[1]),
 			string.Join(", ", mBoxes.Select(m => m.BorderThickness.Top)));
 
 		// 1.3: the Type picker offers every kind, Corporation and Private company among them, and opens on no answer.
-		Selector? typeList = Picker(entityView, "Type");
+		Selector? typeList = Combo(entityView, "Type");
 		Check("1.3: the Type picker offers Corporation and Private company, and opens on no answer",
 			typeList is not null && typeList.Items.Contains("Corporation") && typeList.Items.Contains("Private company")
 			&& typeList.Items.Count == Enum.GetValues<EntityKind>().Length && typeList.SelectedIndex == -1,
 			typeList is null ? "no picker" : string.Join(" | ", typeList.Items.Cast<object>()));
 
 		// 1.4: a click into a box selects its whole contents, so typing replaces it.
-		TextBox? countries = Field(Build(new FirstRunVm { Step = WizardStep.Entity }, ClientW, ClientH), "Country");
+		TextBox? countries = Field(LaidOutWizard(new FirstRunVm { Step = WizardStep.Entity }, ClientW, ClientH), "Country");
 		if (countries is not null)
 		{
 			// Press comes before Click, as a real mouse does; select-all on click relies on that
@@ -165,7 +165,7 @@ internal static partial class Gate
 		Check("1.4: a click into the Country box selects the whole of \"United Arab Emirates\", so typing replaces it",
 			countries is not null && countries.SelectionStart == 0 && countries.SelectionLength == countries.Text.Length && countries.Text.Length > 0,
 			countries is null ? "no box" : $"{countries.SelectionStart}+{countries.SelectionLength} of {countries.Text.Length}");
-		TextBox? tax = Field(Build(new FirstRunVm { Step = WizardStep.Tax }, ClientW, ClientH), "Base currency");
+		TextBox? tax = Field(LaidOutWizard(new FirstRunVm { Step = WizardStep.Tax }, ClientW, ClientH), "Base currency");
 		if (tax is not null) { Pickers.Press(tax); Pickers.Click(tax); }
 		Check("1.4: ...and so does a click into the Base currency box",
 			tax is not null && tax.SelectionStart == 0 && tax.SelectionLength == tax.Text.Length && tax.Text.Length > 0,
@@ -179,7 +179,7 @@ internal static partial class Gate
 		Check("1.4: ...and so does the shared type-ahead wherever it is used, an account box here",
 			accountBox.SelectionStart == 0 && accountBox.SelectionLength == 4, $"{accountBox.SelectionStart}+{accountBox.SelectionLength}");
 		// The other side: a plain text box keeps the caret where it was put.
-		TextBox? city = Field(Build(new FirstRunVm { Step = WizardStep.Entity, City = "Dubai" }, ClientW, ClientH), "City");
+		TextBox? city = Field(LaidOutWizard(new FirstRunVm { Step = WizardStep.Entity, City = "Dubai" }, ClientW, ClientH), "City");
 		// The control case: a plain box without the picker behaviour must keep caret 2 with
 		// nothing selected.
 		if (city is not null) { city.CaretIndex = 2; Pickers.Click(city); }
@@ -204,8 +204,8 @@ internal static partial class Gate
 		Check("1.8: Settings has the toggle \"Open the last books when GardeLia starts\", off, and ticking it saves it",
 			backupsToggle is not null && AppSettings.Load(Path.Combine(dir, "uat312-surface-settings.json")).Item1.OpenLastAtStart,
 			backupsToggle is null ? "no toggle" : "not saved");
-		FrameworkElement setupView = Build(new FirstRunVm { Step = WizardStep.Security }, ClientW, ClientH);
-		Selector? openAtStart = Picker(setupView, "Open these books when GardeLia starts");
+		FrameworkElement setupView = LaidOutWizard(new FirstRunVm { Step = WizardStep.Security }, ClientW, ClientH);
+		Selector? openAtStart = Combo(setupView, "Open these books when GardeLia starts");
 		Check("1.8: the wizard's last step asks it, Yes or No, unanswered until answered",
 			openAtStart is not null && openAtStart.SelectedIndex == -1 && openAtStart.Items.Count == 2
 			&& openAtStart.Items.Contains("Yes") && HasText(setupView, "Optional. Yes goes straight to the password for these books each time GardeLia starts. You can change it in Settings."),
@@ -221,7 +221,7 @@ internal static partial class Gate
 		makeWin.StartWizardWith(new FirstRunVm { Step = WizardStep.Security, EntityId = "PCP", NameEn = "Pearl Crescent Properties LLC", Password = "goodpass1", PasswordConfirm = "goodpass1" });
 		// RoutedContent is measured first so the picker inside it exists before it is searched
 		// for.
-		Selector? lastAnswer = makeWin.RoutedContent is { } mrc ? Picker(Measured(mrc), "Open these books when GardeLia starts") : null;
+		Selector? lastAnswer = makeWin.RoutedContent is { } mrc ? Combo(Measured(mrc), "Open these books when GardeLia starts") : null;
 		if (lastAnswer is not null) lastAnswer.SelectedItem = "Yes"; // the wizard's last step: the answer a start then follows
 		ClickByText(makeWin, "Create my books");
 		AppSettings remembered = AppSettings.Load(madeSettings).Item1;

@@ -20,6 +20,8 @@ internal static partial class Gate
 {
     private sealed partial class ha
         {
+        public List<FrameworkElement> tabs;
+        public Section section;
         internal bool Misses(string t) { return !tabs.Any(r => HasText(r, t)); }
         internal string Complaint(string t) { return $"{this.section} shows no {t}."; }
         }
@@ -70,7 +72,7 @@ internal static partial class Gate
             public List<Border> all;
             public FrameworkElement root;
             public List<Border> cards;
-            internal FrameworkElement Page() { Gate.afr(); return Gate.Measured(this.window.RoutedContent); }
+            internal FrameworkElement Page() { Gate.Settle(); return Gate.Measured(this.window.RoutedContent); }
             /// <summary>
             /// A border counts as a panel when its Tag is the generic "section-card" or one of the
             /// named panels. A border with no string Tag is never a panel.
@@ -92,30 +94,6 @@ internal static partial class Gate
             /// </summary>
             internal bool HeadingsInCards(string n) { return Gate.VisualAll<TextBlock>(this.root).Where(t => t.Text == n && t.FontSize == 13).All(this.IsInCard); }
         }
-        private sealed class BackupFolderProbe
-        {
-            public string? offered;
-            public string pick;
-            public string settingsPath;
-            public MainWindow window;
-            public string chosen;
-            /// <summary>
-            /// The current folder that the dialog is given is recorded in offered, and the canned
-            /// choice in pick is returned in its place.
-            /// </summary>
-            internal string Pick(string current) { this.offered = current; return this.pick; }
-            internal string SavedFolder() { SettingsVm vm = new(); vm.Load(this.settingsPath); return vm.Settings.BackupFolder; }
-            /// <summary>
-            /// The settings page is routed to before the search. The Backups card is the section
-            /// card whose heading text is "Backups".
-            /// </summary>
-            internal Border? BackupsCard() { this.window.RouteTo(Section.Settings); Gate.agh(); return Gate.VisualAll<Border>(Gate.Measured(this.window.RoutedContent)).FirstOrDefault(b => b.Tag as string == "section-card" && Gate.agi(b)?.Text == "Backups"); }
-            /// <summary>
-            /// This match skips TextBlocks that carry a string Tag, so tagged captions that happen
-            /// to contain the folder path do not count as showing it.
-            /// </summary>
-            internal bool ShowsChosen(TextBlock t) { return t.Text?.Contains(this.chosen) == true && t is not { Tag: string }; }
-        }
         private sealed class ImportSheetTamper
         {
             /// <summary>
@@ -123,7 +101,7 @@ internal static partial class Gate
             /// on the bank row, three decimal places on the receivables row, both debit and credit
             /// on the same party row, and text in a credit cell.
             /// </summary>
-            internal void BreakSheet(IXLWorksheet ws) { IXLRow bank = Gate.agw(ws, "1100"); this.bankRow = bank.RowNumber(); bank.Cell(3).Value = -100; Gate.agw(ws, "1200").Cell(3).Value = 10.125; IXLRow party = Gate.agw(ws, "2400"); party.Cell(3).Value = 5; party.Cell(4).Value = 5; Gate.agw(ws, "2100").Cell(4).Value = "lots"; int last = ws.LastRowUsed().RowNumber(); ws.Cell(last + 1, 1).Value = "9999"; ws.Cell(last + 1, 3).Value = 1; ws.Cell(last + 2, 1).Value = "3900"; ws.Cell(last + 2, 4).Value = 1; this.equityRow = last + 2; }
+            internal void BreakSheet(IXLWorksheet ws) { IXLRow bank = Gate.RowOf(ws, "1100"); this.bankRow = bank.RowNumber(); bank.Cell(3).Value = -100; Gate.RowOf(ws, "1200").Cell(3).Value = 10.125; IXLRow party = Gate.RowOf(ws, "2400"); party.Cell(3).Value = 5; party.Cell(4).Value = 5; Gate.RowOf(ws, "2100").Cell(4).Value = "lots"; int last = ws.LastRowUsed().RowNumber(); ws.Cell(last + 1, 1).Value = "9999"; ws.Cell(last + 1, 3).Value = 1; ws.Cell(last + 2, 1).Value = "3900"; ws.Cell(last + 2, 4).Value = 1; this.equityRow = last + 2; }
             /// <summary>
             /// This appends a single credit-only equity row of 1 below the last used row and
             /// records its row number in equityRow.
@@ -157,13 +135,13 @@ internal static partial class Gate
         {
             public MainWindow window;
             public Account account;
-            internal FrameworkElement Page() { Gate.ahb(); return Gate.Measured(this.window.RoutedContent); }
+            internal FrameworkElement Page() { Gate.Settle(); return Gate.Measured(this.window.RoutedContent); }
             internal List<string> Labels() { List<ButtonBase> all = new(); Gate.CollectButtons(this.Page(), all); return all.Select(Gate.LabelOf).ToList(); }
             internal Button? ButtonLabelled(string label) { return Gate.VisualAll<Button>(this.Page()).FirstOrDefault(b => Gate.LabelOf(b) == label); }
             internal Button? ButtonNamed(string name) { return Gate.VisualAll<Button>(this.Page()).FirstOrDefault(b => AutomationProperties.GetName(b) == name); }
             internal TextBox? Box(string label) { return Gate.VisualAll<TextBox>(this.Page()).FirstOrDefault(t => AutomationProperties.GetName(t) == label); }
-            internal bool Click(string label) { Button? b = this.ButtonLabelled(label); if (b is null) return false; Gate.ahc(b); Gate.ahb(); return true; }
-            internal void Fill(string label, string text) { TextBox? b = this.Box(label); if (b is not null) b.Text = text; Gate.ahb(); }
+            internal bool Click(string label) { Button? b = this.ButtonLabelled(label); if (b is null) return false; Gate.ClickButton(b); Gate.Settle(); return true; }
+            internal void Fill(string label, string text) { TextBox? b = this.Box(label); if (b is not null) b.Text = text; Gate.Settle(); }
             internal string LabelList() { return string.Join(", ", this.Labels()); }
             /// <summary>
             /// This opens a different kind first and then the requested one, so the requested kind
@@ -178,7 +156,7 @@ internal static partial class Gate
             public string number;
             public string midNo;
             public string backNo;
-            internal FrameworkElement Page() { Gate.ahd(); return Gate.Measured(this.window.RoutedContent); }
+            internal FrameworkElement Page() { Gate.Settle(); return Gate.Measured(this.window.RoutedContent); }
             internal ButtonBase? PostButton() { List<ButtonBase> all = new(); Gate.CollectButtons(this.Page(), all); return all.FirstOrDefault(b => Gate.LabelOf(b) == "Post"); }
             internal TextBox? Box(string name) { return Gate.Descendants<TextBox>(this.Page()).FirstOrDefault(b => AutomationProperties.GetName(b) == name); }
             internal bool IsNumber((long Id, string DocNo, DateOnly On, DateOnly Processed, string DocType, string? Party, string Summary, string? Detail) j) { return j.DocNo == this.number; }
@@ -206,13 +184,13 @@ internal static partial class Gate
             internal bool IsNewYear(string s) { return this.Parse(s, "dd/MM/yyyy") == new DateOnly(2026, 1, 1); }
             internal bool IsNewYearAgain(string s) { return this.Parse(s, "dd/MM/yyyy") == new DateOnly(2026, 1, 1); }
             public DateOnly jan26;
-            internal bool IsJan26(string s) { return Gate.ahl(s) == this.jan26; }
+            internal bool IsJan26(string s) { return Gate.ParseMonth(s) == this.jan26; }
         }
         private sealed class LeaseReviewProbe
         {
         internal bool MatchesCoveredRent(PdcMaster p)
         {
-            return p.NetAmount == Gate.CoveredRent(this.marina, p.CoveredFrom, p.CoveredTo);
+            return p.NetAmount == Gate.CashOver(this.marina, p.CoveredFrom, p.CoveredTo);
         }
             public MainWindow window;
             public global::System.Text.RegularExpressions.Regex money;
@@ -224,7 +202,7 @@ internal static partial class Gate
             public FrameworkElement queue;
             internal FrameworkElement Page() { return Gate.Measured(this.window.RoutedContent); }
             internal bool RentLooksLikeMoney(LeaseRowVm r) { return this.money.IsMatch(r.MonthlyRent); }
-            internal string Mismatch(PdcMaster p) { return $"{p.ChequeNo} {p.NetAmount} vs {Gate.CoveredRent(this.marina, p.CoveredFrom, p.CoveredTo)}"; }
+            internal string Mismatch(PdcMaster p) { return $"{p.ChequeNo} {p.NetAmount} vs {Gate.CashOver(this.marina, p.CoveredFrom, p.CoveredTo)}"; }
             /// <summary>
             /// The grid has to hold exactly one more row than the pane's schedule, and that last
             /// row must be the total row. A grid without a total row, or with a total row placed
@@ -276,7 +254,7 @@ internal static partial class Gate
             /// January it runs to 31 March, since AddMonths(3) gives 1 April and AddDays(-1) steps
             /// back one day.
             /// </summary>
-            internal Pdc Cheque(string no, DateOnly due) { return new(no, this.lease.Id, "PCP", "PCP-01", PdcDirection.In, new Fils(4_935_000), new Fils(4_700_000), due, due, due.AddMonths(3).AddDays(-1), PdcState.Recorded, null); }
+            internal Pdc Cheque(string no, DateOnly due) { return new(no, this.lease.Id, "PCP", "PCP-01", PdcDirection.Received, new Fils(4_935_000), new Fils(4_700_000), due, due, due.AddMonths(3).AddDays(-1), PdcState.OnHand, null); }
             internal bool IsInvoiceForTenant((long Id, string DocNo, DateOnly On, DateOnly Processed, string DocType, string? Party, string Summary, string? Detail) h) { return h.DocNo == this.invoiceDoc && h.Party == "Gate Quarterly Tenant LLC"; }
             internal bool IsInvoice(OpenItem o) { return o.DocNo == this.invoiceDoc; }
             internal bool IsInvoiceAgain(OpenItem o) { return o.DocNo == this.invoiceDoc; }

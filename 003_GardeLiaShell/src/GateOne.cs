@@ -18,21 +18,24 @@ internal static partial class Gate
         // Each call builds and measures a fresh wizard surface from the model, so a change to the
         // model shows only on the next call.
         FrameworkElement Step(FirstRunVm vm) => Measured(AppSurfaces.Wizard(vm));
+        // The screen the window shows now, measured; read afresh after every route, since a rebind
+        // replaces the controls.
+        static FrameworkElement Screen(MainWindow window) => Measured(window.RoutedContent);
 
         Console.WriteLine();
         Console.WriteLine("The country chosen at setup decides what follows it (D-230(b)):");
         D230CountryModels(dir);
 
         var entity = Step(new FirstRunVm { Step = WizardStep.Entity });
-        var country = FieldNamed(entity, "Country");
+        var country = Field(entity, "Country");
         Check("UAE: the Company step opens on a country type-ahead showing the UAE",
             country is not null && country.Text == "United Arab Emirates" && Pickers.ListOf(country) is not null,
             country?.Text ?? "no Country box");
         Check("...with the seven emirates as a picker and the Arabic name asked, as before",
-            ((ItemsControl?)PickerNamed(entity, "Emirate"))?.Items.Count == 7 && FieldNamed(entity, "Name (Arabic)") is not null, "");
+            ((ItemsControl?)Combo(entity, "Emirate"))?.Items.Count == 7 && Field(entity, "Name (Arabic)") is not null, "");
 
         var gb = new FirstRunVm { Step = WizardStep.Entity };
-        var gbCountry = FieldNamed(Step(gb), "Country");
+        var gbCountry = Field(Step(gb), "Country");
         // Typing into the box is what drives the model here; the check below reads the model, not
         // the box.
         if (gbCountry is not null) gbCountry.Text = "United Kingdom";
@@ -42,9 +45,9 @@ internal static partial class Gate
         // the GB checks.
         var gbEntity = Step(gb);
         Check("GB: no emirate picker and no Arabic name; the region and the city are free text",
-            PickerNamed(gbEntity, "Emirate") is null && FieldNamed(gbEntity, "Name (Arabic)") is null
-            && FieldNamed(gbEntity, "State, province or region") is not null && FieldNamed(gbEntity, "City") is not null
-            && FieldNamed(gbEntity, "Name") is not null, "");
+            Combo(gbEntity, "Emirate") is null && Field(gbEntity, "Name (Arabic)") is null
+            && Field(gbEntity, "State, province or region") is not null && Field(gbEntity, "City") is not null
+            && Field(gbEntity, "Name") is not null, "");
         Check("GB: ...and the step does not speak of Arabic at all", !HasText(gbEntity, "Arabic"), "");
 
         // The country is set before the first build, so this tree opens on Saudi Arabia without
@@ -52,14 +55,14 @@ internal static partial class Gate
         var sa = new FirstRunVm { Step = WizardStep.Entity, CountryShown = "Saudi Arabia" };
         var saEntity = Step(sa);
         Check("Saudi Arabia: the Arabic name is asked, the emirate list is not",
-            FieldNamed(saEntity, "Name (Arabic)") is not null && PickerNamed(saEntity, "Emirate") is null, "");
+            Field(saEntity, "Name (Arabic)") is not null && Combo(saEntity, "Emirate") is null, "");
 
         var uaeTax = Step(new FirstRunVm { Step = WizardStep.Tax, VatRegistered = true });
         Check("UAE: the Tax step checks the TRN by the FTA's rule and opens on 5% commercial, residential exempt",
             HasText(uaeTax, "15 digits, from your FTA registration.")
-            && FieldNamed(uaeTax, "Commercial lease rate (%)")?.Text == "5" && FieldNamed(uaeTax, "Residential lease rate (%)") is null
-            && ((Selector?)PickerNamed(uaeTax, "VAT on residential leases"))?.SelectedItem as string == "Exempt",
-            FieldNamed(uaeTax, "Commercial lease rate (%)")?.Text ?? "no commercial rate");
+            && Field(uaeTax, "Commercial lease rate (%)")?.Text == "5" && Field(uaeTax, "Residential lease rate (%)") is null
+            && ((Selector?)Combo(uaeTax, "VAT on residential leases"))?.SelectedItem as string == "Exempt",
+            Field(uaeTax, "Commercial lease rate (%)")?.Text ?? "no commercial rate");
 
         // The same model carries on from the Company step, so the country and currency chosen by
         // typing reach the Tax step.
@@ -71,9 +74,9 @@ internal static partial class Gate
             && HasText(gbTax, "Optional. As it appears on your registration.")
             && !HasText(gbTax, "FTA") && !HasText(gbTax, "TRN"), "");
         Check("GB: ...and asks both lease rates, empty",
-            FieldNamed(gbTax, "Commercial lease rate (%)")?.Text == "" && FieldNamed(gbTax, "Residential lease rate (%)")?.Text == "", "");
+            Field(gbTax, "Commercial lease rate (%)")?.Text == "" && Field(gbTax, "Residential lease rate (%)")?.Text == "", "");
 
-        var currency = FieldNamed(gbTax, "Base currency");
+        var currency = Field(gbTax, "Base currency");
         Check("the base currency is a type-ahead over every currency, opening on the country's (GBP)",
             currency is not null && currency.Text == "GBP" && Pickers.ListOf(currency) is not null
             && FirstRunVm.CurrencyLookup().Count == GardeLia.Kernel.Countries.Currencies.Count,
@@ -106,7 +109,7 @@ internal static partial class Gate
         // registered.
         var gbNoVat = Step(new FirstRunVm { Step = WizardStep.Tax });
         Check("not registered: no number and no rate is asked, and the screen says no VAT will be charged",
-            FieldNamed(gbNoVat, "Tax registration number") is null && FieldNamed(gbNoVat, "Commercial lease rate (%)") is null
+            Field(gbNoVat, "Tax registration number") is null && Field(gbNoVat, "Commercial lease rate (%)") is null
             && HasText(gbNoVat, "No VAT will be charged. If you register later, record it under Settings, Company, from the date it took effect: GardeLia adds the 5% rate from that day."), ""); // D-239
 
         // a whole book, end to end, for each country: the statements run in the company's own vocabulary
@@ -144,7 +147,7 @@ internal static partial class Gate
             // The charge code form is read before returning to the list, because the list and the
             // form are checked together.
             window.RouteToChargeCode("service_charge");    // a seeded code rides every book: the Arabic name shows only where the country asks for it
-            var descriptionShown = FieldNamed(Screen(window), "Arabic name") is not null;
+            var descriptionShown = Field(Screen(window), "Arabic name") is not null;
             // Going back rebinds the screen, so the grid columns are read from the list and not
             // from the form.
             ClickByText(window, "Back to charge codes");
@@ -156,7 +159,7 @@ internal static partial class Gate
 
             // the jurisdiction column: the emirate list where the country has one, free text elsewhere
             var md = new MasterDataVm(file, code);
-            var juris = MasterCsv.Columns(MasterKind.Jurisdictions).First(c => c.Header == "Jurisdiction");
+            var juris = MasterCsv.Columns(MasterKind.Property).First(c => c.Header == "Jurisdiction");
             Check($"{word}: a property's jurisdiction is {(uae ? "the emirate list" : "free text")} on the master-data form",
                 (MasterDataSurface.ClosedChoices(juris, Countries.IsUae(md.Country))?.Length == 7) == uae, "");
         }
@@ -175,8 +178,8 @@ internal static partial class Gate
         // "5".
         var twoTax = Step(twoRate);
         Check("two rates: the Tax step shows both rates as typed, 20 and 5, and accepts them",
-            FieldNamed(twoTax, "Commercial lease rate (%)")?.Text == "20"
-            && FieldNamed(twoTax, "Residential lease rate (%)")?.Text == "5" && twoRate.ValidateStep() is null,
+            Field(twoTax, "Commercial lease rate (%)")?.Text == "20"
+            && Field(twoTax, "Residential lease rate (%)")?.Text == "5" && twoRate.ValidateStep() is null,
             twoRate.ValidateStep() ?? "");
         // The book is disposed when this block ends, after the bill opened below has been closed.
         using (var file = BooksFile.Open(Path.Combine(dir2, "tworates.books"), "correct-horse-7", null))
@@ -196,7 +199,7 @@ internal static partial class Gate
             window2.RouteTo(Section.Reports);
             Check("two rates: Reports offers the VAT summary by rate", HasText(Screen(window2), "VAT summary"), "");
             window2.RouteToNewBill();
-            var rate = PickerNamed(Screen(window2), "Rate");
+            var rate = Combo(Screen(window2), "Rate");
             // Exactly two items, one per rate, with the 20% standard rate selected when the bill
             // opens.
             Check("two rates: a new bill asks its rate, offering the commercial and the residential one",
