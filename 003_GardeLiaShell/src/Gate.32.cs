@@ -43,7 +43,7 @@ internal static partial class Gate
             openButton != null && !openButton.IsEnabled && leaseGrid?.SelectedItem == null,
             "");
         Check("...and no screen text leans on a double-click any more",
-            !window.EveryTab(Section.Leases)
+            !EveryTab(window, Section.Leases)
                 .Any(t => HasText(t, "Double-click a lease to open it")),
             "");
         if (openButton != null && leaseGrid != null)
@@ -112,7 +112,7 @@ internal static partial class Gate
             .OrderBy(p => p.CoveredFrom).ToList();
         Check("each Marina cheque's net is the rent of the months it covers (row 26)",
             pdcs.Count == 2 && pdcs.All(PdcNetTies), string.Join(" | ",
-                pdcs.Select(p => $"{p.CoveredFrom:yyyy-MM-dd} {p.Net} vs {Obligations.NetForCoveredPeriod(p, marina07)}")));
+                pdcs.Select(p => $"{p.CoveredFrom:yyyy-MM-dd} {p.NetAmount} vs {NetForCoveredPeriod(p, marina07)}")));
 
         var chequeCovered = a.GetPdcs("PCP").Single(p => p.LeaseId == "L-CEDAR-14");
         Check("...and the cafe's cheque covers its term to the day",
@@ -135,7 +135,7 @@ internal static partial class Gate
                 ? $"{total.Days}/{total.CashRent}/{total.Recognised}/{total.Adjustment}"
                 : "none");
         Check("...drawn on the opened lease, and the months alone are still the schedule",
-            opened.VisualAll<DataGrid>().Any(g => g.ItemsSource is IEnumerable<RecognitionRowVm>)
+            opened.VisualAll<DataGrid>().Any(g => g.ItemsSource is IEnumerable<ScheduleRowVm>)
                 && pane.Schedule.Count == 12,
             "");
 
@@ -182,7 +182,7 @@ internal static partial class Gate
             cedarEntry.ResolveCharge(0);
         }
         window.RouteToChargeCode("service_charge");
-        var snakeHits = window.EveryTab(Section.Leases)
+        var snakeHits = EveryTab(window, Section.Leases)
             .SelectMany(t => t.VisualAll<TextBlock>()).Select(tb => tb.Text)
             .Where(t => snake.IsMatch(t)).Distinct().ToList();
         Check("nothing on Leases (list, opened lease, entry form, charge codes) shows a snake_case key",
@@ -455,7 +455,7 @@ internal static partial class Gate
         using var empty = BooksFile.Create(emptyPath, ScalePass);
         // The empty books hold an entity, a chart of accounts and one property but no leases or
         // documents, so each list falls back to its empty-state message.
-        empty.AddEntity(new Entity("E0", "Empty Books LLC", "", "AED"));
+        empty.AddEntity(new Entity("E0", "Empty Books LLC", "", "AED", null));
         CoaTemplate.SeedInto(empty, "E0");
         empty.AddProperty(new GardeLia.Kernel.Property("P-1", "E0", "Tower", "Dubai", 'C'));
 
@@ -484,6 +484,36 @@ internal static partial class Gate
         // hidden reads as not drawn.
         static bool ArrowShown(ComboBox c) =>
             c.VisualAll<System.Windows.Shapes.Path>().Any(p => p.Visibility == Visibility.Visible);
+
+        // The lease's own rent for the months a cheque covers: the cash rent of each schedule month
+        // from the cheque's first covered day to its last.
+        static Fils NetForCoveredPeriod(PdcMaster p, Lease lease) =>
+            StraightLineEngine.Generate(lease).Where(m => m.Month >= p.CoveredFrom && m.Month <= p.CoveredTo)
+                .Aggregate(Fils.Zero, (sum, m) => sum + m.CashRent);
+
+        // A cheque's stored net is the rent of the months it covers on the Marina lease.
+        bool PdcNetTies(PdcMaster p) => p.NetAmount == NetForCoveredPeriod(p, marina07);
+
+        // The value drawn under a label in the opened lease's outline: the second text of the pair
+        // whose first text is the label.
+        TextBlock? OutlineLabel(string label) =>
+            opened.VisualAll<StackPanel>()
+                .Where(p => p.Children.Count > 1 && p.Children[0] is TextBlock { } l && l.Text == label)
+                .Select(p => p.Children[1] as TextBlock).FirstOrDefault(t => t is not null);
+
+        // The labelled button stands directly under the grid whose rows are of that type: below it,
+        // in the very next thing the grid's panel holds, so nothing stands between them.
+        static bool IsJustBelow(FrameworkElement pane, Type rowType, string label)
+        {
+            var grid = pane.VisualAll<DataGrid>()
+                .FirstOrDefault(g => typeof(IEnumerable<>).MakeGenericType(rowType).IsInstanceOfType(g.ItemsSource));
+            var button = pane.VisualAll<Button>().FirstOrDefault(b => Gate.LabelOf(b) == label);
+            if (grid?.Parent is not Panel column || button is null) return false;
+            int at = column.Children.IndexOf(grid);
+            return at + 1 < column.Children.Count
+                && (ReferenceEquals(column.Children[at + 1], button) || column.Children[at + 1].VisualAll<Button>().Contains(button))
+                && Below(button, grid, pane);
+        }
     }
 
 }

@@ -66,7 +66,7 @@ internal static partial class Gate
             && VisualAll<TextBlock>(afterLease).Count(t => t.Text.Contains("There is no property NOPE-1", StringComparison.Ordinal)) == 1, "");
         lease.PropertyId = "PCP-09";
         window.RefreshLeases();
-        Check("...and the hint comes back once it is fixed", VisualAll<TextBlock>(Routed()).Any(t => Equals(t.Tag, "field-hint") && t.Text == LeaseEntryVm.HintFor("PropertyId")), "");
+        Check("...and the hint comes back once it is fixed", VisualAll<TextBlock>(Routed()).Any(t => Equals(t.Tag, "field-hint") && t.Text == "Its code or name"), "");
 
         // ── L5 (D-237(c)): tax rates by date, dates by the book's preference; charge code word ─────
         MasterDataVm vat = new(dbA, "PCP") { DateFormat = "dd/MM/yyyy" };
@@ -93,8 +93,8 @@ internal static partial class Gate
             JournalReversal.Reverse(dbA, target, new DateOnly(2025, 6, 30), " ") is not null
             && dbA.GetJournalHeaders().Count == entriesBefore, "");
         Check("...with one, it posts a linked REV- entry", JournalReversal.Reverse(dbA, target, new DateOnly(2025, 6, 30), ScalePass) is null
-            && dbA.GetJournalHeaders().Any(h => h.Reference.StartsWith("REV-" + target.Reference + "-", StringComparison.Ordinal)), "");
-        JournalRowVm target2 = SurfaceData.BuildJournals(dbA, "PCP").Rows.First(r => r.Number == target.Number);
+            && dbA.GetJournalHeaders().Any(h => h.DocNo.StartsWith("REV-" + target.Doc + "-", StringComparison.Ordinal)), "");
+        JournalRowVm target2 = SurfaceData.BuildJournals(dbA, "PCP").Rows.First(r => r.JournalId == target.JournalId);
         Check("...and the same entry is not reversed twice", target2.IsReversed
             && JournalReversal.Reverse(dbA, target2, new DateOnly(2025, 6, 30), "again") is not null
             && dbA.GetJournalHeaders().Count == entriesBefore + 1, "");
@@ -334,12 +334,12 @@ internal static partial class Gate
         IReadOnlyList<MasterRow> accounts = new MasterDataVm(dbA, "PCP").Rows(MasterKind.Account);
         Check("Delete is dimmed on 1200, 2100 and 2200, the accounts the rules post to (L1/D14)",
             new[] { "1200", "2100", "2200" }.All(code =>
-                accounts.FirstOrDefault(r => r.Detail.StartsWith(code + " ", StringComparison.Ordinal)) is { CanDelete: false }), "");
+                accounts.FirstOrDefault(r => r.Detail.StartsWith(code + " ", StringComparison.Ordinal)) is { MayDelete: false }), "");
         Check("...and the set is read from the template, not listed by hand",
             (MasterDataVm.AddressedByCode.Count > 50) && !MasterDataVm.AddressedByCode.Contains("6999"), "");
         Check("...while Block stays offered on them, as on every account (round 7, L1/D2)",
             new[] { "1200", "1930" }.All(code =>
-                accounts.FirstOrDefault(r => r.Detail.StartsWith(code + " ", StringComparison.Ordinal)) is { CanBlock: true }), "");
+                accounts.FirstOrDefault(r => r.Detail.StartsWith(code + " ", StringComparison.Ordinal)) is { MayBlock: true }), "");
         // The wizard's opening date has the same read-back as the journal entry form's dates.
         FirstRunVm first = new() { DateFormat = "dd/MM/yyyy" };
         first.OpeningDateText = "31/12/2024";
@@ -356,4 +356,9 @@ internal static partial class Gate
         Check("Banking names the routes that exist for an unmatched receipt, not a Sales invoice entry (L2)",
             HasText(Measured(window.RoutedContent), "confirm the lease's rent in the review queue") && !HasText(Measured(window.RoutedContent), "entered under Sales"), "");
     }
+
+    /// <summary>The heading the review queue draws over a waiting entry's lines, from its date on: the date,
+    /// where it came from and what it is.</summary>
+    private static string ReviewRow(ReviewItem item) =>
+        $"{item.Draft.PostingDate:yyyy-MM-dd} · {ReviewQueueVm.PreparedFrom(item.Draft.SourceType, item.Draft.Description)}: {item.Draft.Description}";
 }

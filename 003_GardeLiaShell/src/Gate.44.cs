@@ -26,7 +26,7 @@ internal static partial class Gate
         using BooksFile books = LeaseBooks(folder, "lease.books");
 
         // The settings path is never written, so this run leaves no settings file.
-        MainWindow window = new(books, bankingEntity: "E1", passphrase: "gate-pass-phrase",
+        MainWindow window = new(books, entityId: "E1", passphrase: "gate-pass-phrase",
             asOf: new DateOnly(2026, 4, 30),
             settingsPath: Path.Combine(folder, "settings-never-written.json"));
         try
@@ -157,6 +157,15 @@ internal static partial class Gate
                 Pump();
                 // The check needs a real cell, so a grid with no row cannot pass it.
                 Check("D-316(l) ...a press on an inert row is taken: nothing is selected", cell is not null && sales[0].SelectedItems.Count == 0, "");
+
+                System.Collections.Generic.List<System.Windows.Controls.DataGrid> Grids(Section s)
+                {
+                    shown.RouteToSection(s);
+                    Settle();
+                    // Settling first lets the section's content build before the tree is measured and
+                    // searched; only read-only grids are kept.
+                    return System.Linq.Enumerable.Where(VisualAll<System.Windows.Controls.DataGrid>(Measured(shown.RoutedContent)), g => g.IsReadOnly).ToList();
+                }
             }
             finally { shown.Close(); }
         }
@@ -184,6 +193,39 @@ internal static partial class Gate
             // A column with no wrapping setter, or one that is not a text column, counts as not
             // wrapping.
             return wrap is TextWrapping wrapping ? wrapping : TextWrapping.NoWrap;
+        }
+
+        // The Leases screen as shown, measured so its tree can be searched.
+        FrameworkElement Content() => Measured(window.RoutedContent);
+
+        // The words stand in one text block of the screen.
+        bool FullText(string text) => HasText(Content(), text);
+
+        bool HasHelpText(string title)
+        {
+            window.RouteToTab(Section.Leases, title);
+            // True only when the route actually landed on the named tab; an unknown title leaves some
+            // other tab chosen.
+            return window.ChosenTab(Section.Leases) == title;
+        }
+
+        System.Windows.Controls.Primitives.ButtonBase? SaveButton()
+            => System.Linq.Enumerable.FirstOrDefault(VisualAll<System.Windows.Controls.Button>(Content()), b => LabelOf(b) == "Save this lease");
+
+        // The save banner the window puts first on the Leases screen, found by its tag; null when none is shown.
+        Border? Refusal() => VisualAll<Border>(Content()).FirstOrDefault(b => Equals(b.Tag, LeaseEntryVm.SaveBannerTag));
+
+        /// <summary>The text of the block the shown border holds, or empty when it holds none.</summary>
+        string RefusalText() =>
+            ((Decorator?)Refusal())?.Child is TextBlock b ? b.Text : "";
+
+        bool BackToLeases()
+        {
+            // Routing to Home first forces the Leases section to be rebuilt on return rather than
+            // reused as it was.
+            window.RouteToSection(Section.Home);
+            window.RouteToSection(Section.Leases);
+            return true;
         }
     }
 
@@ -245,7 +287,7 @@ internal static partial class Gate
                 if (node is ScrollViewer) { onScreen = true; }
             }
 
-            FrameworkElement? frozen = layout.Children.OfType<FrameworkElement>().FirstOrDefault(f => Equals(f.Tag, MainWindow.SettingsFrozenBandTag));
+            FrameworkElement? frozen = layout.Children.OfType<FrameworkElement>().FirstOrDefault(f => Equals(f.Tag, "settings-frozen-band"));
             // A DockPanel gives its last child the space left over. So the band must sit just
             // before the ScrollViewer, and the ScrollViewer must be the last child, for the cards
             // to scroll while the band stays put.
@@ -396,5 +438,26 @@ internal static partial class Gate
                     && !VisualAll<Button>(blankContent).Any(b => LabelOf(b) == "Change password"), "");
         }
         finally { blank.Close(); }
+
+        System.Windows.FrameworkElement Content()
+        {
+            Settle();
+            return Measured(window.RoutedContent);
+        }
+
+        /// <summary>
+        /// Matches only backups of the demo book; files for other books in the folder are ignored.
+        /// </summary>
+        string[] SafetyBackupsHere() =>
+            System.IO.Directory.GetFiles(folder, "demo.backup-*.books");
+
+        string HashOf(string path)
+        {
+            // FileShare.ReadWrite and Delete let the hash be taken while the app still holds the
+            // backup open or is rotating it, so the read does not fail with a sharing violation.
+            using var stream = new System.IO.FileStream(path, System.IO.FileMode.Open,
+                System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+        }
     }
 }

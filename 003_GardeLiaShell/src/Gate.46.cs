@@ -75,10 +75,6 @@ internal static partial class Gate
             .FirstOrDefault(b => AutomationProperties.GetName(b) == name);
     }
 
-    /// <summary>Matched on the visible text, never by position or tab order.</summary>
-    internal static Button Button(FrameworkElement root, string label)
-        => VisualAll<Button>(root).FirstOrDefault(b => LabelOf(b) == label);
-
     private static ContractScanVm Page(ScannedContract doc, ref nw scope)
     {
         return new ContractScanVm(scope.books, "E1", scope.asOf, () => new FixedContract(doc), "yyyy-MM-dd");
@@ -88,6 +84,7 @@ internal static partial class Gate
 
     internal static void Click(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
+    /// <summary>Matched on the visible text, never by position or tab order.</summary>
     internal static Button Action(FrameworkElement root, string label)
         => VisualAll<Button>(root).FirstOrDefault(b => LabelOf(b) == label);
 
@@ -365,7 +362,7 @@ internal static partial class Gate
     /// Two 12-month segments starting 1 Jan 2025: the first year at ScaleRows, the second at 12,000
     /// major units, both in Fils.
     /// </summary>
-    internal static Lease Plan(string id) => new(id, "E1", "P-TOWER", "Tenant " + id, LeaseType.Cam,
+    internal static Lease Plan(string id) => new(id, "E1", "P-TOWER", "Tenant " + id, LeaseType.CommercialStandard,
         new DateOnly(2025, 1, 1),
         [new RentSegment(12, Fils.FromMajor(ScaleRows)), new RentSegment(12, Fils.FromMajor(12_000))]);
 

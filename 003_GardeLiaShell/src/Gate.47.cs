@@ -30,10 +30,10 @@ internal static partial class Gate
     internal static JournalDraft GateEntry(string docNo, DateOnly on) => new(
         docNo, on, on, "manual", docNo, "Gate entry",
         [
-            new LineDraft(BookCode: "QLL", AccountCode: ThrowawayDebit, PropertyId: "__OVERHEAD__",
-                Debit: new Fils(10_000), Credit: Fils.Zero, Memo: "Gate entry"),
-            new LineDraft(BookCode: "QLL", AccountCode: "4100", PropertyId: "__OVERHEAD__",
-                Debit: Fils.Zero, Credit: new Fils(10_000), Memo: "Gate entry"),
+            new LineDraft(EntityId: "QLL", AccountCode: ThrowawayDebit, PropertyId: "__OVERHEAD__",
+                Debit: new Fils(10_000), Credit: Fils.Zero, Description: "Gate entry"),
+            new LineDraft(EntityId: "QLL", AccountCode: "4100", PropertyId: "__OVERHEAD__",
+                Debit: Fils.Zero, Credit: new Fils(10_000), Description: "Gate entry"),
         ],
         null);
 
@@ -191,7 +191,7 @@ internal static partial class Gate
         (new DateOnly(2025, 7, 1), 50_045.67m, "TFR-" + tag, "TFR IN " + tag)]).Replace("AED", currency);
 
     /// <summary>A month typed into a report's period field.</summary>
-    internal static DateOnly? ParseMonth(string s) => DateInput.ParseMonth(s);
+    internal static DateOnly? ParseMonth(string s) => DateInput.ParseMonthEnd(s) is { } end ? new DateOnly(end.Year, end.Month, 1) : null;
 
     /// <summary>Whether any path in the combo is visible.</summary>
     internal static bool ChevronShown(ComboBox c) => VisualAll<System.Windows.Shapes.Path>(c).Any(p => p.Visibility == Visibility.Visible);

@@ -119,7 +119,7 @@ internal static partial class Gate
 
     private sealed class GateStore : IStoreLicence
     {
-        public StoreOutcome OnPurchase = StoreOutcome.Success;
+        public StoreOutcome OnPurchase = StoreOutcome.Owned;
         public bool Reachable = true;
         public HashSet<string> Owned = new(StringComparer.Ordinal);
         public int Reads;
@@ -139,11 +139,11 @@ internal static partial class Gate
         {
             // Only a successful purchase grants "caps.remove"; any other outcome leaves Owned
             // untouched, so a later restore still reports Nothing.
-            if (OnPurchase == StoreOutcome.Success) Owned.Add("caps.remove");
+            if (OnPurchase == StoreOutcome.Owned) Owned.Add("caps.remove");
             return Task.FromResult((OnPurchase, (string?)null));
         }
         public Task<(StoreOutcome, string?)> RestoreAsync() =>
-            Task.FromResult((Owned.Count > 0 ? StoreOutcome.Success : StoreOutcome.Nothing, (string?)null));
+            Task.FromResult((Owned.Count > 0 ? StoreOutcome.Owned : StoreOutcome.NotOwned, (string?)null));
         public Task<string?> DisplayPriceAsync() => Task.FromResult<string?>("USD 269.00");
     }
 }

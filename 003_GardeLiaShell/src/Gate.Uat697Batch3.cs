@@ -19,7 +19,7 @@ internal static partial class Gate
         static void Press(System.Windows.Controls.Primitives.ButtonBase b)
         {
             b.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            Yield();
+            Pump();
         }
 
         // Counts non-overlapping ordinal occurrences of part in text: "abab" holds "ab" twice,
@@ -32,6 +32,9 @@ internal static partial class Gate
             for (var i = text.IndexOf(part, System.StringComparison.Ordinal); i >= 0; i = text.IndexOf(part, i + part.Length, System.StringComparison.Ordinal)) n++;
             return n;
         }
+
+        // The routed page read as the framed view whose name scope holds the screen's title.
+        static System.Windows.FrameworkElement AsView(System.Windows.FrameworkElement page) => page;
 
         System.Console.WriteLine();
         System.Console.WriteLine("UAT 697 batch 3 on the Windows screen: frozen tabs, the short line under a field, the export's date box:");
@@ -70,12 +73,12 @@ internal static partial class Gate
             void CheckRowSeen(NavItem n, string step)
             {
                 window.RouteTo(n.Section);
-                Yield();
+                Pump();
                 var content = Measured(window.RoutedContent);
                 // The page's scroller is taken to be the host panel's last child; anything else
                 // there counts as no page.
                 var scroller = content is System.Windows.Controls.Panel p && p.Children.Count > 0 ? p.Children[^1] as System.Windows.Controls.ScrollViewer : null;
-                var row = content is System.Windows.Controls.Panel host ? TabRow(host) : null;
+                var row = content is System.Windows.Controls.Panel host ? PinnedTabs(host) : null;
                 if (scroller == null) { loose.Add($"{step}, on {n.Label}: no page"); return; }
                 rows++;
                 // A tabless page has no strip to require, so only the title is held to the rule.
@@ -92,7 +95,7 @@ internal static partial class Gate
                     loose.Add($"{step}, on {n.Label}: its title is not in the header");
                 // The scroller must hold neither the docked title nor any text that matches a tab
                 // label, or the strip was copied into the page rather than moved.
-                if (VisualAll<System.Windows.Controls.TextBlock>(scroller).Any(t => ReferenceEquals(t, docked) || WindowShell.TabsOf(window.RoutedContent).Contains(t.Text)))
+                if (VisualAll<System.Windows.Controls.TextBlock>(scroller).Any(t => ReferenceEquals(t, docked) || window.RoutedTabs.Contains(t.Text)))
                     loose.Add($"{step}, on {n.Label}: its title and tabs are still inside the scroller");
             }
             // Every tab of every section is visited, so each tab's own page layout is checked, not
@@ -105,7 +108,7 @@ internal static partial class Gate
             // reaches them.
             CheckRowSeen(ShellVm.AllSections.First(s => s.Section == Section.Purchases), "Enter a supplier bill");
             Check("3. Purchases with a bill open has its tab row, so the sweep above read it",
-                window.RoutedTabs.Count == 2 && window.RoutedContent is System.Windows.Controls.Panel h && TabRow(h) != null,
+                window.RoutedTabs.Count == 2 && window.RoutedContent is System.Windows.Controls.Panel h && PinnedTabs(h) != null,
                 string.Join(" | ", window.RoutedTabs));
             // Closed before the counts are judged, so a failing check never leaves the bill open
             // for later steps.
@@ -120,20 +123,20 @@ internal static partial class Gate
             foreach (var s in ShellVm.TabbedSections.Where(s => s != Section.Purchases))
             {
                 window.RouteTo(s);
-                Yield();
+                Pump();
                 // The cast throws if a tabbed section's content is not a Panel, which fails the
                 // run loudly here instead of passing silently.
                 var panel = (System.Windows.Controls.Panel)Measured(window.RoutedContent);
-                var row = TabRow(panel);
+                var row = PinnedTabs(panel);
                 var shown = row == null ? new System.Collections.Generic.List<string>() : VisualAll<System.Windows.Controls.Button>(row).Select(LabelOf).ToList();
                 Check($"3. {s}: its tabs are the frozen strip's buttons, in order ({string.Join(" | ", window.RoutedTabs)})",
                     window.RoutedTabs.Count >= 2 && shown.SequenceEqual(window.RoutedTabs)
-                    && !VisualAll<System.Windows.Controls.Button>((System.Windows.Controls.ScrollViewer)panel.Children[^1]).Any(window.IsTabButton!), string.Join(" | ", shown));
+                    && !VisualAll<System.Windows.Controls.Button>((System.Windows.Controls.ScrollViewer)panel.Children[^1]).Any(Surfaces.IsTab), string.Join(" | ", shown));
             }
             window.RouteTo(Section.MasterData);
-            Yield();
+            Pump();
             var masterHost = (System.Windows.Controls.Panel)Measured(window.RoutedContent);
-            var masterRow = TabRow(masterHost);
+            var masterRow = PinnedTabs(masterHost);
             Check("3. Master data: its title and its kinds row are in the frozen strip, the kinds as many as there are",
                 masterRow is { } mr && VisualAll<System.Windows.Controls.TextBlock>(mr).Any(t => t.Text == "Master data") && VisualAll<System.Windows.Controls.Button>(mr).Count == MasterDataVm.Kinds.Count
                 && !VisualAll<System.Windows.Controls.TextBlock>((System.Windows.Controls.ScrollViewer)masterHost.Children[^1]).Any(t => t.Text == "Master data"), "");
@@ -150,37 +153,37 @@ internal static partial class Gate
             foreach (Section s in ShellVm.TabbedSections.Append(Section.MasterData))
             {
                 if (s == Section.Purchases) window.RouteToNewBill(); else window.RouteTo(s);
-                Yield();
+                Pump();
                 if (window.RoutedContent is not System.Windows.Controls.Panel host2 || host2.Children[^1] is not System.Windows.Controls.ScrollViewer scroller) { wrong.Add($"{s}: no page"); continue; }
                 host2.UpdateLayout();
-                var bar = TabRow(host2);
+                var bar = PinnedTabs(host2);
                 if (bar == null) { wrong.Add($"{s}: no tab row"); continue; }
                 // A page that fits has nothing to scroll, so it is skipped rather than counted as
                 // stayed or wrong.
                 if (scroller.ScrollableHeight <= 1) continue; // the whole page already in view on this window
-                var at0 = ViewportAt(bar, host2);
-                var head0 = ViewportAt(host2.Children[0], host2);
+                var at0 = OriginIn(bar, host2);
+                var head0 = OriginIn(host2.Children[0], host2);
                 scroller.ScrollToVerticalOffset(scroller.ScrollableHeight);
                 host2.UpdateLayout();
-                var at1 = ViewportAt(bar, host2);
-                var head1 = ViewportAt(host2.Children[0], host2);
+                var at1 = OriginIn(bar, host2);
+                var head1 = OriginIn(host2.Children[0], host2);
                 // Only pages that really moved count toward stayed, so the final check can demand
                 // real scrolling on at least three.
                 if (scroller.VerticalOffset > 1) stayed.Add(s.ToString());
                 // Passes only if the strip and first child kept their positions and the strip ends
                 // above the scroller's top, allowing half a pixel of rounding.
-                if (at0 == at1 && head0 == head1 && bar.ActualHeight > 0 && ViewportAt(bar, host2).Y + bar.ActualHeight <= ViewportAt(scroller, host2).Y + 0.5) continue;
-                wrong.Add($"{s}: the strip at {at0} then {at1}, the page at {ViewportAt(scroller, host2).Y:0}");
+                if (at0 == at1 && head0 == head1 && bar.ActualHeight > 0 && OriginIn(bar, host2).Y + bar.ActualHeight <= OriginIn(scroller, host2).Y + 0.5) continue;
+                wrong.Add($"{s}: the strip at {at0} then {at1}, the page at {OriginIn(scroller, host2).Y:0}");
             }
             // Closes the bill opened for Purchases in the loop above.
             window.CloseBill();
             // The page scrolled under a fixed strip is the right page: the mouse wheel turns it from the frozen row too,
             // where there is no scrollable list whose own handling would do it.
             window.RouteTo(Section.Leases);
-            Yield();
+            Pump();
             if (window.RoutedContent is System.Windows.Controls.Panel leasesHost
                 && leasesHost.Children[^1] is System.Windows.Controls.ScrollViewer leasesScroller
-                && TabRow(leasesHost) is { } leasesRow
+                && PinnedTabs(leasesHost) is { } leasesRow
                 && VisualAll<System.Windows.Controls.Button>(leasesRow).FirstOrDefault() is { } strip)
             {
                 leasesHost.UpdateLayout();
@@ -215,7 +218,7 @@ internal static partial class Gate
             foreach (var spec in ReportRunner.All)
             {
                 window.RouteToExport(spec.Name);
-                Yield();
+                Pump();
                 var root = Measured(window.RoutedContent);
                 var examples = VisualAll<System.Windows.Controls.TextBlock>(root).Where(t => Equals(t.Tag, "export-date-example")).ToList();
                 // Date boxes are the text boxes that carry a calendar; other text boxes in the
@@ -239,8 +242,8 @@ internal static partial class Gate
                     // a larger heading with the same text is not taken for it.
                     var label = VisualAll<System.Windows.Controls.TextBlock>(root).FirstOrDefault(t => t.Text == name && t.FontSize == 11);
                     if (label == null) { miswired.Add($"{spec.Name}: no label over {name}"); continue; }
-                    var at = ViewportAt(label, root);
-                    var under = ViewportAt(box, root);
+                    var at = OriginIn(label, root);
+                    var under = OriginIn(box, root);
                     // The box must start at or below the label's bottom, with left edges within 1
                     // pixel, and with at most a 12-pixel gap below the label.
                     if (under.Y < at.Y + label.ActualHeight - 0.5 || Math.Abs(under.X - at.X) > 1 || under.Y - (at.Y + label.ActualHeight) > 12)
@@ -252,17 +255,17 @@ internal static partial class Gate
                 // holds it, and otherwise the width is NaN and the comparison fails.
                 var card = (example.Parent as System.Windows.Controls.StackPanel)?.Parent as System.Windows.Controls.StackPanel;
                 var width = card?.Parent is System.Windows.Controls.Border ? card.ActualWidth : double.NaN;
-                var boxesBottom = dates.Max(x => ViewportAt(x, root).Y + x.ActualHeight);
+                var boxesBottom = dates.Max(x => OriginIn(x, root).Y + x.ActualHeight);
                 // The negated <= makes a NaN width fail, where a plain > would let it pass.
-                if (!SingleLine(example) || !(Math.Abs(example.ActualWidth - width) <= 1) || ViewportAt(example, root).Y < boxesBottom - 0.5 || example.Text != ExportDialogVm.DateExample(window.ExportState.DateFormat))
-                    stray.Add($"{spec.Name}: the example is {example.ActualWidth:0} wide in a card {width:0} wide, {example.ActualHeight:0} high, at y {ViewportAt(example, root).Y:0} under boxes ending {boxesBottom:0}");
+                if (!FitsOneLine(example) || !(Math.Abs(example.ActualWidth - width) <= 1) || OriginIn(example, root).Y < boxesBottom - 0.5 || example.Text != ExportDialogVm.DateExample(window.ExportState.DateFormat))
+                    stray.Add($"{spec.Name}: the example is {example.ActualWidth:0} wide in a card {width:0} wide, {example.ActualHeight:0} high, at y {OriginIn(example, root).Y:0} under boxes ending {boxesBottom:0}");
             }
             Check($"7. every report's export: each date box directly under its label, left edges in line ({atDate} as at a date, {overAPeriod} over a period)",
                 miswired.Count == 0 && atDate >= 1 && overAPeriod >= 1, string.Join("; ", miswired));
             Check($"7. ...the example line said once, on one line, the card's width, under the boxes; none where a report takes no date ({takesNoDate})",
                 stray.Count == 0 && atDate + overAPeriod + takesNoDate == ReportRunner.All.Count, string.Join("; ", stray));
             window.RouteToExport("Trial balance");
-            Yield();
+            Pump();
             var tbRoot = Measured(window.RoutedContent);
             var tbDate = VisualAll<System.Windows.Controls.TextBox>(tbRoot).FirstOrDefault(Pickers.HasCalendar);
             var tbName = tbDate is null ? null : System.Windows.Automation.AutomationProperties.GetName(tbDate);
@@ -270,8 +273,8 @@ internal static partial class Gate
             // above.
             var tbLabel = tbName is null ? null : VisualAll<System.Windows.Controls.TextBlock>(tbRoot).FirstOrDefault(t => t.Text == tbName);
             Check("7. the Trial balance export, where it was found: the date box starts at its label's left edge, just below it",
-                tbDate is not null && tbLabel is not null && Math.Abs(ViewportAt(tbDate, tbRoot).X - ViewportAt(tbLabel, tbRoot).X) <= 1 && ViewportAt(tbDate, tbRoot).Y >= ViewportAt(tbLabel, tbRoot).Y + tbLabel.ActualHeight - 0.5,
-                tbDate is not null && tbLabel is not null ? $"label x {ViewportAt(tbLabel, tbRoot).X:0}, box x {ViewportAt(tbDate, tbRoot).X:0}" : "no date box or label");
+                tbDate is not null && tbLabel is not null && Math.Abs(OriginIn(tbDate, tbRoot).X - OriginIn(tbLabel, tbRoot).X) <= 1 && OriginIn(tbDate, tbRoot).Y >= OriginIn(tbLabel, tbRoot).Y + tbLabel.ActualHeight - 0.5,
+                tbDate is not null && tbLabel is not null ? $"label x {OriginIn(tbLabel, tbRoot).X:0}, box x {OriginIn(tbDate, tbRoot).X:0}" : "no date box or label");
         }
         finally
         {
@@ -294,37 +297,37 @@ internal static partial class Gate
             // must carry both reasons in one line.
             eng.PropertyId = "NOPE-1"; eng.EndDateText = "31-31-2026";
             leases.RefreshLeases();
-            var prop = leases.FindByName("Property");
-            var ends = leases.FindByName("Ends");
+            var prop = FindByName("Property");
+            var ends = FindByName("Ends");
             Check("4. two wrong fields: under each a short line in the error ink, Check the property and Check the end date",
                 prop is not null && prop.Text == "Check the property" && ends is not null && ends.Text == "Check the end date"
-                && Ink(prop) && Ink(ends), $"{prop?.Text} / {ends?.Text}");
+                && IsEndpaperInk(prop) && IsEndpaperInk(ends), $"{prop?.Text} / {ends?.Text}");
             Check("4. ...each drawn on ONE line, whole, no wider than its field (the reason itself wrapped there into a column)",
                 prop is not null && ends is not null && OneLine(prop, "Property") && OneLine(ends, "Ends"),
                 prop is null || ends is null ? "no line" : $"Property {prop.ActualWidth:0} x {prop.ActualHeight:0}, Ends {ends.ActualWidth:0} x {ends.ActualHeight:0}");
             // The full reason lives in the tooltip of the short line, not in its text.
             Check("4. ...and pointing at the short line shows its reason", (prop as System.Windows.Controls.TextBlock)?.ToolTip as string is { } graded
                 && graded.StartsWith("There is no property NOPE-1.", System.StringComparison.Ordinal), "");
-            var result = leases.FindAllByText("There is no property NOPE-1.");
+            var result = FindAllByText("There is no property NOPE-1.");
             // Both reasons must sit in the same TextBlock, each once, placed below the Ends field
             // and above Save.
             Check("4. the form says each full reason exactly once, both on the one line at its foot, under the fields and above Save",
-                result.Count == 1 && leases.FindAllByText("\"31-31-2026\" is not a date.").Count == 1
-                && ReferenceEquals(result[0], leases.FindAllByText("\"31-31-2026\" is not a date.")[0])
+                result.Count == 1 && FindAllByText("\"31-31-2026\" is not a date.").Count == 1
+                && ReferenceEquals(result[0], FindAllByText("\"31-31-2026\" is not a date.")[0])
                 && Times(result[0].Text, "There is no property NOPE-1.") == 1 && Times(result[0].Text, "\"31-31-2026\" is not a date.") == 1
-                && ends is not null && leases.FindSave() is { } saveButton
-                && ViewportAt(result[0], leases.FormOuter()).Y > ViewportAt(ends, leases.FormOuter()).Y
-                && ViewportAt(result[0], leases.FormOuter()).Y < ViewportAt(saveButton, leases.FormOuter()).Y,
+                && ends is not null && FindSave() is { } saveButton
+                && OriginIn(result[0], FormOuter()).Y > OriginIn(ends, FormOuter()).Y
+                && OriginIn(result[0], FormOuter()).Y < OriginIn(saveButton, FormOuter()).Y,
                 result.Count == 0 ? "the reason is nowhere on the form" : $"{result.Count} lines say it: {result[0].Text}");
             Check("4. ...and no line in the error ink narrower than 200 runs past one line, anywhere on the form",
-                leases.FindForm() is { } lf && VisualAll<System.Windows.Controls.TextBlock>(lf).Where(t => Ink(t) && t.Text.Length > 0 && t.ActualWidth < 200).All(SingleLine), "");
+                FindForm() is { } lf && VisualAll<System.Windows.Controls.TextBlock>(lf).Where(t => IsEndpaperInk(t) && t.Text.Length > 0 && t.ActualWidth < 200).All(FitsOneLine), "");
             // The refused save must leave the messages unchanged, not add a second copy.
-            if (leases.FindSave() is { } go) Press(go);
+            if (FindSave() is { } go) Press(go);
             Check("4. after a refused save the form still says each reason once, at its foot, and the fields keep their short lines",
-                leases.FindAllByText("There is no property NOPE-1.").Count == 1 && leases.FindAllByText("\"31-31-2026\" is not a date.").Count == 1
-                && leases.FindByName("Property") is { } p1 && p1.Text == "Check the property"
-                && leases.FindByName("Ends") is { } e1 && e1.Text == "Check the end date",
-                $"{leases.FindAllByText("There is no property NOPE-1.").Count} and {leases.FindAllByText("\"31-31-2026\" is not a date.").Count}");
+                FindAllByText("There is no property NOPE-1.").Count == 1 && FindAllByText("\"31-31-2026\" is not a date.").Count == 1
+                && FindByName("Property") is { } p1 && p1.Text == "Check the property"
+                && FindByName("Ends") is { } e1 && e1.Text == "Check the end date",
+                $"{FindAllByText("There is no property NOPE-1.").Count} and {FindAllByText("\"31-31-2026\" is not a date.").Count}");
 
             // Fixed, each field gets its hint back wrapping, and the form forgets it wrote anything.
             eng = leases.LiveLeaseEntry;
@@ -334,21 +337,58 @@ internal static partial class Gate
             for (int i = 0; i < 4; i++) Pay(eng, i, "Commercial rent", new System.DateOnly(2026, 1, 1).AddMonths(3 * i).ToString("yyyy-MM-dd"), $"SH{i + 1}", "31500");
             leases.RefreshLeases();
             Check("4. fixed, each line is its field's hint again, wrapping as a hint does",
-                leases.FindByName("Property") is { } hp && hp.Text == "Its code or name" && hp.TextWrapping == System.Windows.TextWrapping.Wrap && !Ink(hp) && hp.ToolTip is null
-                && leases.FindByName("Ends") is { } he && he.TextWrapping == System.Windows.TextWrapping.Wrap && !Ink(he) && he.Text.StartsWith("Last day", System.StringComparison.Ordinal),
-                $"{leases.FindByName("Property")?.Text} / {leases.FindByName("Ends")?.Text}");
+                FindByName("Property") is { } hp && hp.Text == "Its code or name" && hp.TextWrapping == System.Windows.TextWrapping.Wrap && !IsEndpaperInk(hp) && hp.ToolTip is null
+                && FindByName("Ends") is { } he && he.TextWrapping == System.Windows.TextWrapping.Wrap && !IsEndpaperInk(he) && he.Text.StartsWith("Last day", System.StringComparison.Ordinal),
+                $"{FindByName("Property")?.Text} / {FindByName("Ends")?.Text}");
             leases.RouteToNewMasterEntry(MasterKind.Property);
-            if (VisualAll<System.Windows.Controls.Button>(leases.FormOuter()).FirstOrDefault(b => LabelOf(b) == "Save") is { } go2) Press(go2);
-            var reasons = VisualAll<System.Windows.Controls.TextBlock>(leases.FormOuter()).Where(t => Ink(t) && t.Text.Length > 0).ToList();
+            if (VisualAll<System.Windows.Controls.Button>(FormOuter()).FirstOrDefault(b => LabelOf(b) == "Save") is { } go2) Press(go2);
+            var reasons = VisualAll<System.Windows.Controls.TextBlock>(FormOuter()).Where(t => IsEndpaperInk(t) && t.Text.Length > 0).ToList();
             // A line may be narrower than 200 only if it stays on one line, which catches reasons
             // wrapped into a thin column.
             Check($"4. a master record refused on Save: each reason once, none of them a narrow column ({reasons.Count})",
-                reasons.Count >= 1 && reasons.Select(t => t.Text).Distinct().Count() == reasons.Count && reasons.All(t => t.ActualWidth >= 200 || SingleLine(t)),
+                reasons.Count >= 1 && reasons.Select(t => t.Text).Distinct().Count() == reasons.Count && reasons.All(t => t.ActualWidth >= 200 || FitsOneLine(t)),
                 string.Join(" | ", reasons.Select(t => t.Text)));
         }
         finally
         {
             leases.Close();
+        }
+
+        // The lease window's page, laid out, so positions and sizes on the form can be read off it.
+        System.Windows.FrameworkElement FormOuter() => Measured(leases.RoutedContent);
+
+        // The form itself: the scrolled page under the pinned strip; null when the page is not a framed screen.
+        System.Windows.FrameworkElement? FindForm()
+            => FormOuter() is System.Windows.Controls.Panel page && page.Children.Count > 0 ? page.Children[^1] as System.Windows.FrameworkElement : null;
+
+        System.Windows.Controls.Button? FindSave() => FindButton(FormOuter(), "Save this lease");
+
+        // Every text block on the form whose text holds the words.
+        System.Collections.Generic.List<System.Windows.Controls.TextBlock> FindAllByText(string words)
+            => VisualAll<System.Windows.Controls.TextBlock>(FormOuter()).Where(t => t.Text.Contains(words, System.StringComparison.Ordinal)).ToList();
+
+        // The line under the field of that name: the hint, or the short line that replaces it while the field is wrong.
+        // It is the tagged text block in the field's own column, the nearest panel round the box that holds one.
+        System.Windows.Controls.TextBlock? FindByName(string name)
+        {
+            var box = FindNamed<System.Windows.Controls.TextBox>(FormOuter(), name);
+            for (System.Windows.DependencyObject? at = box; at is not null; at = System.Windows.Media.VisualTreeHelper.GetParent(at))
+            {
+                if (at is System.Windows.Controls.Panel column
+                    && column.Children.OfType<System.Windows.Controls.TextBlock>().FirstOrDefault(t => Equals(t.Tag, LeaseSurfaces.HintTag)) is { } line)
+                    return line;
+            }
+            return null;
+        }
+
+        // Drawn on one line, and the whole of its text no wider than the box of the field it stands under.
+        bool OneLine(System.Windows.Controls.TextBlock line, string field)
+        {
+            var box = FindNamed<System.Windows.Controls.TextBox>(FormOuter(), field);
+            var words = new System.Windows.Media.FormattedText(line.Text, System.Globalization.CultureInfo.CurrentUICulture, line.FlowDirection,
+                new System.Windows.Media.Typeface(line.FontFamily, line.FontStyle, line.FontWeight, line.FontStretch), line.FontSize,
+                line.Foreground, System.Windows.Media.VisualTreeHelper.GetDpi(line).PixelsPerDip);
+            return FitsOneLine(line) && box is not null && words.WidthIncludingTrailingWhitespace <= box.ActualWidth + 0.5;
         }
     }
 }
