@@ -51,6 +51,18 @@ internal static partial class Gate
             MainWindow window = new(books, "PCP", ScalePass, new DateOnly(2025, 6, 30), settings);
             Lookups lookups = new(books, "PCP");
 
+            // The shown screen, laid out; each finder below reads it afresh.
+            FrameworkElement ShownSurface() => Measured(window.RoutedContent);
+            TextBox? FieldNamed(string name) => VisualAll<TextBox>(ShownSurface())
+                .FirstOrDefault(t => AutomationProperties.GetName(t) == name);
+            Button? ButtonNamed(string name) => VisualAll<Button>(ShownSurface())
+                .FirstOrDefault(b => LabelOf(b) == name);
+            // The bank accounts in the books, read again each time.
+            int BookCount(BooksFile b) => b.GetBankAccounts("PCP").Count;
+            // Clears the bank mark on 1100, which the demo's bank account posts to.
+            void UnmarkPostedToAccount() => books.Update(MasterKind.Account, "PCP", "1100",
+                books.GetAccount("PCP", "1100")! with { IsBank = false });
+
             // 1. A picker's open list is its whole contents each time it
             //    opens on a click.
             window.RouteToNewBill();
@@ -349,7 +361,7 @@ internal static partial class Gate
                 queue is not null
                     && queue.Columns.Select(c => c.Header?.ToString()).Contains("Account name")
                     && queue.Items.Cast<ReviewLineVm>().All(
-                        l => l.AccountName == (l.AccountCode is null ? null : chart[l.AccountCode])), "");
+                        l => l.AccountName == (l.Account is null ? null : chart[l.Account])), "");
 
             // 5. Each sub-screen offers a named way back, and pressing it
             //    goes there; none carries a bare Cancel.
@@ -418,10 +430,35 @@ internal static partial class Gate
             // and the survey itself: not one sub-screen offers a bare Cancel
             // or Back
             List<string> bare = new();
+
+            // Opens one destination and reports every Cancel or Back button it
+            // leaves on screen.
+            void Survey(string where, Action open)
+            {
+                open();
+                foreach (var label in VisualAll<Button>(ShownSurface())
+                    .Select(LabelOf)
+                    .Where(l => l is "Cancel" or "Back"))
+                {
+                    bare.Add($"{where}: {label}");
+                }
+            }
+
+            // Opens the export destination for the trial balance report, so the check can scan what
+            // that screen leaves visible.
+            void OpenExport() => window.RouteToExport("Trial balance");
+
+            // Takes the first charge code listed for "PCP"; throws if that company has none, since
+            // First has no fallback.
+            void OpenChargeCode() => window.RouteToChargeCode(
+                books.GetChargeCodes("PCP").First().Code);
+
+            void OpenLease() => window.RouteToLease(leaseId);
+
             Survey("review queue", window.RouteToReviewQueue);
             Survey("export", OpenExport);
             Survey("bill", window.RouteToNewBill);
-            foreach (MasterKind kind in MasterDataVm.Kinds.Where(k => k != MasterKind.Lease))
+            foreach (MasterKind kind in MasterDataVm.Kinds)
             {
                 Survey($"master {kind}", () => window.RouteToNewMasterEntry(kind));
             }

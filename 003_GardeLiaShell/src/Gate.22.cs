@@ -13,7 +13,7 @@ internal static partial class Gate
     {
         // Two twelve-month rent steps, the second at the higher rent.
         static GardeLia.RealEstate.Lease Escalating(string id, System.DateOnly start) =>
-            new(id, "E1", "P-TOWER", "Tenant " + id, LeaseType.FixedWithEscalation, start,
+            new(id, "E1", "P-TOWER", "Tenant " + id, LeaseType.CommercialStandard, start,
                 [new RentSegment(12, Fils.FromMajor(ScaleRows)),
                  new RentSegment(12, Fils.FromMajor(12_000m))]);
 
@@ -239,16 +239,30 @@ internal static partial class Gate
         // The settings path is never written, so a run leaves no settings behind.
         var window = new MainWindow(books, "PCP", ScalePass, today,
             System.IO.Path.Combine(folder, "settings-never-written.json"));
+
+        // Types into the form's box of that name, read off the screen as it stands; a missing box
+        // is left alone, so the check after it fails.
+        void EditValue(string label, string value)
+        {
+            System.Windows.Controls.TextBox? box = VisualAll<System.Windows.Controls.TextBox>(
+                    Measured(window.RoutedContent))
+                .FirstOrDefault(t => System.Windows.Automation.AutomationProperties.GetName(t) == label);
+            if (box is not null)
+            {
+                box.Text = value;
+            }
+        }
+
         window.RouteTo(Section.Leases);
         Check("Leases offers Amend a lease beside End a lease early",
-            Named(window.Root, "Amend a lease") is not null
-            && Named(window.Root, "End a lease early") is not null, "");
-        Press(Named(window.Root, "Amend a lease"));
+            FindButton(Measured(window.RoutedContent), "Amend a lease") is not null
+            && FindButton(Measured(window.RoutedContent), "End a lease early") is not null, "");
+        Press(FindButton(Measured(window.RoutedContent), "Amend a lease"));
         Check("it opens the form, saying before the click that the rent is "
               + "straight-lined again, with the leases as a picker",
-            HasText(window.Root, "straight-lines the rent from that month again")
-            && Named(window.Root, "Amend the lease") is not null
-            && VisualAll<System.Windows.Controls.ComboBox>(window.Root).Any(c =>
+            HasText(Measured(window.RoutedContent), "straight-lines the rent from that month again")
+            && FindButton(Measured(window.RoutedContent), "Amend the lease") is not null
+            && VisualAll<System.Windows.Controls.ComboBox>(Measured(window.RoutedContent)).Any(c =>
                 System.Windows.Automation.AutomationProperties.GetName(c) == "Lease"
                 && c.Items.Count > 0), "");
 
@@ -266,46 +280,46 @@ internal static partial class Gate
         // are reused for the save that follows.
         EditValue("From month", "2000-01-01");
         EditValue("New rent steps", "1 at 8,000");
-        Press(Named(window.Root, "Amend the lease"));
+        Press(FindButton(Measured(window.RoutedContent), "Amend the lease"));
         Check("a month before the lease began is refused on the form, and nothing "
               + "is written",
-            HasText(window.Root, $"starts on {la.StartDate:yyyy-MM-dd}, after that "
+            HasText(Measured(window.RoutedContent), $"starts on {la.StartDate:yyyy-MM-dd}, after that "
                 + "month")
             && books.GetLeases("PCP").All(l =>
                 l.Amendments is null or { Count: 0 }), "");
         EditValue("From month", last.ToString("yyyy-MM-dd"));
-        Press(Named(window.Root, "Amend the lease"));
+        Press(FindButton(Measured(window.RoutedContent), "Amend the lease"));
         string saved = $"saved: {lease} is amended from {last:yyyy-MM}, said where the click was";
-        Check(saved, HasText(window.Root, $"Lease {lease} is amended from {last:yyyy-MM}")
+        Check(saved, HasText(Measured(window.RoutedContent), $"Lease {lease} is amended from {last:yyyy-MM}")
             && books.GetLeases("PCP").Single(l => l.Id == lease)
                 .Amendments is { Count: 1 }, "");
         // Back is pressed on a fresh form, so a pass shows that closing writes nothing and leaves
         // the amendment saved above as it was.
-        Press(Named(window.Root, "Amend a lease"));
-        Press(Named(window.Root, "Back to leases"));
+        Press(FindButton(Measured(window.RoutedContent), "Amend a lease"));
+        Press(FindButton(Measured(window.RoutedContent), "Back to leases"));
         Check("Back to leases closes it, writing nothing",
-            !HasText(window.Root, "straight-lines the rent from that month again"), "");
+            !HasText(Measured(window.RoutedContent), "straight-lines the rent from that month again"), "");
 
         // A lease that ends part-way through a month: Modify refuses it (D-320),
         // so Amend refuses it too, naming its end date and the fix.
         books.AddLease(ReMasters.ToMaster(new GardeLia.RealEstate.Lease("A-PART", "PCP",
-            "PCP-01", "Part Month Tenant", LeaseType.FixedWithEscalation,
+            "PCP-01", "Part Month Tenant", LeaseType.CommercialStandard,
                 new System.DateOnly(2025, 1, 1), [new RentSegment(12,
                     Fils.FromMajor(5000m))], Stub: new LeaseStub(15,
                     Fils.FromMajor(2400m)))));
-        Press(Named(window.Root, "Amend a lease"));
+        Press(FindButton(Measured(window.RoutedContent), "Amend a lease"));
         EditValue("From month", "2025-07-01");
         EditValue("New rent steps", "6 at 5,500");
-        Press(Named(window.Root, "Amend the lease"));
+        Press(FindButton(Measured(window.RoutedContent), "Amend the lease"));
         // The first lease the form offers must be A-PART, so the refusal read from the screen is
         // about this lease.
         Check("a lease that ends part-way through a month is refused on the form "
               + "(D-320), saying its end date and the fix, and nothing is written",
             new RegisterEntryVm(RegisterForm.Amendment, books, "PCP",
                 today, "yyyy-MM-dd").Values[0] == "A-PART"
-            && HasText(window.Root, "Lease A-PART ends on 2026-01-15, part of the "
+            && HasText(Measured(window.RoutedContent), "Lease A-PART ends on 2026-01-15, part of the "
                 + "way through a month")
-            && HasText(window.Root, "end it early and enter the new terms as its "
+            && HasText(Measured(window.RoutedContent), "end it early and enter the new terms as its "
                 + "renewal")
             && books.GetLeases("PCP").Single(l => l.Id == "A-PART") is
                 { Amendments: null or { Count: 0 } }, "");
@@ -406,10 +420,10 @@ internal static partial class Gate
             // The callback returns an empty string when all is shown. Only non-empty marks are
             // failures.
             List<string> marks = feature.Where
-                .Select(w => shows(w.Section, w.Shows, w.With)).Where(m => m.Length > 0).ToList();
+                .Select(w => shows(w.Where, w.State, w.Does)).Where(m => m.Length > 0).ToList();
             Check($"feature {no}, {feature.Opens}: " + string.Join("; ", feature.Where.Select(
-                w => $"{w.Section} shows {w.Shows}"
-                    + (w.With.Length != 0 ? " with " + string.Join(", ", w.With) : ""))),
+                w => $"{w.Where} shows {w.State}"
+                    + (w.Does.Length != 0 ? " with " + string.Join(", ", w.Does) : ""))),
                 marks.Count == 0, string.Join(" ", marks));
         }
     }
@@ -422,10 +436,15 @@ internal static partial class Gate
         DemoBooks.SeedDemoBooks(books);
         var window = new MainWindow(books, "PCP", ScalePass, new System.DateOnly(2025, 6, 30),
             System.IO.Path.Combine(dir, "d247-listing-screen", "settings-never-written.json"));
+        // An element of that name on the screen, or a text that reads it: a heading, a row of a list.
+        System.Windows.FrameworkElement? Named(System.Windows.FrameworkElement root, string label) =>
+            VisualAll<System.Windows.FrameworkElement>(root).FirstOrDefault(e =>
+                System.Windows.Automation.AutomationProperties.GetName(e) == label
+                || e is System.Windows.Controls.TextBlock t && t.Text == label);
         D247Listing((section, shows, with) =>
         {
             window.RouteTo(section);
-            System.Windows.FrameworkElement? shown = With(window.Root, shows);
+            System.Windows.FrameworkElement? shown = FindButton(Measured(window.RoutedContent), shows);
             string mark = "";
             // A missing anchor control ends the check at once, because its labels have nothing to
             // sit beside.
@@ -435,7 +454,7 @@ internal static partial class Gate
             }
             foreach (string label in with)
             {
-                if (Named(window.Root, label) is null)
+                if (Named(Measured(window.RoutedContent), label) is null)
                 {
                     mark += $"no {label} on the screen; ";
                 }

@@ -230,6 +230,20 @@ internal static partial class Gate
     /// </summary>
     static void PickerListIsLegible()
     {
+        // The text's colour on the row's own background clears AA. A brush that is missing, or is
+        // not one colour, has no contrast to measure and fails.
+        static void PaintsLegibly(string what, Brush? ink, Brush? face)
+        {
+            if (ink is not SolidColorBrush fg || face is not SolidColorBrush bg)
+            {
+                Check($"{what} clears AA text contrast", false, "no solid colour to measure");
+                return;
+            }
+            var ratio = ContrastRatio(Hex(bg.Color), Hex(fg.Color));
+            // 4.5:1 is the WCAG AA minimum for normal-size text.
+            Check($"{what} clears AA text contrast", ratio >= 4.5, $"{ratio:0.00}:1");
+        }
+
         Console.WriteLine();
         Console.WriteLine("Every state a picker's list row can be in, measured (Dana 2026-08-21):");
         // The theme is restored in finally, as in the other theme sweeps.
@@ -293,6 +307,22 @@ internal static partial class Gate
     /// </summary>
     static void GridsPaintTheirOwnSelection(string dir)
     {
+        // One sampled cell, as drawn in the given state: a selected cell paints `selection` and
+        // puts its text in `ink`. The cell is the grid's current one; a cell the grid has not
+        // drawn, or has not selected, is not measured.
+        static void Trace(string where, string state, DataGridColumn column, bool focused, DataGrid grid,
+            List<string> unpainted, List<string> system)
+        {
+            grid.UpdateLayout();
+            if (grid.CurrentItem is not { } item
+                || column.GetCellContent(item)?.Parent is not DataGridCell cell || !cell.IsSelected) return;
+            string at = $"{where} ({state}{(focused ? ", focused" : "")})";
+            if (cell.Background is not SolidColorBrush fill || fill.Color != Surfaces.Selection)
+                unpainted.Add(at);
+            if (cell.Foreground is not SolidColorBrush ink || ink.Color != Surfaces.Ink)
+                system.Add(at);
+        }
+
         Console.WriteLine();
         Console.WriteLine("Every grid's selection and every typeable cell take their colours from tokens (D-226, F9, N8):");
         bool wasDark = Surfaces.IsDark;
@@ -437,6 +467,31 @@ internal static partial class Gate
         var dated = new List<string>();
         var bareDates = new List<string>();
 
+        // Every box on the shown screen: a reference field is noted as reached and must pick from
+        // its list; a date field (one with a calendar, or one showing a date in any order a user
+        // may choose) must open a calendar.
+        void Walk(string where)
+        {
+            if (window.RoutedContent is not { } top) return;
+            foreach (var box in Descendants<TextBox>(Measured(top)))
+            {
+                string name = AutomationProperties.GetName(box) ?? "";
+                if (ReferenceFields.Contains(name))
+                {
+                    picked.Add(name);
+                    if (!Pickers.HasList(box)) bareRefs.Add($"{where}: {name}");
+                }
+                if (Pickers.HasCalendar(box) || DateTime.TryParseExact(box.Text, orders,
+                        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _))
+                {
+                    dated.Add($"{where}: {name}");
+                    if (!Pickers.HasCalendar(box)) bareDates.Add($"{where}: {name}");
+                }
+            }
+        }
+
+        bool Unreached(string field) => !picked.Contains(field);
+
         window.RouteTo(Section.Journals);
         Walk("Journals");
         window.RouteToNewBill();
@@ -453,7 +508,7 @@ internal static partial class Gate
             Walk("Charge code");
         }
         window.RouteTo(Section.MasterData);
-        foreach (var kind in new[] { MasterKind.Fund, MasterKind.Project, MasterKind.FixedAsset })
+        foreach (var kind in MasterDataVm.Kinds)
         {
             // Each master kind's register is opened and its add form shown, so that form's fields
             // are in the tree when walked.

@@ -21,7 +21,7 @@ internal static partial class Gate
         var today = new DateOnly(2026, 9, 25);
 
         static Lease End(string id, string from, int months)
-            => new(id, "E1", "P-TOWER", "T", LeaseType.Fixed, DateOnly.Parse(from, CultureInfo.InvariantCulture),
+            => new(id, "E1", "P-TOWER", "T", LeaseType.CommercialStandard, DateOnly.Parse(from, CultureInfo.InvariantCulture),
                 [new RentSegment(months, Fils.FromMajor(5000m))]);
 
         // The edge lease runs a year from 26 Sep 2025, so its last day is today.
@@ -31,36 +31,64 @@ internal static partial class Gate
         var ended = End("L-END", "2024-01-01", 12);
         var expiringToday = End("L-EDGE", "2025-09-26", 12);
         // Running 2026-01-01 for twelve months, this lease ends on 2026-12-31, after today.
-        Check("a lease whose term has not ended is active", LeaseCap.IsActive(current, today), "");
+        Check("a lease whose term has not ended is active", LeaseCap.IsActive(current, today, 0, 0), "");
         // The end date is inclusive: 2025-09-26 plus twelve months ends on 2026-09-25, which is
         // today, so the lease counts today and stops counting on 2026-09-26.
         Check("a lease on its last day is still active, and the day after it is not",
             expiringToday.EndDate == today
-            && LeaseCap.IsActive(expiringToday, today) && !LeaseCap.IsActive(expiringToday, today.AddDays(1)),
+            && LeaseCap.IsActive(expiringToday, today, 0, 0) && !LeaseCap.IsActive(expiringToday, today.AddDays(1), 0, 0),
             $"{expiringToday.EndDate}");
         Check("an ended lease with nothing outstanding is not active, so it never needs deleting",
-            !LeaseCap.IsActive(ended, today), "");
+            !LeaseCap.IsActive(ended, today, 0, 0), "");
         Check("an ended lease with a cheque still in play is active",
-            LeaseCap.IsActive(ended, today, unclearedCheques: 1), "");
+            LeaseCap.IsActive(ended, today, standingRecognitions: 0, openCheques: 1), "");
         // Seven of twelve months posted leaves five still to post, so the lease stays in play
         // after its term.
         Check("an ended lease whose recognition is part-posted is active",
-            LeaseCap.IsActive(ended, today, postedMonths: 7), "");
+            LeaseCap.IsActive(ended, today, standingRecognitions: 7, openCheques: 0), "");
         Check("an ended lease whose recognition is fully posted is not",
-            !LeaseCap.IsActive(ended, today, postedMonths: 12), "");
+            !LeaseCap.IsActive(ended, today, standingRecognitions: 12, openCheques: 0), "");
         // Both the enum and its stored text form are checked, because states read back from the
         // book arrive as strings; unknown text must count as closed.
         Check("the cheque states in play are on hand, deposited and bounced, and no others",
-            LeaseCap.IsOpenCheque(ChequeState.OnHand) && LeaseCap.IsOpenCheque(ChequeState.Deposited)
+            LeaseCap.IsOpenCheque(PdcState.OnHand.ToString()) && LeaseCap.IsOpenCheque(PdcState.Deposited.ToString())
             && LeaseCap.IsOpenCheque("Bounced")
-            && !LeaseCap.IsOpenCheque(ChequeState.Cleared) && !LeaseCap.IsOpenCheque(ChequeState.Replaced)
-            && !LeaseCap.IsOpenCheque(ChequeState.Returned)
+            && !LeaseCap.IsOpenCheque(PdcState.Cleared.ToString()) && !LeaseCap.IsOpenCheque(PdcState.Replaced.ToString())
+            && !LeaseCap.IsOpenCheque(PdcState.Returned.ToString())
             && !LeaseCap.IsOpenCheque("nonsense"), "");
 
         // The free tier in a real book, on a machine that has never had an answer.
         var books = LeaseBooks(dir, "free-tier.books");
         try
         {
+            // A year's lease on the tower from the given day, its rent on one cheque named after it,
+            // under the licence given and on the given day.
+            LeaseEntryVm Entry(DateOnly on, string id, string from, string customer, EntitlementView licence)
+            {
+                LeaseEntryVm e = new("E1", books.GetProperties("E1"), books.GetChargeCodes("E1"),
+                    books.GetLeases("E1").Select(l => l.Id).ToList(), null, LeaseEntryVm.RateFrom(books, "E1"))
+                    { Licence = () => licence, Today = () => on };
+                // The start text must be in yyyy-MM-dd form, or ParseExact throws. The end date is
+                // one day short of a year later, so a start of 2026-06-01 gives an end of
+                // 2026-05-31 in the next year.
+                DateOnly open = DateOnly.ParseExact(from, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                e.LeaseId = id;
+                e.PropertyId = "P-TOWER";
+                e.TenantName = customer;
+                e.StartDateText = from;
+                e.EndDateText = open.AddMonths(12).AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                Pay(e, 0, "rent_commercial", from, $"CHQ-{id}", "63000");
+                e.FillPeriods(false);
+                return e;
+            }
+
+            // Lease L-n, starting on the first of month n + 1 of 2026: null when it saved, else why not.
+            string? CapsSaveLease(DateOnly on, int n, EntitlementView licence)
+            {
+                LeaseEntryVm e = Entry(on, $"L-{n}", $"2026-{n + 1:00}-01", customer: "T", licence);
+                return e.Save(books) ? null : e.SaveError ?? "refused";
+            }
+
             // A machine with no answer and nothing saved is the free tier.
             var free = EntitlementView.FreeTier;
             // Five leases starting 2026-02-01 through 2026-06-01, all still in term on 2026-09-25,
@@ -106,7 +134,7 @@ internal static partial class Gate
                 DateOnly.Parse("2023-12-01", CultureInfo.InvariantCulture),
                 DateOnly.Parse("2023-12-01", CultureInfo.InvariantCulture),
                 DateOnly.Parse("2023-12-31", CultureInfo.InvariantCulture),
-                ChequeState.OnHand));
+                PdcState.OnHand.ToString()));
             Check("an ended lease with a cheque on hand counts toward the five",
                 LeaseCap.ActiveLeaseIds(books, "E1", today).Contains("L-OLD"), "");
             books.UpdatePdcState("CHQ-OLD", "Cleared");
@@ -153,13 +181,13 @@ internal static partial class Gate
 
             var never = service.RefreshAsync().GetAwaiter().GetResult();
             Check("a machine that never had an answer runs the free tier, with no notice",
-                never.Source == EntitlementSource.None && !never.CapsRemoved && never.Notice is null, "");
+                never.Source == EntitlementSource.NeverKnown && !never.CapsRemoved && never.Notice is null, "");
 
             store.Reachable = true;
             var bought = service.BuyAsync().GetAwaiter().GetResult();
             Check("a purchase lifts the limit at once and says so",
-                bought.licence.CapsRemoved && bought.licence.Source == EntitlementSource.Live
-                && bought.message.Contains("active", StringComparison.Ordinal), bought.message);
+                bought.View.CapsRemoved && bought.View.Source == EntitlementSource.Live
+                && bought.Message.Contains("active", StringComparison.Ordinal), bought.Message);
             Check("the live answer is saved in app-private storage", File.Exists(licence), "");
 
             store.Reachable = false;
@@ -200,13 +228,13 @@ internal static partial class Gate
             // Restore on an account that owns nothing.
             var no = new LicenceService(store, licence).RestoreAsync().GetAwaiter().GetResult();
             Check("Restore on an account that owns nothing says so and leaves the free tier",
-                !no.licence.CapsRemoved && no.message.Contains("has not bought", StringComparison.Ordinal), no.message);
+                !no.View.CapsRemoved && no.Message.Contains("has not bought", StringComparison.Ordinal), no.Message);
             // From here every purchase on this store is cancelled, so the buy below must leave the
             // free tier in place.
             store.OnPurchase = StoreOutcome.Cancelled;
             var declined = new LicenceService(store, licence).BuyAsync().GetAwaiter().GetResult();
             Check("a cancelled purchase changes nothing and says nothing was bought",
-                !declined.licence.CapsRemoved && declined.message == "Nothing was bought.", declined.message);
+                !declined.View.CapsRemoved && declined.Message == "Nothing was bought.", declined.Message);
 
             // A damaged saved licence must read as no licence, not a crash
             File.WriteAllText(licence, "{ not json !!");
@@ -311,8 +339,25 @@ internal static partial class Gate
 
         // Loosely typed dates such as 2025-3-7 are padded to yyyy-MM-dd; text that does not parse
         // is handed over unchanged, so the form itself must reject it.
-        JournalEntryVm Entry(string dateText) => new(entityId, accounts, properties, null, "JV-TEST",
-            DateOnly.TryParseExact(dateText, "yyyy-M-d", out var d) ? d.ToString("yyyy-MM-dd") : dateText);
+        JournalEntryVm Entry(string dateText)
+        {
+            JournalEntryVm vm = new(entityId, accounts, properties)
+            {
+                DocNo = "JV-TEST", Description = "Back-dated rent accrual",
+                PostingDateText = DateOnly.TryParseExact(dateText, "yyyy-M-d", out var d) ? d.ToString("yyyy-MM-dd") : dateText,
+            };
+            // The first line is committed before the second is filled, so the second line slot
+            // exists. Together they form a balanced 100.00 debit and 100.00 credit pair on
+            // overhead.
+            vm.Lines[0].AccountCode = ThrowawayDebit;
+            vm.Lines[0].PropertyId = "__OVERHEAD__";
+            vm.Lines[0].DebitText = "100.00";
+            vm.CommitLine();
+            vm.Lines[1].AccountCode = "4100";
+            vm.Lines[1].PropertyId = "__OVERHEAD__";
+            vm.Lines[1].CreditText = "100.00";
+            return vm;
+        }
 
         var when = Entry("2025-03-17");
         long? posted = when.Post(books);
@@ -439,11 +484,11 @@ internal static partial class Gate
     /// </summary>
     private static int CountOf(BooksFile books, MasterKind kind) => kind switch
     {
-        MasterKind.Accounts => books.GetAccounts("RE").Count,
-        MasterKind.Properties => books.GetProperties("RE").Count,
-        MasterKind.BankAccounts => books.GetBankAccounts("RE").Count,
-        MasterKind.ChargeCodes => books.GetChargeCodes("RE").Count,
-        MasterKind.TaxRates => books.GetTaxRates("RE").Count,
+        MasterKind.Account => books.GetAccounts("RE").Count,
+        MasterKind.Property => books.GetProperties("RE").Count,
+        MasterKind.BankAccount => books.GetBankAccounts("RE").Count,
+        MasterKind.ChargeCode => books.GetChargeCodes("RE").Count,
+        MasterKind.TaxRate => books.GetTaxRates("RE").Count,
         _ => 0,
     };
 
@@ -453,12 +498,12 @@ internal static partial class Gate
     /// </summary>
     private static string ExampleFor(MasterKind kind, MasterColumn column) => (kind, column.Header) switch
     {
-        (MasterKind.Accounts, "Account code") => "9911",
-        (MasterKind.Properties, "Property code") => "GATE-P1",
-        (MasterKind.BankAccounts, "Bank account code") => "GATE-B1",
-        (MasterKind.BankAccounts, "Posts to account") => "1100",
-        (MasterKind.ChargeCodes, "Charge code") => "GATECHG",
-        (MasterKind.ChargeCodes, "Posts to account") => "4100",
+        (MasterKind.Account, "Account code") => "9911",
+        (MasterKind.Property, "Property code") => "GATE-P1",
+        (MasterKind.BankAccount, "Bank account code") => "GATE-B1",
+        (MasterKind.BankAccount, "Posts to account") => "1100",
+        (MasterKind.ChargeCode, "Charge code") => "GATECHG",
+        (MasterKind.ChargeCode, "Posts to account") => "4100",
         _ => column.Example,
     };
 

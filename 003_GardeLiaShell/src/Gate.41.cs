@@ -106,8 +106,8 @@ internal static partial class Gate
     /// <summary>Each visible Text cell's presenter distance above its row's top edge and below its bottom.</summary>
     private static (double Above, double Below) CellGaps(FrameworkElement root)
     {
-        var cell = VisualDescendants<DataGridCell>(root).FirstOrDefault(c => c.ActualHeight > 0);
-        var text = cell == null ? null : VisualDescendants<TextBlock>(cell).FirstOrDefault(t => t.ActualHeight > 0);
+        var cell = VisualAll<DataGridCell>(root).FirstOrDefault(c => c.ActualHeight > 0);
+        var text = cell == null ? null : VisualAll<TextBlock>(cell).FirstOrDefault(t => t.ActualHeight > 0);
         // (-1, -1) means no visible cell or text was found, and every caller's "above >= 0" test
         // turns that into a failure.
         if (cell == null || text == null) return (-1, -1);
@@ -148,10 +148,10 @@ internal static partial class Gate
         Check("Contract scan's page lights Contract scan, not Master data (row 14)", LitRail(window) == "Contract scan", LitRail(window) ?? "none");
         var scan = Measured(window.RoutedContent!);
         var scanBanned = new Regex(@"LeaseRail|\bC7\b|\bX1\b|register|\brepo\b|package|v1\.1", RegexOptions.IgnoreCase);
-        var banned = Texts(Surfaces.ContentOf((Panel)scan)).FirstOrDefault(t => scanBanned.IsMatch(t));
+        var banned = TextsIn(Surfaces.ContentOf((Panel)scan)).FirstOrDefault(t => scanBanned.IsMatch(t));
         Check("...and says nothing of projects, registers, repos or packages (row 16)", banned == null, banned ?? "");
         Check("...offers to choose a contract, saying nothing leaves the computer (C7)",
-            ButtonsOf(scan).Any(b => b.IsEnabled && LabelOf(b) == "Choose a contract PDF") && HasText(scan, "nothing leaves"), "");
+            VisualAll<Button>(scan).Any(b => b.IsEnabled && LabelOf(b) == "Choose a contract PDF") && HasText(scan, "nothing leaves"), "");
         // This shows the ban pattern matches a real register id, so an empty search result above
         // means the page is clear and the pattern is not simply blind.
         Check("control: the ban really sees a register id",
@@ -181,6 +181,30 @@ internal static partial class Gate
         return null;
     }
 
+    /// <summary>
+    /// The wizard says where you are, as the rail does: on every step its progress heading names
+    /// the step and its number, and its strip marks that step current, the ones before it done.
+    /// </summary>
+    private static void WizardSaysWhereYouAre()
+    {
+        var steps = AppSurfaces.WizardSteps;
+        var wrong = new List<string>();
+        for (var i = 0; i < steps.Length; i++)
+        {
+            var page = Surface(new FirstRunVm { Step = steps[i].Step });
+            var heading = Descendants<TextBlock>(page).FirstOrDefault(t => AutomationProperties.GetName(t) == "Progress")?.Text ?? "";
+            // The strip's bars are the borders named after a wizard step, read in order.
+            var bars = Descendants<Border>(page).Select(AutomationProperties.GetName)
+                .Where(n => steps.Any(s => n.StartsWith(s.Label + ": ", StringComparison.Ordinal))).ToList();
+            var marked = steps.Select((s, j) => s.Label + ": " + (j < i ? "done" : j == i ? "current step" : "to do"));
+            if (!heading.Contains($"Step {i + 1} of {steps.Length}", StringComparison.Ordinal)
+                || !heading.Contains(steps[i].Label, StringComparison.Ordinal) || !bars.SequenceEqual(marked))
+                wrong.Add($"{steps[i].Label}: \"{heading}\", {string.Join(", ", bars)}");
+        }
+        Check($"the wizard says where you are: each of its {steps.Length} steps is named and numbered, and marked current on the strip",
+            wrong.Count == 0, string.Join("; ", wrong));
+    }
+
     // A books location on screen is removed before the search, so a folder name alone is not taken
     // for a code name.
     private static bool ShowsDeveloperWords(string text)
@@ -192,11 +216,17 @@ internal static partial class Gate
 
     private static void ShellCopyIsTheUsers(MainWindow window)
     {
+        // Every choice the screen's pickers offer, in the words they offer it.
+        static IEnumerable<string> PickerItems(FrameworkElement root) =>
+            VisualAll<ComboBox>(root).SelectMany(c => c.Items.Cast<object>().Select(i => i?.ToString() ?? ""));
+        // A rail row's accessible name, as assistive technology reads it.
+        static string aid(Border row) => AutomationProperties.GetName(row);
+
         foreach (var section in new[] { Section.Settings, Section.About, Section.Reports, Section.MasterData })
         {
             window.RouteTo(section);
             var readable = Measured(window.RoutedContent!);
-            var offender = Texts(readable)
+            var offender = TextsIn(readable)
                 .Concat(PickerItems(readable))
                 .FirstOrDefault(ShowsDeveloperWords);
             Check($"{section}: no ticket ids, build sections, schema, \"(s)\" or code names on screen (rows 17, 18, 56)",
@@ -223,12 +253,12 @@ internal static partial class Gate
         // A settings page does not repeat its own name as a title sitting under the header (row 65).
         var settings = Surfaces.ContentOf((Panel)settingsTree);
         Check("Settings does not repeat its own name as a title under the header (row 65)",
-            !Texts(settings).Any(t => t == "Settings"), "");
+            !TextsIn(settings).Any(t => t == "Settings"), "");
 
         window.RouteTo(Section.About);
         var about = Measured(window.RoutedContent!);
         Check("About spells Licence one way on the page (row 18)",
-            !Texts(about).Any(t => t.Contains("License", StringComparison.Ordinal)) && HasText(about, "Licence"), "");
+            !TextsIn(about).Any(t => t.Contains("License", StringComparison.Ordinal)) && HasText(about, "Licence"), "");
 
         window.RouteTo(Section.Home);
         // This uses the same positional rail shape that LitRail reads, and the casts throw if that
@@ -250,15 +280,21 @@ internal static partial class Gate
     // ---- Master data as a real table (tester finding 33), read off the live tree ----
     private static void MasterDataReadsAsATable(MainWindow window)
     {
+        // A button's face (its template's "face" border) and its ink, as drawn; a missing button
+        // reads as transparent on transparent.
+        static (Color Face, Color Ink) Look(Button? b) =>
+            (b?.Template?.FindName("face", b) is Border { Background: SolidColorBrush face } ? face.Color : default,
+             b?.Foreground is SolidColorBrush ink ? ink.Color : default);
+
         window.RouteTo(Section.MasterData);
         var surface = Measured(window.RoutedContent!);
 
         Check("Master data says Active, not \"In use\" beside a zero use count (row 33)",
-            HasText(surface, "Active") && !Texts(surface).Any(t => t == "In use"), "");
+            HasText(surface, "Active") && !TextsIn(surface).Any(t => t == "In use"), "");
 
         // The chosen tab keeps the accent face and on-accent ink though it takes no click, while an
         // ordinary disabled button still reads as disabled.
-        var chosen = ButtonsOf(surface).FirstOrDefault(b => LabelOf(b).StartsWith(MasterRegister.Label(MasterKind.Tax), StringComparison.Ordinal));
+        var chosen = VisualAll<Button>(surface).FirstOrDefault(b => LabelOf(b).StartsWith(MasterRegister.Label(MasterKind.Account), StringComparison.Ordinal));
         // Look on a missing button still has to give a value, and the null check on chosen inside
         // the Check keeps a missing tab a failure.
         var (face, ink) = Look(chosen);
@@ -266,7 +302,7 @@ internal static partial class Gate
             chosen != null && !chosen.IsEnabled
             && chosen.Opacity == 1 && face == ((SolidColorBrush)Surfaces.AccentBrush).Color && ink == ((SolidColorBrush)Surfaces.OnAccentBrush).Color,
             chosen == null ? "no tab" : $"face {face}, ink {ink}");
-        var disabled = ButtonsOf(surface).FirstOrDefault(b => !b.IsEnabled && LabelOf(b) == "Delete");
+        var disabled = VisualAll<Button>(surface).FirstOrDefault(b => !b.IsEnabled && LabelOf(b) == "Delete");
         var (dullFace, dullInk) = Look(disabled);
         Check("control: an ordinary disabled button still reads as disabled (disabled ink, S5)",
             disabled != null && dullInk == ((SolidColorBrush)Surfaces.InkDisabledBrush).Color && dullFace != ((SolidColorBrush)Surfaces.AccentBrush).Color,
@@ -279,10 +315,52 @@ internal static partial class Gate
             tableRows.Count > 10 && tableRows.All(r => r.ActualHeight <= 32.5),
             tableRows.Count == 0 ? "no rows" : $"tallest {tableRows.Max(r => r.ActualHeight):F1}");
 
-        ClickByPrefix(window, MasterRegister.Label(MasterKind.TaxTreatment));
+        ClickByPrefix(window, MasterRegister.Label(MasterKind.TaxRate));
         var tt = Measured(window.RoutedContent!);
         Check("the Tax rate list says why zero-rated, exempt and out-of-scope are not in it (row 60)",
             HasText(tt, "treatments are not listed here"), "");
+    }
+
+    /// <summary>
+    /// Every field of an entry form carries a hint: a line in the field's own block, beside its
+    /// name, saying what goes in it. Read off the new-record form of each master kind.
+    /// </summary>
+    private static void EntryFieldsCarryAHint(MainWindow window)
+    {
+        // The field's hint: any text in the nearest block holding its name, other than the name.
+        static bool Hinted(FrameworkElement field, string name)
+        {
+            for (var at = field.Parent as FrameworkElement; at is not null; at = at.Parent as FrameworkElement)
+            {
+                if (at is not Panel block
+                    || !block.Children.OfType<TextBlock>().Any(t => t.Text.StartsWith(name, StringComparison.Ordinal))) continue;
+                return block.Children.OfType<TextBlock>().Any(t =>
+                    !t.Text.StartsWith(name, StringComparison.Ordinal) && t.Text.Trim().Length > 0);
+            }
+            return false;
+        }
+
+        int fields = 0;
+        var bare = new List<string>();
+        foreach (var kind in MasterDataVm.Kinds)
+        {
+            var entry = window.RouteToNewMasterEntry(kind);
+            var form = Measured(window.RoutedContent!);
+            foreach (var column in entry.Columns)
+            {
+                // A field the form leaves out (Arabic outside the Arabic-speaking countries) is not counted.
+                if (Descendants<Control>(form).FirstOrDefault(c => AutomationProperties.GetName(c) == column.Header) is not { } field) continue;
+                fields++;
+                if (!Hinted(field, column.Header)) bare.Add($"{MasterRegister.Label(kind)}: {column.Header}");
+            }
+        }
+        Check($"every field of an entry form carries a hint beside its name ({fields} fields)",
+            fields >= 10 && bare.Count == 0, string.Join(", ", bare));
+
+        // The control: a box with only its name above it has no hint.
+        var box = new TextBox();
+        _ = new StackPanel { Children = { new TextBlock { Text = "Name" }, box } };
+        Check("control: a field with nothing but its name is caught as bare", !Hinted(box, "Name"), "");
     }
 
     // ---- Reports (tester finding 57): the export button waits for a chosen report and names it ----
@@ -295,14 +373,14 @@ internal static partial class Gate
         Check("Reports no longer repeats the four files on every row (row 57)",
             !grid.Columns.Any(c => c.Header as string == "Export tiers") && HasText(tree, "four files together"), "");
 
-        var button = ButtonsOf(tree).First(b => LabelOf(b).StartsWith("Export", StringComparison.Ordinal));
+        var button = VisualAll<Button>(tree).First(b => LabelOf(b).StartsWith("Export", StringComparison.Ordinal));
         Check("...the export button cannot be pressed until a report is chosen", !button.IsEnabled, "");
         // Index 2 is the row the next check expects to be named Balance sheet; if the report order
         // changes, that label must change with it.
         grid.SelectedIndex = 2;
         Check("...and once one is, it can, and names it", button.IsEnabled && LabelOf(button) == "Export Balance sheet", LabelOf(button));
         Check("...and \"locked\" is said in words (row 57)",
-            HasText(tree, "protected spreadsheets") && !Texts(tree).Any(t => t.Contains("non-editable", StringComparison.Ordinal)), "");
+            HasText(tree, "protected spreadsheets") && !TextsIn(tree).Any(t => t.Contains("non-editable", StringComparison.Ordinal)), "");
     }
 
     // ---- the refusal surface (tester finding 10): plain words, a way back that works, and a rail around it ----
@@ -316,7 +394,7 @@ internal static partial class Gate
         Check("a refusal carries the rail (row 10)", LitRail(window) == "Journals", LitRail(window) ?? "no lit rail");
         Check("...a header naming where the user was, not \"Home\"", HasText(surface, "·  Journals"), "");
         Check("...plain words around the engine's text", HasText(surface, "The reason GardeLia gave") && HasText(surface, "What you can do"), "");
-        var returnTo = ButtonsOf(surface).FirstOrDefault(b => b.IsEnabled && LabelOf(b) == "Go to Home");
+        var returnTo = VisualAll<Button>(surface).FirstOrDefault(b => b.IsEnabled && LabelOf(b) == "Go to Home");
         Check("...and a way back that works", returnTo != null, "");
 
         // A way back is proved by acting on it.
@@ -342,11 +420,11 @@ internal static partial class Gate
         string[] titles = ["Create a new set of books", "Open an existing file", "Explore the sample books"];
         // Cards are found by their automation name, which is also what assistive tools read, so a
         // card without that name is not counted.
-        var cards = ButtonsOf(surface).Where(b => titles.Contains(AutomationProperties.GetName(b))).ToList();
+        var cards = VisualAll<Button>(surface).Where(b => titles.Contains(AutomationProperties.GetName(b))).ToList();
         Check("all three welcome cards are real buttons (row 62)", cards.Count == 3, $"{cards.Count} of 3");
         Check("...each enabled and reachable by Tab", cards.All(c => c.IsEnabled && c.Focusable && c.IsTabStop), "");
         Check("...each with the same bordered face and its own call to action",
-            cards.All(c => VisualDescendants<Border>(c).FirstOrDefault()?.BorderThickness.Left >= 1)
+            cards.All(c => VisualAll<Border>(c).FirstOrDefault()?.BorderThickness.Left >= 1)
             && HasText(surface, "Create books") && HasText(surface, "Open a file") && HasText(surface, "Open the sample"), "");
         Check("...and the screen says why the rest of the rail is dimmed (row 61)",
             HasText(surface, "The other sections open once a set of books is open"), "");

@@ -6,50 +6,6 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    private sealed partial class ot
-    {
-        /// <summary>
-        /// Opens one destination and reports every Cancel or Back button it
-        /// leaves on screen.
-        /// </summary>
-        internal void Check(string where, Action open)
-        {
-            open();
-            foreach (var label in VisualAll<Button>(Content())
-                .Select(LabelOf)
-                .Where(l => l is "Cancel" or "Back"))
-            {
-                bare.Add($"{where}: {label}");
-            }
-        }
-
-        /// <summary>
-        /// Opens the export destination for the trial balance report, so the check can scan what
-        /// that screen leaves visible.
-        /// </summary>
-        internal void OpenExport() => window.RouteToExport("Trial balance");
-
-        /// <summary>
-        /// Takes the first charge code listed for "PCP"; throws if that company has none, since
-        /// First has no fallback.
-        /// </summary>
-        internal void OpenChargeCode() => window.RouteToChargeCode(
-            books.GetChargeCodes("PCP").First().Code);
-
-        internal void OpenLease() => window.RouteToLease(leaseId);
-    }
-
-    private sealed class NewMasterScope
-    {
-        public MasterKind kind;
-        public ot owner;
-
-        /// <summary>
-        /// Routes through the owning ot's window, so owner must be set before Open is called.
-        /// </summary>
-        internal void Open() => owner.window.RouteToNewMasterEntry(kind);
-    }
-
     private sealed class BankScope
     {
         public PostingEngine eng;
