@@ -1,4 +1,5 @@
 using System.IO;
+using GardeLia.ContractScan;
 using GardeLia.Kernel;
 using GardeLia.Rendering;
 
@@ -19,6 +20,8 @@ internal static partial class Gate
         {
             var queue = new ReviewQueue(books);
             var today = new DateOnly(2026, 3, 20);
+            // The one item waiting under E1 with that document number; none or several throw.
+            long Pending(ReviewQueue waiting, string docNo) => waiting.Pending("E1").Single(i => i.Draft.DocNo == docNo).Id;
 
             // Every register form says what its Save does and where Back goes; a refused Save returns
             // null and names what is wrong in Refusals.
@@ -28,7 +31,7 @@ internal static partial class Gate
             Check("every register form says what Save does before the click, and where Back goes",
                 new[] { RegisterForm.Asset, RegisterForm.Disposal, RegisterForm.Prepayment,
                     RegisterForm.Advance, RegisterForm.Application }.All(f =>
-                    !string.IsNullOrWhiteSpace(Form(books, f, today).SaveDescription)
+                    !string.IsNullOrWhiteSpace(Form(books, f, today).Intro)
                     && !string.IsNullOrWhiteSpace(Form(books, f, today).BackLabel))
                 && form.BackLabel == "Back to properties", "");
             string? taken = form.Save(queue);
@@ -51,7 +54,7 @@ internal static partial class Gate
             // Straight line over 60 months gives 12,000.00 / 60 = 200.00 a month. Only the two
             // months up to the run date are generated, not March.
             Check("Monthly runs to 2026-02-28 then proposes January and February, 200.00 each",
-                proposed.Count(RealEstate.CatchUpKind.Generated) == 2 && queue.Pending("E1")
+                proposed.Count(RealEstate.CatchUpKind.Depreciation) == 2 && queue.Pending("E1")
                     .Where(i => i.Draft.SourceType == "depreciation")
                     .All(i => i.Draft.Lines[0].Debit == Fils.FromMajor(200m)), proposed.Message);
             // These counts are taken before the refused saves so the check after them can prove a
@@ -105,7 +108,7 @@ internal static partial class Gate
             // because the run stops at the disposal month.
             RealEstate.CatchUpResult after = RealEstate.LeaseCatchUp.Plan(books, "E1", new DateOnly(2026, 12, 31), today);
             Check("...and the run stops the asset at its disposal month: March is the last month proposed",
-                after.Proposed.Where(p => p.Kind == RealEstate.CatchUpKind.Generated).Select(p => p.Draft.DocNo)
+                after.Proposed.Where(p => p.Kind == RealEstate.CatchUpKind.Depreciation).Select(p => p.Draft.DocNo)
                     .SequenceEqual(new[] { "DEP-FA-0001-202603" }),
                 string.Join(", ", after.Proposed.Select(p => p.Draft.DocNo)));
             // The first field of the disposal form lists the assets that can still be disposed of.
@@ -169,7 +172,7 @@ internal static partial class Gate
             Check("applied and approved: the invoice owes 10,000.00 and the advance register ties to its account at nil",
                 taken is not null && tie.Ties && tie.LedgerBalance == Fils.Zero
                 && GardeLia.Banking.Subledger.OpenItems(books, "E1",
-                    GardeLia.Banking.SubledgerKind.Customer, "1200").Single(i => i.DocNo == "INV-T1")
+                    GardeLia.Banking.SubledgerKind.Receivable, "1200").Single(i => i.DocNo == "INV-T1")
                         .Outstanding == Fils.FromMajor(10000m), taken ?? string.Join(" ", app.Refusals));
 
             // A closed month refused on receipt, and nothing written on a refusal.
@@ -263,6 +266,160 @@ internal static partial class Gate
     }
 
     /// <summary>
+    /// C7 (D-248): a tenancy contract read into a lease and its cheques, on a leased tower. What was
+    /// read is shown field by field before anything is written; the property and the reviewer are
+    /// asked for; confirming writes the lease and its cheques and says so; and what is refused - no
+    /// reviewer, cheques already in the register, a sixth active lease on the free version, a file
+    /// that is not a PDF - writes nothing.
+    /// </summary>
+    private static void C7Scan(string dir)
+    {
+        System.Console.WriteLine();
+        System.Console.WriteLine("A tenancy contract read into a lease and its cheques (C7, D-248):");
+        string folder = Path.Combine(dir, "c7-scan");
+        Directory.CreateDirectory(folder);
+        using BooksFile books = LeaseBooks(folder, "c7-scan.books");
+        var queue = new ReviewQueue(books);
+        var asOf = new DateOnly(2025, 1, 15);
+        // The screen's model over a reader that answers every file with the one reading given, as
+        // the contract in it would read.
+        ContractScanVm Page(ScannedContract doc)
+        {
+            return new ContractScanVm(books, "E1", asOf, () => new FixedContract(doc), "yyyy-MM-dd");
+        }
+        int Leases() => books.GetLeases("E1").Count;
+        // Read, placed on the tower and signed for, ready to confirm.
+        ContractScanVm Ready(ScannedContract doc)
+        {
+            ContractScanVm vm = Page(doc);
+            vm.Read("contract.pdf");
+            vm.ChooseProperty("P-TOWER");
+            vm.ReviewedBy = "Gate reviewer";
+            return vm;
+        }
+
+        ContractScanVm scan = Page(C7Contract());
+        scan.Read("contract.pdf");
+        string? Shown(string label) => scan.FieldRows.Where(r => r.Label == label).Select(r => r.Value).FirstOrDefault();
+        Check("a contract read is shown field by field before anything is written: the tenant, the landlord, the term",
+            scan.HasContract && Shown("Tenant") == "Pearl Crescent Trading LLC" && Shown("Landlord") == "Marina Holdings LLC"
+                && Shown("Start date") == "2025-01-01" && Shown("End date") == "2025-12-31" && Leases() == 0,
+            scan.ReadError ?? string.Join(" | ", scan.FieldRows.Select(r => $"{r.Label}={r.Value}")));
+        Check("...and the property is asked for: nothing is proposed, nor Confirm offered, until it is chosen",
+            !scan.CanConfirm && scan.Blockers.SequenceEqual(new[] { "Choose the property this lease is on." }),
+            string.Join(" ", scan.Blockers));
+        scan.ChooseProperty("P-TOWER");
+        string leaseId = scan.LeaseId;
+        Check("the tower chosen: a commercial lease from 2025-01-01 for 12 months, and its four quarterly cheques",
+            scan.CanConfirm && scan.ProposalLines.FirstOrDefault() == $"Lease {leaseId}, Pearl Crescent Trading LLC, on P-TOWER"
+                && scan.ProposalLines.Skip(1).FirstOrDefault() == "Commercial, from 2025-01-01 for 12 months"
+                && scan.ChequeRows.Select(c => c.ChequeNo).SequenceEqual(new[] { "C7-001", "C7-002", "C7-003", "C7-004" }),
+            string.Join(" | ", scan.ProposalLines) + " " + string.Join(" ", scan.Blockers));
+        Check("REFUSED: confirming with no reviewer's name, and nothing is written",
+            scan.Confirm(queue) is null
+                && scan.Refusals.Any(r => r.StartsWith("Type your name as the reviewer", StringComparison.Ordinal))
+                && Leases() == 0 && books.GetPdcs("E1").Count == 0,
+            string.Join(" ", scan.Refusals));
+        scan.ReviewedBy = "Gate reviewer";
+        string? added = scan.Confirm(queue);
+        Check("confirmed: the lease and its four cheques are written and said so, and the screen starts clean on the next reference",
+            added is not null && added.StartsWith($"Lease {leaseId} is added with 4 cheques.", StringComparison.Ordinal)
+                && books.GetLeases("E1").Single().Id == leaseId && books.GetPdcs("E1").Count(p => p.LeaseId == leaseId) == 4
+                && !scan.HasContract && scan.LeaseId != leaseId,
+            added ?? string.Join(" ", scan.Refusals));
+        Check("...each cheque as the contract prints it, 31,500.00, due on the first day of its quarter",
+            books.GetPdcs("E1").OrderBy(p => p.DueDate).Select(p => (p.ChequeNo, p.DueDate, p.GrossAmount)).SequenceEqual(new[]
+            {
+                ("C7-001", new DateOnly(2025, 1, 1), Fils.FromMajor(31500m)), ("C7-002", new DateOnly(2025, 4, 1), Fils.FromMajor(31500m)),
+                ("C7-003", new DateOnly(2025, 7, 1), Fils.FromMajor(31500m)), ("C7-004", new DateOnly(2025, 10, 1), Fils.FromMajor(31500m)),
+            }),
+            string.Join(", ", books.GetPdcs("E1").Select(p => $"{p.ChequeNo} {p.DueDate:yyyy-MM-dd} {p.GrossAmount}")));
+
+        // The same contract read again: its cheque numbers are already in the register.
+        ContractScanVm again = Ready(C7Contract());
+        Check("REFUSED: the same contract again, its cheques already in the register on the first lease, and nothing is written",
+            again.Confirm(queue) is null
+                && again.Refusals.Any(r => r.StartsWith($"Cheque C7-001 is already in the register, on lease {leaseId}.", StringComparison.Ordinal))
+                && Leases() == 1 && books.GetPdcs("E1").Count == 4,
+            string.Join(" ", again.Refusals));
+
+        // The free version keeps five active leases: four more tenants fill it, and a sixth is refused.
+        bool filled = Enumerable.Range(2, 4).All(n => Ready(C7Contract($"Gate Tenant {n} LLC", $"C7-{n}-")).Confirm(queue) is not null);
+        ContractScanVm sixth = Ready(C7Contract("Gate Tenant 6 LLC", "C7-6-"));
+        Check("REFUSED: a sixth active lease on the free version, said so with the way on, and nothing is written",
+            filled && Leases() == 5 && sixth.Confirm(queue) is null && sixth.CapReached
+                && sixth.Refusals.Single().StartsWith("The free version keeps five active leases", StringComparison.Ordinal)
+                && Leases() == 5 && books.GetPdcs("E1").All(p => !p.ChequeNo.StartsWith("C7-6-", StringComparison.Ordinal)),
+            string.Join(" ", sixth.Refusals));
+
+        // The reader itself reads a PDF's text layer; a file that is not a PDF is refused, never guessed.
+        string notPdf = Path.Combine(folder, "not-a-contract.pdf");
+        File.WriteAllText(notPdf, "not a pdf");
+        var real = new ContractScanVm(books, "E1", asOf, () => new LeaseRailContractSource(), "yyyy-MM-dd");
+        real.Read(notPdf);
+        Check("a file that is not a PDF is refused in words that say what to do instead, and nothing can be confirmed",
+            real.ReadError is { } unread && unread.StartsWith("GardeLia could not read not-a-contract.pdf:", StringComparison.Ordinal)
+                && unread.EndsWith("enter the lease on the Leases screen.", StringComparison.Ordinal)
+                && !real.HasContract && real.Confirm(queue) is null && Leases() == 5,
+            real.ReadError ?? "read");
+    }
+
+    /// <summary>
+    /// C7 on the Windows screen: Contract scan lays out what was read, asks for the property on its
+    /// picker and for the reviewer's name, and Confirm and add the lease writes what the screen showed,
+    /// said where the click was.
+    /// </summary>
+    private static void C7ScanScreen(string dir)
+    {
+        static void Press(System.Windows.Controls.Primitives.ButtonBase b)
+            => b.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+
+        System.Console.WriteLine();
+        System.Console.WriteLine("A tenancy contract read into a lease on the Windows screen (C7, D-248):");
+        string folder = Path.Combine(dir, "c7-scan-screen");
+        Directory.CreateDirectory(folder);
+        using BooksFile books = LeaseBooks(folder, "c7-screen.books");
+        var window = new MainWindow(books, "E1", "gate-pass-phrase", new DateOnly(2025, 1, 15),
+            Path.Combine(folder, "settings-never-written.json"));
+        // Whatever file is chosen, the reader answers with the C7 reading, as the contract in it would read.
+        window.ContractSource = () => new FixedContract(C7Contract());
+        // Measured afresh on every call: a press or a pick redraws the screen.
+        System.Windows.FrameworkElement Routed() => Measured(window.RoutedContent);
+
+        window.RouteTo(Section.ContractScan);
+        Check("Contract scan offers to choose a contract, and nothing to confirm before one is read",
+            FindButton(Routed(), "Choose a contract PDF") is { IsEnabled: true }
+                && FindButton(Routed(), "Confirm and add the lease") is null, "");
+        window.ScanContract(Path.Combine(folder, "contract.pdf"));
+        Check("a contract read lays out what it says, the tenant among it, and asks for the property before anything else",
+            HasText(Routed(), "What the contract says") && HasText(Routed(), "Pearl Crescent Trading LLC")
+                && HasText(Routed(), "Choose the property this lease is on.")
+                && FindButton(Routed(), "Confirm and add the lease") is null && books.GetLeases("E1").Count == 0, "");
+
+        // The tower is picked on the screen's own picker, as a person picks it.
+        var picker = FindNamed<System.Windows.Controls.ComboBox>(Routed(), "Property");
+        int tower = picker?.Items.Cast<object>().ToList()
+            .FindIndex(o => o?.ToString()?.StartsWith("P-TOWER", StringComparison.Ordinal) == true) ?? -1;
+        if (picker is not null && tower >= 0) picker.SelectedIndex = tower;
+        Check("the tower picked: what confirming adds is shown, its four cheques listed, and Confirm and add the lease offered",
+            HasText(Routed(), "What confirming adds") && HasText(Routed(), "C7-001") && HasText(Routed(), "C7-004")
+                && FindButton(Routed(), "Confirm and add the lease") is { IsEnabled: true }, tower < 0 ? "no tower on the picker" : "");
+
+        var confirm = FindButton(Routed(), "Confirm and add the lease");
+        if (confirm is not null) Press(confirm);
+        Check("REFUSED: Confirm with no reviewer's name says to type it, and writes nothing",
+            HasText(Routed(), "Type your name as the reviewer") && books.GetLeases("E1").Count == 0, "");
+        var reviewer = FindNamed<System.Windows.Controls.TextBox>(Routed(), "Reviewed by");
+        if (reviewer is not null) reviewer.Text = "Gate reviewer";
+        confirm = FindButton(Routed(), "Confirm and add the lease");
+        if (confirm is not null) Press(confirm);
+        Check("Confirm and add the lease writes the lease and its four cheques, said where the click was",
+            HasText(Routed(), "is added with 4 cheques") && books.GetLeases("E1").Count == 1 && books.GetPdcs("E1").Count == 4, "");
+        Check("...and the screen starts clean, offering to choose the next contract",
+            FindButton(Routed(), "Choose a contract PDF") is not null && !HasText(Routed(), "What the contract says"), "");
+    }
+
+    /// <summary>
     /// D-247 G3: the FTA audit file as a Reports run needing a period rather than a date, offered
     /// for a UAE book and not elsewhere, and yielding the same file FafBuilder makes.
     /// </summary>
@@ -277,10 +434,10 @@ internal static partial class Gate
         var from = new DateOnly(2025, 4, 1);
         var to = new DateOnly(2025, 6, 30);
         Check("Reports offers the FTA audit file for UAE books, asking for the tax period",
-            MoneyPath.BuildReports(true).Rows.Any(r => r.Title == "FTA audit file")
+            MoneyPath.BuildReports(true).Rows.Any(r => r.Name == "FTA audit file")
             && ReportRunner.Find("FTA audit file") is { Inputs: ReportInputs.Period, OneFile: true }, "");
         Check("...and not for books outside the UAE",
-            MoneyPath.BuildReports(false).Rows.All(r => r.Title != "FTA audit file"), "");
+            MoneyPath.BuildReports(false).Rows.All(r => r.Name != "FTA audit file"), "");
         string outDir = Path.Combine(folder, "out");
         // The period is passed as from and to, while the single date argument is the period end.
         IReadOnlyList<string> files = ReportRunner.Run("FTA audit file", books, "PCP", to, from, to, outDir);
@@ -289,7 +446,7 @@ internal static partial class Gate
         string run = files.Count == 1 ? File.ReadAllText(Path.Combine(outDir, files[0])) : "";
         // What Build makes of the same period, for the file the run wrote to be held against.
         (string text, GardeLia.Statutory.FafTotals totals) = GardeLia.Statutory.FafBuilder.Build(books,
-            books.GetEntities().First(e => e.Code == "PCP"), from, to, "2300", "2310");
+            books.GetEntities().First(e => e.Id == "PCP"), from, to, "2300", "2310");
         Check("it writes one CSV, named for the entity and the period",
             files.SequenceEqual(new[] { "fta-audit-file-PCP-2025-04-01-to-2025-06-30.csv" }),
             string.Join(", ", files));
@@ -299,6 +456,6 @@ internal static partial class Gate
         // Both texts go through Normalise before being compared, so only the differences it
         // removes are tolerated.
         Check("...the same file FafBuilder makes, naming the product as GardeLia 1.0",
-            Gate.Normalise(run) == Gate.Normalise(text) && run.Contains(",GardeLia 1.0,FAFv1.0.0"), "");
+            Gate.NoTimestamp(run) == Gate.NoTimestamp(text) && run.Contains(",GardeLia 1.0,FAFv1.0.0"), "");
     }
 }

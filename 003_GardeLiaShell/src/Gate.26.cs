@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using GardeLia.Kernel;
 
 namespace GardeLia.Shell;
 
@@ -15,7 +16,7 @@ internal static partial class Gate
         static GardeLia.RealEstate.Lease Escalating(string id)
         {
             return new GardeLia.RealEstate.Lease(
-                id, "E1", "P-TOWER", "Tenant " + id, GardeLia.RealEstate.LeaseType.Escalating,
+                id, "E1", "P-TOWER", "Tenant " + id, GardeLia.RealEstate.LeaseType.CommercialStandard,
                 new DateOnly(2025, 1, 1),
                 [new GardeLia.RealEstate.RentSegment(12, GardeLia.Kernel.Fils.FromMajor(ScaleRows)),
                  new GardeLia.RealEstate.RentSegment(12, GardeLia.Kernel.Fils.FromMajor(12000))]);
@@ -117,7 +118,7 @@ internal static partial class Gate
         // ended on 2025-06-30. Its contract runs 24 months. Any draft dated after the last day
         // would break this check.
         Check(doc, catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.Recognition) == 6
-            && catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.Receipt) == 6
+            && catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.StraightLining) == 6
             && catchUp.All(p => p.Draft.PostingDate <= new DateOnly(2025, 6, 30)),
             string.Join(", ", catchUp.Select(p => p.Draft.DocNo)));
 
@@ -236,6 +237,16 @@ internal static partial class Gate
             source.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
 
+        // Types into the form's box of that name, as a person would; a box not on the form is left.
+        static void Fill(System.Windows.FrameworkElement root, string label, string text)
+        {
+            var box = Find(root, label);
+            if (box is not null)
+            {
+                box.Text = text;
+            }
+        }
+
         Console.WriteLine();
         Console.WriteLine("Ending a lease early on the Windows screen (D-247 G2):");
         var folder = Path.Combine(dir, "d247-termination-screen");
@@ -351,10 +362,10 @@ internal static partial class Gate
         window.RouteToTab(Section.Properties, "Owners");
         Check(
             "Properties offers Rent collected for an owner, Charge a management fee and Pay an owner under Owners",
-            HasText(Routed(), "Owners") && ButtonNamed(Routed(), "Rent collected for an owner") is not null
-            && ButtonNamed(Routed(), "Charge a management fee") is not null
-            && ButtonNamed(Routed(), "Pay an owner") is not null, "");
-        var entry = ButtonNamed(Routed(), "Rent collected for an owner");
+            HasText(Routed(), "Owners") && FindNamed<System.Windows.Controls.Button>(Routed(), "Rent collected for an owner") is not null
+            && FindNamed<System.Windows.Controls.Button>(Routed(), "Charge a management fee") is not null
+            && FindNamed<System.Windows.Controls.Button>(Routed(), "Pay an owner") is not null, "");
+        var entry = FindNamed<System.Windows.Controls.Button>(Routed(), "Rent collected for an owner");
         if (entry is not null)
         {
             Press(entry);
@@ -362,12 +373,12 @@ internal static partial class Gate
 
         Check(
             "it opens the form, saying before the click that it is the owner's money, not income",
-            HasText(Routed(), "It is the owner's money, not income") && ButtonNamed(Routed(), "Propose it") is not null, "");
+            HasText(Routed(), "It is the owner's money, not income") && FindNamed<System.Windows.Controls.Button>(Routed(), "Propose it") is not null, "");
         // The count is taken before saving so the check can prove exactly one draft was added.
         var queueBefore = new GardeLia.Kernel.ReviewQueue(books).PendingCount("PCP");
         Type("Property", "PCP-02");
         Type("Amount", "1,000");
-        var save = ButtonNamed(Routed(), "Propose it");
+        var save = FindNamed<System.Windows.Controls.Button>(Routed(), "Propose it");
         if (save is not null)
         {
             Press(save);
@@ -378,8 +389,8 @@ internal static partial class Gate
             HasText(Routed(), "Collection OC-0001 of 1,000.00 for the owner of PCP-02 went to the review queue")
             && new GardeLia.Kernel.ReviewQueue(books).PendingCount("PCP") == queueBefore + 1, "");
         window.RouteTo(Section.Banking);
-        Check("Banking offers Allocate pooled money", ButtonNamed(Routed(), "Allocate pooled money") is not null, "");
-        var allocate = ButtonNamed(Routed(), "Allocate pooled money");
+        Check("Banking offers Allocate pooled money", FindNamed<System.Windows.Controls.Button>(Routed(), "Allocate pooled money") is not null, "");
+        var allocate = FindNamed<System.Windows.Controls.Button>(Routed(), "Allocate pooled money");
         if (allocate is not null)
         {
             Press(allocate);
@@ -388,10 +399,10 @@ internal static partial class Gate
         Check(
             "it opens the form, saying before the click that the bank balance itself does not change",
             HasText(Routed(), "the bank balance itself does not change")
-            && ButtonNamed(Routed(), "Propose the allocation") is not null, "");
+            && FindNamed<System.Windows.Controls.Button>(Routed(), "Propose the allocation") is not null, "");
         // Leaving by Back must leave nothing behind: the allocation text disappears and nothing is
         // proposed.
-        var cancel = ButtonNamed(Routed(), "Back to banking");
+        var cancel = FindNamed<System.Windows.Controls.Button>(Routed(), "Back to banking");
         if (cancel is not null)
         {
             Press(cancel);

@@ -248,6 +248,20 @@ internal static partial class Gate
     /// call is under way are checked on the About surface itself.</summary>
     private static void LicenceCanBeBought(string dir)
     {
+        // The labels of the product's own controls on the routed screen, in visual-tree order.
+        static List<string> CollectControlLabels(MainWindow window)
+        {
+            List<System.Windows.Controls.Primitives.ButtonBase> buttons = [];
+            if (window.RoutedContent is { } page) CollectButtons(Measured(page), buttons);
+            return buttons.Select(LabelOf).ToList();
+        }
+
+        // The About screen's words as drawn, one line each, read afresh after every press.
+        static string AboutMetaColumn(MainWindow window)
+            => window.RoutedContent is { } page
+                ? string.Join("\n", VisualAll<System.Windows.Controls.TextBlock>(Measured(page)).Select(t => t.Text))
+                : "";
+
         System.Console.WriteLine();
         System.Console.WriteLine("The licence is bought and restored from About (C8, D-212):");
 
@@ -295,11 +309,11 @@ internal static partial class Gate
 
         // Once bought, drawn straight from the About surface.
         AboutVm drawState = new() { Entitlement = new EntitlementView(
-            new HashSet<string> { "caps.remove" }, EntitlementSource.Live) };
+            new HashSet<string> { "caps.remove" }, EntitlementSource.Live),
         // Empty handlers are given, presumably so that the buttons are drawn. The busy check below
         // then expects exactly two buttons.
-        drawState.OnBuy = () => { };
-        drawState.OnRestore = () => { };
+            OnBuy = () => { },
+            OnRestore = () => { } };
         List<System.Windows.Controls.Primitives.ButtonBase> boughtButtons = [];
         CollectButtons(Measured(AppSurfaces.About(drawState, new HomeVm(), null, null, null)), boughtButtons);
         Check("once bought, Buy is gone and Restore stays",
@@ -308,11 +322,13 @@ internal static partial class Gate
             string.Join(", ", boughtButtons.Select(LabelOf)));
 
         // While a store call is under way, drawn the same way.
-        AboutVm drawStart = new();
-        drawStart.OnBuy = () => { };
-        drawStart.OnRestore = () => { };
-        drawStart.LicenceBusy = true;
-        drawStart.Price = "USD 269.00";
+        AboutVm drawStart = new()
+        {
+            OnBuy = () => { },
+            OnRestore = () => { },
+            LicenceBusy = true,
+            Price = "USD 269.00",
+        };
         List<System.Windows.Controls.Primitives.ButtonBase> startButtons = [];
         CollectButtons(Measured(AppSurfaces.About(drawStart,
             new HomeVm(), null, null, null)), startButtons);
@@ -402,7 +418,7 @@ internal static partial class Gate
         Check("...and offers the import that is the only way forward",
             none != null && HasText(none, "Import a bank statement"), "");
 
-        List<OpenItem> openInvoices = Subledger.OpenItems(file, entity.Id, SubledgerKind.Sales, "1200")
+        List<OpenItem> openInvoices = Subledger.OpenItems(file, entity.Id, SubledgerKind.Receivable, "1200")
             .Where(i => i.IsOpen).ToList();
         Check($"the sample book has open receivables to reconcile against ({openInvoices.Count})",
             openInvoices.Count > 0, "");

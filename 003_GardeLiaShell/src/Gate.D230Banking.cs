@@ -20,6 +20,8 @@ internal static partial class Gate
         var d = Path.Combine(dir, "d230-screen");
         using var books = BooksFile.Open(SampleBooks.Create(d), "sample", null);
         var window = new MainWindow(books, "PCP", "sample");
+        // The Banking screen as drawn now, measured afresh so a press's redraw is what is searched.
+        FrameworkElement epl(MainWindow shown) => Measured(shown.RoutedContent);
         // Matches a popup or modal combo by the end of its automation name, compared ordinally.
         // With no match it yields null, so every check below uses null-conditional access and
         // fails instead of throwing.
@@ -97,6 +99,8 @@ internal static partial class Gate
         // minute after the two screen imports.
         StatementStore.Save(books, "PCP", m.Statements[0], "account 1, from the file old.sta", text, DateTime.UtcNow.AddMinutes(1), null);
         var oldId = books.GetBankStatements("PCP").First(s => s.BankAccountId is null).Id;
+        // The statement stored above, found again by its id once it is linked.
+        bool epn(BankStatementMaster s) => s.Id == oldId;
         // Shown by id rather than through the selector, so the no-account prompt is reached
         // however the selector lists it.
         window.ShowStatement(oldId);
@@ -120,5 +124,27 @@ internal static partial class Gate
             HasText(noBank, "no bank account yet") && !Descendants<System.Windows.Controls.Primitives.ButtonBase>(noBank).Any(x => LabelOf(x) == "Import a bank statement"), "");
         Check("...and its button opens Master data on the Bank account register",
             ClickByPrefix(noBankWindow, "Add a bank account") && noBankWindow.LiveMasterKind == MasterKind.BankAccount, $"{noBankWindow.LiveMasterKind}");
+    }
+
+    /// <summary>Every element the window draws: its routed screen, measured, and inside it the content of
+    /// any popup open over it, which stands in a visual tree of its own, and of any modal window it owns.</summary>
+    internal static IEnumerable<DependencyObject> EnumeratePopupModals(this MainWindow window)
+    {
+        var drawn = new List<DependencyObject>();
+        void Walk(DependencyObject root)
+        {
+            foreach (var element in VisualAll<DependencyObject>(root))
+            {
+                drawn.Add(element);
+                if (element is System.Windows.Controls.Primitives.Popup { IsOpen: true, Child: { } child })
+                {
+                    drawn.Add(child);
+                    Walk(child);
+                }
+            }
+        }
+        if (window.RoutedContent is { } page) Walk(Measured(page));
+        foreach (Window modal in window.OwnedWindows) Walk(modal);
+        return drawn;
     }
 }

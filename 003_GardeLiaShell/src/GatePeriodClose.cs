@@ -23,6 +23,9 @@ internal static partial class Gate
       return saved != null && saved.Visibility == Visibility.Visible;
     }
 
+    // The not-registered company's tax rate rows, read back from the books.
+    int TaxRateCount(BooksFile books) => books.GetTaxRates("HBL").Count;
+
     // The model-level checks run first, against the same directory, before any window is built.
     D289CompanyModels(dir);
     Console.WriteLine();
@@ -44,26 +47,26 @@ internal static partial class Gate
       FrameworkElement settings = Measured(w);
       Check("1.9: Settings opens on a Company card carrying the name, the registration and the TRN in setup's own fields",
         HasText(settings, "Company")
-        && FindField<TextBox>(settings, "Name (English)")?.Text == "Pearl Crescent Properties LLC"
-        && FindField<TextBox>(settings, "Tax registration number")?.Text == "100000000000047"
-        && FindField<ComboBox>(settings, "Registered for VAT") == null
+        && FindNamed<TextBox>(settings, "Name (English)")?.Text == "Pearl Crescent Properties LLC"
+        && FindNamed<TextBox>(settings, "Tax registration number")?.Text == "100000000000047"
+        && FindNamed<ComboBox>(settings, "Registered for VAT") == null
         && HasText(settings, "Set when the books were created."));
 
-      TextBox? name = FindField<TextBox>(settings, "Name (English)");
+      TextBox? name = FindNamed<TextBox>(settings, "Name (English)");
       if (name != null)
         name.Text = "Pearl Crescent Real Estate LLC";                   // the user's edit
       // Edits are pushed through before checking, so the assertion reads the books, not a pending
       // value in the box.
-      SettingsFlush();
+      Settle();
       Check("1.9: typing a corrected name writes it at once, says Saved, and the Company line reads it",
         Company().NameEn == "Pearl Crescent Real Estate LLC"
         && HasText(settings, "Saved")
         && HasText(settings, "Pearl Crescent Real Estate LLC · United Arab Emirates · registered, 100000000000047"));
 
-      TextBox? trn = FindField<TextBox>(settings, "Tax registration number");
+      TextBox? trn = FindNamed<TextBox>(settings, "Tax registration number");
       if (trn != null)
         trn.Text = "12345";
-      SettingsFlush();
+      Settle();
       // The refusal must leave the stored TRN at its old value; the rejected "12345" is only in
       // the box.
       Check("1.9: a TRN that is not 15 digits is not written; the card says why and that the books keep the last one",
@@ -75,7 +78,7 @@ internal static partial class Gate
         !SavedShown(settings));
       if (trn != null)
         trn.Text = "100000000000055";
-      SettingsFlush();
+      Settle();
       Check("...a whole one is written and the refusal goes",
         Company().Trn == "100000000000055" && !HasText(settings, "Not saved yet"));
       // Saved returns only after a valid write; this pairs with the check above it.
@@ -104,11 +107,11 @@ internal static partial class Gate
         Path.Combine(cp, "settings-never-written-2.json"));
       screen.RouteTo(Section.Settings);
       FrameworkElement s = Measured(screen);
-      ComboBox? ask = FindField<ComboBox>(s, "Registered for VAT");
+      ComboBox? ask = FindNamed<ComboBox>(s, "Registered for VAT");
       Check("1.10: not-registered books are asked Registered for VAT, No, with the note naming this page",
         ask?.SelectedItem as string == "No"
         && HasText(s, "No VAT will be charged. If you register later, record it under Settings, Company, from the date it took effect: GardeLia adds the 5% rate from that day.")
-        && FindField<TextBox>(s, "Tax registration number") == null);
+        && FindNamed<TextBox>(s, "Tax registration number") == null);
 
       if (ask != null)
         ask.SelectedItem = "Yes";                                       // the user's answer
@@ -119,8 +122,8 @@ internal static partial class Gate
       var format = new DisplayFormat(new AppSettings()).DateFormat;
       string Dated(DateOnly date) => date.ToString(format!, System.Globalization.CultureInfo.InvariantCulture);
       Check("1.10: Yes opens the TRN and the date, and the button says what it adds before it is pressed",
-        FindField<TextBox>(s, "Tax registration number") != null
-        && FindField<TextBox>(s, "Registered for VAT from") != null
+        FindNamed<TextBox>(s, "Tax registration number") != null
+        && FindNamed<TextBox>(s, "Registered for VAT from") != null
         && FindButton(s, "Register for VAT from this date") != null
         && HasText(s, "Adds the 5% standard rate from that day and records the TRN above."));
 
@@ -133,15 +136,15 @@ internal static partial class Gate
         && TaxRateCount(books) == 1);
       Check("N9 D1: ...and no Saved stands under the refusal", !SavedShown(s));
 
-      TextBox? trn = FindField<TextBox>(s, "Tax registration number");
+      TextBox? trn = FindNamed<TextBox>(s, "Tax registration number");
       if (trn != null)
         trn.Text = "100123456700003";
-      TextBox? from = FindField<TextBox>(s, "Registered for VAT from");
+      TextBox? from = FindNamed<TextBox>(s, "Registered for VAT from");
       if (from != null)
         from.Text = new DateOnly(2025, 3, 1).ToString(format!, System.Globalization.CultureInfo.InvariantCulture);
       // Flushing before the press makes the typed TRN and date reach the view model the button
       // reads.
-      SettingsFlush();
+      Settle();
       // Looked up again, since a re-measure may have rebuilt the button.
       register = FindButton(s, "Register for VAT from this date");
       if (register != null)
@@ -152,20 +155,20 @@ internal static partial class Gate
         && books.GetTaxRate("HBL", "SR", new DateOnly(2025, 3, 1))?.RateBasisPoints == 500
         && HasText(s, "the standard rate of 5% applies to entries dated from that day"));
       Check("...the answer is shown, not asked, the button is gone, and Tax rates reads 5%",
-        FindField<ComboBox>(s, "Registered for VAT") == null
+        FindNamed<ComboBox>(s, "Registered for VAT") == null
         && FindButton(s, "Register for VAT from this date") == null
         && HasText(s, "Yes, from") && HasText(s, "Standard rate 5% (SR)"));
 
       // The registration is corrected while no entry has been posted.
       Check("D-298: with no entry posted, the card offers the date's correction and says what it moves before the press",
-        FindField<TextBox>(s, "Correct the VAT registration date") != null
+        FindNamed<TextBox>(s, "Correct the VAT registration date") != null
         && FindButton(s, "Correct the date") != null
         && HasText(s, $"Moves the registration, and the standard rate it added, from {Dated(new DateOnly(2025, 3, 1))} to the date typed."));
       // The correction is offered only while no entry has been posted; these books have none.
-      TextBox? correct = FindField<TextBox>(s, "Correct the VAT registration date");
+      TextBox? correct = FindNamed<TextBox>(s, "Correct the VAT registration date");
       if (correct != null)
         correct.Text = Dated(new DateOnly(2025, 2, 1));
-      SettingsFlush();
+      Settle();
       Button? correctDate = FindButton(s, "Correct the date");
       if (correctDate != null)
         Press(correctDate);

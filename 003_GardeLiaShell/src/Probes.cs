@@ -174,7 +174,7 @@ internal static class Probes
         try
         {
             using var book = GardeLia.Kernel.BooksFile.Create(path, "probe-passphrase");
-            book.AddEntity(new GardeLia.Kernel.Entity("E1", "Probe LLC", "شركة", "AED"));
+            book.AddEntity(new GardeLia.Kernel.Entity("E1", "Probe LLC", "شركة", "AED", null));
             book.AddProperty(new GardeLia.Kernel.Property("E1-P1", "E1", "Tower", "Dubai", 'C'));
             CoaTemplate.SeedInto(book, "E1");
             // The two lines balance at 50000 fils each, so the trial balance has a non-empty,

@@ -36,7 +36,7 @@ internal static partial class Gate
             // The term is twelve whole months, the count the single step and the save notice
             // expect.
             Header(vm, "L-ROUND", "2026-01-01", "2026-12-31");
-            vm.LeaseType = LeaseType.Commercial;
+            vm.LeaseType = LeaseType.CommercialStandard;
             for (int quarter = 0; quarter < 4; quarter++)
             {
                 // Four quarterly cheques of 21,250 make 85,000 for the year. 85,000 / 12 is
@@ -141,7 +141,7 @@ internal static partial class Gate
             // backup that the current password, new-pass, cannot open.
             using (BooksFile hold = BooksFile.Create(rpath, "old-pass"))
             {
-                hold.AddEntity(new Entity("E1", "Before", "Before", "GBP"));
+                hold.AddEntity(new Entity("E1", "Before", "Before", "GBP", null));
                 safety = Backups.Create(hold, "old-pass");
                 hold.ChangePassphrase("new-pass");
             }
@@ -162,7 +162,7 @@ internal static partial class Gate
                 opens: (backup, password) => Backups.Opens(backup, password ?? current));
             // Single throws unless the safety backup appears exactly once among the card's
             // choices.
-            back.Chosen = back.Choices.Single(c => c.Path == safety).Path;
+            back.Chosen = back.Choices.Single(c => c.Folder == safety).Folder;
             bool refused = back.Ask();
             Check("D-316(i) a backup from before Change password: the current password does not open it, so the card asks for the backup's own and says why",
                 !refused && back.NeedsBackupPassword
@@ -187,7 +187,7 @@ internal static partial class Gate
             // ask for a password. The restore delegate is never reached by Ask alone.
             BackupRestoreVm plain = new(rpath, null, new DisplayFormat(new AppSettings()), (_, _) => "x",
                 opens: (backup, password) => Backups.Opens(backup, password ?? "old-pass"));
-            plain.Chosen = plain.Choices.Single(c => c.Path == safety).Path;
+            plain.Chosen = plain.Choices.Single(c => c.Folder == safety).Folder;
             Check("D-316(i) control: a backup the current password opens asks the usual question, with no password box",
                 plain.Ask() && !plain.NeedsBackupPassword && plain.Confirmation is not null, "");
         }

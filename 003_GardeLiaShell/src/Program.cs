@@ -14,6 +14,16 @@ internal static partial class Gate
             edit(book.Worksheet(sheet));
             book.Save();
         }
+        // The template row whose code cell holds the code; a code the template does not list
+        // gets a row of its own below the last one used.
+        ClosedXML.Excel.IXLRow Row(ClosedXML.Excel.IXLWorksheet ws, string code)
+        {
+            var found = ws.RowsUsed().FirstOrDefault(r => r.Cell(1).GetString() == code);
+            if (found != null) return found;
+            var added = ws.Row(ws.LastRowUsed().RowNumber() + 1);
+            added.Cell(1).Value = code;
+            return added;
+        }
 
         // ---- D-296: spreadsheet templates for opening balances and for journals.
         Console.WriteLine();
@@ -329,6 +339,11 @@ internal static partial class Gate
         closedMonth.PostingDateText = new DateOnly(2025, 6, 30).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         Check("...and the same sheet dated in the open month is filed",
               closedMonth.Import(may, books, queue) != null && queue.PendingCount("PCP") == pending + 1, closedMonth.PostError ?? "");
+
+        // A fresh New journal form on the demo company, dated 30 June 2025 like the proposals checked above.
+        JournalEntryVm NewJournal() =>
+            new("PCP", books.GetAccounts("PCP"), books.GetProperties("PCP").Select(p => p.Id).ToList())
+            { PostingDateText = new DateOnly(2025, 6, 30).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) };
 
         string Rows(TrialBalance trialBalance) =>
             string.Join("; ", trialBalance.Rows.Where(r => !r.Debit.IsZero || !r.Credit.IsZero)

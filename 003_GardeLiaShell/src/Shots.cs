@@ -82,7 +82,7 @@ internal static class Shots
         {
             var window = new MainWindow(settingsPath);
             // The same window is routed twice; the second call carries the refusal text.
-            window.RouteToPasswordPrompt("Pearl Crescent.books");
+            window.RouteToPasswordPrompt("Pearl Crescent.books", null);
             capture(window, "prompt-empty", 600);
             // the prompt's own refusal
             window.RouteToPasswordPrompt("Pearl Crescent.books",

@@ -23,7 +23,7 @@ internal static class ShotsMoney
         {
             // The using block disposes the books before the cleanup below deletes its files.
             using var books = BooksFile.Create(moneyFile, "shots-pass-phrase-1");
-            books.AddEntity(new Entity("NEW", "Cedar Holdings LLC", "Cedar Holdings LLC"));
+            books.AddEntity(new Entity("NEW", "Cedar Holdings LLC", "Cedar Holdings LLC", "AED", null));
             CoaTemplate.SeedInto(books, "NEW");
             var settingsPath = Path.Combine(outDir, "shots-money-settings.json");
             // Day-month-year order is saved before the window is built, so dates render that way.

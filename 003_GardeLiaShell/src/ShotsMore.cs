@@ -25,7 +25,7 @@ internal static class ShotsMore
         ShotsMore.Clear(moneyFile);
         {
             using var books = BooksFile.Create(moneyFile, "shots-pass-phrase-2");
-            books.AddEntity(new Entity("NEW", "Cedar Holdings LLC", "Cedar Holdings LLC"));
+            books.AddEntity(new Entity("NEW", "Cedar Holdings LLC", "Cedar Holdings LLC", "AED", null));
             CoaTemplate.SeedInto(books, "NEW");
             var settingsPath = Path.Combine(outDir, "shots-more-settings.json");
             new AppSettings { DateOrder = DateOrder.DayMonthYear, Theme = Shots.ShotTheme }.Save(settingsPath);
