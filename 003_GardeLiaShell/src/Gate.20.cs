@@ -265,7 +265,7 @@ internal static partial class Gate
             // --- (b): the journal form's lines grid, from the keyboard: the commit-and-move
             // rows.
             window.RouteToTab(Section.Journals, "New journal");
-            PostingEntryVm? journal = window.LiveEntry;
+            JournalEntryVm? journal = window.LiveEntry;
             if (journal is null) { Check("D-237: the journal form is open", false, ""); return; }
             while (journal.Lines.Count < 2) journal.AddBlankLine();
             window.RouteToTab(Section.Journals, "New journal");
@@ -331,6 +331,48 @@ internal static partial class Gate
             // the next key or check.
             Pixels();
         }
+
+        // The dispatcher is run down to idle, so the layout, focus moves and commits a key or a
+        // click set off have landed and what is read next is what the window now draws.
+        void Pixels() => Settle();
+
+        // The text box holding the window's focus, or null when the focus is on anything else.
+        TextBox Focused() => FocusManager.GetFocusedElement(window) as TextBox;
+
+        // The routed page's text box with this accessible name, or null when the page has none.
+        TextBox Box(MainWindow on, string name)
+        {
+            var content = on.RoutedContent;
+            if (content is null) return null;
+            return Descendants<TextBox>(Measured(content))
+                .FirstOrDefault(b => AutomationProperties.GetName(b) == name);
+        }
+
+        // Which field a box is, by its accessible name; "none" for no box.
+        string Field(TextBox? box) => NameOf(box);
+
+        // Whether the box's whole text is selected, as the keyboard's arrival selects it.
+        bool All(TextBox? box) => Covered(box);
+
+        // The box's text and its selection, for the failure line.
+        string Was(TextBox? box) => Desc(box);
+
+        // Ctrl+C on the focused element, and the text the clipboard then holds.
+        string? Copied() => Copy();
+
+        // Characters typed into the focused element, through a text composition as a keyboard's are.
+        void Type(string text) => Compose(text);
+
+        // The column of the cell a calendar mark sits in.
+        string Name(SpreadsheetGrid.CellCalendarMark mark) => Header(mark);
+
+        // The spreadsheet's current cell: its row, and its column's header.
+        (int, string) At(DataGrid grid)
+            => (grid.Items.IndexOf(grid.CurrentCell.Item), grid.CurrentCell.Column?.Header as string ?? "");
+
+        // The journal form's own cursor: the line, and the column it is in.
+        (int, string) Cursor(JournalEntryVm journal)
+            => (journal.CursorRow, journal.CursorColumn.ToString());
 
         // A left click on the element: the button goes down, focus follows, the button comes up.
         void Click(UIElement on)

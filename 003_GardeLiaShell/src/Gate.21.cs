@@ -57,7 +57,7 @@ internal static partial class Gate
                     .FirstOrDefault(x => (AutomationProperties.GetName(x) ?? "").Contains(docNo, StringComparison.Ordinal));
             }
             int PostedLines() { return books.GetAllPostedLines().Count; }
-            bool IsPosted(ReviewItem r) { return books.GetReviewItems(ReviewState.Posted, "PCP").Any(p => p.Id == r.Id); }
+            bool IsPosted(ReviewItem r) { return books.GetReviewItems(ReviewState.Accepted, "PCP").Any(p => p.Id == r.Id); }
 
             // The list, and that nothing is ticked on open: the queue holds the demo's two and these three.
             var items = Pending();
@@ -173,6 +173,95 @@ internal static partial class Gate
                 books.Dispose();
             }
         }
+    }
+
+    /// <summary>
+    /// Close months (D-237(f)), the model and the bar: the close-periods model on the demo asks before
+    /// it locks and locks the run of months up to the pick; the engine then refuses what is dated in a
+    /// closed month, in its own words; and the period-close bar Settings carries reads the same books,
+    /// found by its tag and driven through its own picker and buttons. The two screens, clicked as a
+    /// person clicks, follow in <see cref="D237PeriodLockScreens"/>.
+    /// </summary>
+    private static void D237PeriodLock(string dir)
+    {
+        Console.WriteLine();
+        Console.WriteLine("Close months: asked first, locked as a run, refused in words, and the bar on Settings (D-237(f)):");
+        var folder = Path.Combine(dir, "d237-period-lock");
+        Directory.CreateDirectory(folder);
+        using (var books = BooksFile.Create(Path.Combine(folder, "demo.books"), ScalePass))
+        {
+            DemoBooks.SeedDemoBooks(books);
+            var today = new DateOnly(2025, 6, 30);
+            var close = new PeriodCloseVm(books, "PCP", today, new DisplayFormat(new AppSettings()));
+            // May is the pick, so the run asked about is April and May together.
+            close.Chosen = new DateOnly(2025, 5, 31);
+            Check("the model asks before it locks, naming the run of months up to the pick, and locks nothing yet",
+                close.Ask() && close.MonthsToLock().SequenceEqual(new[] { "2025-04", "2025-05" })
+                && (close.Confirmation ?? "").StartsWith("Lock April 2025 to May 2025? This cannot be undone.", StringComparison.Ordinal)
+                && books.GetLockedPeriods("PCP").Count == 0,
+                close.Confirmation ?? close.Problem ?? "");
+            Check("...Lock closes the run, says how far the books are closed, and offers only what comes after",
+                close.Lock() && books.GetLockedPeriods("PCP").SequenceEqual(new[] { "2025-04", "2025-05" })
+                && close.Status == "Closed to 2025-05-31." && close.Choices.SequenceEqual(new[] { today }),
+                close.Notice ?? close.Problem ?? "");
+
+            var inMay = new JournalDraft("JV-MAY", new DateOnly(2025, 5, 15), new DateOnly(2025, 5, 15), "manual", "JV-MAY",
+                "Dated into a closed month",
+                [
+                    new LineDraft("PCP", ThrowawayDebit, "__OVERHEAD__", new Fils(25_000), Fils.Zero, "Dated into a closed month"),
+                    new LineDraft("PCP", "4100", "__OVERHEAD__", Fils.Zero, new Fils(25_000), "Dated into a closed month"),
+                ]);
+            string? refused = new PostingEngine(books).RefusalOf(inMay);
+            Check("the engine refuses what is dated in a closed month, in the one sentence, naming the first open month",
+                refused == PostingEngine.ClosedMonthRefusal(books, "PCP", "2025-05")
+                && (refused ?? "").Contains("June 2025 or later", StringComparison.Ordinal),
+                refused ?? "not refused");
+
+            var window = new MainWindow(books, "PCP", ScalePass, today, Path.Combine(folder, "settings-never-written.json"));
+            window.RouteTo(Section.Settings);
+
+            // Read again on every call: a press on the bar redraws it.
+            FrameworkElement Page() => Measured(window.RoutedContent);
+            FrameworkElement ClosingBar()
+            {
+                // The period-close bar is found by its Tag, not by label, and is null when the page has
+                // none.
+                var border =
+                    VisualAll<Border>(Page()).FirstOrDefault(b => Equals(b.Tag, "period-close"));
+                return border;
+            }
+            Button Api(string label)
+            {
+                var bar = ClosingBar();
+                return bar is null ? null : VisualAll<Button>(bar).FirstOrDefault(b => LabelOf(b) == label);
+            }
+            ComboBox Month()
+            {
+                var bar = ClosingBar();
+                return bar is null ? null : VisualAll<ComboBox>(bar).FirstOrDefault(c =>
+                     AutomationProperties.GetName(c) == "Close every open month up to the end of");
+            }
+
+            Check("Settings carries the period-close bar on the same books: closed to May, June alone on offer, Close months on",
+                ClosingBar() is { } bar && HasText(bar, "Closed to 2025-05-31.")
+                && Month() is { } month && month.Items.Count == 1
+                && (month.Items[0] as string ?? "").EndsWith("(June 2025)", StringComparison.Ordinal)
+                && Api("Close months") is { IsEnabled: true },
+                ClosingBar() is null ? "no bar tagged period-close"
+                    : Month() is { } shown ? string.Join(", ", shown.Items.Cast<object>()) : "no month picker");
+            if (Api("Close months") is { } ask) Activate(ask);
+            Check("Close months on the bar asks first, naming June, with Lock and Cancel, and the picker waits while it asks",
+                ClosingBar() is { } asked && HasText(asked, "Lock June 2025? This cannot be undone.")
+                && Api("Lock") is not null && Api("Cancel") is not null && Month() is { IsEnabled: false }
+                && books.GetLockedPeriods("PCP").Count == 2, "");
+            if (Api("Cancel") is { } cancel) Activate(cancel);
+            Check("...and Cancel on the bar locks nothing, says so, and takes the question away",
+                books.GetLockedPeriods("PCP").Count == 2 && ClosingBar() is { } after && HasText(after, "Nothing was closed.")
+                && Api("Lock") is null && Month() is { IsEnabled: true }, "");
+        }
+
+        // The screens' half runs on books of its own.
+        D237PeriodLockScreens(dir);
     }
 
     /// <summary>
@@ -352,7 +441,7 @@ internal static partial class Gate
             var total = default(Fils);
             // The filter names this lease alone, with zero skipped and int.MaxValue taken, so
             // paging can never hide it. The running total is passed by reference and left unused.
-            return books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-31", null, 0, int.MaxValue), ref total)
+            return books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-31", null, 0, int.MaxValue), out total)
                 .Rows.Any(t => t.Id == "L-ME-31");
         }
         try
@@ -460,7 +549,7 @@ internal static partial class Gate
         bool ReportsThisOne(DateOnly from)
         {
             var total = default(Fils);
-            return books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-12", null, 0, int.MaxValue), ref total)
+            return books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-12", null, 0, int.MaxValue), out total)
                 .Rows.Any(t => t.Id == "L-ME-12");
         }
         // The lease must be listed from its last day and not from the day after. That pins the

@@ -374,6 +374,20 @@ internal static partial class Gate
                                 grid.CancelEdit();
                             }
                         }
+                        // Read-only grids are skipped for the field-background check, since no cell in them
+                        // can be typed into.
+                        if (grid.IsReadOnly) continue;
+                        foreach (var column in grid.Columns.Where(c => !c.IsReadOnly))
+                        {
+                            typeable++;
+                            // A column's own cell style wins over the grid's; with neither, an empty setter
+                            // collection makes the column count as unboxed.
+                            var setters = (column.CellStyle ?? grid.CellStyle)?.Setters ?? new SetterBaseCollection();
+                            // Each editable column must paint its cells with the field colour, reported as
+                            // page/header so the failing column can be named.
+                            if (SetterValue(setters, Control.BackgroundProperty) is not SolidColorBrush b || b.Color != Surfaces.Field)
+                                unboxed.Add($"{view}/{column.Header}");
+                        }
                     }
                 }
                 foreach (var nav in ShellVm.AllSections)

@@ -166,6 +166,40 @@ namespace GardeLia.Shell
         {
             System.Console.WriteLine();
             System.Console.WriteLine("Registers split into a history screen and an add-new screen, each with Back, on Windows (D-297):");
+
+            // The window laid out as it stands once the work a press queued has run, so what is
+            // read is what it now draws.
+            FrameworkElement Shown(MainWindow m)
+            {
+                Settle();
+                return Measured(m);
+            }
+            // The label of every button the window draws, as a person reads it.
+            System.Collections.Generic.List<string> Buttons(MainWindow m)
+                => VisualAll<System.Windows.Controls.Primitives.ButtonBase>(Shown(m)).Select(b => LabelOf(b) ?? "").ToList();
+            // For a failed check: what the screen offers, which says which screen is open.
+            string OpenGroups(MainWindow m) => "offered: " + string.Join(" | ", Buttons(m).Where(l => l.Length > 0));
+            // Presses the enabled button with this label, then lets the window redraw.
+            void ClickNamed(MainWindow m, string label)
+            {
+                ClickByText(m, label);
+                Shown(m);
+            }
+            // The text box with this accessible name, or null when the screen has none.
+            TextBox? BoxContaining(MainWindow m, string label)
+                => VisualAll<TextBox>(Shown(m)).FirstOrDefault(b => AutomationProperties.GetName(b) == label);
+            // Types into that box, replacing what it held.
+            void Fill(MainWindow m, string label, string text)
+            {
+                if (BoxContaining(m, label) is { } box) box.Text = text;
+                Shown(m);
+            }
+            // The button with this accessible name, such as a row's "Edit 1300".
+            Button? Visual(MainWindow m, string name)
+                => VisualAll<Button>(Shown(m)).FirstOrDefault(b => AutomationProperties.GetName(b) == name);
+            // Presses a button found on the screen and lets the window settle.
+            void ClickElement(Button b) => Fire(b);
+
             string fd = System.IO.Path.Combine(dir, "d297-register-split");
             System.IO.Directory.CreateDirectory(fd);
             using (BooksFile f = BooksFile.Create(System.IO.Path.Combine(fd, "demo.books"), ScalePass))
@@ -181,7 +215,7 @@ namespace GardeLia.Shell
                     // The button labels come from the view model rather than being written out
                     // here, so renaming a label does not break this loop.
                     string label = MasterEntryVm.AddLabel(kind), back = MasterEntryVm.BackTo(kind);
-                    w.SelectMasterKind(kind);
+                    w.OpenStartStep(new StartStep("", "", Section.MasterData, "", null, kind));
                     // The Back button must not appear on the history screen. That proves the
                     // history and add screens are shown one at a time, not layered together.
                     Check($"[{kind}] Master data opens on its history, with {label} and Download template",
@@ -210,7 +244,7 @@ namespace GardeLia.Shell
                 // The property code field is filled first so that the later Save creates a row
                 // whose Edit button is named after this code.
                 string first = ExampleFor(prop, cols[0]);
-                w.SelectMasterKind(prop);
+                w.OpenStartStep(new StartStep("", "", Section.MasterData, "", null, prop));
                 ClickNamed(w, adding);
                 Fill(w, cols[0].Header, first);
                 ClickNamed(w, backTo);
@@ -234,7 +268,7 @@ namespace GardeLia.Shell
 
                 // The account: its history edit, and its changes kept where
                 // Back leaves them while the books keep the old name.
-                w.SelectMasterKind(MasterKind.Account);
+                w.OpenStartStep(new StartStep("", "", Section.MasterData, "", null, MasterKind.Account));
                 // First throws if the demo books have no account 1300; the checks below depend on
                 // that seeded account.
                 Account account = f.GetAccounts("PCP").First(a => a.Code == "1300");
@@ -359,6 +393,66 @@ namespace GardeLia.Shell
                     arrived && w.LiveEntry?.Description == "Typed, then away to the posted list" && Buttons(w).Contains("Clear"), OpenGroups(w));
                 Check("...and New journal still offers Download template and Import from spreadsheet (D-296)",
                     Buttons(w).Contains("Download template") && Buttons(w).Contains("Import from spreadsheet"), OpenGroups(w));
+            }
+        }
+
+        // Master data after the books are switched: nothing read from the books left behind
+        // follows the window into the ones it opens (MainWindow.Adopt), neither a record only the
+        // other books hold nor a form kept there unsaved.
+        private static void MasterDataAfterSwitch(string dir)
+        {
+            System.Console.WriteLine();
+            System.Console.WriteLine("Master data after switching books shows the books now open, and nothing kept from the others:");
+            string fd = System.IO.Path.Combine(dir, "master-after-switch");
+            System.IO.Directory.CreateDirectory(fd);
+            // The books switched to: the sample, seeded from the same demo as the first books.
+            string other = SampleBooks.Create(System.IO.Path.Combine(fd, "other"));
+            using (BooksFile f = BooksFile.Create(System.IO.Path.Combine(fd, "demo.books"), ScalePass))
+            {
+                DemoBooks.SeedDemoBooks(f);
+                var seeded = f.GetProperties("PCP").Select(p => p.Id).Order(StringComparer.Ordinal).ToList();
+                var w = new MainWindow(f, "PCP", ScalePass, new DateOnly(2025, 6, 30),
+                    System.IO.Path.Combine(fd, "settings-never-written.json"));
+
+                // Read again on every call: each route, press or switch redraws the routed content.
+                FrameworkElement Page() => Measured(w.RoutedContent);
+                // The records the register on screen lists, by its rows' Edit buttons.
+                System.Collections.Generic.List<string> Listed() => VisualAll<Button>(Page())
+                    .Select(b => AutomationProperties.GetName(b) ?? "")
+                    .Where(n => n.StartsWith("Edit ", StringComparison.Ordinal)).Select(n => n["Edit ".Length..])
+                    .Order(StringComparer.Ordinal).ToList();
+
+                // On the first books: a property saved through the form, and another left typed
+                // and unsaved.
+                MasterKind prop = MasterKind.Property;
+                var cols = MasterCsv.Columns(prop);
+                string code = ExampleFor(prop, cols[0]);
+                w.RouteToNewMasterEntry(prop);
+                int filled = FillForm(w, cols, prop);
+                w.SaveMasterEntryNow();
+                ClickByText(w, MasterEntryVm.AddLabel(prop));
+                if (NamedTextBox(Page(), cols[0].Header) is { } typed) typed.Text = "KEPT-ON-FIRST";
+                ClickByText(w, MasterEntryVm.BackTo(prop));
+                Check("control: on the first books the new property is saved and listed, and the typed form is kept with its note",
+                    filled == cols.Count && f.GetProperties("PCP").Any(p => p.Id == code) && Listed().Contains(code)
+                    && HasText(Page(), "Not saved:"), string.Join(", ", Listed()));
+
+                Check("the window opens the other books", w.OpenBooksFile(other, SampleBooks.Passphrase), "");
+                w.RouteTo(Section.MasterData);
+                Check("...and Master data opens on its first register, not on the one the other books were left at",
+                    w.LiveMasterKind == MasterKind.Account, $"{w.LiveMasterKind}");
+                ClickByPrefix(w, MasterRegister.Label(prop) + " (");
+                Check("the Property register lists the books now open, not the property saved in the others",
+                    Listed().SequenceEqual(seeded) && !Listed().Contains(code), string.Join(", ", Listed()));
+                Check("...and says nothing of the form kept in the others: no note, and the add opens blank",
+                    !HasText(Page(), "Not saved:") && ClickByText(w, MasterEntryVm.AddLabel(prop))
+                    && NamedTextBox(Page(), cols[0].Header) is { Text: "" },
+                    NamedTextBox(Page(), cols[0].Header)?.Text ?? "(no field)");
+
+                // The books now open are let go the way a person lets go of them, so the file is
+                // not left locked behind the run.
+                ClickByPrefix(w, "Open another");
+                ClickByText(w, "Close books");
             }
         }
     }

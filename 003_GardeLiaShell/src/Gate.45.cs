@@ -425,13 +425,7 @@ internal static partial class Gate
         => controls.Select(c => AutomationProperties.GetName(c) ?? "").Order(StringComparer.Ordinal).ToList();
 
     /// <summary>Settings' author combo box, routed (solution-v10.md B7).</summary>
-    static ComboBox? SettingsAuthorCombo(ref WindowRun a)
-    {
-        a.window.RouteTo(Section.Settings);
-        if (a.window.RoutedContent is not { } settings) return null;
-        return Descendants<ComboBox>(Measured(settings))
-            .FirstOrDefault(c => ((ItemCollection)c.Items).Contains("System") && ((ItemCollection)c.Items).Contains("Dark"));
-    }
+
 
     /// <summary>
     /// The header's identity mark is the app's mark, drawn, and it sits at the right of

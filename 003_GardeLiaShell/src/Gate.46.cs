@@ -22,65 +22,15 @@ internal static partial class Gate
     /// Collects per-grid style findings into scope; where labels the page in each finding so one
     /// scope can gather results over many pages.
     /// </summary>
-    private static void Ink(string where, ref kn scope)
-    {
-        var content = scope.window.RoutedContent;
-        if (content == null) return;
 
-        var grids = new List<DataGrid>();
-        CollectGrids(Measured(content), grids);
-        foreach (var grid in grids)
-        {
-            scope.grids++;
-            // Reads the brush a cell style trigger sets when a cell is selected; a grid with no
-            // cell style or no such trigger yields null and counts as unpainted.
-            var fill = TriggerValue(grid.CellStyle?.Triggers, DataGridCell.IsSelectedProperty, Control.BackgroundProperty)
-                as SolidColorBrush;
-            var text = TriggerValue(grid.CellStyle?.Triggers, DataGridCell.IsSelectedProperty, Control.ForegroundProperty)
-                as SolidColorBrush;
 
-            // A null brush or any colour other than the shared selection colour is recorded, so a
-            // grid falling back to the system highlight is caught.
-            if (fill is null || fill.Color != Surfaces.Selection)
-                scope.unpainted.Add(where);
-            // Selected text must use the shared ink colour; anything else, including no trigger at
-            // all, is listed under system.
-            if (text is null || text.Color != Surfaces.Ink)
-                scope.system.Add(where);
 
-            // Read-only grids are skipped for the field-background check, since no cell in them
-            // can be typed into.
-            if (grid.IsReadOnly) continue;
-            foreach (var column in grid.Columns.Where(c => !c.IsReadOnly))
-            {
-                scope.typeable++;
-                // A column's own cell style wins over the grid's; with neither, an empty setter
-                // collection makes the column count as unboxed.
-                var setters = (column.CellStyle ?? grid.CellStyle)?.Setters ?? new SetterBaseCollection();
-                // Each editable column must paint its cells with the field colour, reported as
-                // page/header so the failing column can be named.
-                if (SetterValue(setters, Control.BackgroundProperty) is not SolidColorBrush b || b.Color != Surfaces.Field)
-                    scope.unboxed.Add($"{where}/{column.Header}");
-            }
-        }
-    }
 
-    private static TextBox Focused(ref lm scope) => FocusManager.GetFocusedElement(scope.window) as TextBox;
 
-    private static TextBox Named(string name, ref lm scope)
-    {
-        var content = scope.window.RoutedContent;
-        if (content is null) return null;
-        return Descendants<TextBox>(Measured(content))
-            .FirstOrDefault(b => AutomationProperties.GetName(b) == name);
-    }
 
-    private static ContractScanVm Page(ScannedContract doc, ref nw scope)
-    {
-        return new ContractScanVm(scope.books, "E1", scope.asOf, () => new FixedContract(doc), "yyyy-MM-dd");
-    }
 
-    private static int Leases(ref nw scope) => scope.books.GetLeases("E1").Count;
+
+
 
     internal static void Click(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
@@ -96,9 +46,9 @@ internal static partial class Gate
     internal static ComboBox Combo(DependencyObject root, string name)
         => Descendants<ComboBox>(root).FirstOrDefault(c => AutomationProperties.GetName(c) == name);
 
-    private static FrameworkElement Page(ref oe scope) => Measured(scope.window.RoutedContent);
 
-    private static FrameworkElement Page(ref of scope) => Measured(scope.window.RoutedContent);
+
+
 
     internal static LineDraft CostLeg(JournalDraft j)
         => j.Lines.Single(l => l.AccountCode == "2300");
@@ -118,16 +68,9 @@ internal static partial class Gate
             string.Join(" | ", said));
     }
 
-    private static bool HasPartition(DateOnly from, ref fk scope)
-    {
-        var total = default(Fils);
-        // Takes every row from offset 0 with no page limit, filtered by id, so a lease from a
-        // given start date is found wherever it sorts; the total is filled but not used.
-        return scope.books.QueryLeases("E1", new HistoryCriteria(from, null, null, null, null, "L-PART", null, 0, int.MaxValue), ref total)
-            .Rows.Any(r => r.Id == "L-PART");
-    }
 
-    private static FrameworkElement Desktop(ref fp scope) => Measured(scope.window.RoutedContent);
+
+
 
     internal static void Tap(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
@@ -142,21 +85,9 @@ internal static partial class Gate
     /// Saves one MT940 file as a statement for PCP; the import time is midnight UTC on the given
     /// day of October 2025, so the day orders imports in a test.
     /// </summary>
-    private static string Load(string tag, (DateOnly, decimal, string, string)[] lines, int day, ref fs scope)
-    {
-        var sta = Mt940Of(tag, lines);
-        return StatementStore.Save(scope.books, "PCP", Mt940Import.Parse(sta).Statements[0],
-            "account 1, from the file " + tag + ".sta", sta,
-            new DateTime(2025, 10, day, 0, 0, 0, DateTimeKind.Utc), "BK-POOL-1");
-    }
 
-    private static ReconciliationVm Open(string id, ref fs scope)
-    {
-        // The statement is shown before the view model is built, so the build sees it as the open
-        // statement.
-        scope.session.Show(scope.books, "PCP", id);
-        return scope.session.Build(scope.books, "PCP", "1200", scope.filter);
-    }
+
+
 
     /// <summary>
     /// Invoking an empty action at ApplicationIdle returns only after every higher-priority queued
@@ -248,12 +179,7 @@ internal static partial class Gate
 
     internal static string Desc(TextBox b) => b is null ? "no box" : $"\"{b.Text}\" selected {b.SelectionStart}+{b.SelectionLength}";
 
-    private static TextBox Cell(string name, ref gd scope)
-    {
-        var content = scope.window.RoutedContent;
-        if (content is null) return null;
-        return VisualAll<TextBox>(content).FirstOrDefault(b => AutomationProperties.GetName(b) == name);
-    }
+
 
     /// <summary>The column this cell button was generated for.</summary>
     internal static string Header(Button m)
@@ -263,11 +189,9 @@ internal static partial class Gate
     /// The row is -1 when the current item is not in the grid's items, and the column is empty when
     /// no column is current.
     /// </summary>
-    private static (int, string) IndexOf(ref ge scope)
-        => (scope.grid.Items.IndexOf(scope.grid.CurrentCell.Item), scope.grid.CurrentCell.Column?.Header as string ?? "");
 
-    private static (int, string) Cursor(ref ge scope)
-        => (scope.journal.CursorRow, scope.journal.CursorColumn.ToString());
+
+
 
     internal static void ClickIfAny(Button b) => b?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
@@ -282,45 +206,19 @@ internal static partial class Gate
         toggle.Toggle();
     }
 
-    private static FrameworkElement Page(ref gp scope) => Measured(scope.window.RoutedContent);
+
 
     internal static void Activate(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
-    private static FrameworkElement ClosingBar(ref gp scope)
-    {
-        // The period-close bar is found by its Tag, not by label, and is null when the page has
-        // none.
-        var border =
-            VisualAll<Border>(Page(ref scope)).FirstOrDefault(b => Equals(b.Tag, "period-close"));
-        return border;
-    }
 
-    private static Button Api(string label, ref gp scope)
-    {
-        var bar = ClosingBar(ref scope);
-        return bar is null ? null : VisualAll<Button>(bar).FirstOrDefault(b => LabelOf(b) == label);
-    }
 
-    private static ComboBox Month(ref gp scope)
-    {
-        var bar = ClosingBar(ref scope);
-        return bar is null ? null : VisualAll<ComboBox>(bar).FirstOrDefault(c =>
-             AutomationProperties.GetName(c) == "Close every open month up to the end of");
-    }
 
-    private static bool Partition(DateOnly from, ref gr scope)
-    {
-        var total = default(Fils);
-        return scope.books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-31", null, 0, int.MaxValue), ref total)
-            .Rows.Any(r => r.Id == "L-ME-31");
-    }
 
-    private static bool Update(DateOnly from, ref gs scope)
-    {
-        var total = default(Fils);
-        return scope.books.QueryLeases("PCP", new HistoryCriteria(from, null, null, null, null, "L-ME-12", null, 0, int.MaxValue), ref total)
-            .Rows.Any(r => r.Id == "L-ME-12");
-    }
+
+
+
+
+
 
     internal static Button Command(FrameworkElement root, string label)
         => VisualAll<Button>(root).FirstOrDefault(b => LabelOf(b) == label);
@@ -338,20 +236,9 @@ internal static partial class Gate
     internal static TextBox Field(FrameworkElement root, string label)
         => VisualAll<TextBox>(root).FirstOrDefault(t => AutomationProperties.GetName(t) == label);
 
-    private static FrameworkElement YearClose(ref hj scope)
-    {
-        // Layout is updated first so a bar the view has just shown is in the visual tree before
-        // the search.
-        scope.window.UpdateLayout();
-        var page = Measured(scope.window.RoutedContent);
-        var bar = VisualAll<Border>(page).FirstOrDefault(b => b.Tag as string == "year-close");
-        // Falls back to the whole page when no year-close bar is tagged, so later searches still
-        // have a root.
-        return bar ?? page;
-    }
 
-    private static ComboBox YearEnd(ref hj scope)
-        => VisualAll<ComboBox>(Measured(scope.window.RoutedContent)).FirstOrDefault(c => AutomationProperties.GetName(c) == "Year ends on");
+
+
 
     internal static void Push(ButtonBase b) => b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 

@@ -21,8 +21,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>The text of the block the shown border holds, or empty when it holds none.</summary>
-    private static string ShownText(ref mg a) =>
-        ((Decorator?)aiz(ref a))?.Child is TextBlock b ? b.Text : "";
+
 
     /// <summary>Fires a button the way a click does, then lets the dispatcher settle.</summary>
     internal static void Fire(ButtonBase b)
@@ -34,22 +33,9 @@ internal static partial class Gate
     private sealed record ListingFeature(
         int No, string Opens, string NoAction, params (Section Where, string State, string[] Does)[] Where);
 
-    private static bool ViaLibrary(string title, ref mg t)
-    {
-        t.window.RouteToTab(Section.Leases, title);
-        // True only when the route actually landed on the named tab; an unknown title leaves some
-        // other tab chosen.
-        return t.window.ChosenTab(Section.Leases) == title;
-    }
 
-    private static bool ApartColumns(ref mg t)
-    {
-        // Routing to Home first forces the Leases section to be rebuilt on return rather than
-        // reused as it was.
-        t.window.RouteToSection(Section.Home);
-        t.window.RouteToSection(Section.Leases);
-        return true;
-    }
+
+
 
     internal static void SettleIdle() =>
         Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
@@ -74,41 +60,20 @@ internal static partial class Gate
             ? w
             : System.Windows.TextWrapping.NoWrap;
 
-    private static System.Collections.Generic.List<System.Windows.Controls.DataGrid> ReadOnlyGrids(Section s, ref mg t)
-    {
-        t.shown.RouteToSection(s);
-        Settle();
-        // Settling first lets the section's content build before the tree is measured and
-        // searched; only read-only grids are kept.
-        return System.Linq.Enumerable.Where(VisualAll<System.Windows.Controls.DataGrid>(Measured(t.shown.RoutedContent)), g => g.IsReadOnly).ToList();
-    }
 
-    private static System.Windows.FrameworkElement SettledContent(ref mi t)
-    {
-        Settle();
-        return Measured(t.window.RoutedContent);
-    }
+
+
 
     /// <summary>
     /// Matches only backups of the demo book; files for other books in the folder are ignored.
     /// </summary>
-    private static string[] BackupFiles(ref mi t) =>
-        System.IO.Directory.GetFiles(t.folder, "demo.backup-*.books");
 
-    private static string HashOf(ref mi t)
-    {
-        // FileShare.ReadWrite and Delete let the hash be taken while the app still holds the
-        // backup open or is rotating it, so the read does not fail with a sharing violation.
-        using var stream = new System.IO.FileStream(t.path, System.IO.FileMode.Open,
-            System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
-    }
 
-    private static System.Windows.Controls.PasswordBox? PasswordNamed(string label, ref mi t)
-        => System.Linq.Enumerable.FirstOrDefault(VisualAll<System.Windows.Controls.PasswordBox>(SettledContent(ref t)), b => AutomationProperties.GetName(b) == label);
 
-    private static System.Windows.Controls.Primitives.ButtonBase? SaveButton(ref mg t)
-        => System.Linq.Enumerable.FirstOrDefault(VisualAll<System.Windows.Controls.Button>(aix(ref t)), b => LabelOf(b) == "Save this lease");
+
+
+
+
 
     private sealed class BlockedSettingsVm : SettingsVm
     {

@@ -489,6 +489,15 @@ internal static partial class Gate
         Console.WriteLine("The window and its header carry the GardeLia mark (D-226, F2):");
         var win = new MainWindow(Path.Combine(dir, "mark-settings.json"));
 
+        // The product's own mark (Surfaces.Mark, tagged "gardelia-mark"), drawn somewhere in the
+        // surface: the same mark, not a look-alike.
+        void Carries(string where, FrameworkElement? surface)
+        {
+            var marks = surface is null ? [] : Descendants<Viewbox>(Measured(surface))
+                .Where(v => Equals(v.Tag, "gardelia-mark")).ToList();
+            Check(where + " carries the GardeLia mark", marks.Count > 0, $"{marks.Count} marks");
+        }
+
         // The icon must be a decoded image of at least 16 pixels carrying four or more frames, so
         // that the title bar and the taskbar each have a size to pick from.
         Check("the title bar has the product's icon, not WPF's generic one",
@@ -509,8 +518,148 @@ internal static partial class Gate
             Carries("a books surface (Journals, with its Open another)", routed.RoutedContent);
             Carries("the welcome screen", win.RoutedContent);
             Carries("the setup wizard", AppSurfaces.Wizard(new FirstRunVm { Step = WizardStep.Entity }));
-            Carries("the password prompt", AppSurfaces.PasswordPrompt("books.gardelia"));
+            Carries("the password prompt", AppSurfaces.PasswordPrompt("books.gardelia", null));
         }
+    }
+
+    /// <summary>
+    /// Home and the money screens (Banking, Sales, Purchases) read, in the standing correction's
+    /// sense: each is the section its rail tile names, Home's figures are the ledger's, and a sale
+    /// and a bill written to the books show on the screens that list them, in money and never in
+    /// fils.
+    /// </summary>
+    private static void HomeAndMoneyScreensRead(string dir)
+    {
+        Console.WriteLine();
+        Console.WriteLine("Home and the money screens read what the books hold:");
+        string folder = Path.Combine(dir, "home-money");
+        Directory.CreateDirectory(folder);
+        using var books = BooksFile.Create(Path.Combine(folder, "demo.books"), ScalePass);
+        DemoBooks.SeedDemoBooks(books);
+        DemoBooks.SeedReviewQueue(new ReviewQueue(books));
+        var window = new MainWindow(books, "PCP", ScalePass, new DateOnly(2025, 6, 30),
+            Path.Combine(folder, "settings-never-written.json"));
+
+        // Read again on every call: each RouteTo swaps the routed content.
+        FrameworkElement Desktop() => Measured(window.RoutedContent);
+
+        // The figure on the Home tile whose caption starts so (the caption carries the currency),
+        // read as money; MinValue when there is no such tile.
+        decimal Tile(string caption)
+        {
+            var tile = Descendants<Border>(Desktop()).FirstOrDefault(b => CardTitle(b).StartsWith(caption, StringComparison.Ordinal));
+            return tile?.Child is StackPanel card && card.Children.OfType<TextBlock>().ElementAtOrDefault(1) is { } figure
+                ? ParseMoney(figure.Text) : decimal.MinValue;
+        }
+
+        // Whether a grid on the routed screen lists the document, with this party on its row.
+        bool Lists(string docNo, string party) => VisualAll<DataGrid>(Desktop())
+            .Any(g => g.Items.OfType<MoneyRowVm>().Any(r => r.Doc == docNo && r.Counterparty == party));
+
+        foreach (Section section in new[] { Section.Home, Section.Banking, Section.Sales, Section.Purchases })
+        {
+            window.RouteTo(section);
+            FrameworkElement page = Desktop();
+            string tile = ShellVm.AllSections.First(s => s.Section == section).Label;
+            // The rail lights its tile as a Border marked Selected; the page heads itself at level one.
+            string? lit = Descendants<Border>(page).Where(b => AutomationProperties.GetItemStatus(b) == "Selected")
+                .Select(b => AutomationProperties.GetName(b)).FirstOrDefault();
+            string? heading = Descendants<TextBlock>(page)
+                .FirstOrDefault(t => AutomationProperties.GetHeadingLevel(t) == AutomationHeadingLevel.Level1)?.Text;
+            Check($"{tile}: the rail lights {tile} and the page is headed {tile}",
+                window.ShownSection == section && lit == tile && heading == tile, $"lit {lit}, heading {heading}");
+            var fils = TextsIn(page).Where(t => !HasNoFilsWord(t)).ToList();
+            Check($"{tile}: ...and no figure on it is spelled in fils", fils.Count == 0, string.Join(" | ", fils));
+        }
+
+        window.RouteTo(Section.Home);
+        TrialBalance tb = GardeLia.Kernel.Reports.TrialBalanceFor(books, "PCP");
+        decimal Ledger(string code) => tb.Rows.FirstOrDefault(r => r.AccountCode == code)?.Net.ToMajor() ?? 0m;
+        Check("Home's Cash and Receivables are the ledger's, as the trial balance has them",
+            Tile("Cash") == Ledger("1100") && Tile("Receivables") == Ledger("1200"),
+            $"cash {Tile("Cash")} against {Ledger("1100")}, receivables {Tile("Receivables")} against {Ledger("1200")}");
+        int waiting = new ReviewQueue(books).PendingCount("PCP");
+        Check($"...and Home says what waits in the review queue ({waiting})",
+            waiting > 0 && HasText(Desktop(), $"{Words.Count(waiting, "entry", "entries")} wait in the review queue"), "");
+
+        // A sale and a bill, written to the books behind the screens' back.
+        decimal owedBefore = Tile("Receivables");
+        var engine = new PostingEngine(books);
+        var day = new DateOnly(2025, 6, 20);
+        engine.Post(new JournalDraft("INV-GATE-HOME", day, day, "manual", "INV-GATE-HOME", "Gate sale, read back",
+            [
+                new LineDraft("PCP", "1200", "PCP-01", new Fils(105_000), Fils.Zero, "Gate sale"),
+                new LineDraft("PCP", "4100", "PCP-01", Fils.Zero, new Fils(105_000), "Gate sale"),
+            ], "Gate Home Tenant"));
+        engine.Post(new JournalDraft("BILL-GATE-HOME", day, day, "manual", "BILL-GATE-HOME", "Gate bill, read back",
+            [
+                new LineDraft("PCP", ThrowawayDebit, "PCP-01", new Fils(42_000), Fils.Zero, "Gate bill"),
+                new LineDraft("PCP", "2100", "PCP-01", Fils.Zero, new Fils(42_000), "Gate bill"),
+            ], "Gate Home Supplier"));
+        window.RouteTo(Section.Home);
+        Check("Home's Receivables rise by the sale written to the books, 1,050.00",
+            Tile("Receivables") - owedBefore == 1_050m, $"{owedBefore} to {Tile("Receivables")}");
+        window.RouteTo(Section.Sales);
+        Check("Sales lists the sale written to the books, with its customer", Lists("INV-GATE-HOME", "Gate Home Tenant"), "");
+        window.RouteTo(Section.Purchases);
+        Check("Purchases lists the bill written to the books, with its supplier", Lists("BILL-GATE-HOME", "Gate Home Supplier"), "");
+    }
+
+    /// <summary>
+    /// A lease's tenant reaches the FTA audit file: the lease's postings, confirmed from the review
+    /// queue on the screen, carry the tenant in their narration, and the file the Reports screen
+    /// writes for the period names the tenant on each of their ledger lines; that file is the one
+    /// FafBuilder makes for the period, its timestamp aside.
+    /// </summary>
+    private static void LeaseTenantFaf(string dir)
+    {
+        Console.WriteLine();
+        Console.WriteLine("A lease's tenant is named in the FTA audit file, from the review queue to the export:");
+        string folder = Path.Combine(dir, "lease-tenant-faf");
+        Directory.CreateDirectory(folder);
+        using var books = BooksFile.Create(Path.Combine(folder, "demo.books"), ScalePass);
+        DemoBooks.SeedDemoBooks(books);
+        DemoBooks.SeedReviewQueue(new ReviewQueue(books));
+        var window = new MainWindow(books, "PCP", ScalePass, new DateOnly(2025, 6, 30),
+            Path.Combine(folder, "settings-never-written.json"));
+
+        // Read again on every call: each route or press redraws the routed content.
+        FrameworkElement Page() => Measured(window.RoutedContent);
+
+        // What the demo queues is the main lease's own postings (DemoBooks.SeedReviewQueue).
+        var queued = books.GetReviewItems(ReviewState.Pending, "PCP");
+        string tenant = books.GetLeases("PCP").Single(l => l.Id == "L-MARINA-07").TenantName;
+        Check($"the lease's postings wait in the review queue, each naming {tenant} as counterparty and in its narration",
+            queued.Count > 0 && queued.All(q => q.Draft.CounterpartyName == tenant
+                && q.Draft.Description.Contains(tenant, StringComparison.Ordinal)),
+            string.Join(" | ", queued.Select(q => q.Draft.Description)));
+
+        window.RouteToReviewQueue();
+        Check("Confirm all, then Post, on the review queue posts them",
+            ClickByText(window, "Confirm all") && ClickByText(window, "Post")
+            && books.GetReviewItems(ReviewState.Pending, "PCP").Count == 0, "");
+
+        string outDir = Path.Combine(folder, "out");
+        IReadOnlyList<string> files = window.RouteToExportAndRun("FTA audit file", outDir);
+        ExportDialogVm export = window.ExportState;
+        string written = files.Count == 1 ? File.ReadAllText(Path.Combine(outDir, files[0])) : "";
+        Check("the Reports screen writes the FTA audit file for the tax period, and says where",
+            files.Count == 1 && HasText(Page(), "Written into"), export?.Problem ?? string.Join(", ", files));
+
+        // The general ledger table: one row per posted line, the document number among its cells.
+        var docs = queued.Select(q => q.Draft.DocNo).ToList();
+        var ledger = written.Split('\n').SkipWhile(l => !l.StartsWith("GLDataStart", StringComparison.Ordinal)).Skip(1)
+            .TakeWhile(l => !l.StartsWith("GLDataEnd", StringComparison.Ordinal))
+            .Where(l => docs.Any(d => l.Contains("," + d + ",", StringComparison.Ordinal))).ToList();
+        Check($"...and names {tenant} on every ledger line of the lease's postings ({ledger.Count} lines)",
+            ledger.Count >= 2 && ledger.All(l => l.Contains(tenant, StringComparison.Ordinal)),
+            string.Join(" | ", ledger.Where(l => !l.Contains(tenant, StringComparison.Ordinal))));
+
+        Entity pcp = books.GetEntities().Single(e => e.Id == "PCP");
+        (string made, _) = GardeLia.Statutory.FafBuilder.Build(books, pcp, export.From, export.To, "2300", "2310");
+        Check("...and the file is the one FafBuilder makes for that period, its timestamp aside",
+            written.Length > 0 && NoTimestamp(written) == NoTimestamp(made),
+            $"{export.From:yyyy-MM-dd} to {export.To:yyyy-MM-dd}");
     }
 
     /// <summary>
