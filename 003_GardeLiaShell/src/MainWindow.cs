@@ -1690,6 +1690,11 @@ internal sealed class MainWindow : Window
         }
         if (Books.GetLeases(_entityId).Count > 0)
         {
+            // Ending and amending stay under the list, on the first tab: the catch-up panel below
+            // opens a tab of its own.
+            var changes = new StackPanel { Margin = new Thickness(18, 0, 18, 18) };
+            Registers(Section.Leases).Draw(changes, RegisterForm.Termination, RegisterForm.Amendment);
+            root.Children.Add(changes);
             var format = DateFormatNow();
             var notice = _catchUpNotice;
             _catchUpNotice = null;
@@ -1705,9 +1710,6 @@ internal sealed class MainWindow : Window
                     GoTo(Section.Leases);
                     return null;
                 }, notice, () => ShowReviewQueueFrom(Section.Leases)));
-            var changes = new StackPanel { Margin = new Thickness(18, 0, 18, 18) };
-            Registers(Section.Leases).Draw(changes, RegisterForm.Termination, RegisterForm.Amendment);
-            root.Children.Add(changes);
         }
         _leaseEntry ??= NewLeaseEntry();
         // The lease entry is rebuilt when its property or charge-code lists no longer match the
