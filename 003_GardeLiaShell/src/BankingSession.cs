@@ -382,7 +382,7 @@ public sealed class BankingSession
         // Compared by reference: two lines alike in every field are still two lines.
         var placed = result.Matches.Select(m => m.Line).ToHashSet(ReferenceEqualityComparer.Instance);
         return (result.MatchedCount,
-            result.Unmatched.Count(l => l.IsCredit),
+            result.Unmatched.Count,
             statement.Lines.Count(l => !l.IsCredit && !placed.Contains(l)));
     }
 

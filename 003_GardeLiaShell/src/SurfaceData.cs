@@ -37,8 +37,7 @@ public static class SurfaceData
                 m.IsInLedger ? "In the books" : "Matched, not posted",
                 m));
         }
-        // An unmatched payment out is in suspense too, and is listed below with the payments out.
-        foreach (BankStatementLine line in matched.Unmatched.Where(l => l.IsCredit))
+        foreach (BankStatementLine line in matched.Unmatched)
         {
             ordered.Add((line, "Unmatched", null));
         }
@@ -122,7 +121,7 @@ public static class SurfaceData
                 : Words.Count(vm.NotConsideredCount, "line") + " on this statement " + (vm.NotConsideredCount == 1 ? "is a payment" : "are payments") + " out that " + (vm.NotConsideredCount == 1 ? "is" : "are") + " not on this bank account's ledger yet. A payment "
                     + "out is matched only to an entry already posted to the bank's ledger account, so these are listed and left alone rather than dropped.";
         vm.MatchedCount = matched.MatchedCount;
-        vm.UnmatchedCount = matched.Unmatched.Count(l => l.IsCredit);
+        vm.UnmatchedCount = matched.Unmatched.Count;
         vm.SuspenseText = MoneyRowVm.Money(matched.SuspenseTotal);
         return vm;
 

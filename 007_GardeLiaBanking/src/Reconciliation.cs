@@ -113,10 +113,7 @@ public static class Reconciliation
         // most once.
         var receipts = MatchReceipts(statement with { Lines = unmatched }, openItems);
         matches.AddRange(receipts.Matches);
-        // Receipt matching takes credits only: an unmatched debit stays in suspense beside the
-        // credits it left.
-        var left = receipts.Unmatched.ToHashSet(ReferenceEqualityComparer.Instance);
-        return new ReconResult(matches, [.. unmatched.Where(l => !l.IsCredit || left.Contains(l))]);
+        return new ReconResult(matches, receipts.Unmatched);
     }
 
     /// <summary>

@@ -48,9 +48,10 @@ public class StatementTests
             [("RCT-1108", MatchReason.InBankLedgerByReference), ("PAY-0042", MatchReason.InBankLedgerByReference),
              ("INV-CHQ-3", MatchReason.ExactAmountAndCounterparty)],
             result.Matches.Select(m => (m.Entry?.DocNo ?? m.Item!.DocNo, m.Reason)));
-        // The unidentified receipt and the bank charge, a payment with nothing in the books, are suspense.
-        Assert.Equal([77_700L, -31_500L], result.Unmatched.Select(l => l.SignedAmount.Value));
-        Assert.Equal(46_200, result.SuspenseTotal.Value);
+        // The unidentified receipt alone is suspense; the bank charge, a payment out, is in neither list.
+        Assert.Equal([77_700L], result.Unmatched.Select(l => l.SignedAmount.Value));
+        Assert.Equal(77_700, result.SuspenseTotal.Value);
+        Assert.DoesNotContain(result.Matches, m => m.Line.SignedAmount.Value == -31_500);
     }
 
     [Fact]

@@ -133,6 +133,7 @@ public class ShellOfficeTests
         var vm = session.Build(t.Books, EntityId, "1200");
 
         Assert.Equal((2, 1, 1, 1), (vm.MatchedCount, vm.UnmatchedCount, vm.NotConsideredCount, vm.InLedgerCount));
+        Assert.Equal("777.00", vm.SuspenseText);
         Assert.Equal(4, vm.Rows.Count);
         Assert.Equal("Not considered", Assert.Single(vm.Rows, r => r.BankNarrative == "BANK CHARGES QTR").Status);
         Assert.Equal("Unmatched", Assert.Single(vm.Rows, r => !r.IsMatched && r.Status != "Not considered").Status);
