@@ -68,14 +68,15 @@ public static class LeaseCap
     ///
     /// <paramref name="capsRemoved"/> is true when the limit does not apply.
     /// </summary>
-    public static CapDecision CheckNew(BooksFile books, string entityId, Lease lease, DateOnly today, bool capsRemoved)
+    /// <param name="openCheques">How many of the new lease's cheques, about to be filed, are open.</param>
+    public static CapDecision CheckNew(BooksFile books, string entityId, Lease lease, DateOnly today, int openCheques, bool capsRemoved)
     {
         // This count is computed even when the limit is removed, so the decision always reports
         // it.
         var activeNow = ActiveLeaseIds(books, entityId, today);
 
         // A lease that would not be active does not count against the limit.
-        if (capsRemoved || !IsActive(lease, today, 0, 0) || activeNow.Count < FreeActiveLeases)
+        if (capsRemoved || !IsActive(lease, today, 0, openCheques) || activeNow.Count < FreeActiveLeases)
             return new CapDecision(Allowed: true, ActiveNow: activeNow.Count, Prompt: null);
 
         // Refused only when the new lease would be active and at least five are already active, so

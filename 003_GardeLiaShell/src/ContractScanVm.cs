@@ -503,7 +503,8 @@ public sealed class ContractScanVm
 
         // The cap is checked against the licence as it stands now, because Licence is called on
         // each confirm.
-        var headroom = LeaseCap.CheckNew(_books, EntityId, proposal.Lease, Today, Licence().CapsRemoved);
+        var headroom = LeaseCap.CheckNew(_books, EntityId, proposal.Lease, Today,
+            proposal.Pdcs.Count(p => LeaseCap.IsOpenCheque(p.State.ToString())), Licence().CapsRemoved);
         if (!headroom.Allowed)
         {
             Refusals = [headroom.Prompt ?? "The free version's lease limit is reached."];

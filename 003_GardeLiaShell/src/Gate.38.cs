@@ -246,7 +246,7 @@ internal static partial class Gate
             var once = new LicenceService(store, licence).RefreshAsync().GetAwaiter().GetResult();
             // CheckNew takes the resolved flag, not the service, so the loop itself cannot reach
             // the store.
-            for (int i = 0; i < 1000; i++) LeaseCap.CheckNew(books, "E1", current, today, once.CapsRemoved);
+            for (int i = 0; i < 1000; i++) LeaseCap.CheckNew(books, "E1", current, today, 0, once.CapsRemoved);
             Check("a thousand limit checks make no store call beyond the one that resolved the licence",
                 store.Reads == 1, $"{store.Reads} reads");
 

@@ -652,7 +652,8 @@ public sealed partial class LeaseEntryVm : ObservableObject
         }
 
         // The lease cap, against the licence in force now.
-        var capDecision = LeaseCap.CheckNew(books, EntityId, lease, Today(), Licence().CapsRemoved);
+        var capDecision = LeaseCap.CheckNew(books, EntityId, lease, Today(),
+            derived.Pdcs.Count(p => LeaseCap.IsOpenCheque(p.State.ToString())), Licence().CapsRemoved);
         if (!capDecision.Allowed)
         {
             SaveError = capDecision.Prompt;

@@ -315,14 +315,17 @@ public class LeaseChangeTests
         t.AddLease(ended, QuarterCheque(ended, "CHQ-OLD", D(2024, 10, 1), 3_000_000));
         var sixth = Flat with { Id = "L-6" };
 
-        var decision = LeaseCap.CheckNew(t.Books, EntityId, sixth, today, capsRemoved: false);
+        var decision = LeaseCap.CheckNew(t.Books, EntityId, sixth, today, 0, capsRemoved: false);
 
         Assert.False(decision.Allowed);
         Assert.Equal(5, decision.ActiveNow);
         Assert.Contains("this lease would make 6", decision.Prompt);
-        Assert.True(LeaseCap.CheckNew(t.Books, EntityId, sixth, today, capsRemoved: true).Allowed);
+        Assert.True(LeaseCap.CheckNew(t.Books, EntityId, sixth, today, 0, capsRemoved: true).Allowed);
+        // A past-dated lease counts while a cheque of its own is open, and not once they are all cleared.
+        Assert.False(LeaseCap.CheckNew(t.Books, EntityId, ended with { Id = "L-7" }, today, 1, capsRemoved: false).Allowed);
+        Assert.True(LeaseCap.CheckNew(t.Books, EntityId, ended with { Id = "L-7" }, today, 0, capsRemoved: false).Allowed);
         t.Books.UpdatePdcState("CHQ-OLD", PdcState.Cleared.ToString());
-        var afterClearing = LeaseCap.CheckNew(t.Books, EntityId, sixth, today, capsRemoved: false);
+        var afterClearing = LeaseCap.CheckNew(t.Books, EntityId, sixth, today, 0, capsRemoved: false);
         Assert.Equal((true, 4), (afterClearing.Allowed, afterClearing.ActiveNow));
     }
 }

@@ -187,16 +187,16 @@ public class ShellEntryTests
     private static readonly DateOnly AsOf = D(2025, 7, 15);
 
     /// <summary>The Add lease screen as MainWindow.NewLeaseEntry opens it, on the free tier.</summary>
-    private static LeaseEntryVm NewLease(TestBooks t, string id, string chequePrefix)
+    private static LeaseEntryVm NewLease(TestBooks t, string id, string chequePrefix, int year = 2025)
     {
         var vm = new LeaseEntryVm(EntityId, t.Books.GetProperties(EntityId), t.Books.GetChargeCodes(EntityId),
             t.Books.GetLeases(EntityId).Select(l => l.Id).ToList(), "yyyy-MM-dd", LeaseEntryVm.RateFrom(t.Books, EntityId))
         { Licence = () => EntitlementView.FreeTier, Today = () => AsOf, EmirateRequired = EntityJurisdiction.IsUae(t.Books, EntityId) };
         (vm.LeaseId, vm.PropertyId, vm.TenantName, vm.LeaseType) = (id, Tower, "Northwind Interiors LLC", LeaseType.CommercialStandard);
-        (vm.StartDateText, vm.EndDateText) = ("2025-07-01", "2026-06-30");
+        (vm.StartDateText, vm.EndDateText) = ($"{year}-07-01", $"{year + 1}-06-30");
         for (var q = 0; q < 4; q++)
-            Pay(vm, q, "Commercial rent", D(2025, 7, 1).AddMonths(3 * q).ToString("yyyy-MM-dd"), $"{chequePrefix}-{q + 1}", "31500");
-        Pay(vm, 4, "Security deposit", "2025-07-01", "", "10000");
+            Pay(vm, q, "Commercial rent", D(year, 7, 1).AddMonths(3 * q).ToString("yyyy-MM-dd"), $"{chequePrefix}-{q + 1}", "31500");
+        Pay(vm, 4, "Security deposit", $"{year}-07-01", "", "10000");
         return vm;
     }
 
@@ -244,6 +244,10 @@ public class ShellEntryTests
         Assert.False(sixth.Save(t.Books, t.Queue, AsOf));
         Assert.True(sixth.CapReached);
         Assert.StartsWith("The free version keeps five active leases in one books file, and this lease would make 6.", sixth.SaveError);
+        // A lease whose term has ended still counts while its cheques are on hand.
+        var pastDated = NewLease(t, "L-8", "OLD", 2023);
+        Assert.False(pastDated.Save(t.Books, t.Queue, AsOf));
+        Assert.True(pastDated.CapReached, pastDated.SaveError);
         Assert.Equal(5, t.Books.GetLeases(EntityId).Count);
         Assert.All(t.Books.GetPdcs(EntityId), p => Assert.Equal("L-1", p.LeaseId));
         Assert.Equal(queued, t.Queue.PendingCount(EntityId));

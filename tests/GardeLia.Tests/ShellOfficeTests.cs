@@ -378,7 +378,7 @@ public class ShellOfficeTests
         Assert.Empty(Directory.GetFileSystemEntries(dir));
         var year = CommercialLease("L-0", new RentSegment(12, new Fils(1_000_000)));
         foreach (var n in Enumerable.Range(1, 5)) t.AddLease(year with { Id = $"L-{n}" });
-        var sixth = LeaseCap.CheckNew(t.Books, EntityId, year with { Id = "L-6" }, D(2025, 6, 1), DirectLicence.CapsLifted(standing));
+        var sixth = LeaseCap.CheckNew(t.Books, EntityId, year with { Id = "L-6" }, D(2025, 6, 1), 0, DirectLicence.CapsLifted(standing));
         Assert.False(sixth.Allowed);
         Assert.Contains("this lease would make 6", sixth.Prompt);
 
