@@ -165,11 +165,11 @@ public sealed partial class ChargeCodesVm(string entityId, IReadOnlyList<Account
 	{
 		if (Editing is not { } e) return [];
 		var problems = new List<string>();
-		// Codes are trimmed here and at save, so " RENT" and "RENT" are the same code for the
-		// duplicate check.
+		// Codes are trimmed here and at save, and compared ignoring case as the lease screen reads
+		// them, so " RENT", "RENT" and "rent" are the same code for the duplicate check.
 		var code = e.Code.Trim();
 		if (code.Length == 0) problems.Add("A charge code needs a code.");
-		else if (e.IsNew && books.GetChargeCode(_entityId, code) is not null)
+		else if (e.IsNew && books.GetChargeCodes(_entityId).Any(c => string.Equals(c.Code, code, StringComparison.OrdinalIgnoreCase)))
 			problems.Add($"Charge code '{code}' already exists.");
 		if (e.LabelEn.Trim().Length == 0)
 			problems.Add("A charge code needs an English label.");

@@ -323,6 +323,8 @@ internal static class EntryPoint
 
                 Console.WriteLine("       GardeLia.Shell --selftest [dir]        prove THIS copy works, wherever it runs from");
 
+                Console.WriteLine("       GardeLia.Shell --door-check [dir] [--key-file f]  check the offline key door in a folder");
+
                 Console.WriteLine("       GardeLia.Shell --virt-probe [rows]     measure DataGrid virtualization at scale");
 
                 Console.WriteLine("       GardeLia.Shell --excel-probe           export with the target open in Excel (local only)");

@@ -151,9 +151,10 @@ internal static partial class Gate
             Check("...the new one is on screen, and the list says so",
                 vmB.Statements.Count(x => x.IsShown) == 1
                 && vmB.Statements.Single(x => x.IsShown).BankAccount == dep.Id, "");
+            var stB = fileA.GetBankStatements("PCP").Single(x => x.BankAccountId == dep.Id);
             Check("...each row names its bank account, its period and its line count",
                 vmB.Statements.Any(x => x.Label == $"{stA!.SourceLabel} - account {stA.BankAccountId}, 1 Jul 2025 - 5 Jul 2025, 4 lines")
-                && vmB.Statements.Any(x => x.Label == $"{new FileInfo(depFile).Name} - account {dep.Id}, 1 Jul 2025 - 3 Jul 2025, 2 lines"),
+                && vmB.Statements.Any(x => x.Label == $"{stB.SourceLabel} - account {stB.BankAccountId}, 1 Jul 2025 - 3 Jul 2025, 2 lines"),
                 string.Join(" | ", vmB.Statements.Select(x => x.Label)));
 
             var inLedgerB = vmB.Rows.Where(r => r.Status == "In the books").ToList();

@@ -336,8 +336,8 @@ internal static partial class Gate
         // click set off have landed and what is read next is what the window now draws.
         void Pixels() => Settle();
 
-        // The text box holding the window's focus, or null when the focus is on anything else.
-        TextBox Focused() => FocusManager.GetFocusedElement(window) as TextBox;
+        // The text box holding the keyboard focus, in whichever window, or null when the focus is on anything else.
+        TextBox Focused() => Keyboard.FocusedElement as TextBox;
 
         // The routed page's text box with this accessible name, or null when the page has none.
         TextBox Box(MainWindow on, string name)

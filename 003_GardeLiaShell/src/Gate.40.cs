@@ -93,7 +93,7 @@ internal static partial class Gate
             JournalReversal.Reverse(dbA, target, new DateOnly(2025, 6, 30), " ") is not null
             && dbA.GetJournalHeaders().Count == entriesBefore, "");
         Check("...with one, it posts a linked REV- entry", JournalReversal.Reverse(dbA, target, new DateOnly(2025, 6, 30), ScalePass) is null
-            && dbA.GetJournalHeaders().Any(h => h.DocNo.StartsWith("REV-" + target.Doc + "-", StringComparison.Ordinal)), "");
+            && dbA.GetJournalHeaders().Any(h => h.DocNo == "REV-" + target.Doc), "");
         JournalRowVm target2 = SurfaceData.BuildJournals(dbA, "PCP").Rows.First(r => r.JournalId == target.JournalId);
         Check("...and the same entry is not reversed twice", target2.IsReversed
             && JournalReversal.Reverse(dbA, target2, new DateOnly(2025, 6, 30), "again") is not null

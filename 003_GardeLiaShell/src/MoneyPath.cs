@@ -29,7 +29,7 @@ public static class MoneyPath
     {
         // First throws when no entity has this id, so the caller must pass one these books hold.
         var ent = books.GetEntities().First(e => e.Id == entityId);
-        var tb = Reports.TrialBalanceFor(books, entityId);
+        var tb = Reports.TrialBalanceFor(books, entityId, asOf);
 
         // An account with no trial balance row reads as zero rather than failing. Cash or
         // receivables codes that have never been posted to therefore show 0.

@@ -338,9 +338,10 @@ public class ShellEntryTests
         using var t = Create();
         var vm = NewChargeCodes(t);
         vm.BeginNew();
-        (vm.Editing!.Code, vm.Editing.LabelEn, vm.Editing.AccountCode) = (ChargeCodes.ServiceCharge, "Service", "4999");
+        // A code differing from one in the books only by case is the same code.
+        (vm.Editing!.Code, vm.Editing.LabelEn, vm.Editing.AccountCode) = ("SERVICE_CHARGE", "Service", "4999");
         Assert.False(vm.Save(t.Books));
-        Assert.Equal([$"Charge code '{ChargeCodes.ServiceCharge}' already exists.", "A charge code needs an Arabic label.",
+        Assert.Equal(["Charge code 'SERVICE_CHARGE' already exists.", "A charge code needs an Arabic label.",
             "There is no account 4999. A charge code pointing at an account that does not exist saves happily and then cannot post."],
             vm.Problems(t.Books));
         Assert.Equal(vm.Problems(t.Books)[0], vm.Error);

@@ -124,6 +124,18 @@ public class ShellOfficeTests
     }
 
     [Fact]
+    public void TheHomePageCountsCashAsAtItsDateLeavingOutALaterReceipt()
+    {
+        using var t = Create();
+        t.Post("RCT-1", D(2025, 6, 30), Dr("1100", 100_000), Cr("2100", 100_000));
+        t.Post("RCT-2", D(2025, 7, 2), Dr("1100", 50_000), Cr("2100", 50_000));
+
+        var home = MoneyPath.BuildHome(t.Books, EntityId, D(2025, 6, 30), ["1800", "2500"], "1100", "1200", "2300", null, "2310");
+
+        Assert.Equal("1,000.00", home.CashText);
+    }
+
+    [Fact]
     public void AStatementLoadedThroughTheSessionIsReconciledWithEachLineListedOnce()
     {
         using var t = WithJuly(out var file);
