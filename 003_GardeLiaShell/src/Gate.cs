@@ -573,9 +573,9 @@ internal static partial class Gate
         }
 
         window.RouteTo(Section.Home);
-        TrialBalance tb = GardeLia.Kernel.Reports.TrialBalanceFor(books, "PCP");
+        TrialBalance tb = GardeLia.Kernel.Reports.TrialBalanceFor(books, "PCP", new DateOnly(2025, 6, 30));
         decimal Ledger(string code) => tb.Rows.FirstOrDefault(r => r.AccountCode == code)?.Net.ToMajor() ?? 0m;
-        Check("Home's Cash and Receivables are the ledger's, as the trial balance has them",
+        Check("Home's Cash and Receivables are the ledger's, as the trial balance has them at Home's date",
             Tile("Cash") == Ledger("1100") && Tile("Receivables") == Ledger("1200"),
             $"cash {Tile("Cash")} against {Ledger("1100")}, receivables {Tile("Receivables")} against {Ledger("1200")}");
         int waiting = new ReviewQueue(books).PendingCount("PCP");
