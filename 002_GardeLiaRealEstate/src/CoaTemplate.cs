@@ -219,9 +219,11 @@ public static class CoaTemplate
     /// The property operating expense accounts.
     /// </summary>
     public static readonly IReadOnlyList<string> PropertyOperatingExpenseCodes =
-    [ RepairsAndMaintenance, CleaningServices, SecurityServices, UtilitiesElectricity,
-      UtilitiesWater, PropertyInsurance, PropertyManagementFees, PestControl,
-      LandscapingAndCam, WasteDisposal ];
+    [ RepairsAndMaintenance, CleaningServices, SecurityServices, FireAndLifeSafety,
+      UtilitiesElectricity, UtilitiesGas, UtilitiesCooling, UtilitiesWater, SewerageCharges,
+      PropertyInsurance, PropertyManagementFees, PestControl, LandscapingAndCam, WasteDisposal,
+      ElevatorMaintenance, HvacMaintenance, PoolMaintenance, GeneratorMaintenance,
+      FireSafetyEquipmentMaintenance ];
 
     /// <summary>
     /// Holds ten of the general and administrative codes, not all of them. Codes such as
