@@ -64,12 +64,13 @@ public static class PdcStateMachine
             case PdcEvent.Stop:
                 break;   // no GL of their own
         }
-        // Only Replace writes ReplacesChequeNo, and it writes the cheque's own number; every other
+        // Only Replace writes ReplacesChequeNo, and it writes the supplied replacement number, or the
+        // cheque's own number when none is given; every other
         // event carries the existing value forward unchanged.
         return (pdc with
         {
             State = next,
-            ReplacesChequeNo = ev == PdcEvent.Replace ? pdc.ChequeNo : pdc.ReplacesChequeNo,
+            ReplacesChequeNo = ev == PdcEvent.Replace ? replacementChequeNo ?? pdc.ChequeNo : pdc.ReplacesChequeNo,
         }, drafts);
     }
 }
