@@ -45,8 +45,8 @@ public static partial class AppSurfaces
             foreach (var option in options) combo.Items.Add(option);
             // Set before the SelectionChanged handler is attached, so showing the stored answer
             // never writes it back. An empty value shows no pick (-1). A non-empty value missing
-            // from the list shows the first option, because Math.Max turns the -1 miss into 0.
-            combo.SelectedIndex = field.Value.Length == 0 ? -1 : Math.Max(0, IndexOfOption(options, field.Value));
+            // from the list also shows no pick, so every option can still be chosen and stored.
+            combo.SelectedIndex = field.Value.Length == 0 ? -1 : IndexOfOption(options, field.Value);
             combo.SelectionChanged += (_, _) =>
             {
                 // SelectedIndex goes to -1 when the selection is cleared, and that must not index
