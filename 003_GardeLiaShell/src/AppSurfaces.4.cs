@@ -58,7 +58,7 @@ public static partial class AppSurfaces
         // trigger below targets the template part named "face".
         Trigger Read(DependencyProperty property, DependencyProperty target, object value) => new()
         {
-            Property = property, Value = true, Setters = { new Setter(target, value) },
+            Property = property, Value = true, Setters = { new Setter(target, value, "face") },
         };
         // Hover darkens the card slightly (6% toward ink), and pressing darkens it further (14%)
         // below. Because the pressed trigger is added later, it wins while both apply.
