@@ -583,7 +583,7 @@ internal static class EntryPoint
 
         // The book is disposed before Interactive reopens the same path, so the seeding is
         // finished and the file released first.
-        using (var book = BooksFile.Create(path, "demo"))
+        using (var book = BooksFile.Create(path, Environment.GetEnvironmentVariable("GARDELIA_PASSWORD") ?? "demo"))
 
         {
 
