@@ -20,7 +20,7 @@ internal sealed record FieldFocus(string Name, int Occurrence, int Caret, int Se
 {
     /// <summary>Records which field under root has focus, where its caret is and whether its list is open.</summary>
     /// <remarks>
-    /// Walks the logical tree rather than the visual one.
+    /// Walks the logical tree, and the visual one where template parts have no logical parent.
     /// </remarks>
     internal static FieldFocus? Capture(DependencyObject? root, DependencyObject scope)
     {
@@ -47,7 +47,7 @@ internal sealed record FieldFocus(string Name, int Occurrence, int Caret, int Se
     internal TextBox? RestoreInto(DependencyObject? root, DependencyObject scope)
     {
         if (root is null) return null;
-        // Occurrence picks among same-named boxes in logical-tree order, the same order Capture
+        // Occurrence picks among same-named boxes in walk order, the same order Capture
         // counted them in.
         TextBox? box = Boxes(root).Where(b => AutomationProperties.GetName(b) == Name).ElementAtOrDefault(Occurrence);
         if (box is null || !box.IsEnabled || box.IsReadOnly) return null;
@@ -91,5 +91,13 @@ internal sealed record FieldFocus(string Name, int Occurrence, int Caret, int Se
         if (root is TextBox tb) { yield return tb; yield break; }
         foreach (DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
             foreach (TextBox box in Boxes(child)) yield return box;
+        // Visual children with no logical parent come from templates and are reached only here.
+        if (root is Visual)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(root, i);
+                if (LogicalTreeHelper.GetParent(child) is null)
+                    foreach (TextBox box in Boxes(child)) yield return box;
+            }
     }
 }
