@@ -30,7 +30,7 @@ internal sealed record GridFocus(int Grid, int Row, int Column)
 
         var grids = Grids(root).ToList();
         for (var i = 0; i < grids.Count; i++)
-            if (grids[i] is { CurrentItem: { } } g && g.IsAncestorOf(focused) && g.CurrentColumn is { } c)
+            if (grids[i] is { CurrentItem: { } } g && focused is Visual && g.IsAncestorOf(focused) && g.CurrentColumn is { } c)
                 return new GridFocus(i, g.Items.IndexOf(g.CurrentItem), g.Columns.IndexOf(c));
 
         return null;
@@ -64,7 +64,7 @@ internal sealed record GridFocus(int Grid, int Row, int Column)
         grid.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
         {
             if (!grid.IsVisible ||
-                Keyboard.FocusedElement is DependencyObject at &&
+                Keyboard.FocusedElement is Visual at &&
                 (root as Visual)?.IsAncestorOf(at) == true)
                 return;
 
