@@ -27,9 +27,20 @@ public sealed partial class JournalEntryVm : ObservableObject
     /// The scheme the journal's date is written and read in; ISO unless set.
     /// </summary>
     public string DateFormat {
-        get;
-        init;
-    } = "yyyy-MM-dd";
+        get => _dateFormat;
+        init
+        {
+            _dateFormat = value;
+            // The posting date starts out in ISO form; it is rewritten in the chosen scheme.
+            if (DateOnly.TryParseExact(PostingDateText, "yyyy-MM-dd", CultureInfo.InvariantCulture,
+                    DateTimeStyles.None, out var current))
+            {
+                PostingDateText = current.ToString(value, CultureInfo.InvariantCulture);
+            }
+        }
+    }
+
+    private readonly string _dateFormat = "yyyy-MM-dd";
 
     [ObservableProperty] private string _postingDateText = DateOnly.FromDateTime(DateTime.Today)
         .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
