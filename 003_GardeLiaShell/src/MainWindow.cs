@@ -622,9 +622,10 @@ internal sealed class MainWindow : Window
     // shown; false when the password or the file did not open them.
     private bool TryOpen(string booksPath, string password, bool remember)
     {
+        BooksFile books = null;
         try
         {
-            var books = BooksFile.Open(booksPath, password);
+            books = BooksFile.Open(booksPath, password);
             var entity = books.GetEntities().FirstOrDefault();
             // A file that opens but holds no entity is disposed and treated like a failed open, so
             // the prompt stays.
@@ -657,6 +658,8 @@ internal sealed class MainWindow : Window
         {
             // Wrong password, damaged file, or not a books file at all. The
             // books stay exactly as they were on disk.
+            if (!ReferenceEquals(books, _books))
+                books?.Dispose();
             return false;
         }
     }
@@ -713,6 +716,10 @@ internal sealed class MainWindow : Window
         catch (IOException ex)
         {
             return "The file could not be read: " + ex.Message;
+        }
+        catch (InvalidOperationException)
+        {
+            return "That file could not be opened.";
         }
     }
     private string DateFormatNow() => new DisplayFormat(AppSettings.Load(_settingsPath).Settings).DateFormat;
