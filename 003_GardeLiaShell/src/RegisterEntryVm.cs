@@ -1086,7 +1086,9 @@ public sealed class RegisterEntryVm
         Fils inBooks = books.GetAllPostedLines()
             .Where(l => l.EntityId == entityId && l.AccountCode == bankAccount && l.PropertyId == "__UNALLOCATED__")
             .Aggregate(Fils.Zero, (a, l) => a + l.Debit - l.Credit);
-        Fils queued = queue.Pending(entityId).SelectMany(i => i.Draft.Lines)
+        Fils queued = queue.Pending(entityId)
+            .Where(i => i.Draft.SourceType == "allocation")
+            .SelectMany(i => i.Draft.Lines)
             .Where(l => l.AccountCode == bankAccount && l.PropertyId == "__UNALLOCATED__")
             .Aggregate(Fils.Zero, (a, l) => a + l.Debit - l.Credit);
         // Queued lines are added with their own signs, not subtracted. An allocation waiting in
