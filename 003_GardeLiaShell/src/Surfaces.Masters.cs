@@ -484,16 +484,24 @@ public static class MasterDataSurface
 
         // The window can only be found once the table is in the visual tree, so the subscription
         // waits for Loaded.
+        Window? subscribed = null;
+
         scroller.Loaded += (_, _) =>
         {
-            if (Window.GetWindow(scroller) is { } window)
+            if (subscribed is null && Window.GetWindow(scroller) is { } window)
+            {
                 window.SizeChanged += resize;
+                subscribed = window;
+            }
         };
 
         scroller.Unloaded += (_, _) =>
         {
-            if (Window.GetWindow(scroller) is { } window)
+            if (subscribed is { } window)
+            {
                 window.SizeChanged -= resize;
+                subscribed = null;
+            }
         };
 
         var stack = new Border
