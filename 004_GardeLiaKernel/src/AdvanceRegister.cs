@@ -104,11 +104,11 @@ public static class AdvanceRegister
                    $"be applied on {appliedOn:yyyy-MM-dd}, before the money arrived.";
         }
 
-        // The remaining balance is measured as of the application date, so applications booked
-        // with later dates are not deducted here.
-        var position = Positions(books, advance.EntityId, appliedOn)
+        // The remaining balance counts every application booked against the advance, whatever its
+        // date, so applications booked with later dates are deducted too.
+        var position = Positions(books, advance.EntityId, DateOnly.MaxValue)
             .FirstOrDefault(p => p.Advance.Id == advance.Id);
-        // If no position is found as of that date, the full advance amount is taken as available.
+        // If no position is found, the full advance amount is taken as available.
         var unapplied = position?.Unapplied ?? advance.Amount;
 
         if (amount.Value > unapplied.Value)
