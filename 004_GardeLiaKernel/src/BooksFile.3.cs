@@ -20,8 +20,8 @@ public sealed partial class BooksFile : IDisposable
     /// Dates are stored as "yyyy-MM-dd" text. Text order then equals date order, which the ORDER BY
     /// on covers_from relies on. Parsing is exact, so any other stored form throws.
     /// </summary>
-    private static string Ymd(DateOnly d) => d.ToString("yyyy-MM-dd");
-    private static DateOnly Ymd(string s) => DateOnly.ParseExact(s, "yyyy-MM-dd");
+    private static string Ymd(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    private static DateOnly Ymd(string s) => DateOnly.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     public void AddLease(LeaseMaster l)
     {
