@@ -60,7 +60,8 @@ public sealed partial class BooksFile : IDisposable
         var conn = OpenConnection(path, passphrase, create: false, out string mode);
         var (held, advisory) = Hold(path, conn);
         var f = new BooksFile(conn, path, held, advisory, mode);
-        f.MigrateIfNeeded(targetVersionOverride ?? SchemaVersion);
+        try { f.MigrateIfNeeded(targetVersionOverride ?? SchemaVersion); }
+        catch { f.Dispose(); throw; }
         return f;
     }
 
