@@ -298,8 +298,14 @@ public sealed class BooksLock : IDisposable
     public void Dispose()
     {
         // The lock is released while the handle is still open, because ReleaseClaim needs that
-        // handle. Deleting comes last, after the stream is disposed, so our own open handle does
-        // not block the delete.
+        // handle. On Windows, deleting comes last, after the stream is disposed, so our own open handle does
+        // not block the delete. Elsewhere the file is kept and its record is emptied while the lock is held.
+        if (!OperatingSystem.IsWindows())
+        {
+            try { _stream.SetLength(0); _stream.Flush(flushToDisk: true); }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
+        }
         ReleaseClaim(_stream);
 
         try { _stream.Dispose(); }
@@ -307,7 +313,7 @@ public sealed class BooksLock : IDisposable
 
         // Failure to delete is ignored. Disposing must not throw just because another process has
         // the file open.
-        try { if (File.Exists(_lockPath)) File.Delete(_lockPath); }
+        try { if (OperatingSystem.IsWindows() && File.Exists(_lockPath)) File.Delete(_lockPath); }
         catch (IOException) { }       // somebody else has taken or is reading the file — theirs now
         catch (UnauthorizedAccessException) { }
     }

@@ -349,7 +349,7 @@ public class ShellOfficeTests
 
         Assert.StartsWith("Password changed: these books now open with the new password", said);
         Assert.Equal("cedar court 2026", inUse[0]);
-        Assert.True(Backups.Opens(Assert.Single(Directory.GetFiles(backups)), Passphrase));
+        Assert.True(Backups.Opens(Assert.Single(Directory.GetFiles(backups, "*.books")), Passphrase));
         Assert.True(Backups.Opens(Backups.Create(t.Books, inUse[0], backups), inUse[0]));
         t.Close();
         using (var reopened = BooksFile.Open(t.Path, "cedar court 2026"))
