@@ -193,9 +193,10 @@ public sealed class PostingEngine
 
         // The retained earnings line mirrors the sum of the P&L lines, so the draft always
         // balances; with net -300 it is credited 300.
-        lines.Add(net > 0
-            ? new LineDraft(entityId, retainedEarningsCode, "__OVERHEAD__", new Fils(net), Fils.Zero, "Result for the year")
-            : new LineDraft(entityId, retainedEarningsCode, "__OVERHEAD__", Fils.Zero, new Fils(-net), "Result for the year"));
+        if (net != 0)
+            lines.Add(net > 0
+                ? new LineDraft(entityId, retainedEarningsCode, "__OVERHEAD__", new Fils(net), Fils.Zero, "Result for the year")
+                : new LineDraft(entityId, retainedEarningsCode, "__OVERHEAD__", Fils.Zero, new Fils(-net), "Result for the year"));
 
         return new JournalDraft(docNo ?? $"CLOSE-{yearEnd:yyyy}", yearEnd, yearEnd,
             "year_end_close", null, $"Year-end close {yearEnd:yyyy-MM-dd}", lines);
