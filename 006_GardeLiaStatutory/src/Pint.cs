@@ -42,6 +42,8 @@ public static class PintAe
         }
         Need(!string.IsNullOrWhiteSpace(inv.InvoiceNo), "invoice ID (BT-1)");
         Need(!string.IsNullOrWhiteSpace(inv.SupplierNameEn), "supplier name (BT-27)");
+        Need(!string.IsNullOrWhiteSpace(inv.SupplierTrn), "supplier TRN (BT-31)");
+        Need(!inv.BuyerIsVatRegistered || !string.IsNullOrWhiteSpace(inv.BuyerTrn), "buyer TRN (BT-48)");
         Need(!string.IsNullOrWhiteSpace(inv.BuyerNameEn), "buyer name (BT-44)");
         Need(!string.IsNullOrWhiteSpace(inv.LineDescription), "line item name (BT-153)");
         Need(inv.LineNetAmount is not null, "line net amount (BT-131)");
