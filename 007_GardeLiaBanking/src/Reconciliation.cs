@@ -135,15 +135,17 @@ public static class Reconciliation
             var narrUpper = line.Narrative.ToUpperInvariant();
             var candidates = opens.GetValueOrDefault(amount) ?? [];
 
-            var exact = candidates.FirstOrDefault(i => refUpper.Contains(i.DocNo.ToUpperInvariant())
-                || narrUpper.Contains(i.DocNo.ToUpperInvariant()));
+            var exact = candidates.FirstOrDefault(i => i.DocNo.Length > 0
+                && (refUpper.Contains(i.DocNo.ToUpperInvariant())
+                    || narrUpper.Contains(i.DocNo.ToUpperInvariant())));
             if (exact != null)
             {
                 matches.Add(new(line, exact, MatchReason.ExactAmountAndReference));
                 candidates.Remove(exact);
                 continue;
             }
-            var byParty = candidates.FirstOrDefault(i => narrUpper.Contains(i.Counterparty.ToUpperInvariant()));
+            var byParty = candidates.FirstOrDefault(i => i.Counterparty.Length > 0
+                && narrUpper.Contains(i.Counterparty.ToUpperInvariant()));
             if (byParty != null)
             {
                 matches.Add(new(line, byParty, MatchReason.ExactAmountAndCounterparty));
