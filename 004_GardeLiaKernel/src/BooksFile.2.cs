@@ -250,7 +250,7 @@ public sealed partial class BooksFile : IDisposable
 
     public void AddTaxRate(TaxRate t) =>
         ExecParams("INSERT INTO tax_rate(entity_id,tax_code,effective_from,rate_bp) VALUES ($e,$t,$f,$r);",
-            ("$e", t.EntityId), ("$t", t.TaxCode), ("$f", t.EffectiveFrom.ToString("yyyy-MM-dd")), ("$r", t.RateBasisPoints));
+            ("$e", t.EntityId), ("$t", t.TaxCode), ("$f", Ymd(t.EffectiveFrom)), ("$r", t.RateBasisPoints));
 
     /// <summary>Counts the posted entries dated on or after a date.</summary>
     public int PostedJournalsFrom(string entityId, DateOnly on)
@@ -258,7 +258,7 @@ public sealed partial class BooksFile : IDisposable
         using var cmd = _conn.CreateCommand();
         cmd.CommandText = "SELECT count(DISTINCT journal_id) FROM journal_line WHERE entity_id=$e AND posting_date>=$on;";
         cmd.Parameters.AddWithValue("$e", entityId);
-        cmd.Parameters.AddWithValue("$on", on.ToString("yyyy-MM-dd"));
+        cmd.Parameters.AddWithValue("$on", Ymd(on));
         // The count is of distinct journals, not lines, so a journal with several lines counts
         // once.
         return Convert.ToInt32(cmd.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture);
@@ -296,10 +296,10 @@ public sealed partial class BooksFile : IDisposable
         // is never lost halfway.
         using var tx = _conn.BeginTransaction();
         ExecParams(tx, "DELETE FROM tax_rate WHERE entity_id=$e AND tax_code=$t AND effective_from=$f;",
-            ("$e", entityId), ("$t", taxCode), ("$f", from.ToString("yyyy-MM-dd")));
+            ("$e", entityId), ("$t", taxCode), ("$f", Ymd(from)));
         // The moved row keeps its basis points; only its effective date changes.
         ExecParams(tx, "INSERT INTO tax_rate(entity_id,tax_code,effective_from,rate_bp) VALUES ($e,$t,$f,$r);",
-            ("$e", entityId), ("$t", taxCode), ("$f", to.ToString("yyyy-MM-dd")), ("$r", row.RateBasisPoints));
+            ("$e", entityId), ("$t", taxCode), ("$f", Ymd(to)), ("$r", row.RateBasisPoints));
         if (setting is { } s)
             ExecParams(tx,
                 "INSERT INTO setting(entity_id,key,value) VALUES ($e,$k,$v) ON CONFLICT(entity_id,key) DO UPDATE SET value=$v;",
@@ -319,7 +319,7 @@ public sealed partial class BooksFile : IDisposable
                             ORDER BY effective_from DESC LIMIT 1;";
         cmd.Parameters.AddWithValue("$e", entityId);
         cmd.Parameters.AddWithValue("$t", taxCode);
-        cmd.Parameters.AddWithValue("$on", on.ToString("yyyy-MM-dd"));
+        cmd.Parameters.AddWithValue("$on", Ymd(on));
         using var r = cmd.ExecuteReader();
         return r.Read() ? new TaxRate(entityId, taxCode, DateOnly.Parse(r.GetString(0)), r.GetInt32(1)) : null;
     }

@@ -135,8 +135,8 @@ public sealed partial class BooksFile : IDisposable
             c.CommandText = @"INSERT INTO journal(doc_no,doc_date,posting_date,source_type,source_doc_id,description,created_utc,is_reversal,reverses_journal_id,counterparty_name,posted_by)
                 VALUES ($dn,$dd,$pd,$st,$sd,$de,$cu,$ir,$rj,$cp,$pb); SELECT last_insert_rowid();";
             c.Parameters.AddWithValue("$dn", d.DocNo);
-            c.Parameters.AddWithValue("$dd", d.DocDate.ToString("yyyy-MM-dd"));
-            c.Parameters.AddWithValue("$pd", d.PostingDate.ToString("yyyy-MM-dd"));
+            c.Parameters.AddWithValue("$dd", Ymd(d.DocDate));
+            c.Parameters.AddWithValue("$pd", Ymd(d.PostingDate));
             c.Parameters.AddWithValue("$st", d.SourceType);
             c.Parameters.AddWithValue("$sd", (object?)d.SourceDocumentId ?? DBNull.Value);
             c.Parameters.AddWithValue("$de", d.Description);
@@ -171,7 +171,7 @@ public sealed partial class BooksFile : IDisposable
             lc.Parameters.AddWithValue("$de", ln.Description);
             // Each line copies the journal's posting date, so the date filters and MIN queries
             // here read journal_line alone without joining journal.
-            lc.Parameters.AddWithValue("$pd", d.PostingDate.ToString("yyyy-MM-dd"));
+            lc.Parameters.AddWithValue("$pd", Ymd(d.PostingDate));
             lc.Parameters.AddWithValue("$tc", (object?)ln.TaxCode ?? DBNull.Value);
             lc.Parameters.AddWithValue("$em", (object?)ln.Emirate ?? DBNull.Value);
             lc.ExecuteNonQuery();
@@ -227,7 +227,7 @@ public sealed partial class BooksFile : IDisposable
         c.Parameters.AddWithValue("$e", entityId);
         // MIN over no rows returns NULL, which is not a string, so an entity with no lines gives
         // null.
-        return c.ExecuteScalar() is string s ? DateOnly.ParseExact(s, "yyyy-MM-dd") : null;
+        return c.ExecuteScalar() is string s ? Ymd(s) : null;
     }
 
     public (Fils Debits, Fils Credits) PostedTotals(string entityId, DateOnly upTo)
@@ -238,7 +238,7 @@ public sealed partial class BooksFile : IDisposable
         // upTo.
         c.CommandText = "SELECT COALESCE(SUM(debit_fils),0), COALESCE(SUM(credit_fils),0) FROM journal_line WHERE entity_id=$e AND posting_date<=$d;";
         c.Parameters.AddWithValue("$e", entityId);
-        c.Parameters.AddWithValue("$d", upTo.ToString("yyyy-MM-dd"));
+        c.Parameters.AddWithValue("$d", Ymd(upTo));
         using var r = c.ExecuteReader();
         r.Read();
         return (new Fils(r.GetInt64(0)), new Fils(r.GetInt64(1)));
@@ -303,7 +303,7 @@ public sealed partial class BooksFile : IDisposable
         using var r = c.ExecuteReader();
         while (r.Read())
             list.Add(new PostedLine(r.GetInt64(0), r.GetInt64(1), r.GetInt32(2), r.GetString(3), r.GetString(4), r.GetString(5),
-                new Fils(r.GetInt64(6)), new Fils(r.GetInt64(7)), r.GetString(8), DateOnly.ParseExact(r.GetString(9), "yyyy-MM-dd"),
+                new Fils(r.GetInt64(6)), new Fils(r.GetInt64(7)), r.GetString(8), Ymd(r.GetString(9)),
                 r.IsDBNull(10) ? null : r.GetString(10), r.IsDBNull(11) ? null : r.GetString(11)));
         return list;
     }
@@ -320,8 +320,8 @@ public sealed partial class BooksFile : IDisposable
         using var r = c.ExecuteReader();
         if (!r.Read()) return null;
         var docNo = r.GetString(0);
-        var docDate = DateOnly.ParseExact(r.GetString(1), "yyyy-MM-dd");
-        var postingDate = DateOnly.ParseExact(r.GetString(2), "yyyy-MM-dd");
+        var docDate = Ymd(r.GetString(1));
+        var postingDate = Ymd(r.GetString(2));
         var sourceType = r.GetString(3);
         var sourceDocumentId = r.IsDBNull(4) ? null : r.GetString(4);
         var description = r.GetString(5);
@@ -348,7 +348,7 @@ public sealed partial class BooksFile : IDisposable
         c.CommandText = "SELECT doc_no,posting_date,source_type,source_doc_id FROM journal ORDER BY id;";
         using var r = c.ExecuteReader();
         while (r.Read())
-            list.Add((r.GetString(0), DateOnly.ParseExact(r.GetString(1), "yyyy-MM-dd"), r.GetString(2), r.IsDBNull(3) ? null : r.GetString(3)));
+            list.Add((r.GetString(0), Ymd(r.GetString(1)), r.GetString(2), r.IsDBNull(3) ? null : r.GetString(3)));
         return list;
     }
 

@@ -16,8 +16,8 @@ public sealed partial class BooksFile : IDisposable
         cmd.CommandText = "SELECT id,doc_no,doc_date,posting_date,source_type,counterparty_name,description,posted_by FROM journal ORDER BY id;";
         using var r = cmd.ExecuteReader();
         while (r.Read())
-            rows.Add((r.GetInt64(0), r.GetString(1), DateOnly.ParseExact(r.GetString(2), "yyyy-MM-dd"),
-                DateOnly.ParseExact(r.GetString(3), "yyyy-MM-dd"), r.GetString(4), r.IsDBNull(5) ? null : r.GetString(5), r.GetString(6), r.IsDBNull(7) ? null : r.GetString(7)));
+            rows.Add((r.GetInt64(0), r.GetString(1), Ymd(r.GetString(2)),
+                Ymd(r.GetString(3)), r.GetString(4), r.IsDBNull(5) ? null : r.GetString(5), r.GetString(6), r.IsDBNull(7) ? null : r.GetString(7)));
         return rows;
     }
 

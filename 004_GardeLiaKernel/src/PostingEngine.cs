@@ -29,7 +29,7 @@ public sealed class PostingEngine
     /// "2026-05" no matter when it is posted: closing May means nothing dated in May is
     /// posted again, on time or a year later.
     /// </summary>
-    public static string PeriodKeyOf(DateOnly postingDate) => postingDate.ToString("yyyy-MM");
+    public static string PeriodKeyOf(DateOnly postingDate) => postingDate.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Takes a "yyyy-MM" key, e.g. "2026-05" gives "May 2026", always in invariant-culture English.

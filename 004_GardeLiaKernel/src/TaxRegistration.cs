@@ -32,7 +32,7 @@ public static class TaxRegistration
     /// </summary>
     public static DateOnly? RegisteredFrom(BooksFile books, string entityId) =>
         DateOnly.TryParseExact(books.GetSetting(entityId, FromKey), "yyyy-MM-dd",
-            out var when) ? when : null;
+            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var when) ? when : null;
 
     /// <summary>
     /// Always marks the entity registered and stores the start date, even when the rate is not
@@ -43,7 +43,7 @@ public static class TaxRegistration
         DateOnly from, int standardRateBasisPoints)
     {
         Record(books, entityId, true);
-        books.SetSetting(entityId, FromKey, from.ToString("yyyy-MM-dd"));
+        books.SetSetting(entityId, FromKey, from.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         var rates = books.GetTaxRates(entityId);
         if (rates.Any(r => r.TaxCode == StandardCode && r.EffectiveFrom == from))
             return false;
@@ -60,6 +60,6 @@ public static class TaxRegistration
         var current = RegisteredFrom(books, entityId)
             ?? throw new InvalidOperationException("No registration date is recorded.");
         books.MoveUnusedTaxRate(entityId, StandardCode, current, to,
-            (FromKey, to.ToString("yyyy-MM-dd")));
+            (FromKey, to.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)));
     }
 }
