@@ -11,5 +11,8 @@ public class BooksFileTests
         using (var again = BooksFile.Open(path, "correct horse"))
             Assert.Equal(BooksFile.SchemaVersion, again.ReadSchemaVersion());
         Assert.ThrowsAny<Exception>(() => BooksFile.Open(path, "wrong horse"));
+        // A build older than the file refuses it and lets it go, so the next open is not told it is in use.
+        Assert.Throws<InvalidOperationException>(() => BooksFile.Open(path, "correct horse", BooksFile.SchemaVersion - 1));
+        using (BooksFile.Open(path, "correct horse")) { }
     }
 }

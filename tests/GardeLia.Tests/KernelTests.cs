@@ -97,6 +97,12 @@ public class PostingTests
         var pl = Reports.ProfitAndLoss(t.Books, EntityId, D(2025, 1, 1), D(2025, 12, 31));
         Assert.Equal(1_000_000, pl.Single(r => r.AccountCode == "4200").PresentationAmount.Value);
         Assert.Null(t.Engine.CloseYear(EntityId, D(2025, 12, 31), CoaTemplate.RetainedEarnings, "CLOSE-2025-B"));
+
+        // A break-even year still closes its accounts, with nothing carried.
+        t.Post("MGT-2", D(2026, 6, 1), Dr("1800", 200_000), Cr("4200", 200_000));
+        t.Post("BILL-2", D(2026, 7, 1), Dr("5100", 200_000), Cr("2100", 200_000));
+        Assert.NotNull(t.Engine.CloseYear(EntityId, D(2026, 12, 31), CoaTemplate.RetainedEarnings));
+        Assert.Equal((-700_000L, 0L), (t.Balance(CoaTemplate.RetainedEarnings), t.Balance("4200") + t.Balance("5100")));
     }
 
     [Fact]
@@ -333,6 +339,7 @@ public class RegisterTests
             AdvanceRegister.RefusalFor(t.Books, advance, "INV-0409", new Fils(amount), on, new Fils(outstanding), owedBy);
 
         Assert.Contains("has 2000.00 left unapplied", Refusal(250_000, D(2025, 6, 20), "Harbour Point Cafe LLC"));
+        Assert.Contains("has 2000.00 left unapplied", Refusal(250_000, D(2025, 6, 11), "Harbour Point Cafe LLC"));
         Assert.Contains("owed by Northwind", Refusal(100_000, D(2025, 6, 20), "Northwind Interiors LLC"));
         Assert.Contains("before the money arrived", Refusal(100_000, D(2025, 6, 9), "Harbour Point Cafe LLC"));
         Assert.Contains("cannot absorb", Refusal(150_000, D(2025, 6, 20), "Harbour Point Cafe LLC", outstanding: 100_000));
