@@ -115,7 +115,7 @@ internal static partial class Gate
             screen.Problem ?? screen.Confirmation ?? "");
 
         // The screen-level year-close checks run on from here with the same directory.
-        D247YearCloseScreen(dir);
+        YearCloseScreen(dir);
     }
 
     // ==================== the company models (D-289) ====================

@@ -9,7 +9,7 @@ namespace GardeLia.Shell;
 /// </summary>
 internal static partial class Gate
 {
-    private static void D247Amendment(string dir)
+    private static void LeaseIsAmended(string dir)
     {
         // Two twelve-month rent steps, the second at the higher rent.
         static GardeLia.RealEstate.Lease Escalating(string id, System.DateOnly start) =>
@@ -211,7 +211,7 @@ internal static partial class Gate
 
             // The window check runs inside the try, so these books stay open until the window
             // check has finished.
-            D247AmendmentScreen(dir);
+            LeaseIsAmendedScreen(dir);
         }
         finally
         {
@@ -220,7 +220,7 @@ internal static partial class Gate
         }
     }
 
-    private static void D247AmendmentScreen(string dir)
+    private static void LeaseIsAmendedScreen(string dir)
     {
         // This raises Click directly on the button, so a null lookup does nothing and the check
         // after it fails instead of this throwing.
@@ -366,7 +366,7 @@ internal static partial class Gate
     /// Reads the listing's features and checks that each one naming a user
     /// action is shown on its screen, as <paramref name="shows"/> reports.
     /// </summary>
-    private static void D247Listing(System.Func<Section, string, string[], string> shows)
+    private static void ListingFeaturesReachButtons(System.Func<Section, string, string[], string> shows)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("Every listing feature reaches a button (D-247(h)):");
@@ -428,7 +428,7 @@ internal static partial class Gate
         }
     }
 
-    private static void D247ListingScreen(string dir)
+    private static void ListingFeaturesOnScreen(string dir)
     {
         System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "d247-listing-screen"));
         using var books = BooksFile.Create(
@@ -441,7 +441,7 @@ internal static partial class Gate
             VisualAll<System.Windows.FrameworkElement>(root).FirstOrDefault(e =>
                 System.Windows.Automation.AutomationProperties.GetName(e) == label
                 || e is System.Windows.Controls.TextBlock t && t.Text == label);
-        D247Listing((section, shows, with) =>
+        ListingFeaturesReachButtons((section, shows, with) =>
         {
             window.RouteTo(section);
             System.Windows.FrameworkElement? shown = FindButton(Measured(window.RoutedContent), shows);

@@ -22,7 +22,7 @@ internal static partial class Gate
     // can only be matched against its OWN bank account's ledger, more than
     // one statement can be held, and a bank ledger has the entries that
     // reach it.
-    private static void D230Banking(string dir)
+    private static void StatementsPerBankAccount(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("D230Banking: a statement is for one bank account, matched only against its ledger, and kept in a list:");

@@ -13,7 +13,7 @@ internal static partial class Gate
     // [D230Banking] [L17] Two bank statements stored at once, one chosen to show: the screen names each statement's bank account, offers a selector of every imported
     // statement, the two pickers (the next import's bank account, and the statement shown in the lines below) are labelled and sit left, a statement with no bank
     // account says so and asks, and removal asks first.
-    private static void D230BankingScreen(string dir)
+    private static void StatementsPerBankAccountScreen(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("D230Banking on the screen: the bank is asked, the statements are listed, removal asks first:");

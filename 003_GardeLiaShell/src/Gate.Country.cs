@@ -13,7 +13,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    private static void D230Country(string dir)
+    private static void CountryDecidesSetup(string dir)
     {
         // Each call builds and measures a fresh wizard surface from the model, so a change to the
         // model shows only on the next call.
@@ -24,7 +24,7 @@ internal static partial class Gate
 
         Console.WriteLine();
         Console.WriteLine("The country chosen at setup decides what follows it (D-230(b)):");
-        D230CountryModels(dir);
+        CountryDecidesSetupModels(dir);
 
         var entity = Step(new FirstRunVm { Step = WizardStep.Entity });
         var country = Field(entity, "Country");

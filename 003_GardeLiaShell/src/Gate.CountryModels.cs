@@ -11,7 +11,7 @@ internal static partial class Gate
     /// fresh create leaves (the country written, the currency in the table), master data reading
     /// the books, and the reports an entity gets.
     /// </summary>
-    static void D230CountryModels(string dir)
+    static void CountryDecidesSetupModels(string dir)
     {
         string work = Path.Combine(dir, "d230-country");
         Directory.CreateDirectory(work);

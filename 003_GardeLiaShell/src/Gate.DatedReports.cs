@@ -28,7 +28,7 @@ internal static partial class Gate
     /// end is held in the books and set from Settings and setup (2.4/6.2/6.3),
     /// and the pooled account carries a bank name and a checked IBAN (2.6).
     /// </summary>
-    private static void D228bDatedReports(string dir)
+    private static void DatedReportsAndFinancialYear(string dir)
     {
         // Income sums as a debit-signed value, so a year of sales comes out negative. The trial
         // balance check below compares its credit-minus-debit sum against -before for this reason.
@@ -203,7 +203,7 @@ internal static partial class Gate
 
         // --- the v1.6 -> v1.7 upgrade -----------------------------------------
 
-        D295UpgradeFromV16(folder);
+        UpgradeFromV16(folder);
     }
 
     /// <summary>

@@ -96,20 +96,20 @@ static partial class Gate
     // Last three months button putting the opening window back. A filter that matches
     // nothing says so on screen and draws no empty grid; a From that is not a date is
     // refused there, with the old filter still in force.
-    static void D237HistoryScreens(string dir)
+    static void HistoryTabsAtScaleScreens(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("History tabs on the Windows screen, at 10,000 rows a tab (D-237(e)):");
-        var dir237 = Path.Combine(dir, "d237-history");
-        Directory.CreateDirectory(dir237);
-        using var windowBooks = BooksFile.Open(ScaleBooks(dir237), ScalePass);
+        var historyFolder = Path.Combine(dir, "d237-history");
+        Directory.CreateDirectory(historyFolder);
+        using var windowBooks = BooksFile.Open(ScaleBooks(historyFolder), ScalePass);
 
         // The stopwatch covers construction and Settled(), so layout and the first data load on
         // Home are counted in the open time.
         var sw0 = Stopwatch.StartNew();
         // The settings path points to a file the run never creates, so the window starts from its
         // defaults rather than any saved layout.
-        var window = new MainWindow(windowBooks, "PCP", ScalePass, ScaleAsOf, Path.Combine(dir237, "settings-never-written.json"));
+        var window = new MainWindow(windowBooks, "PCP", ScalePass, ScaleAsOf, Path.Combine(historyFolder, "settings-never-written.json"));
         Settled();
         var homeOpenMs = sw0.Elapsed.TotalMilliseconds;
         Console.WriteLine($"  TIME  Windows window opened on Home over these books: {homeOpenMs:F0} ms");

@@ -13,7 +13,7 @@ namespace GardeLia.Shell;
 // is bounded to the last three months, pages 200 at a time, and names the filter in force.
 internal static partial class Gate
 {
-    private static void D237History(string dir)
+    private static void HistoryTabsAtScale(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("History tabs: the last three months on open, a filter panel, 200 a page, totals over every match (D-237(e)):");

@@ -26,7 +26,7 @@ internal static partial class Gate
     /// (c): Tab selects a field's whole text, a click into a text box selects nothing, and
     /// Ctrl+C copies. The keys go through the input manager, so what is checked is what the
     /// window does with them.</summary>
-    private static void D237Keyboard(string dir)
+    private static void KeyboardInGridsAndFields(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("Keyboard use: grid calendars, spreadsheet keys, select on Tab, copy (D-237(a)-(c)):");

@@ -10,7 +10,7 @@ internal static partial class Gate
 {
     /// <summary>A lease entered as its payment schedule, from which the rent steps, the cheque register
     /// and the postings are derived (D-230).</summary>
-    static void D230Lease(string dir)
+    static void LeaseEnteredAsSchedule(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("A lease entered as its payment schedule; GardeLia derives the rest (D-230(a)):");
@@ -315,8 +315,8 @@ internal static partial class Gate
                 && books.GetLeases("E1").All(l => l.Id != "L-CLASH"),
             clash.SaveError ?? "saved");
 
-        D320PartMonth(dir);
-        D230LeaseScreens(dir);
+        LeaseEndingPartMonth(dir);
+        LeaseEnteredAsScheduleScreens(dir);
 
         // A cheque's net against the cash rent of the months it covers, on the lease it was
         // derived with.
@@ -357,7 +357,7 @@ internal static partial class Gate
     /// <summary>The same lease on the screen (D-230(a), (i)): typed as its payment schedule on the New lease tab,
     /// the step it derives drawn under it, saved by its button, then listed as Commercial with its cheques in the
     /// register.</summary>
-    static void D230LeaseScreens(string dir)
+    static void LeaseEnteredAsScheduleScreens(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("The lease entered as its payment schedule, on the Leases screen (D-230(a), D-230(i)):");

@@ -8,7 +8,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    private static void D320PartMonth(string dir)
+    private static void LeaseEndingPartMonth(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("A term ending part-way through a month, on the form, the list and the opened lease (D-320):");
@@ -188,7 +188,7 @@ internal static partial class Gate
             .Aggregate(Fils.Zero, (a, l) => a + l.Debit - l.Credit);
 
 
-    private static void D233CatchUp(string dir)
+    private static void LeasesRunForward(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("Run lease accounting: every lease run forward into the review queue (D-233):");
@@ -306,7 +306,7 @@ internal static partial class Gate
             LeaseCatchUpVm.Describe(books, "E1", "2026-07-31", "yyyy-MM-dd", asOf2).Contains("Last run up to 2026-07-31", StringComparison.Ordinal),
             "");
 
-        D233CatchUpScreens(dir);
+        LeasesRunForwardScreens(dir);
     }
 
 

@@ -8,7 +8,7 @@ internal static partial class Gate
     // D233: a first load says what is due and that nothing has run; pressing runs it,
     // and what fell due is PROPOSED for the review queue, by kind.
 
-    private static void D233CatchUpScreens(string dir)
+    private static void LeasesRunForwardScreens(string dir)
     {
         string lb = System.IO.Path.Combine(dir, "d232-screens");
         System.IO.Directory.CreateDirectory(lb);

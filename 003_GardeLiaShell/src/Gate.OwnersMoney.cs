@@ -14,7 +14,7 @@ internal static partial class Gate
     /// already approved, and a closed month refuses a late collection. The lines are read from the
     /// ledger rather than from the screen that typed them.
     /// </summary>
-    private static void D247Owners(string dir)
+    private static void OwnersMoney(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("The owner's money: collected, charged and paid over (D-247 G9):");
@@ -112,11 +112,11 @@ internal static partial class Gate
             latePay.Save(q) is null && q.PendingCount("E1") == 0, string.Join(" ", latePay.Refusals));
 
         D247OwnersScreen(dir);
-        D247Allocation(dir);
+        PooledMoneyAllocation(dir);
     }
 
     /// <summary>D-247 G10: pooled bank money gets its property.</summary>
-    private static void D247Allocation(string dir)
+    private static void PooledMoneyAllocation(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("Pooled bank money allocated to its property (D-247 G10):");

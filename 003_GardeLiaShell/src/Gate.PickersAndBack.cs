@@ -14,7 +14,7 @@ internal static partial class Gate
     //      the mouse-down event directly, and each column is read under its
     //      own header. ----
 
-    private static void D230Small(string dir)
+    private static void PickersFocusAccountsAndBack(string dir)
     {
         void Press(Button on)
         {

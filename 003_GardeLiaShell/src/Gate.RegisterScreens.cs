@@ -21,7 +21,7 @@ internal static partial class Gate
     // button is for and how many postings wait; running it there files them for review,
     // while Leases keeps its own button.
 
-    private static void D247Screens(string dir)
+    private static void RegisterFormsScreen(string dir)
     {
         // Raises the routed Click event straight on the button, so the handlers attached to Click
         // run at once on this thread. No window has to be shown for that.
@@ -30,10 +30,10 @@ internal static partial class Gate
         Console.WriteLine("The register forms on the Windows screen (D-247 G5 to G7):");
         var root = Path.Combine(dir, "d247-screens");
         Directory.CreateDirectory(root);
-        using var d247 = BooksFile.Create(Path.Combine(root, "demo.books"), ScalePass);
-        DemoBooks.SeedDemoBooks(d247);
+        using var books = BooksFile.Create(Path.Combine(root, "demo.books"), ScalePass);
+        DemoBooks.SeedDemoBooks(books);
         var window = new MainWindow(
-            d247, "PCP", ScalePass, new System.DateOnly(2025, 6, 30), Path.Combine(root, "settings-never-written.json"));
+            books, "PCP", ScalePass, new System.DateOnly(2025, 6, 30), Path.Combine(root, "settings-never-written.json"));
         // The routed content is fetched and measured afresh on every call. Pressing a button or
         // routing swaps the content, so a tree held from before a click would show the old screen.
         FrameworkElement Routed() => Measured(window.RoutedContent);
@@ -60,7 +60,7 @@ internal static partial class Gate
             "");
         // Taken before the refused save. An equal count afterwards then proves the refusal filed
         // nothing, and before + 1 later proves the good save filed exactly one.
-        var before = new ReviewQueue(d247).PendingCount("PCP");
+        var before = new ReviewQueue(books).PendingCount("PCP");
         Type("Property", "PCP-01");
         Type("Cost", "4,800");
         Type("Brought into use", "2025-06-01");
@@ -70,7 +70,7 @@ internal static partial class Gate
         Check("Save with no description is refused on the form, and what was typed is kept",
             HasText(Routed(), "Description is required.")
                 && Field(Routed(), "Cost") is { } c && c.Text is "4,800" or "4,800.00"
-                && new ReviewQueue(d247).PendingCount("PCP") == before, "");
+                && new ReviewQueue(books).PendingCount("PCP") == before, "");
         Type("Description", "Reception desk");
         var saved = FindButton(Routed(), "Save and propose");
         if (saved != null) Press(saved);
@@ -79,8 +79,8 @@ internal static partial class Gate
         // different asset count changes it.
         Check("Save adds FA-0008 to the register, files its addition for review, and says so where the click was",
             HasText(done, "Asset FA-0008 added to the register, and its addition went to the review queue")
-            && new ReviewQueue(d247).PendingCount("PCP") == before + 1
-            && d247.GetAssets("PCP").Any(a => a.Id == "FA-0008" && a.Description == "Reception desk"),
+            && new ReviewQueue(books).PendingCount("PCP") == before + 1
+            && books.GetAssets("PCP").Any(a => a.Id == "FA-0008" && a.Description == "Reception desk"),
             "");
 
         window.RouteToTab(Section.Sales, "Advances on account");
@@ -101,7 +101,7 @@ internal static partial class Gate
 
         // Counted on 30 June 2025, the same date the window was opened on. Home and Monthly runs
         // should then show this same number.
-        var behind = LeaseCatchUpVm.Behind(d247, "PCP", new System.DateOnly(2025, 6, 30));
+        var behind = LeaseCatchUpVm.Behind(books, "PCP", new System.DateOnly(2025, 6, 30));
         window.RouteTo(Section.Home);
         Check("Home counts every posting fallen due, leases, depreciation and releases alike, and sends the user to Monthly runs",
             behind > 0 && HasText(Routed(), LeaseCatchUpVm.BehindLine(behind))
@@ -117,16 +117,16 @@ internal static partial class Gate
             "");
         // Baseline taken just before the click, so the check below needs the queue to grow by
         // exactly the number that was behind. DueLine(0) then confirms nothing is left waiting.
-        var pendingNow = new ReviewQueue(d247).PendingCount("PCP");
+        var pendingNow = new ReviewQueue(books).PendingCount("PCP");
         var go = FindButton(runs, "Run lease accounting");
         if (go != null) Press(go);
         var after = Routed();
         Check("clicking it there files the " + behind + " postings for review, says so, and stays on Monthly runs",
-            new ReviewQueue(d247).PendingCount("PCP") == pendingNow + behind
+            new ReviewQueue(books).PendingCount("PCP") == pendingNow + behind
             && HasText(after, "went to the review queue")
             && HasText(after, "Everything that falls due month by month")
             && HasText(after, LeaseCatchUpVm.DueLine(0)),
-            $"{new ReviewQueue(d247).PendingCount("PCP") - pendingNow} filed");
+            $"{new ReviewQueue(books).PendingCount("PCP") - pendingNow} filed");
         window.RouteTo(Section.Leases);
         Check("...and Leases keeps its own Run lease accounting button",
             FindButton(Routed(), "Run lease accounting") != null, "");
@@ -139,7 +139,7 @@ internal static partial class Gate
     // end, asking then Cancel posting nothing, then the posting and the closing words
     // saying how to undo it, and asking again finding nothing to close.
 
-    private static void D247YearCloseScreen(string dir)
+    private static void YearCloseScreen(string dir)
     {
         static void Press(System.Windows.Controls.Primitives.ButtonBase s) => s.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         Console.WriteLine();
@@ -238,7 +238,7 @@ internal static partial class Gate
     // the backup in place, reopens it, keeps the open books aside with what was entered
     // since, and leaves the closing journal out.
 
-    private static void D247RestoreScreen(string dir)
+    private static void RestoreFromBackupScreen(string dir)
     {
         static void Press(System.Windows.Controls.Primitives.ButtonBase s) => s.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         Console.WriteLine();

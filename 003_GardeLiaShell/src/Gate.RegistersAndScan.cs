@@ -11,7 +11,7 @@ internal static partial class Gate
     /// D-247 G5 to G7: the asset, prepayment and advance registers filled in by hand, their refusals
     /// and rejections, and the series order every register keeps.
     /// </summary>
-    private static void D247Registers(string dir)
+    private static void RegistersFilledByHand(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("The asset, prepayment and advance registers filled by hand (D-247 G5 to G7):");
@@ -247,16 +247,16 @@ internal static partial class Gate
                 RegisterEntryVm.NextId("FA", new[] { "FA-0007", "IA-0002", "FA-0003" }) == "FA-0008", "");
             // These sections run after the register checks, each on its own books under the same
             // directory.
-            D247Screens(dir);
+            RegisterFormsScreen(dir);
             D247Termination(dir);
-            D247Amendment(dir);
-            C7Scan(dir);
-            C7ScanScreen(dir);
-            D247ListingScreen(dir);
-            D247Owners(dir);
+            LeaseIsAmended(dir);
+            ContractScanIntoLease(dir);
+            ContractScanIntoLeaseScreen(dir);
+            ListingFeaturesOnScreen(dir);
+            OwnersMoney(dir);
             D247YearClose(dir);
-            D247Faf(dir);
-            D247RestoreScreen(dir);
+            FtaAuditFileOnReports(dir);
+            RestoreFromBackupScreen(dir);
         }
         finally
         {
@@ -272,7 +272,7 @@ internal static partial class Gate
     /// reviewer, cheques already in the register, a sixth active lease on the free version, a file
     /// that is not a PDF - writes nothing.
     /// </summary>
-    private static void C7Scan(string dir)
+    private static void ContractScanIntoLease(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("A tenancy contract read into a lease and its cheques (C7, D-248):");
@@ -298,7 +298,7 @@ internal static partial class Gate
             return vm;
         }
 
-        ContractScanVm scan = Page(C7Contract());
+        ContractScanVm scan = Page(ScannedCommercialContract());
         scan.Read("contract.pdf");
         string? Shown(string label) => scan.FieldRows.Where(r => r.Label == label).Select(r => r.Value).FirstOrDefault();
         Check("a contract read is shown field by field before anything is written: the tenant, the landlord, the term",
@@ -336,7 +336,7 @@ internal static partial class Gate
             string.Join(", ", books.GetPdcs("E1").Select(p => $"{p.ChequeNo} {p.DueDate:yyyy-MM-dd} {p.GrossAmount}")));
 
         // The same contract read again: its cheque numbers are already in the register.
-        ContractScanVm again = Ready(C7Contract());
+        ContractScanVm again = Ready(ScannedCommercialContract());
         Check("REFUSED: the same contract again, its cheques already in the register on the first lease, and nothing is written",
             again.Confirm(queue) is null
                 && again.Refusals.Any(r => r.StartsWith($"Cheque C7-001 is already in the register, on lease {leaseId}.", StringComparison.Ordinal))
@@ -344,8 +344,8 @@ internal static partial class Gate
             string.Join(" ", again.Refusals));
 
         // The free version keeps five active leases: four more tenants fill it, and a sixth is refused.
-        bool filled = Enumerable.Range(2, 4).All(n => Ready(C7Contract($"Gate Tenant {n} LLC", $"C7-{n}-")).Confirm(queue) is not null);
-        ContractScanVm sixth = Ready(C7Contract("Gate Tenant 6 LLC", "C7-6-"));
+        bool filled = Enumerable.Range(2, 4).All(n => Ready(ScannedCommercialContract($"Gate Tenant {n} LLC", $"C7-{n}-")).Confirm(queue) is not null);
+        ContractScanVm sixth = Ready(ScannedCommercialContract("Gate Tenant 6 LLC", "C7-6-"));
         Check("REFUSED: a sixth active lease on the free version, said so with the way on, and nothing is written",
             filled && Leases() == 5 && sixth.Confirm(queue) is null && sixth.CapReached
                 && sixth.Refusals.Single().StartsWith("The free version keeps five active leases", StringComparison.Ordinal)
@@ -369,7 +369,7 @@ internal static partial class Gate
     /// picker and for the reviewer's name, and Confirm and add the lease writes what the screen showed,
     /// said where the click was.
     /// </summary>
-    private static void C7ScanScreen(string dir)
+    private static void ContractScanIntoLeaseScreen(string dir)
     {
         static void Press(System.Windows.Controls.Primitives.ButtonBase b)
             => b.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
@@ -382,7 +382,7 @@ internal static partial class Gate
         var window = new MainWindow(books, "E1", "gate-pass-phrase", new DateOnly(2025, 1, 15),
             Path.Combine(folder, "settings-never-written.json"));
         // Whatever file is chosen, the reader answers with the C7 reading, as the contract in it would read.
-        window.ContractSource = () => new FixedContract(C7Contract());
+        window.ContractSource = () => new FixedContract(ScannedCommercialContract());
         // Measured afresh on every call: a press or a pick redraws the screen.
         System.Windows.FrameworkElement Routed() => Measured(window.RoutedContent);
 
@@ -423,7 +423,7 @@ internal static partial class Gate
     /// D-247 G3: the FTA audit file as a Reports run needing a period rather than a date, offered
     /// for a UAE book and not elsewhere, and yielding the same file FafBuilder makes.
     /// </summary>
-    private static void D247Faf(string dir)
+    private static void FtaAuditFileOnReports(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("The FTA audit file on Reports, for UAE books (D-247 G3):");

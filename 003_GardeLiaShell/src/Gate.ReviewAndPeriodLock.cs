@@ -20,7 +20,7 @@ internal static partial class Gate
     /// Self-test for the review queue. Post ticked acts only on the entries that are ticked,
     /// Confirm all asks before it posts, and Reject ticked needs a reason.
     /// </summary>
-    private static void D237Review(string dir)
+    private static void ReviewPostsOnlyTicked(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("D237Review: the review queue posts only what is ticked, and Confirm all asks first (D-237(d)):");
@@ -180,9 +180,9 @@ internal static partial class Gate
     /// it locks and locks the run of months up to the pick; the engine then refuses what is dated in a
     /// closed month, in its own words; and the period-close bar Settings carries reads the same books,
     /// found by its tag and driven through its own picker and buttons. The two screens, clicked as a
-    /// person clicks, follow in <see cref="D237PeriodLockScreens"/>.
+    /// person clicks, follow in <see cref="MonthsCanBeClosedScreens"/>.
     /// </summary>
-    private static void D237PeriodLock(string dir)
+    private static void MonthsCanBeClosed(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("Close months: asked first, locked as a run, refused in words, and the bar on Settings (D-237(f)):");
@@ -261,7 +261,7 @@ internal static partial class Gate
         }
 
         // The screens' half runs on books of its own.
-        D237PeriodLockScreens(dir);
+        MonthsCanBeClosedScreens(dir);
     }
 
     /// <summary>
@@ -269,7 +269,7 @@ internal static partial class Gate
     /// month-ends, what is closed and what a close means, asking first, Cancel, then Lock; and that what closed
     /// holds, as the Journals screen's refusal in words and as the newly unavailable months.
     /// </summary>
-    private static void D237PeriodLockScreens(string dir)
+    private static void MonthsCanBeClosedScreens(string dir)
     {
         // This local Press raises the Click event directly and hides the shared helper, so any
         // wiring done in that helper is skipped here.
@@ -429,7 +429,7 @@ internal static partial class Gate
     /// Self-test for lease end dates and the opening window of the history screens. It works on its
     /// own books file, seeded with the demo data plus two month-end leases.
     /// </summary>
-    private static void D237SelfTest(string dir)
+    private static void LeaseEndsAndOpeningWindows(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("The D-237(g) self-test's findings, the model half:");

@@ -18,7 +18,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>The Apple plan's 1.0 items, the models of them (rulings A and B).</summary>
-    private static void ApplePlanModels(string dir)
+    private static void SampleContractJourneyModels(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("The Apple plan's 1.0 items, the models (rulings A and B, 2026-11-04):");
@@ -267,7 +267,7 @@ internal static partial class Gate
     }
 
     /// <summary>The Apple plan's 1.0 items, a click each on the Windows shell (A).</summary>
-    private static void ApplePlan(string dir)
+    private static void SampleContractJourney(string dir)
     {
         // Raising ClickEvent runs the button's click handlers without a visible window or real
         // input.
@@ -275,7 +275,7 @@ internal static partial class Gate
 
         // The model checks run first, on their own scratch files. This screen pass then seeds its
         // own separate books.
-        ApplePlanModels(dir);
+        SampleContractJourneyModels(dir);
         Console.WriteLine();
         Console.WriteLine("The Apple plan's 1.0 items on the Windows screen:");
         var appDir = Path.Combine(dir, "apple-plan-screen");
@@ -338,7 +338,7 @@ internal static partial class Gate
     /// <summary>The C7 fixture: the reader's reading of a commercial tenancy contract
     /// PDF, tier validated, the annual rent in four quarterly cheques. Never a real
     /// contract. The cheque bank is "Test Bank".</summary>
-    internal static ScannedContract C7Contract(string tenant = "Pearl Crescent Trading LLC", string chequePrefix = "C7-") => new(
+    internal static ScannedContract ScannedCommercialContract(string tenant = "Pearl Crescent Trading LLC", string chequePrefix = "C7-") => new(
         SourceFile: "contract.pdf",
         FormFamily: "ejari-v3",
         Tier: ScanTier.Validated,

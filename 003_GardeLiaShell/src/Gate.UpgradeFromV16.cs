@@ -23,7 +23,7 @@ internal static partial class Gate
     // The second half is D-320: a 1.0 file that closed its year on 30 June has
     // no year end setting either, so Close the year and Settings must not close
     // it at a December year end the user never chose.
-    private static void D295UpgradeFromV16(string folder)
+    private static void UpgradeFromV16(string folder)
     {
         Console.WriteLine();
         Console.WriteLine($"A v16 books file from 1.0 opens and upgrades to v{18} (D-295, D-320):");
