@@ -4,8 +4,8 @@ using GardeLia.RealEstate;
 namespace GardeLia.Shell;
 
 /// <summary>
-/// D-247: amending a lease (G11), entered and shown on the Windows screen, and
-/// the listing's own features, walked on the Windows screen (h).
+/// Amending a lease, entered and shown on the Windows screen, and
+/// the listing's own features, walked on the Windows screen.
 /// </summary>
 internal static partial class Gate
 {
@@ -189,7 +189,7 @@ internal static partial class Gate
                 $"income {PostedOf(books, "L-A1", "4100")}, accrual "
                 + $"{PostedOf(books, "L-A1", "2600")}");
 
-            // A lease that ends part-way through a month (D-320): Modify refuses
+            // A lease that ends part-way through a month: Modify refuses
             // it, so Amend refuses it too, naming its end date and the fix.
             books.AddLease(ReMasters.ToMaster(
                 Escalating("L-A5", new System.DateOnly(2026, 1, 1)) with
@@ -300,7 +300,7 @@ internal static partial class Gate
         Check("Back to leases closes it, writing nothing",
             !HasText(Measured(window.RoutedContent), "straight-lines the rent from that month again"), "");
 
-        // A lease that ends part-way through a month: Modify refuses it (D-320),
+        // A lease that ends part-way through a month: Modify refuses it,
         // so Amend refuses it too, naming its end date and the fix.
         books.AddLease(ReMasters.ToMaster(new GardeLia.RealEstate.Lease("A-PART", "PCP",
             "PCP-01", "Part Month Tenant", LeaseType.CommercialStandard,

@@ -17,7 +17,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // D23.0 - Banking started working with a statement, and a statement is
+    // Banking started working with a statement, and a statement is
     // for one BANK: so the books carry the ones it works with, a statement
     // can only be matched against its OWN bank account's ledger, more than
     // one statement can be held, and a bank ledger has the entries that
@@ -62,7 +62,7 @@ internal static partial class Gate
             // so BankLedger leaves both out and the 777 bank line has nothing to match.
             eng.Reverse(rev, new(2025, 7, 4), "posted twice");
 
-            // (l) each bank sees only its own. RCT-D230-A is on the operating
+            // Each bank sees only its own. RCT-D230-A is on the operating
             // account's ledger and nowhere else; the reversed pair nets to
             // nothing, so it is on neither.
             var ledger = Reconciliation.BankLedger(fileA, "PCP", pool.GlAccountCode);
@@ -166,7 +166,7 @@ internal static partial class Gate
                 vmB.Rows.Any(r => r.BankNarrative == "TFR IN ON THE OTHER BANK" && r.Status == "Unmatched"),
                 string.Join(" | ", vmB.Rows.Select(r => $"{r.BankNarrative}:{r.Status}:{r.MatchedTo}")));
 
-            // (m) the statements are a LIST: an earlier one can be put back on
+            // The statements are a LIST: an earlier one can be put back on
             // screen, and importing it again is REFUSED with the reason instead
             // of imported twice or silently replacing the one on screen.
             var firstId = stA!.Id;
@@ -191,7 +191,7 @@ internal static partial class Gate
             Check("...and the refusal is put ON THE SCREEN, not only returned",
                 s.Build(fileA, "PCP", "1200").Problem.Contains("was already imported on", StringComparison.Ordinal), "");
 
-            // (n) Home's UNRECONCILED count is every statement's unmatched
+            // Home's UNRECONCILED count is every statement's unmatched
             // receipts summed, and does not change with the screen.
             var unrec = s.Unreconciled(fileA, "PCP", "1200");
             // The expected totals are rebuilt from a fresh session per statement, so Unreconciled

@@ -10,7 +10,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // [D230Banking] [L17] Two bank statements stored at once, one chosen to show: the screen names each statement's bank account, offers a selector of every imported
+    // Two bank statements stored at once, one chosen to show: the screen names each statement's bank account, offers a selector of every imported
     // statement, the two pickers (the next import's bank account, and the statement shown in the lines below) are labelled and sit left, a statement with no bank
     // account says so and asks, and removal asks first.
     private static void StatementsPerBankAccountScreen(string dir)
@@ -55,7 +55,7 @@ internal static partial class Gate
         Check("...and lists them, each with its bank account", HasText(epl(window), "Imported statements (2)")
             && HasText(epl(window), "BK-POOL-1") && HasText(epl(window), "BK-DEP-1"), "");
 
-        // [L17] Both statement pickers are labelled, say what changing one does, and sit left at the head, not floated away from the statement they refer to.
+        // Both statement pickers are labelled, say what changing one does, and sit left at the head, not floated away from the statement they refer to.
         Check("[L17] the two pickers say which does what: the next import's bank account, and the statement shown below",
             HasText(epl(window), "Bank account for the next import")
             && HasText(epl(window), "Statement shown in the lines below")

@@ -16,7 +16,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-158 (e) item 2: a supplier bill entered and posted by clicking, its input VAT and the
+    /// A supplier bill entered and posted by clicking, its input VAT and the
     /// amount owed to the supplier worked out from the net, and its result in the purchases register.
     /// </summary>
     private static void BillsCanBeEnteredByClicking(string dir)
@@ -121,7 +121,7 @@ internal static partial class Gate
               !HasText(cleared, "The bill needs a supplier.") &&
               !window.LiveBill.CanPost, posting);
 
-        // [vat D5] A supplier invoice already on file is refused, and the same number from a
+        // A supplier invoice already on file is refused, and the same number from a
         // different supplier is not that invoice.
         int posted_lines = file.GetAllPostedLines().Count;
         // The same view model is reused, so the checks below also prove that the first edit clears
@@ -161,7 +161,7 @@ internal static partial class Gate
         Check("...but the same number from a DIFFERENT supplier is not a duplicate",
               again.CanPost, again.PreviewProblem);
 
-        // [vat D5] The accounts the form derives cannot be used as a cost account.
+        // The accounts the form derives cannot be used as a cost account.
         foreach ((string code, string label) in new[] { ("2100", "the payables account"),
                                                         ("2310", "the input-VAT account") })
         {
@@ -176,7 +176,7 @@ internal static partial class Gate
         again.Supplier = "";
         again.InvoiceNo = "";
 
-        // [vat D5] The bills register draws no column that is empty on every row.
+        // The bills register draws no column that is empty on every row.
         window.RouteToTab(Section.Purchases, "Bills received");
         if (window.RoutedContent is { } purchases_page)
         {
@@ -224,7 +224,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// The fourth journey of the four D-154(n) has named: editing an existing master record,
+    /// The fourth of the four journeys: editing an existing master record,
     /// reached by clicking <c>Edit</c> on its row on the Master data screen.
     /// </summary>
     private static void MasterRecordsCanBeEdited(string dir)

@@ -98,11 +98,11 @@ internal static partial class Gate
             var chose = Pickers.AcceptHighlighted(currency);
             // Both rates are filled so the step's check is not judging the empty rates shown
             // above; only the currency choice is under test.
-            gb.CommercialRate = "20";                          // D-239
+            gb.CommercialRate = "20";
             gb.ResidentialVat = "Exempt";
             Check("...and a currency taken from it (EUR) is the answer: the box, the setup and its check all hold it",
                 chose && currency.Text == "EUR" && gb.BaseCurrency == "EUR" && gb.ValidateStep() is null,
-                $"took {chose}, box '{currency.Text}', setup {gb.BaseCurrency}, check {gb.ValidateStep() ?? "passes"}"); // D-235, D-239
+                $"took {chose}, box '{currency.Text}', setup {gb.BaseCurrency}, check {gb.ValidateStep() ?? "passes"}");
         }
 
         // A new model with VatRegistered left at its default, which this check treats as not
@@ -110,7 +110,7 @@ internal static partial class Gate
         var gbNoVat = Step(new FirstRunVm { Step = WizardStep.Tax });
         Check("not registered: no number and no rate is asked, and the screen says no VAT will be charged",
             Field(gbNoVat, "Tax registration number") is null && Field(gbNoVat, "Commercial lease rate (%)") is null
-            && HasText(gbNoVat, "No VAT will be charged. If you register later, record it under Settings, Company, from the date it took effect: GardeLia adds the 5% rate from that day."), ""); // D-239
+            && HasText(gbNoVat, "No VAT will be charged. If you register later, record it under Settings, Company, from the date it took effect: GardeLia adds the 5% rate from that day."), "");
 
         // a whole book, end to end, for each country: the statements run in the company's own vocabulary
         var dir2 = Path.Combine(dir, "d230-country");
@@ -164,7 +164,7 @@ internal static partial class Gate
                 (MasterDataSurface.ClosedChoices(juris, Countries.IsUae(md.Country))?.Length == 7) == uae, "");
         }
 
-        // two rates (D-238): the Tax step asks both at setup, Settings shows both on the company, and the
+        // two rates: the Tax step asks both at setup, Settings shows both on the company, and the
         // screens a tax can appear on show the VAT on each rate as its own figure
         var twoRate = new FirstRunVm { Step = WizardStep.Entity };
         // The country is set while the model is on the Company step and the Tax step follows, as a

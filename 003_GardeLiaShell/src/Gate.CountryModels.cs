@@ -7,7 +7,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-230 at the seams the views open: the wizard's own code (nothing staged), the books a
+    /// The country choice at the seams the views open: the wizard's own code (nothing staged), the books a
     /// fresh create leaves (the country written, the currency in the table), master data reading
     /// the books, and the reports an entity gets.
     /// </summary>

@@ -23,10 +23,10 @@ internal static partial class Gate
         => string.Join(", ", books.GetTaxRates(entityId).Select(r => $"{r.TaxCode} {r.RateBasisPoints}bp from {r.EffectiveFrom:yyyy-MM-dd}"))
             + " | " + string.Join(", ", books.GetChargeCodes(entityId).Select(c => $"{c.Code}={c.Treatment}"));
     /// <summary>
-    /// A v1.1 criterion: the dated reports ask their dates (2.1), the demo's
-    /// financial year closes and its reports still read (2.2/2.3/6.1), the year
-    /// end is held in the books and set from Settings and setup (2.4/6.2/6.3),
-    /// and the pooled account carries a bank name and a checked IBAN (2.6).
+    /// A v1.1 criterion: the dated reports ask their dates, the demo's
+    /// financial year closes and its reports still read, the year
+    /// end is held in the books and set from Settings and setup,
+    /// and the pooled account carries a bank name and a checked IBAN.
     /// </summary>
     private static void DatedReportsAndFinancialYear(string dir)
     {
@@ -176,7 +176,7 @@ internal static partial class Gate
             preselected.YearEndMonth == 12
             && preselected.YearEndText == GardeLia.Kernel.FinancialYear.EndWords(12));
 
-        // --- the pooled account and the IBAN field (2.6) ----------------------
+        // --- the pooled account and the IBAN field ----------------------------
 
         var pooled = books.GetBankAccounts("PCP").Single(b => b.Id == "BK-POOL-1");
         // Cells must produce one value per column, with the IBAN last and shown in groups of four.

@@ -35,14 +35,14 @@ internal static partial class Gate
             if (fresh is null) return;
 
             // The reader arrives knowing nothing, so the first thing Help shows is the way IN — the
-            // table of contents, with every chapter one tap away (PRD 3.4(a)).
+            // table of contents, with every chapter one tap away.
             Check("...and shows the contents, so a reader can get to a chapter they were not sent to",
                 HasText(Measured(fresh), doc.Chapters[^1].Title), $"{doc.Chapters[^1].Title}");
             Check("...and carries the two things a reader takes away with them",
                 HasText(Measured(fresh), "Print")
                 && HasText(Measured(fresh), "Save a copy"));
 
-            // Search, the way it is used: something typed, then asked for (PRD 3.4(b)).
+            // Search, the way it is used: something typed, then asked for.
             w.RouteToHelpSearch("reconcil");
             FrameworkElement? found = w.RoutedContent;
             Check("a search typed into Help puts its results on the screen",

@@ -90,7 +90,7 @@ static partial class Gate
         return path;
     }
 
-    // (e): the window's six history tabs share one shape, so the same checks run for each
+    // The window's six history tabs share one shape, so the same checks run for each
     // of them, against a real window over ten thousand rows: the filter panel with its
     // opening window, an apply that says what is in force, Next 200, Clear filter, and the
     // Last three months button putting the opening window back. A filter that matches

@@ -8,7 +8,7 @@ using GardeLia.Kernel;
 
 namespace GardeLia.Shell;
 
-// D-237 (e): the history tabs at scale. Sales, purchases, post-dated cheques, leases and one
+// The history tabs at scale. Sales, purchases, post-dated cheques, leases and one
 // statement's worth of banking lines are 10,000 rows each. Opening any of them with no filter
 // is bounded to the last three months, pages 200 at a time, and names the filter in force.
 internal static partial class Gate

@@ -49,7 +49,7 @@ internal static partial class Gate
         DocumentSeriesAdvances(books, entry!.EntityId);
     }
 
-    // 325	THE USER IS WRITTEN WHERE THE ENTRY IS WRITTEN (queue 325, D-158(a))
+    // THE USER IS WRITTEN WHERE THE ENTRY IS WRITTEN
     private static void EntriesCarryTheirAuthor(string dir)
     {
         Console.WriteLine();
@@ -194,7 +194,7 @@ internal static partial class Gate
         return property is null ? [] : rows.Select(r => property.GetValue(r)?.ToString() ?? "").ToList();
     }
 
-    // 230	THE JOURNAL CAN BE DATED (D-174(a.i))
+    // THE JOURNAL CAN BE DATED
     private static void JournalCanBeDated(string dir)
     {
         Console.WriteLine();

@@ -17,9 +17,9 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // --------------------------------------------- D-237: the keyboard use of the rows
+    // --------------------------------------------- The keyboard use of the rows
 
-    /// <summary>D-237(a)-(c). (a): every Due, From and To cell of the lease schedule shows a
+    /// <summary>(a): every Due, From and To cell of the lease schedule shows a
     /// calendar mark, and the cell's calendar opens from the mark and from the keyboard. (b): a
     /// cell is selected whole when the keyboard reaches it, and the spreadsheet keys move and
     /// edit as a spreadsheet's, in the lease schedule and in the journal form's lines grid.

@@ -9,7 +9,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>A lease entered as its payment schedule, from which the rent steps, the cheque register
-    /// and the postings are derived (D-230).</summary>
+    /// and the postings are derived.</summary>
     static void LeaseEnteredAsSchedule(string dir)
     {
         Console.WriteLine();
@@ -354,7 +354,7 @@ internal static partial class Gate
         };
     }
 
-    /// <summary>The same lease on the screen (D-230(a), (i)): typed as its payment schedule on the New lease tab,
+    /// <summary>The same lease on the screen: typed as its payment schedule on the New lease tab,
     /// the step it derives drawn under it, saved by its button, then listed as Commercial with its cheques in the
     /// register.</summary>
     static void LeaseEnteredAsScheduleScreens(string dir)

@@ -217,7 +217,7 @@ internal static partial class Gate
                 $"B{m + 1}", m < 4 ? "31500" : "33075");
         }
 
-        // an annual charge with a period: ten months of it still to be released on 2026-02-28 (D-233)
+        // an annual charge with a period: ten months of it still to be released on 2026-02-28
         Pay(six, 8, "service_charge", "2026-01-01", "", "12600");
         Period(six, 8, "2026-01-01", "2026-12-31");
 

@@ -5,7 +5,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // D233: a first load says what is due and that nothing has run; pressing runs it,
+    // A first load says what is due and that nothing has run; pressing runs it,
     // and what fell due is PROPOSED for the review queue, by kind.
 
     private static void LeasesRunForwardScreens(string dir)
@@ -68,7 +68,7 @@ internal static partial class Gate
                 && HasText(after, $"{behind} posting{(behind == 1 ? "" : "s")} up to 2025-06-30 went to the review queue"),
                 $"{new ReviewQueue(books).PendingCount("PCP") - before} filed");
 
-            // D235: the screen offers to OPEN the review queue.
+            // The screen offers to OPEN the review queue.
             System.Windows.Controls.Button? open = VisualAll<System.Windows.Controls.Button>(after)
                 .FirstOrDefault(b => LabelOf(b) == "Open the review queue");
             Check("[L11] ...and offers the way there: Open the review queue, under the outcome", open is not null, "");

@@ -9,7 +9,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-247 G9: a rent collected becomes the bank in with the owner's money kept apart on the owner's
+    /// A rent collected becomes the bank in with the owner's money kept apart on the owner's
     /// account, the fee a charge against the owner in its own month, a payment out settling a collection
     /// already approved, and a closed month refuses a late collection. The lines are read from the
     /// ledger rather than from the screen that typed them.
@@ -115,7 +115,7 @@ internal static partial class Gate
         PooledMoneyAllocation(dir);
     }
 
-    /// <summary>D-247 G10: pooled bank money gets its property.</summary>
+    /// <summary>Pooled bank money gets its property.</summary>
     private static void PooledMoneyAllocation(string dir)
     {
         Console.WriteLine();

@@ -9,7 +9,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // ---- D-230(d), the second re-cut: the small fixes, each against the
+    // ---- The small fixes, each against the
     //      defect it names. A picker's open list is asked, a press is given
     //      the mouse-down event directly, and each column is read under its
     //      own header. ----

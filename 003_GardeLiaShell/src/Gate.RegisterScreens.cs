@@ -10,13 +10,13 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // ===== Slice D-247 / GUI-SWEEP-001 G5 to G7: register rows are creation paths ===========
+    // ===== Register rows are creation paths =================================================
     //
-    // D-247 G5: "Add an asset" is on the Properties page beside the other register forms;
-    // it adds the asset with its id handed back and proposes its addition for review. G6:
+    // "Add an asset" is on the Properties page beside the other register forms;
+    // it adds the asset with its id handed back and proposes its addition for review.
     // "Apply an advance" on the Sales advances register opens the Apply an advance to an
     // invoice form with the advance that has money unapplied offered as a picker, and Back
-    // to sales closes it writing nothing. G7: Home counts every posting the dates have
+    // to sales closes it writing nothing. Home counts every posting the dates have
     // caught up with and sends the user to Monthly runs, and Monthly runs says what the
     // button is for and how many postings wait; running it there files them for review,
     // while Leases keeps its own button.
@@ -132,7 +132,7 @@ internal static partial class Gate
             FindButton(Routed(), "Run lease accounting") != null, "");
     }
 
-    // ===== Slice D-247 / GUI-SWEEP-001 G1: year close is on the Windows Settings screen ====
+    // ===== Year close is on the Windows Settings screen ====
     //
     // The card, the choice of year end and the way of asking live in RoutedContent's
     // Settings branch, and this walk drives them: the card's own words, the choice of year
@@ -226,7 +226,7 @@ internal static partial class Gate
             && window.OpenBooks!.GetJournalSources().Count == sources + 1, "");
     }
 
-    // ===== Slice D-247 / GUI-SWEEP-001 G4: restore from a backup is on the Windows screen ===
+    // ===== Restore from a backup is on the Windows screen ===
     //
     // The card, the backup's picker and the confirmation appear in RoutedContent's Settings
     // branch, and this walk drives them there, after a year close posted on the open books

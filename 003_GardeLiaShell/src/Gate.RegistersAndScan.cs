@@ -8,7 +8,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-247 G5 to G7: the asset, prepayment and advance registers filled in by hand, their refusals
+    /// The asset, prepayment and advance registers filled in by hand, their refusals
     /// and rejections, and the series order every register keeps.
     /// </summary>
     private static void RegistersFilledByHand(string dir)
@@ -266,7 +266,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// C7 (D-248): a tenancy contract read into a lease and its cheques, on a leased tower. What was
+    /// A tenancy contract read into a lease and its cheques, on a leased tower. What was
     /// read is shown field by field before anything is written; the property and the reviewer are
     /// asked for; confirming writes the lease and its cheques and says so; and what is refused - no
     /// reviewer, cheques already in the register, a sixth active lease on the free version, a file
@@ -365,7 +365,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// C7 on the Windows screen: Contract scan lays out what was read, asks for the property on its
+    /// The same on the Windows screen: Contract scan lays out what was read, asks for the property on its
     /// picker and for the reviewer's name, and Confirm and add the lease writes what the screen showed,
     /// said where the click was.
     /// </summary>
@@ -381,7 +381,7 @@ internal static partial class Gate
         using BooksFile books = LeaseBooks(folder, "c7-screen.books");
         var window = new MainWindow(books, "E1", "gate-pass-phrase", new DateOnly(2025, 1, 15),
             Path.Combine(folder, "settings-never-written.json"));
-        // Whatever file is chosen, the reader answers with the C7 reading, as the contract in it would read.
+        // Whatever file is chosen, the reader answers with the fixture's reading, as the contract in it would read.
         window.ContractSource = () => new FixedContract(ScannedCommercialContract());
         // Measured afresh on every call: a press or a pick redraws the screen.
         System.Windows.FrameworkElement Routed() => Measured(window.RoutedContent);
@@ -420,7 +420,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-247 G3: the FTA audit file as a Reports run needing a period rather than a date, offered
+    /// The FTA audit file as a Reports run needing a period rather than a date, offered
     /// for a UAE book and not elsewhere, and yielding the same file FafBuilder makes.
     /// </summary>
     private static void FtaAuditFileOnReports(string dir)

@@ -176,7 +176,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// Close months (D-237(f)), the model and the bar: the close-periods model on the demo asks before
+    /// Close months, the model and the bar: the close-periods model on the demo asks before
     /// it locks and locks the run of months up to the pick; the engine then refuses what is dated in a
     /// closed month, in its own words; and the period-close bar Settings carries reads the same books,
     /// found by its tag and driven through its own picker and buttons. The two screens, clicked as a
@@ -265,7 +265,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// Close months' two screens (D-237(f)), against the demo, clicked exactly as a person clicks: the named
+    /// Close months' two screens, against the demo, clicked exactly as a person clicks: the named
     /// month-ends, what is closed and what a close means, asking first, Cancel, then Lock; and that what closed
     /// holds, as the Journals screen's refusal in words and as the newly unavailable months.
     /// </summary>

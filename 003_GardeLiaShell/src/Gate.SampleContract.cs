@@ -17,7 +17,7 @@ namespace GardeLia.Shell;
 /// driving the shell's entry screens directly.</summary>
 internal static partial class Gate
 {
-    /// <summary>The Apple plan's 1.0 items, the models of them (rulings A and B).</summary>
+    /// <summary>The sample contract and the 1.0 items around it, the models of them.</summary>
     private static void SampleContractJourneyModels(string dir)
     {
         Console.WriteLine();
@@ -47,7 +47,7 @@ internal static partial class Gate
                 vm.ReadError ?? vm.Scanned?.FormFamily ?? "nothing read");
             Check("(a) ...the building it names is the sample books' own, chosen for you, and it maps to four cheques with Confirm offered",
                 vm.PropertyId == "PCP-01" && vm.CanConfirm && vm.ChequeRows.Count == 4, $"{vm.PropertyId} {vm.ChequeRows.Count} {string.Join(" ", vm.Blockers)}");
-            // D-299 (a): what the sample prints is shown, plainly and as it reads —
+            // What the sample prints is shown, plainly and as it reads —
             // the building line names the case-study tower (PCP-01 floor 12) and
             // used-as reads Commercial; nothing says "not found" any more.
             var rows = vm.FieldRows;
@@ -72,7 +72,7 @@ internal static partial class Gate
             var flagCode = new System.Text.RegularExpressions.Regex(@"\bRF\d+\b");
             // A line counts as named only when neither pattern matches anywhere in it.
             bool IsNamedLine(string line) => !snake.IsMatch(line) && !flagCode.IsMatch(line);
-            // D-299 (b): What confirming adds names each charge as the books do, never by its code.
+            // What confirming adds names each charge as the books do, never by its code.
             Check("D-299 (b): What confirming adds names each charge as the books do, never by its code",
                 vm.ChargeLines.Count > 0 && vm.ChargeLines.All(IsNamedLine)
                     && vm.ChargeLines.Any(l => l.StartsWith("Security deposit", StringComparison.OrdinalIgnoreCase)),
@@ -90,7 +90,7 @@ internal static partial class Gate
                 string.Join(" | ", vm.Notes.Where(n => doubled.IsMatch(n))));
             // The charge codes: the sample's printed charges, as the reading holds
             // them at every gate — then what they post as, which is the other side of
-            // the VAT clip [vat D13].
+            // the VAT clip.
             var proposal = vm.Mapping?.Proposal;
             // Assigned but not read anywhere in this method.
             ScanRates scanRates = ScanRates.From(books, "PCP");
@@ -164,7 +164,7 @@ internal static partial class Gate
             // below. Otherwise the tile and the summary would net different accounts.
             var home = MoneyPath.BuildHome(books, "PCP", homeAsOf,
                 ["1800", "2500"], "1100", "1200", "2300", null, "2310");
-            // [vat D6] the tile's caption names the window from the period's own first posted day.
+            // The tile's caption names the window from the period's own first posted day.
             DateOnly periodFrom = books.GetAllPostedLines()
                 .Where(l => l.EntityId == "PCP" && l.PostingDate <= homeAsOf)
                 .Min(l => l.PostingDate);
@@ -176,8 +176,8 @@ internal static partial class Gate
                 $"tile {home.VatPayableText} '{home.VatPayableCaption}', summary {MoneyRowVm.Money(vat.Payable)} " +
                 $"(output {MoneyRowVm.Money(vat.OutputVat)}, input {MoneyRowVm.Money(vat.InputVat)})");
 
-            // --- (c) [vat D4] the lease panel's schedule carries its straight-line column,
-            // and cash received stands beside the schedule [vat D4]
+            // --- (c) the lease panel's schedule carries its straight-line column,
+            // and cash received stands beside the schedule
             var panel = LeaseReviewVm.Build(books, "PCP", "L-MARINA-07");
             // An adjustment counts only when it is neither "0.00" nor empty. A stepped rent is
             // what makes straight-line differ from cash.
@@ -266,7 +266,7 @@ internal static partial class Gate
             (proposal?.Charges ?? []).Sum(c => c.Amount.ToMajor());
     }
 
-    /// <summary>The Apple plan's 1.0 items, a click each on the Windows shell (A).</summary>
+    /// <summary>The sample contract and the 1.0 items around it, a click each on the Windows shell.</summary>
     private static void SampleContractJourney(string dir)
     {
         // Raising ClickEvent runs the button's click handlers without a visible window or real
@@ -305,7 +305,7 @@ internal static partial class Gate
             HasText(screen(), "SAMPLE TENANT DESIGN LLC") && window.ScanModel.PropertyId == "PCP-01"
                 && FindButton(screen(), "Confirm and add the lease") != null && !HasText(screen(), "LeaseRail"),
                 window.ScanModel.ReadError ?? window.ScanModel.PropertyId);
-        // D-299 (c): every note the reviewer is asked about is drawn in ink, in the
+        // (c) every note the reviewer is asked about is drawn in ink, in the
         // screen's review section — never in the refusal's red, which is for what blocks.
         var notes = window.ScanModel.Notes;
         var drawn = VisualAll<TextBlock>(screen()).ToList();
@@ -335,7 +335,7 @@ internal static partial class Gate
             HasText(screen(), clearance.Summary), "");
     }
 
-    /// <summary>The C7 fixture: the reader's reading of a commercial tenancy contract
+    /// <summary>The fixture: the reader's reading of a commercial tenancy contract
     /// PDF, tier validated, the annual rent in four quarterly cheques. Never a real
     /// contract. The cheque bank is "Test Bank".</summary>
     internal static ScannedContract ScannedCommercialContract(string tenant = "Pearl Crescent Trading LLC", string chequePrefix = "C7-") => new(

@@ -16,9 +16,9 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // SO-001. Every one of the five editable groups has to say so and SAY WHAT IT CHANGES,
+    // Every one of the five editable groups has to say so and SAY WHAT IT CHANGES,
     // and a group that is blocked on something has to say so too - a disabled control that
-    // gives no reason is exactly the state the slice is there to end.
+    // gives no reason is exactly the state this is there to end.
     private static void SettingsCanBeEdited(string dir)
     {
         string path = Path.Combine(dir, "editable.json");
@@ -36,7 +36,7 @@ internal static partial class Gate
         Check("a group blocked on C8 is never editable, whatever its kind",
             groups.Where(g => !g.IsActionable).All(g => !g.IsEditable), "");
 
-        // (a) The SURFACE renders the controls, not just the view model (DL-002 section 3).
+        // The SURFACE renders the controls, not just the view model.
         // `Diagnostics.Controls` is 4 present against 4 claimed on BOTH the working and the
         // will-not-open builds, which proved nothing about what picks up a variant; so this
         // builds the SURFACE itself and counts real input controls in its visual tree.
@@ -50,7 +50,7 @@ internal static partial class Gate
         Check("...one picker per display-format enum, the theme picker, and the three toggles and two fields the rest need",
             comboBoxes == 4 && toggles == 3 && fields == 2, $"{comboBoxes} pickers, {toggles} toggles, {fields} fields");
 
-        // D-112: the backup folder field sits under its label. Arrange is all the geometry needs.
+        // The backup folder field sits under its label. Arrange is all the geometry needs.
         rendered.Measure(new Size(1280, 800));
         // Measure and Arrange must both run at a real size before TransformToAncestor, or every
         // element sits at the origin and the alignment check passes on nothing.
@@ -60,7 +60,7 @@ internal static partial class Gate
         // the other field on the surface.
         var backupBox = Descendants<TextBox>(rendered).OrderByDescending(b => b.Width).FirstOrDefault();
         TextBlock? header = Descendants<TextBlock>(rendered).FirstOrDefault(t => t.Text == "Backups");
-        // The real defect (D-002d): `SetColumn(TextBox, 1)` without `SetRow` AND without
+        // The real defect: `SetColumn(TextBox, 1)` without `SetRow` AND without
         // `RowDefinitions` collapsed the box to a 0-px row, so the field was clipped (text
         // invisible) AND passed through clicks - and the Saved marker simply stopped
         // appearing, which a missed on-screen check read as the write never having
@@ -93,7 +93,7 @@ internal static partial class Gate
         Check("control: a group that is blocked renders NO editor for it", noEditors == 0, $"{noEditors}");
         Check("Settings says that changes save as you make them", HasText(rendered, "saved as you make it"), "");
 
-        // (iii2) ...and that the screen SAYS it is done, by name, per group. Before this,
+        // ...and that the screen SAYS it is done, by name, per group. Before this,
         // an edit of SettingsVm.Settings persisted the default straight away, with nothing
         // on screen to show it had happened.
         var measured = Measured(AppSurfaces.Settings(settings, home, null, null, null));
@@ -115,8 +115,8 @@ internal static partial class Gate
                 "the setting persisted silently, which is the state Mira met");
         }
 
-        // (iii1) ...and it reaches the FILE, and holds after a reload, which is the only
-        // place a toggle can be seen to survive is reading the file back (T-099).
+        // ...and it reaches the FILE, and holds after a reload, which is the only
+        // place a toggle can be seen to survive is reading the file back.
         settings.SetDateOrder(DateOrder.DayMonthYear);
         settings.SetGroupDigits(false);
         settings.SetBackupRetention(3);
@@ -131,7 +131,7 @@ internal static partial class Gate
 
         // "Set retention to 3 (or off)" on the drill's uninstall checklist
         // (docs/UNINSTALL-WITH-DATA.md) was not USABLE before this - nothing in the shell
-        // could write a retention of 3 to the settings file the drill reads (SO-001).
+        // could write a retention of 3 to the settings file the drill reads.
         Check("the uninstall drill's 'set backup retention to 3' is now a thing a user can do",
             reloaded.BackupRetention == 3, $"{reloaded.BackupRetention}");
 
@@ -185,7 +185,7 @@ internal static partial class Gate
         return found;
     }
 
-    // P0-03. A renderable-looking currency string is not a promise that the APP draws it.
+    // A renderable-looking currency string is not a promise that the APP draws it.
     // THIS build's own fonts are asked, codepoint by codepoint, so a font being available
     // to the host is not what this counts.
     private static void GlyphFallback()
@@ -211,7 +211,7 @@ internal static partial class Gate
             Surfaces.FontFor("د.إ") == Surfaces.Arabic && Surfaces.FontFor("AED") == Surfaces.Body, "");
     }
 
-    // D-124. The fail-safe: attention TINTS THE ROW, because a cell can be exported and a
+    // The fail-safe: attention TINTS THE ROW, because a cell can be exported and a
     // row cannot. The PDC register is the one place in Books that can say "needs
     // attention", so it is the surface where losing state shows a receivable the firm no
     // longer expects. Measured off the RENDERED surface, because a row whose Background
@@ -242,9 +242,9 @@ internal static partial class Gate
         Check("control: with nothing needing attention the same surface has no tint at all", cleanRed == 0, $"{cleanRed} tinted pixels");
     }
 
-    // The slice's whole point: the destination is the USER's choice. A path handed over by
+    // The whole point: the destination is the USER's choice. A path handed over by
     // the caller has to win over everything the gate can compute about where the books
-    // belong (DK-002(s), D-301). The chooser is asked WHERE THE BOOKS WILL LIVE, because
+    // belong. The chooser is asked WHERE THE BOOKS WILL LIVE, because
     // putting the books in a folder the shell names, with no way for anyone to object,
     // is the exact defect.
     static FirstRunVm Answered() => new() { Step = WizardStep.Security,
@@ -302,13 +302,13 @@ internal static partial class Gate
         Check("...so the button is still there to press rather than the user being stranded on a finished wizard",
             ClickByText(cancelWindow, "Create my books"), "");
 
-        // SYNCED FOLDER (DL-004 amendment, P.4). Choosing a sync folder is offered, not
+        // SYNCED FOLDER. Choosing a sync folder is offered, not
         // blocked - but it is NOT trusted on the first press: a synced books file two
         // machines both wrote before it arrived says "conflicted copy" afterwards. The
         // refusal names the client and says why, the wizard stays where the user is, and
         // ONLY the specific folder pressed again is created in. Every answer is fake: the
         // client's folder is an environment variable pointed at a synthetic path;
-        // no cloud and no install (DK-002(s)).
+        // no cloud and no install.
         string fakeOneDrive = Path.Combine(dir, "OneDrive");
         string inSync = Path.Combine(fakeOneDrive, "Accounts", "Pearl Crescent.books");
         Directory.CreateDirectory(Path.GetDirectoryName(inSync)!);
@@ -355,7 +355,7 @@ internal static partial class Gate
         }
     }
 
-    // PINNING a figure to Home (D-158(e) item 3, §5). The whole point of Books being a
+    // PINNING a figure to Home. The whole point of Books being a
     // reporting front end is that it does not total anything itself: a tile is the
     // reporting layer's own figure, and a wrong rule would show an identical wrong number
     // in two places instead of one. So the pinned VALUE is taken from the report's own
@@ -392,8 +392,8 @@ internal static partial class Gate
             Check("Reports carries the pin panel", window.RoutedContent is { } p1 && HasText(Measured(p1), "Pin a figure to Home"), "");
 
             // The report list is the whole point being reviewable: a tile ships ONLY for the
-            // four position reports, because their figures do not depend on a period choice
-            // (R-021). Checked off the rendered combo box, not off a dictionary.
+            // four position reports, because their figures do not depend on a period choice.
+            // Checked off the rendered combo box, not off a dictionary.
             ComboBox? reportSelector = window.RoutedContent is { } p
                 ? Descendants<ComboBox>(Measured(p))
                     .FirstOrDefault(c => AutomationProperties.GetName(c) == "Report the tile comes from")
@@ -473,9 +473,9 @@ internal static partial class Gate
             Check("a result tile and an equity tile agree, and both are rent less cost",
                 result == new Fils(3_800_000) && equity == result, $"{result} vs {equity}");
 
-            // ONLY TRUE NUMBERS EARN A TILE (D-170): a figure a report does not own is refused
+            // ONLY TRUE NUMBERS EARN A TILE: a figure a report does not own is refused
             // on the way IN, with no report open, because the board is what a CFO reads cold -
-            // a dashboard number that disagrees with its report loses the firm (DK-002(h)).
+            // a dashboard number that disagrees with its report loses the firm.
             Check("a figure belonging to another report is refused", Refuses(() =>
                 books.AddDashboardTile(new DashboardTile(Guid.NewGuid().ToString("N"), "TL", "wrong",
                     "Trial balance", "os.closing", null, null, 9))), "");
@@ -524,7 +524,7 @@ internal static partial class Gate
         }
 
         // ...and it survives the file being closed and reopened: a tile is row data, and
-        // v13 -> v14 ADDED this table (D-118(e)).
+        // v13 -> v14 ADDED this table.
         using var reopened = BooksFile.Open(path, "gate-pass-phrase");
         var afterReopen = reopened.GetDashboardTiles("TL");
         // tileId stays null if no tile was pinned, so this check fails on the Id comparison

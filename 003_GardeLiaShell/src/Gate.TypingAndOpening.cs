@@ -10,7 +10,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // ---- D-226 — typing into a form that redraws on every keystroke -----------------
+    // ---- Typing into a form that redraws on every keystroke -----------------
     private static void TypingKeepsItsField(string dir)
     {
         // Each typed character is written through the box that currently holds focus, so a form
@@ -159,7 +159,7 @@ internal static partial class Gate
     private static string Hex(System.Windows.Media.Color c) =>
         $"#{c.R:X2}{c.G:X2}{c.B:X2}";
     
-    // ---------------------------------------------------- H-5 — open another file is reachable
+    // ---------------------------------------------------- Open another file is reachable
 
     private static void AnotherFileCanBeOpened(string dir)
     {

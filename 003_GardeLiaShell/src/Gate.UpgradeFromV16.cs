@@ -7,7 +7,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // D-295: the upgrade from v16. v17 added the bank account's bank_name and
+    // The upgrade from v16. v17 added the bank account's bank_name and
     // iban and the lease's stub_cash_rent_fils and stub_days. Open fixtures of
     // the v16 books of 1.0, one in a year closed and with two months closed,
     // and the VAT return 1.0 computed on it, and require
@@ -20,7 +20,7 @@ internal static partial class Gate
     //     year end close;
     //   - the VAT return built now is the one 1.0 computed.
     //
-    // The second half is D-320: a 1.0 file that closed its year on 30 June has
+    // The second half: a 1.0 file that closed its year on 30 June has
     // no year end setting either, so Close the year and Settings must not close
     // it at a December year end the user never chose.
     private static void UpgradeFromV16(string folder)
@@ -165,7 +165,7 @@ internal static partial class Gate
                 chosen.Choices.SequenceEqual(new[] { june }) && settings.YearEndWarning == null, string.Join(", ", chosen.Choices));
         }
 
-        // ---- D-295: the VAT return a 1.0 file computed is the one built now,
+        // ---- The VAT return a 1.0 file computed is the one built now,
         //      over two quarters and the year, and a June year end changes no
         //      box of it.
         var vatCopy = Fixture(inbox, "v16-demo.fixture", "v16-vat.books");
