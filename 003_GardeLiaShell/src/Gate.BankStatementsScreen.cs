@@ -21,14 +21,14 @@ internal static partial class Gate
         using var books = BooksFile.Open(SampleBooks.Create(d), "sample", null);
         var window = new MainWindow(books, "PCP", "sample");
         // The Banking screen as drawn now, measured afresh so a press's redraw is what is searched.
-        FrameworkElement epl(MainWindow shown) => Measured(shown.RoutedContent);
+        FrameworkElement BankingPage(MainWindow shown) => Measured(shown.RoutedContent);
         // Matches a popup or modal combo by the end of its automation name, compared ordinally.
         // With no match it yields null, so every check below uses null-conditional access and
         // fails instead of throwing.
-        ComboBox epm(string automationNameEnds) => window.EnumeratePopupModals().OfType<ComboBox>().FirstOrDefault(x => (x.GetValue(AutomationProperties.NameProperty) as string)?.EndsWith(automationNameEnds, StringComparison.Ordinal) == true);
+        ComboBox PopupCombo(string automationNameEnds) => window.EnumeratePopupModals().OfType<ComboBox>().FirstOrDefault(x => (x.GetValue(AutomationProperties.NameProperty) as string)?.EndsWith(automationNameEnds, StringComparison.Ordinal) == true);
 
         // The bank account combo offers both accounts, and with two, none is chosen for the user.
-        var bankPicker = epm("Bank account the statement is for");
+        var bankPicker = PopupCombo("Bank account the statement is for");
         Check("Banking asks which bank account the statement is for, offering both",
             bankPicker is not null && bankPicker.Items.Count == 2, $"{bankPicker?.Items.Count} offered");
         // This holds only because the sample books offer exactly two bank accounts, as the
@@ -36,7 +36,7 @@ internal static partial class Gate
         Check("...and with two, none is chosen for the user", bankPicker?.SelectedItem is null, "");
 
         // Importing with none chosen is stopped on the screen: it does not open a file picker, it says to choose.
-        Check("pressing Import with none chosen says to choose one, and opens no file picker", ClickByPrefix(window, "Import a bank statement") && HasText(epl(window), "Choose which bank account"), "");
+        Check("pressing Import with none chosen says to choose one, and opens no file picker", ClickByPrefix(window, "Import a bank statement") && HasText(BankingPage(window), "Choose which bank account"), "");
 
         // Choosing the deposit account, then importing the first statement into the operating account and the second into the deposit account.
         Check("choosing the deposit account on the screen is what the next import will use",
@@ -49,36 +49,36 @@ internal static partial class Gate
         Check("a second imports for the deposit account", window.LoadStatement(second, "BK-DEP-1"), window.ImportProblem ?? "");
 
         // The screen offers a selector of every imported statement, and lists them.
-        var screenPicker = epm("Statement on screen");
+        var screenPicker = PopupCombo("Statement on screen");
         Check("the screen offers a selector of every imported statement",
             screenPicker is not null && screenPicker.Items.Count == 2, $"{screenPicker?.Items.Count} in the selector");
-        Check("...and lists them, each with its bank account", HasText(epl(window), "Imported statements (2)")
-            && HasText(epl(window), "BK-POOL-1") && HasText(epl(window), "BK-DEP-1"), "");
+        Check("...and lists them, each with its bank account", HasText(BankingPage(window), "Imported statements (2)")
+            && HasText(BankingPage(window), "BK-POOL-1") && HasText(BankingPage(window), "BK-DEP-1"), "");
 
         // Both statement pickers are labelled, say what changing one does, and sit left at the head, not floated away from the statement they refer to.
         Check("[L17] the two pickers say which does what: the next import's bank account, and the statement shown below",
-            HasText(epl(window), "Bank account for the next import")
-            && HasText(epl(window), "Statement shown in the lines below")
-            && HasText(epl(window), "Choosing one here changes only what is on screen; each statement keeps the bank account it was imported for, named in the list."), "");
+            HasText(BankingPage(window), "Bank account for the next import")
+            && HasText(BankingPage(window), "Statement shown in the lines below")
+            && HasText(BankingPage(window), "Choosing one here changes only what is on screen; each statement keeps the bank account it was imported for, named in the list."), "");
         // Both combos are looked up again, so this checks their current parents, not the instances
         // captured earlier.
         Check("[L17] ...and each sits left, under its own label, not floated away from it",
-            epm("Statement on screen")?.Parent is StackPanel { HorizontalAlignment: HorizontalAlignment.Left }
-         && epm("Bank account the statement is for")?.Parent is StackPanel { HorizontalAlignment: HorizontalAlignment.Left }, "");
+            PopupCombo("Statement on screen")?.Parent is StackPanel { HorizontalAlignment: HorizontalAlignment.Left }
+         && PopupCombo("Bank account the statement is for")?.Parent is StackPanel { HorizontalAlignment: HorizontalAlignment.Left }, "");
 
         // Choosing the other statement puts it on the screen.
         Check("choosing the earlier one in the selector puts it on screen",
             Pick(window, "Statement on screen", "BK-POOL-1") && window.BankingState?.StatementLabel.Contains("a.sta", StringComparison.Ordinal) == true, window.BankingState?.StatementLabel ?? "none");
         // This expects the operating account because the earlier statement was chosen just above.
         // Reordering the selector check breaks it.
-        Check("...and the screen says which bank account and ledger it is matched against", HasText(epl(window), "For bank account BK-POOL-1"), "");
+        Check("...and the screen says which bank account and ledger it is matched against", HasText(BankingPage(window), "For bank account BK-POOL-1"), "");
 
         // Removing: asks first, says nothing posted is touched, keeps asking after a keep.
         Check("Remove this statement asks before removing, saying what removal does",
-            ClickByPrefix(window, "Remove this statement") && HasText(epl(window), "Nothing posted is touched") && books.GetBankStatements("PCP").Count == 2, "");
+            ClickByPrefix(window, "Remove this statement") && HasText(BankingPage(window), "Nothing posted is touched") && books.GetBankStatements("PCP").Count == 2, "");
         // Keep must leave both statements and close the question. A lingering prompt would make
         // the next Remove check pass without really asking again.
-        Check("Keep it keeps both", ClickByPrefix(window, "Keep it") && books.GetBankStatements("PCP").Count == 2 && !HasText(epl(window), "Nothing posted is touched"), "");
+        Check("Keep it keeps both", ClickByPrefix(window, "Keep it") && books.GetBankStatements("PCP").Count == 2 && !HasText(BankingPage(window), "Nothing posted is touched"), "");
         // The earlier statement goes because it is the one put on screen by the selector pick
         // above, so the check depends on that step's order. Leaving the later one in the books is
         // what lets re-importing the same file below be refused as a duplicate.
@@ -89,7 +89,7 @@ internal static partial class Gate
 
         // Importing the same file again is refused, and the refusal is on the screen.
         Check("importing the same file again is refused, and the refusal is on the screen",
-            !window.LoadStatement(second, "BK-DEP-1") && HasText(epl(window), "was already imported on"), "");
+            !window.LoadStatement(second, "BK-DEP-1") && HasText(BankingPage(window), "was already imported on"), "");
 
         // A statement with no bank account says so and asks which one, until someone does.
         var text = Mt940Of("SCRO", [(new DateOnly(2025, 7, 3), 99m, "O", "TFR IN OLD")]);
@@ -100,17 +100,17 @@ internal static partial class Gate
         StatementStore.Save(books, "PCP", m.Statements[0], "account 1, from the file old.sta", text, DateTime.UtcNow.AddMinutes(1), null);
         var oldId = books.GetBankStatements("PCP").First(s => s.BankAccountId is null).Id;
         // The statement stored above, found again by its id once it is linked.
-        bool epn(BankStatementMaster s) => s.Id == oldId;
+        bool IsOldStatement(BankStatementMaster s) => s.Id == oldId;
         // Shown by id rather than through the selector, so the no-account prompt is reached
         // however the selector lists it.
         window.ShowStatement(oldId);
         Check("a statement with no bank account says so and asks which, once",
-            HasText(epl(window), "names no bank account") && epm("Bank account this statement is for") is not null, "");
+            HasText(BankingPage(window), "names no bank account") && PopupCombo("Bank account this statement is for") is not null, "");
         // The account must be picked before pressing Set. The same check then confirms the stored
         // statement changed and the prompt is gone.
         Check("answering on the screen links it", Pick(window, "Bank account this statement is for", "BK-POOL-1")
-            && ClickByPrefix(window, "Set the bank account") && books.GetBankStatements("PCP").First(epn).BankAccountId == "BK-POOL-1"
-            && !HasText(epl(window), "names no bank account"), "");
+            && ClickByPrefix(window, "Set the bank account") && books.GetBankStatements("PCP").First(IsOldStatement).BankAccountId == "BK-POOL-1"
+            && !HasText(BankingPage(window), "names no bank account"), "");
 
         // With no bank account at all, Banking says so and offers to add one rather than to import into nothing.
         using var none = LeaseBooks(d, "no-bank-screen.books");
