@@ -15,7 +15,7 @@ internal static partial class Gate
     // the same accounts, one at the UAE's 5%. On the one-rate set the second rate is not offered and
     // not shown. The residential lease, the commercial lease, the VAT the review queue waits on, the
     // VAT on Sales and on a bill, the VAT summary's rows and the Reports screen all run down here.
-    private static void D232TwoRatesModels(string folder)
+    private static void TwoRatesModels(string folder)
     {
         var eng = new FirstRunVm { Step = WizardStep.Entity, EntityId = "TWO", NameEn = "Thames Two Rates Ltd", CountryShown = "United Kingdom" };
         eng.Next();
@@ -137,7 +137,7 @@ internal static partial class Gate
 
         // The report: the second rate's return offered and runs; the UAE return is not.
         var three = MoneyPath.BuildReports(EntityJurisdiction.IsUae(two, "TWO"));
-        // Run writes its output into the tworates-summary folder. The export check in D236Minors
+        // Run writes its output into the tworates-summary folder. The export check in MinorWordingChecks
         // reads the CSV from that folder, so this run must come first.
         Check("two rates: the Reports screen offers the VAT summary and not VAT 201, and it runs",
             three.Rows.Any(x => x.Name == "VAT summary") && !three.Rows.Any(x => x.Name == "VAT 201 workings")
@@ -145,7 +145,7 @@ internal static partial class Gate
 
         // The minor checks reuse the two-rate books after the leases, the bill and the property TP
         // have been added. Several of them depend on that state.
-        D236Minors(folder, two);
+        MinorWordingChecks(folder, two);
 
         // ---- the control: what the one-rate set shows, so the differences above are the rates' ----
         using var one = BooksFile.Open(Path.Combine(folder, "uae.books"), "correct-horse-7");
@@ -181,7 +181,7 @@ internal static partial class Gate
     // chosen, the tax step's refusal, the VAT summary's export, the payment schedule, a lease save,
     // the review queue's and Sales' wording, derived document labels, 2200's name and the export
     // dialog's default period.
-    private static void D236Minors(string folder, BooksFile books)
+    private static void MinorWordingChecks(string folder, BooksFile books)
     {
         Console.WriteLine();
         Console.WriteLine("N9 D-230 round 1, the minor rows (D-236):");

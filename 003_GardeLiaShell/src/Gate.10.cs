@@ -236,7 +236,7 @@ internal static partial class Gate
         }
 
         // Runs within the same working folder, so its files sit beside these.
-        D232TwoRatesModels(work);
+        TwoRatesModels(work);
 
         // A books file written before any of this opens as the UAE with the statutory things
         // offered, with nothing written to say so.

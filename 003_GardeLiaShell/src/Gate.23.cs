@@ -111,7 +111,7 @@ internal static partial class Gate
         Check("REFUSED: a collection dated into a closed month, before the queue could refuse it",
             latePay.Save(q) is null && q.PendingCount("E1") == 0, string.Join(" ", latePay.Refusals));
 
-        D247OwnersScreen(dir);
+        OwnerFormsScreen(dir);
         D247Allocation(dir);
     }
 

@@ -248,13 +248,13 @@ internal static partial class Gate
             // These sections run after the register checks, each on its own books under the same
             // directory.
             D247Screens(dir);
-            D247Termination(dir);
+            EarlyTermination(dir);
             D247Amendment(dir);
             C7Scan(dir);
             C7ScanScreen(dir);
             D247ListingScreen(dir);
             D247Owners(dir);
-            D247YearClose(dir);
+            YearCloseOnSettings(dir);
             D247Faf(dir);
             D247RestoreScreen(dir);
         }

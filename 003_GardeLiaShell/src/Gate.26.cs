@@ -11,7 +11,7 @@ internal static partial class Gate
     /// D-247 G2, on a leased tower, end to end: ending a lease early, what is refused, the true-up and
     /// penalty it proposes, the catch-up around it, and a rejected true-up striking the end again.
     /// </summary>
-    private static void D247Termination(string dir)
+    private static void EarlyTermination(string dir)
     {
         static GardeLia.RealEstate.Lease Escalating(string id)
         {
@@ -202,7 +202,7 @@ internal static partial class Gate
             && Form(books, RegisterForm.Termination, today, []).Fields[0].Choices.Any(c => c.Code == "L-T2"),
             rejection ?? "");
 
-        D247TerminationScreen(dir);
+        EarlyTerminationScreen(dir);
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ internal static partial class Gate
     /// D-247 G2 from the ground up: End a lease early, and Back to leases, shown on Leases and
     /// pressed the way a person presses them.
     /// </summary>
-    private static void D247TerminationScreen(string dir)
+    private static void EarlyTerminationScreen(string dir)
     {
         static void Press(System.Windows.Controls.Primitives.ButtonBase source)
         {
@@ -331,7 +331,7 @@ internal static partial class Gate
     /// allocation form says what it will not do before the click, and each writes what it promised,
     /// said where the click landed.
     /// </summary>
-    private static void D247OwnersScreen(string dir)
+    private static void OwnerFormsScreen(string dir)
     {
         static void Press(System.Windows.Controls.Primitives.ButtonBase source)
         {

@@ -9,7 +9,7 @@ internal static partial class Gate
     //
     // Every outcome of the year-close screen is exercised here: pick day / no year ended / ask / cancel /
     // post / close again / a year end in a closed month.
-    private static void D247YearClose(string dir)
+    private static void YearCloseOnSettings(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("Close the year on Settings: asked, then posted at once, the result carried to retained earnings (D-247 G1, D-249):");
@@ -119,7 +119,7 @@ internal static partial class Gate
     }
 
     // ==================== the company models (D-289) ====================
-    private static void D289CompanyModels(string dir)
+    private static void CompanyPageModels(string dir)
     {
         // These local helpers take the books as a parameter because each block below opens its own
         // books file.

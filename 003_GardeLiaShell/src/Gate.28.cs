@@ -12,7 +12,7 @@ namespace GardeLia.Shell
 {
     internal static partial class Gate
     {
-        private static void D291Tabs(string dir)
+        private static void OneTabPerSection(string dir)
         {
             // Invoking an empty action at ApplicationIdle returns only after every queued
             // higher-priority item has run, so bindings, layout and routing that were posted are
@@ -42,11 +42,11 @@ namespace GardeLia.Shell
             // The screen is re-read after pumping on every use, because pressing a tab or routing
             // can replace the element tree and an earlier reference would be stale.
             FrameworkElement Routed() { Pump(); return Measured(window.RoutedContent!); }
-            // Set equality means a section that gains or loses tabs without updating D291Screens
+            // Set equality means a section that gains or loses tabs without updating TabbedScreens
             // fails here, before the per-screen checks run.
             Check("the six screens Garnevan named are the tabbed ones, and no other",
-                ShellVm.TabbedSections.SetEquals(D291Screens.Select(s => s.Item1)), string.Join(", ", ShellVm.TabbedSections));
-            foreach (var (tabbed, first) in D291Screens)
+                ShellVm.TabbedSections.SetEquals(TabbedScreens.Select(s => s.Item1)), string.Join(", ", ShellVm.TabbedSections));
+            foreach (var (tabbed, first) in TabbedScreens)
             {
                 window.RouteTo(tabbed);
                 // Purchases opens on its list alone; entering a bill adds a tab of its own beside it.
@@ -169,7 +169,7 @@ namespace GardeLia.Shell
             Check("the PDC register stays one screen, untabbed, cheque clearance (D-287(d)) under it", window.RoutedTabs.Count == 0 && HasText(Routed(), "Cheque clearance"));
         }
 
-        private static void D292CancelSetup(string dir)
+        private static void CancelSetupScreen(string dir)
         {
             void Pump() => Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
             // The screen is taken to be a panel whose first child is a Border that wraps the

@@ -19,7 +19,7 @@ internal static partial class Gate
     /// type-in box beside it stays there for anybody who does type — real, driven through <see
     /// cref="MainWindow.BackupFolderChooser"/> so no dialog opens, and arranged on screen as the brief's
     /// sketch shows.</summary>
-    private static void D293BackupBrowse(string dir)
+    private static void BackupFolderBrowse(string dir)
     {
         void Press(System.Windows.Controls.Primitives.ButtonBase b)
         {
@@ -143,7 +143,7 @@ internal static partial class Gate
     /// holding it — is given by the keyboard and nothing else: Tab in from nothing chosen selects
     /// nothing and puts the outline on the first row; Down moves selection and outline together; and
     /// the Export button names the row chosen. Journals' list keeps its own cell style.
-    private static void D294ReportsRowSelect(string dir)
+    private static void ReportsRowSelect(string dir)
     {
         // Invoking an empty action at ApplicationIdle returns only after every higher-priority
         // dispatcher item has run, so layout, bindings and queued selection work have all finished

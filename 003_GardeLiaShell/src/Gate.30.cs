@@ -11,7 +11,7 @@ namespace GardeLia.Shell
 
         // D-296. The spreadsheet panel goes through the window's own seams, so
         // the gate picks a file and a save location without a dialog opening.
-        private static void D296TemplatesScreen(string dir)
+        private static void SpreadsheetTemplatesScreen(string dir)
         {
             // Runs an empty callback at ApplicationIdle priority, so every queued layout and
             // binding update finishes before the screen is read; checks that read text straight
@@ -162,7 +162,7 @@ namespace GardeLia.Shell
         // D-297: the registers split into a history screen and an add-new
         // screen, the add's Back naming its destination, and the unsaved note
         // saying where the unsaved thing is kept and how to open it.
-        private static void D297RegisterSplit(string dir)
+        private static void RegistersSplit(string dir)
         {
             System.Console.WriteLine();
             System.Console.WriteLine("Registers split into a history screen and an add-new screen, each with Back, on Windows (D-297):");

@@ -17,7 +17,7 @@ internal static partial class Gate
     /// D-305: a new journal re-checks its fields as they are typed, and once
     /// posted says what Post did and where the journal is listed.
     /// </summary>
-    private static void D305JournalFeedback(string dir)
+    private static void JournalFeedback(string dir)
     {
         void Lines(JournalEntryVm bg, string amount)
         {

@@ -14,7 +14,7 @@ internal static partial class Gate
 {
     /// <summary>N9 round 2 (D-226(d)): the review queue's ticks, the lease form's property refusal, the tax
     /// rates' dates and the reversal a senior accountant is held on.</summary>
-    private static void N9RoundTwo(string dir)
+    private static void ReviewTicksPropertyRatesReversal(string dir)
     {
         void Press(Button b) => b.RaiseEvent(new System.Windows.RoutedEventArgs(Button.ClickEvent));
 
@@ -108,7 +108,7 @@ internal static partial class Gate
 
     /// <summary>N9 round 3 (D-227(d)): the lease-form property and tenant fields, the journal-line button and
     /// the Post refusal, Banking's query labels and Settings' base-currency advice, and Export's row.</summary>
-    private static void N9RoundThree(string dir)
+    private static void LeaseFormsJournalButtonsAndAdvice(string dir)
     {
         void Press(Button b) => b.RaiseEvent(new System.Windows.RoutedEventArgs(Button.ClickEvent));
 
@@ -223,7 +223,7 @@ internal static partial class Gate
 
     /// <summary>N9 round 4 (D-227(d)): what Confirm all and Outstanding mean, and what master data's Block
     /// and Delete do, explained on the screen next to the calls themselves.</summary>
-    private static void N9RoundFour(string dir)
+    private static void ButtonsExplainedOnScreen(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("N9 round 4: what Confirm all, Outstanding and master data's buttons do, said on the screen (D-226(d)):");
@@ -274,7 +274,7 @@ internal static partial class Gate
     /// (L1/D2); the bank count names what it is made of (L3); suspense reads as what it is (D3), and a new
     /// property opens on the defaults the wizard names (L6/D5, through <see cref="MasterWords"/>); a closed
     /// year end says the figures are those before the close (L4/D1).</remarks>
-    private static void N9RoundFive(string dir)
+    private static void ConfirmAllShownAndCountsNamed(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("N9 round 5: every entry Confirm all posts is shown, the counts say what they count (D-226(d)):");
@@ -319,7 +319,7 @@ internal static partial class Gate
     /// locked rules post to, the set read from the table; L1 (round 7): Block stays offered on them.
     /// L2 names the way an unmatched receipt is confirmed (the review queue); L7 shows the wizard's
     /// opening date as the accountant wrote it.</remarks>
-    private static void N9RoundSix(string dir)
+    private static void ControlAccountsRoutesAndOpeningDate(string dir)
     {
         System.Console.WriteLine();
         System.Console.WriteLine("N9 round 6: control accounts kept, no route named that does not exist, the opening date shown (D-226(d)):");

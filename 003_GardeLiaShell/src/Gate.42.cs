@@ -20,11 +20,11 @@ internal static partial class Gate
 	/// <summary>
 	/// Queue 312's own checks: the findings of the final UAT round, each one's case put on screen in the real window.
 	/// </summary>
-	private static void Uat312FixRound(string dir)
+	private static void SetupBackupsStartupScreen(string dir)
 	{
 		Console.WriteLine();
 		Console.WriteLine("Queue 312's fix round, the Windows final UAT findings 1.1 to 1.8 (D-277):");
-		Uat312Models(dir);
+		SetupBackupsStartupModels(dir);
 
 		// 1.1: the Company step sits in a scroller, and Continue stays outside it, inside the window.
 		FirstRunVm entity = new() { Step = WizardStep.Entity };

@@ -14,7 +14,7 @@ namespace GardeLia.Shell;
 /// GardeLia at the books it had open. Nothing here is the screen.
 internal static partial class Gate
 {
-    private static void Uat312Models(string dir)
+    private static void SetupBackupsStartupModels(string dir)
     {
         // ---- 1. First run: what is refused, and which field a refusal names (working/spec/41 §2.6.3/§2.8)
         // The Company Code keeps letters and digits only, at most six: "GARDELIA-UAT" becomes "BOOKSR".

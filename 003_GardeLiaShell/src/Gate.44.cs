@@ -17,7 +17,7 @@ internal static partial class Gate
     /// <summary>
     /// Sheet 5, smoke only, on the Leases screen: the empty state's wording, the new-lease flow's save banner and the schedule's part-month line and table, the tabs spelled for the middle of D-316's table, and the gap a banner or a tinted line opens above what comes after it.
     /// </summary>
-    private static void Uat697LeaseScreen(string dir)
+    private static void LeasesScreenWordsAndBanners(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("UAT 697 sheet 5 on the Leases screen: the empty state, the save banner, the tab names (D-316):");
@@ -230,7 +230,7 @@ internal static partial class Gate
     }
 
     // U-697 p.3(b), p.11(a) and p.41(b): the books line and Change password, at the word level.
-    private static void Uat697Settings(string dir)
+    private static void ChangePasswordAndBooksLine(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("UAT 697: Change password and the frozen books line on Settings (D-315):");

@@ -391,7 +391,7 @@ internal static partial class Gate
     /// where the seed made rows reads as "this journey does not work".
     /// Reports shows rows too: a catalogue is what a person goes there to choose from.
     /// </summary>
-    static readonly (Section section, string because)[] D291Screens =
+    static readonly (Section section, string because)[] TabbedScreens =
     [
         (Section.Journals, "Posted journals, most recent first"),
         (Section.Sales, "Invoices raised"),

@@ -12,7 +12,7 @@ internal static partial class Gate
     /// off-screen windows over books built under dir; each window is closed in a finally so a
     /// failed check never leaves one open.
     /// </summary>
-    private static void Uat697Batch3(string dir)
+    private static void FrozenTabsDateBoxesAndFieldErrors(string dir)
     {
         // Raises the routed Click directly rather than going through automation, then yields so
         // the handlers' layout and binding work lands before the next read.

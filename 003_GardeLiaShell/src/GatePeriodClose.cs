@@ -8,7 +8,7 @@ using GardeLia.Rendering;
 namespace GardeLia.Shell;
 internal static partial class Gate
 {
-  private static void D289Company(string dir)
+  private static void CompanyPage(string dir)
   {
     // Raises Click directly on the control, so the handler runs without a window on screen and
     // without input simulation; a disabled button is pressed all the same.
@@ -27,7 +27,7 @@ internal static partial class Gate
     int TaxRateCount(BooksFile books) => books.GetTaxRates("HBL").Count;
 
     // The model-level checks run first, against the same directory, before any window is built.
-    D289CompanyModels(dir);
+    CompanyPageModels(dir);
     Console.WriteLine();
     Console.WriteLine("The Company page on the Windows Settings screen (D-289):");
     string cp = Path.Combine(dir, "d289-company-screen");

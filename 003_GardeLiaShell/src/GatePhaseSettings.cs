@@ -10,7 +10,7 @@ internal static partial class Gate
 {
   /// <summary>Settings as cards on the Windows screen (D-290): every group, and the three books
   /// panels, is a card of its own, at one width.</summary>
-  private static void D290SettingsCards(string dir)
+  private static void SettingsCards(string dir)
   {
     Console.WriteLine();
     Console.WriteLine("Settings as cards on the Windows screen (D-290):");

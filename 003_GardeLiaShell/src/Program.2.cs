@@ -21,7 +21,7 @@ internal static partial class Gate
     /// one failed expectation is reported and the run continues. Later steps build on the lease
     /// saved and posted earlier.
     /// </summary>
-    private static void Uat697BatchModels(string dir)
+    private static void LeaseWordsTrialBalanceAndRestore(string dir)
     {
         Console.WriteLine();
         Console.WriteLine("UAT 697 sheet 5: lease words, tenant names, closed months, the trial balance and Restore (D-316, D-317):");

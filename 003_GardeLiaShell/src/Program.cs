@@ -6,7 +6,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    private static void D296Templates(string dir)
+    private static void SpreadsheetTemplates(string dir)
     {
         void Fill(string path, string sheet, Action<ClosedXML.Excel.IXLWorksheet> edit)
         {
