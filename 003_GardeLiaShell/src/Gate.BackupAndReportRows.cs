@@ -15,7 +15,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    /// <summary>The disk test of D-293: the backup folder is chosen in the folder dialog on the card, and the
+    /// <summary>The disk test: the backup folder is chosen in the folder dialog on the card, and the
     /// type-in box beside it stays there for anybody who does type — real, driven through <see
     /// cref="MainWindow.BackupFolderChooser"/> so no dialog opens, and arranged on screen as the brief's
     /// sketch shows.</summary>

@@ -48,7 +48,7 @@ internal static partial class Gate
         
 
     // No hand-written list of sections here, on reports, or on settings
-    // groups (PRD criterion 1). Every one is read from the code, so adding a
+    // groups. Every one is read from the code, so adding a
     // surface to a list but not the manual — or the other way around — fails
     // this check.
     private static void ManualCoverage()
@@ -197,7 +197,7 @@ internal static partial class Gate
     }
 
     // Through the real engine and a real books file: a lease recogniser's
-    // proposal is queued, reviewed and only then posted (D-14).
+    // proposal is queued, reviewed and only then posted.
     private static void ReviewQueueWorkflow(string dir)
     {
         Console.WriteLine();
@@ -230,7 +230,7 @@ internal static partial class Gate
             feeId = queue.Enqueue(GardeLia.RealEstate.PostingRules.ManagementFee("E1", management, new DateOnly(2025, 1, 31)));
 
             // A period the operator has closed: a draft that would post inside
-            // it is a state the arithmetic is blind to (A6.7 part 2).
+            // it is a state the arithmetic is blind to.
             var backdated = GardeLia.RealEstate.ChargeResolver.Resolve(seed, "E1", "management_fee", new Fils(50_000),
                 new DateOnly(2024, 12, 31), seed.GetProperty(lease.PropertyId));
             lockedId = queue.Enqueue(GardeLia.RealEstate.PostingRules.ManagementFee("E1", backdated, new DateOnly(2024, 12, 31)));

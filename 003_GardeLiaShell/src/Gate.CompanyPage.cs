@@ -14,7 +14,7 @@ internal static partial class Gate
     // without input simulation; a disabled button is pressed all the same.
     void Press(ButtonBase button) => button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
-    // The Saved indicator the cards cite (N9 Decision 1): its text element, shown.
+    // The Saved indicator the cards cite: its text element, shown.
     bool SavedShown(FrameworkElement root)
     {
       // The first TextBlock reading exactly "Saved" is taken; a collapsed or hidden one counts as

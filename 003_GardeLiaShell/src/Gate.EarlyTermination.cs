@@ -8,7 +8,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-247 G2, on a leased tower, end to end: ending a lease early, what is refused, the true-up and
+    /// On a leased tower, end to end: ending a lease early, what is refused, the true-up and
     /// penalty it proposes, the catch-up around it, and a rejected true-up striking the end again.
     /// </summary>
     private static void EarlyTermination(string dir)
@@ -110,7 +110,7 @@ internal static partial class Gate
         var reviewed = LeaseReviewVm.Build(books, "E1", "L-T1");
         Check(leaseCol, reviewed is not null && reviewed.Term.Contains("ended early on 2025-06-30", StringComparison.Ordinal), "");
 
-        // D-088: Monthly runs proposes nothing for a lease after its last day.
+        // Monthly runs proposes nothing for a lease after its last day.
         var catchUp = GardeLia.RealEstate.LeaseCatchUp.Plan(books, "E1", new DateOnly(2026, 12, 31), today).Proposed
             .Where(p => p.LeaseId == "L-T1").ToList();
         const string doc = "Monthly runs proposes L-T1's six months to June and nothing after";
@@ -227,7 +227,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-247 G2 from the ground up: End a lease early, and Back to leases, shown on Leases and
+    /// From the ground up: End a lease early, and Back to leases, shown on Leases and
     /// pressed the way a person presses them.
     /// </summary>
     private static void EarlyTerminationScreen(string dir)
@@ -327,7 +327,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-247 G9: pooled money on the Windows screen - the owner forms come to a treasurer, the
+    /// Pooled money on the Windows screen - the owner forms come to a treasurer, the
     /// allocation form says what it will not do before the click, and each writes what it promised,
     /// said where the click landed.
     /// </summary>

@@ -12,7 +12,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    /// <summary>N9 round 2 (D-226(d)): the review queue's ticks, the lease form's property refusal, the tax
+    /// <summary>The review queue's ticks, the lease form's property refusal, the tax
     /// rates' dates and the reversal a senior accountant is held on.</summary>
     private static void ReviewTicksPropertyRatesReversal(string dir)
     {
@@ -32,7 +32,7 @@ internal static partial class Gate
         window.RouteToReviewQueue();
         FrameworkElement Routed() => Measured(window.RoutedContent);
 
-        // ── L3 (D-237(d)): the review queue gives every entry its own tick box, none ticked ─────────
+        // ── the review queue gives every entry its own tick box, none ticked ─────────
         var reviewGrid = VisualAll<DataGrid>(Routed()).FirstOrDefault(g => g.ItemsSource is IEnumerable<ReviewItemVm>);
         List<CheckBox> ticks = VisualAll<CheckBox>(Routed())
             .Where(c => (AutomationProperties.GetName(c) ?? "").StartsWith("Tick ", StringComparison.Ordinal)).ToList();
@@ -43,7 +43,7 @@ internal static partial class Gate
             VisualAll<Button>(Routed()).Any(b => LabelOf(b) == "Post ticked (0)" && !b.IsEnabled)
             && !VisualAll<Button>(Routed()).Any(b => LabelOf(b) == "Confirm and post"), "");
 
-        // ── L4 (D-237(b)): a property added after the lease form was made is found: no false refusal ─
+        // ── a property added after the lease form was made is found: no false refusal ─
         window.RouteToTab(Section.Leases, "New lease");
         dbA.AddProperty(new Property("PCP-09", "PCP", "Harbour Annex", "Dubai", 'C'));
         window.RouteToTab(Section.Leases, "New lease");
@@ -54,8 +54,8 @@ internal static partial class Gate
             !lease.Problems().Any(p => p.Field == "PropertyId"),
             string.Join("; ", lease.Problems().Select(p => p.Message)));
 
-        // ── L4 (D-227(d)): the lease form refuses an unknown property ON the Property field ─────────
-        // N9 round 5 (L4, D-228(c)): the refusal is the field's hint on the measured line the grid
+        // ── the lease form refuses an unknown property ON the Property field ─────────
+        // The refusal is the field's hint on the measured line the grid
         // already uses (the hint line is the same control on a clean field in this same panel), the
         // reason once at the foot; the "$" tag stays the grid's, the hint's tag is its own.
         lease.PropertyId = "NOPE-1";
@@ -68,7 +68,7 @@ internal static partial class Gate
         window.RefreshLeases();
         Check("...and the hint comes back once it is fixed", VisualAll<TextBlock>(Routed()).Any(t => Equals(t.Tag, "field-hint") && t.Text == "Its code or name"), "");
 
-        // ── L5 (D-237(c)): tax rates by date, dates by the book's preference; charge code word ─────
+        // ── tax rates by date, dates by the book's preference; charge code word ─────
         MasterDataVm vat = new(dbA, "PCP") { DateFormat = "dd/MM/yyyy" };
         IReadOnlyList<MasterRow> rates = vat.Rows(MasterKind.TaxRate);
         Check("a tax rate says whether it is in force, in the book's date order (L5)",
@@ -79,7 +79,7 @@ internal static partial class Gate
             vat.Rows(MasterKind.ChargeCode).Any(c => c.Detail.StartsWith("Out of scope"))
             && !vat.Rows(MasterKind.ChargeCode).Any(c => c.Detail.Contains("OutOfScope") || c.Detail.Contains("ZeroRated")), "");
 
-        // ── L9 (D-226(c), N17): the reversal control sits under the journal list ───────────────────
+        // ── the reversal control sits under the journal list ───────────────────
         window.RouteTo(Section.Journals);
         FrameworkElement afterJournals = Routed();
         DataGrid journalGrid = VisualAll<DataGrid>(afterJournals).First(g => g.ItemsSource is IEnumerable<JournalRowVm>);
@@ -99,14 +99,14 @@ internal static partial class Gate
             && JournalReversal.Reverse(dbA, target2, new DateOnly(2025, 6, 30), "again") is not null
             && dbA.GetJournalHeaders().Count == entriesBefore + 1, "");
 
-        // And the button on a nil selection says what it is waiting for (N9: a dead control explains itself).
+        // And the button on a nil selection says what it is waiting for (a dead control explains itself).
         journalGrid.SelectedItem = null;
         Press(reverseButton!);
         Check("...pressed with nothing selected, it says to select one",
             HasText(Measured(afterJournals), "Select the entry to reverse in the list above."), "");
     }
 
-    /// <summary>N9 round 3 (D-227(d)): the lease-form property and tenant fields, the journal-line button and
+    /// <summary>The lease-form property and tenant fields, the journal-line button and
     /// the Post refusal, Banking's query labels and Settings' base-currency advice, and Export's row.</summary>
     private static void LeaseFormsJournalButtonsAndAdvice(string dir)
     {
@@ -124,7 +124,7 @@ internal static partial class Gate
         MainWindow window = new(dbA, "PCP", ScalePass, new DateOnly(2025, 6, 30), settings);
         FrameworkElement Routed() => Measured(window.RoutedContent);
 
-        // ── N9 round 5 (D-228(c)): on the lease form a tenant nobody has typed before is accepted,
+        // ── on the lease form a tenant nobody has typed before is accepted,
         // and the field says it can be typed ─────────────────────────────────────────────────────────
         window.RouteToTab(Section.Leases, "New lease");
         LeaseEntryVm form = window.LiveLeaseEntry;
@@ -136,11 +136,11 @@ internal static partial class Gate
         Check("...and the field says it can be typed, not only picked",
             VisualAll<TextBlock>(Routed()).Any(t => Equals(t.Tag, "field-hint") && t.Text.StartsWith("Type the name")), "");
 
-        // ── N9 round 5 (L16, D-228(a)): a fresh lease form opens on the books' date ─────────────────
+        // ── a fresh lease form opens on the books' date ─────────────────
         Check("a new lease starts on the books' date, not the wall clock (L16)",
             window.LiveLeaseEntry.StartDateText == "30/06/2025", window.LiveLeaseEntry.StartDateText);
 
-        // ── L3 (D-227(d)): Journals' button to add a line, and Post dimmed while the entry cannot post
+        // ── Journals' button to add a line, and Post dimmed while the entry cannot post
         window.RouteToTab(Section.Journals, "New journal");
         FrameworkElement afterJournals = Routed();
         Check("Journals has an Add a line button under the grid (L3)",
@@ -163,13 +163,13 @@ internal static partial class Gate
         Check("...and live once it balances", VisualAll<Button>(Routed()).First(b => LabelOf(b) == "Post").IsEnabled,
             string.Join("; ", window.LiveEntry.Problems().Select(p => p.Message)));
 
-        // ── N9 round 6 (L8): Reverse is dimmed until the editor selects an entry in the list ────────
+        // ── Reverse is dimmed until the editor selects an entry in the list ────────
         window.RouteToTab(Section.Journals, "Posted journals, most recent first");
         FrameworkElement afterJournalTab = Routed();
         Button reverseButton = VisualAll<Button>(afterJournalTab).First(b => LabelOf(b) == "Reverse the selected entry");
         Check("Reverse the selected entry is dimmed until an entry is selected (L8)", !reverseButton.IsEnabled, "");
 
-        // ── and the refusal inline is drawn in the error colour (D-227(d)) ─────────────────────────
+        // ── and the refusal inline is drawn in the error colour ─────────────────────────
         window.RouteToNewBill();
         PurchaseEntryVm bill = window.LiveBill;
         bill.Description = "Gate bill";
@@ -180,48 +180,48 @@ internal static partial class Gate
         Check("a refusal is drawn in the error colour, not the attention tint (L4)",
             refusal is not null && refusal.Foreground is SolidColorBrush fg && fg.Color == Surfaces.Endpaper
             && (refusal.Background is not SolidColorBrush bg || bg.Color != Surfaces.FlagTint), "");
-        // N9 round 4 (L17): the bill names every plain error it holds, not only the first.
+        // The bill names every plain error it holds, not only the first.
         Check("...and the bill lists every missing item at once (L17)",
             bill.PreviewProblem.Contains("supplier") && bill.PreviewProblem.Contains("invoice")
             || bill.PreviewProblem.Split('.', StringSplitOptions.RemoveEmptyEntries).Length > 1, bill.PreviewProblem);
 
-        // ── L6 (D-227(d)): the Banking count is made of counts it names ────────────────────────────
+        // ── the Banking count is made of counts it names ────────────────────────────
         window.AdoptStatement(DemoBooks.DemoStatement(dbA, "PCP"), "account …3456, from the file statement-2025-06.sta", null);
         window.RouteTo(Section.Banking);
         Check("Banking names the payments it leaves alone, so its counts add up to Home's (L6)",
             HasText(Routed(), "Payments out, not considered"), "");
 
-        // ── L10 (D-227(d) keep-open, reworded by D-234(m)): the settings advice no longer names the base
+        // ── the settings advice no longer names the base
         // currency the chart now fixes ─────────────────────────────────────────────────────────────
         SettingsVm sv = new();
         sv.Load(settings);
         Check("Settings no longer promises a control for the base currency (L10)",
             !sv.Groups().Any(g => g.Name == "Base currency" && g.Value.Contains("can still be changed")), "");
 
-        // ── L1 (D-227(d) keep-open): the Settings step is marked optional ──────────────────────────
+        // ── the Settings step is marked optional ──────────────────────────
         IReadOnlyList<StartStep> start = MoneyPath.StartHere(dbA, "PCP");
         Check("Start here's settings step is marked optional (L1)", start[0].Title.Contains("optional"), "");
 
-        // ── L9 (round 5, D-228(b)): the export says what it covers ──────────────────────────────────
+        // ── the export says what it covers ──────────────────────────────────
         window.RouteToExport("Trial balance");
         Check("the Trial balance export says what it covers (L9; dated since D-228(b))",
             HasText(Routed(), "dated on or before this date"), "");
 
-        // ── D8: the Properties page has a button to add a property once there are some ─────────────
+        // ── the Properties page has a button to add a property once there are some ─────────────
         window.RouteTo(Section.Properties);
         Check("Properties keeps an Add a property button once properties exist (D8)",
             VisualAll<Button>(Routed()).Any(b => LabelOf(b) == "Add a property"), "");
         Check("...and says what Net position is, so nil does not read as broken (D9)",
             HasText(Routed(), "Net position is all posted debits"), "");
 
-        // ── D13: the wizard refuses Continue over a property that was typed but not added ──────────
+        // ── the wizard refuses Continue over a property that was typed but not added ──────────
         FirstRunVm wiz = new() { Step = WizardStep.Properties, DraftPropertyId = "X1", DraftPropertyName = "Tower X" };
         const string id = "the wizard refuses Continue over a property typed but not added (D13)";
         string? held = wiz.ValidateStep();
         Check(id, held is not null && held.Contains("not added"), "");
     }
 
-    /// <summary>N9 round 4 (D-227(d)): what Confirm all and Outstanding mean, and what master data's Block
+    /// <summary>What Confirm all and Outstanding mean, and what master data's Block
     /// and Delete do, explained on the screen next to the calls themselves.</summary>
     private static void ButtonsExplainedOnScreen(string dir)
     {
@@ -241,13 +241,13 @@ internal static partial class Gate
         List<ReviewItem> queued = new ReviewQueue(dbA).Pending("PCP").ToList();
         Check("the review queue has more than one entry waiting, so Confirm all reaches past the preview",
             (queued.Count > 1), queued.Count.ToString());
-        // N9 round 5 (L7, D-228(a)): Confirm all posts EVERY entry it lists, so the screen names all of
+        // Confirm all posts EVERY entry it lists, so the screen names all of
         // them as they will post – not only the first one the preview highlights.
         Check("...and the screen names every entry Confirm all will post beyond the highlighted one (L7)",
             queued.Skip(1).All(item => HasText(Routed(), ReviewRow(item)))
             && HasText(Routed(), $"Confirm all posts all {queued.Count} entries listed"), "");
 
-        // ── D7: Outstanding has a source the accountant can go to (Sales, the customers) ─────────────
+        // ── Outstanding has a source the accountant can go to (Sales, the customers) ─────────────
         window.RouteTo(Section.Sales);
         Check("Sales says where Outstanding comes from and names the open invoice (D7)",
             HasText(Routed(), "Outstanding is what customers still owe after receipts and applied advances")
@@ -257,7 +257,7 @@ internal static partial class Gate
             HasText(Routed(), "Outstanding is what you still owe after payments")
             || HasText(Routed(), "Nothing is outstanding"), "");
 
-        // ── D15: master data says what deleting and blocking do, and dims a Delete on a used item ────
+        // ── master data says what deleting and blocking do, and dims a Delete on a used item ────
         window.RouteTo(Section.MasterData);
         FrameworkElement afterMaster = Routed();
         Check("master data says what Block and Delete do (D15)",
@@ -269,11 +269,11 @@ internal static partial class Gate
             disabled is not null && disabled.ToolTip is string tip && tip.Length > 0 && ToolTipService.GetShowOnDisabled(disabled), "");
     }
 
-    /// <summary>N9 round 5 (D-228(a)): every entry Confirm all posts is shown, and the counts say what they count.</summary>
-    /// <remarks>Every entry Confirm all posts is listed and named (L2/D7); no bracketed placeholders surface
-    /// (L1/D2); the bank count names what it is made of (L3); suspense reads as what it is (D3), and a new
-    /// property opens on the defaults the wizard names (L6/D5, through <see cref="MasterWords"/>); a closed
-    /// year end says the figures are those before the close (L4/D1).</remarks>
+    /// <summary>Every entry Confirm all posts is shown, and the counts say what they count.</summary>
+    /// <remarks>Every entry Confirm all posts is listed and named; no bracketed placeholders surface;
+    /// the bank count names what it is made of; suspense reads as what it is, and a new
+    /// property opens on the defaults the wizard names (through <see cref="MasterWords"/>); a closed
+    /// year end says the figures are those before the close.</remarks>
     private static void ConfirmAllShownAndCountsNamed(string dir)
     {
         System.Console.WriteLine();
@@ -313,11 +313,11 @@ internal static partial class Gate
             HasText(Measured(window.RoutedContent), "figures before the close"), "");
     }
 
-    /// <summary>N9 round 6 (D-228(b)): control accounts kept, no route named that does not exist, the
+    /// <summary>Control accounts kept, no route named that does not exist, the
     /// opening date read back as typed.</summary>
-    /// <remarks>L1/D14 (round 6): Delete is dimmed on the control accounts and the other accounts the
-    /// locked rules post to, the set read from the table; L1 (round 7): Block stays offered on them.
-    /// L2 names the way an unmatched receipt is confirmed (the review queue); L7 shows the wizard's
+    /// <remarks>Delete is dimmed on the control accounts and the other accounts the
+    /// locked rules post to, the set read from the table; Block stays offered on them.
+    /// Banking names the way an unmatched receipt is confirmed (the review queue); the wizard shows its
     /// opening date as the accountant wrote it.</remarks>
     private static void ControlAccountsRoutesAndOpeningDate(string dir)
     {

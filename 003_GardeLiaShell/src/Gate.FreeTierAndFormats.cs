@@ -257,7 +257,7 @@ internal static partial class Gate
         finally { books?.Dispose(); }
     }
 
-    /// <summary>O3, O25: whole-app formatting is one service consumed by both platforms.</summary>
+    /// <summary>Whole-app formatting is one service consumed by both platforms.</summary>
     private static void Formats()
     {
         Console.WriteLine();
@@ -287,7 +287,7 @@ internal static partial class Gate
         Check("month-first dates", new DisplayFormat(new AppSettings { DateOrder = DateOrder.MonthDayYear })
             .Date(date) == "03/09/2025", "");
 
-        // O3: ISO codes and symbols, with the code as the guaranteed-renderable fallback (O8)
+        // ISO codes and symbols, with the code as the guaranteed-renderable fallback
         var withGlyph = new DisplayFormat(new AppSettings { CurrencyDisplay = CurrencyDisplay.IsoCode }, _ => true);
         Check("with ISO codes selected, the code is shown",
             withGlyph.Currency("AED") == "AED", "");
@@ -303,7 +303,7 @@ internal static partial class Gate
 
         GlyphFallback();
 
-        // A6.4: which export artifacts follow the display settings.
+        // Which export artifacts follow the display settings.
         Check("CSV never follows display settings (it is a data feed)",
             !ExportPolicy.FollowsDisplaySettings(ExportArtifact.Csv), "");
         Check("plain xlsx never follows display settings (invariant typed values)",
@@ -331,7 +331,7 @@ internal static partial class Gate
         NeedsAttention = needsAttention,
     };
 
-    /// <summary>A5.1(4): every journal in the app posts on the DATE SHOWN, not on today.</summary>
+    /// <summary>Every journal in the app posts on the DATE SHOWN, not on today.</summary>
     private static void JournalDatesAreRead(BooksFile books, string entityId)
     {
         var accounts = books.GetAccounts(entityId);
@@ -436,7 +436,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// A reversal names the counterparty of the entry it reverses (B8), and names none
+    /// A reversal names the counterparty of the entry it reverses, and names none
     /// when the original named none.
     /// </summary>
     private static void ReversalKeepsItsParty(BooksFile books, string entityId)
@@ -524,7 +524,7 @@ internal static partial class Gate
         Check("every line of the manual is a construct the renderers can draw", doc.Unsupported.Count == 0,
             string.Join("; ", doc.Unsupported.Take(6)));
 
-        // Part of a word must find it (A13.3).
+        // Part of a word must find it.
         var hits = doc.Search("reconcil", 60);
         Check($"searching part of a word finds it across chapters ({hits.Count} hits)",
             hits.Count > 0 && hits.Select(h => h.ChapterIndex).Distinct().Count() > 1,

@@ -211,7 +211,7 @@ internal static partial class Gate
             Check($"3. scrolled to the end of the content in a short window, the title and the tab row are where they were ({string.Join(", ", stayed)})",
                 wrong.Count == 0 && stayed.Contains("Leases") && stayed.Count >= 3, string.Join("; ", wrong));
 
-            // Seven: the export dialog's date box under its label, left edges in line, a card wide, said once.
+            // The export dialog's date box under its label, left edges in line, a card wide, said once.
             var miswired = new System.Collections.Generic.List<string>();
             var stray = new System.Collections.Generic.List<string>();
             int atDate = 0, overAPeriod = 0, takesNoDate = 0;

@@ -14,7 +14,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// D-305: a new journal re-checks its fields as they are typed, and once
+    /// A new journal re-checks its fields as they are typed, and once
     /// posted says what Post did and where the journal is listed.
     /// </summary>
     private static void JournalFeedback(string dir)
@@ -203,7 +203,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// FX bank (N12): a statement in a currency other than the books' is
+    /// FX bank: a statement in a currency other than the books' is
     /// refused, a repeat export into the same folder succeeds, and three
     /// exports name their rows as the screens do.
     /// </summary>
@@ -425,7 +425,7 @@ internal static partial class Gate
             !Labels().Contains(ExportDialogVm.OpenFolderLabel), "");
     }
 
-    /// <summary>N4: a date is understood the way the person wrote it.
+    /// <summary>A date is understood the way the person wrote it.
     /// </summary>
     private static void DateShorthand()
     {
@@ -466,7 +466,7 @@ internal static partial class Gate
         Check("control: words that are not months are refused",
             Read("1 foo 26", "dd/MM/yyyy") is null && Read("abc", "dd/MM/yyyy") is null, "");
 
-        // N3: a month and its year in the same forms, and a month's end.
+        // A month and its year in the same forms, and a month's end.
         DateOnly jan26 = new(2026, 1, 1);
         Check("N3: 0126 reads as January 2026",
             ReadMonth("0126") is { } m1 && m1 == jan26, "");

@@ -5,15 +5,15 @@ using GardeLia.RealEstate;
 namespace GardeLia.Shell;
 
 /// <summary>
-/// Runnable acceptance checks for Books entry (A1a) and the lease character-of-receipt panel (A1c).
+/// Runnable acceptance checks for Books entry and the lease character-of-receipt panel.
 ///
-/// A1a acceptance: a journal is typed, balanced and posted with the keyboard alone, a typo or an
+/// Books entry acceptance: a journal is typed, balanced and posted with the keyboard alone, a typo or an
 /// unknown account is caught at the cell, and a journal the engine refuses is kept for correction.
 /// </summary>
 internal static partial class Gate
 {
     /// <summary>
-    /// Runs the A1a checks against a fresh books file in dir; every step reuses the view model
+    /// Runs the Books entry checks against a fresh books file in dir; every step reuses the view model
     /// state left by the step before, so reordering checks changes what they see.
     /// </summary>
     private static void KeyboardEntry(string dir)
@@ -217,8 +217,8 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// The A1c panel over the entity's master data. the rate is the SAME approved rate the posting
-    /// step takes (A1c acceptance: one rate, not two), and the date format is A1c's per-company
+    /// The lease panel over the entity's master data. the rate is the SAME approved rate the posting
+    /// step takes (one rate, not two), and the date format is the panel's per-company
     /// setting, passed in here rather than read from the OS.
     /// </summary>
     internal static LeaseEntryVm NewLease(BooksFile books, string? dateFormat = null, string entityId = "E1") =>

@@ -6,7 +6,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
 
-    // PRD W3, D-230(a): a lease is entered by hand, as its payment schedule.
+    // A lease is entered by hand, as its payment schedule.
     //
     // The checks cover amounts, dates read in the order the user chose (a date that could be read either way is refused rather than
     // guessed), the preview of the schedule and the rent steps derived from it, the problems list, and what saving writes.
@@ -389,7 +389,7 @@ internal static partial class Gate
 
     // ---------------------------------------------------------------------------------------------------------- the review
     //
-    // PRD 2.2: one screen, no navigation to assemble the picture.
+    // One screen, no navigation to assemble the picture.
 
     private static void LeaseReview(string dir)
     {

@@ -17,7 +17,7 @@ namespace GardeLia.Shell
 internal static partial class Gate
 {
     /// <summary>
-    /// Runs sheet 5 of UAT 697 against fresh books under dir. Every finding goes through Check, so
+    /// Runs the lease wording, tenant name, closed month, trial balance and Restore checks against fresh books under dir. Every finding goes through Check, so
     /// one failed expectation is reported and the run continues. Later steps build on the lease
     /// saved and posted earlier.
     /// </summary>

@@ -12,7 +12,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // ---- Leases and the review queue read as words, with actions (D-226) ----
+    // ---- Leases and the review queue read as words, with actions ----
 
     private static void LeasesReadAsWords(string dir)
     {
@@ -32,7 +32,7 @@ internal static partial class Gate
         // RoutedContent, so an element captured earlier would be the old screen.
         FrameworkElement Leases() => (FrameworkElement)window.RoutedContent!;
 
-        // Item 16: an Open action, and no lean on double-click (row 30).
+        // An Open action, and no lean on double-click.
         var openButton = Leases().VisualAll<Button>()
             .FirstOrDefault(b => Gate.LabelOf(b) == "Open the selected lease");
         var leaseGrid = Leases().VisualAll<DataGrid>()
@@ -75,7 +75,7 @@ internal static partial class Gate
             Check($"Enter on a selected lease opens it too ({second})", HasText(Leases(), $"Lease {second}"), "");
         }
 
-        // Item 14's figures, soaked instead of eyeballed (D-222): every rent
+        // The lease figures, soaked instead of eyeballed: every rent
         // is an amount; the zero-rent lease keeps an ordinary start and is
         // the one that stepped.
         var list = SurfaceData.BuildLeases(a, "PCP");
@@ -93,7 +93,7 @@ internal static partial class Gate
             string.Join(" | ", list.Rows.Select(r => r.Start)));
 
         // The demo cafe lease's contracted figure, and the lease list's total,
-        // to the fils (row 9).
+        // to the fils.
         var cafe = GardeLia.RealEstate.ReMasters.ToLease(
             a.GetLeases("PCP").Single(l => l.Id == "L-CEDAR-14"));
         Fils cafeAll = cafe.TotalNetConsideration;
@@ -103,7 +103,7 @@ internal static partial class Gate
         Check("...and the lease list totals to the fils (731,600.00, was 731,599.92)",
             list.ContractedTotalText == "731,600.00", list.ContractedTotalText);
 
-        // Item 4: each cheque's own "Net" is the net of the months it covers.
+        // Each cheque's own "Net" is the net of the months it covers.
         // This is the two-instalment Marina lease and not the cafe's one
         // cheque, which has no split to get wrong.
         var marina07 = GardeLia.RealEstate.ReMasters.ToLease(
@@ -119,7 +119,7 @@ internal static partial class Gate
             chequeCovered.CoveredFrom == cafe.StartDate && chequeCovered.CoveredTo == cafe.EndDate,
             $"{chequeCovered.CoveredFrom} to {chequeCovered.CoveredTo}, lease {cafe.StartDate} to {cafe.EndDate}");
 
-        // The totals row (items 35 and 36, row 25), on the lease each shows.
+        // The totals row, on the lease each shows.
         window.RouteToLease("L-MARINA-07");
         var opened = Leases();
         // The pane model is built on its own, apart from the window, so its figures are checked
@@ -139,7 +139,7 @@ internal static partial class Gate
                 && pane.Schedule.Count == 12,
             "");
 
-        // Item 15: the adjustment column is headed in a whole word (row 35).
+        // The adjustment column is headed in a whole word.
         var adjustment = opened.VisualAll<System.Windows.Controls.Primitives.DataGridColumnHeader>()
             .FirstOrDefault(h => h.Content as string == "Straight-line adjustment");
         double want = 0;
@@ -160,7 +160,7 @@ internal static partial class Gate
             adjustment != null && adjustment.ActualWidth >= want,
             adjustment != null ? $"{adjustment.ActualWidth:0} wide for {want:0}" : "no such header");
 
-        // Item 40: the font split (D-172 third face), its first runtime eyes.
+        // The font split (the third face), its first runtime eyes.
         var tenant = OutlineLabel("Tenant");
         var contracted = OutlineLabel("Contracted");
         Check("the lease's tenant is in the body face, its contracted figure in the figure face (row 40)",
@@ -168,7 +168,7 @@ internal static partial class Gate
                 && !ReferenceEquals(tenant.FontFamily, Surfaces.FiguresMedium)
                 && contracted != null && ReferenceEquals(contracted.FontFamily, Surfaces.FiguresMedium),
             $"{tenant?.Text} in {tenant?.FontFamily}, {contracted?.Text} in {contracted?.FontFamily}");
-        // Item 3: no snake_case key is drawn anywhere the person looks (row 15).
+        // No snake_case key is drawn anywhere the person looks.
         var snake = new Regex(@"\b[a-z]+_[a-z_]+\b");
         Check("control: the books really do hold charge codes keyed in snake_case",
             a.GetChargeCodes("PCP").Count(c => snake.IsMatch(c.Code)) >= 5,
@@ -189,7 +189,7 @@ internal static partial class Gate
             snakeHits.Count == 0, string.Join(" | ", snakeHits.Take(4)));
 
         // The entry grid's charge cell names the charge, and typing a name in
-        // it is taken as the code (row 14). The entry grid is found by what
+        // it is taken as the code. The entry grid is found by what
         // its rows are.
         window.RouteToTab(Section.Leases, "New lease");
         var entryForm = Leases();
@@ -208,7 +208,7 @@ internal static partial class Gate
         }
 
         // The combobox arrow: a closed picker has nothing to offer so it draws
-        // none, and its text goes soft (row 20). The open one must still show
+        // none, and its text goes soft. The open one must still show
         // its arrow, which is the control group.
         var open = entryForm.VisualAll<ComboBox>().FirstOrDefault(c => c.IsEnabled);
         window.RouteToTab(Section.Leases, "Charge codes");
@@ -220,7 +220,7 @@ internal static partial class Gate
         Check("...control: an open picker on the New lease tab still draws its arrow",
             open != null && ArrowShown(open), "");
 
-        // Item 5: the closed deferral checkbox is drawn dimmed.
+        // The closed deferral checkbox is drawn dimmed.
         var deferral = chargesPane.VisualAll<CheckBox>()
             .FirstOrDefault(c => (c.Content as string)?.StartsWith("Billed for a period") ?? false);
         Check("...and its closed deferral checkbox is dimmed", deferral != null
@@ -261,8 +261,7 @@ internal static partial class Gate
         Check("Delete is not offered on a built-in code (row 46)", !deleteOnBuiltIn, "");
         Check("...control: it is offered on one of yours", ownDelete.IsEnabled, "");
 
-        // A start between months says what the derivation will do to them
-        // (N2, red-team round one).
+        // A start between months says what the derivation will do to them.
         var entry2 = window.LiveLeaseEntry;
         if (entry2 != null)
         {
@@ -280,7 +279,7 @@ internal static partial class Gate
             && IsJustBelow(formPane, typeof(PaymentEntryVm), "Spread the term evenly"),
             "");
 
-        // N2: an amount typed in a payment reads the way it is held, and a
+        // An amount typed in a payment reads the way it is held, and a
         // typo is left as typed.
         var full = new PaymentEntryVm { AmountText = "9500" };
         var cents = new PaymentEntryVm { AmountText = "9500.5" };
@@ -379,7 +378,7 @@ internal static partial class Gate
         }
         else Check("N2: the payment schedule holds the sample's fee", false, "");
 
-        // Item 14: the schedule ends at its last column, with no filler after it.
+        // The schedule ends at its last column, with no filler after it.
         Check("...which ends at its last column, with no blank filler column after it (row 42)",
             scheduleGrid != null
                 && Math.Abs(scheduleGrid.ActualWidth - (scheduleGrid.Columns.Sum(c => c.ActualWidth) + 2)) < 1.5
@@ -388,8 +387,8 @@ internal static partial class Gate
                 ? $"{scheduleGrid.ActualWidth:0} for {scheduleGrid.Columns.Sum(c => c.ActualWidth):0} of columns"
                 : "");
 
-        // Item 44: every labelled field on the form says what to put in it
-        // (N6), audited through the hint marker.
+        // Every labelled field on the form says what to put in it,
+        // audited through the hint marker.
         int fields = 0, hinted = 0;
         foreach (var group in formPane.VisualAll<StackPanel>())
         {
@@ -407,7 +406,7 @@ internal static partial class Gate
         Check($"every labelled field on the lease and charge-code forms carries a hint ({hinted}/{fields}) (N6)",
             fields >= 6 && hinted == fields, $"{hinted} of {fields}");
 
-        // Item 39: the queue offers no total that adds accruals to straight
+        // The queue offers no total that adds accruals to straight
         // lining, and its entries keep no fragment of the wire value.
         window.RouteToReviewQueue();
         var queue = Leases();
@@ -424,14 +423,14 @@ internal static partial class Gate
                 == new ReviewQueue(a).Pending("PCP").Any(
                     i => !string.IsNullOrWhiteSpace(i.Draft.CounterpartyName)),
             "");
-        // Item 11: draft text is words the shell says (row 29), posting lines in
-        // particular (row 36).
+        // Draft text is words the shell says, posting lines in
+        // particular.
         Check("...every source reads as words",
             !HasText(queue, "straight lining") && HasText(queue, "Straight-lining"), "");
         Check("...and the posting line says what it is in plain words",
             !HasText(queue, "the cheque's own monthly share"), "");
 
-        // And the demo proposes nothing dated after the books' own date (row 39).
+        // And the demo proposes nothing dated after the books' own date.
         var pendingSeed = new ReviewQueue(a).Pending("PCP");
         Check("the demo proposes nothing dated after the books' own date (row 39)",
             pendingSeed.Count > 0 && pendingSeed.All(p => p.Draft.PostingDate <= new DateOnly(2025, 6, 30)),
@@ -449,7 +448,7 @@ internal static partial class Gate
         Check("...and no longer says Accept-all or Accepting",
             daily.Length > 0 && !daily.Contains("Accept-all", StringComparison.Ordinal) && !daily.Contains("Accepting", StringComparison.Ordinal), "");
 
-        // N3: every list says there is nothing here, instead of holding an
+        // Every list says there is nothing here, instead of holding an
         // empty grid.
         var emptyPath = Path.Combine(d, "empty.books");
         using var empty = BooksFile.Create(emptyPath, ScalePass);

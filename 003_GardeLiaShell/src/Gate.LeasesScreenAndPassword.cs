@@ -15,7 +15,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
     /// <summary>
-    /// Sheet 5, smoke only, on the Leases screen: the empty state's wording, the new-lease flow's save banner and the schedule's part-month line and table, the tabs spelled for the middle of D-316's table, and the gap a banner or a tinted line opens above what comes after it.
+    /// Smoke only, on the Leases screen: the empty state's wording, the new-lease flow's save banner and the schedule's part-month line and table, the tabs' spelling, and the gap a banner or a tinted line opens above what comes after it.
     /// </summary>
     private static void LeasesScreenWordsAndBanners(string dir)
     {
@@ -33,7 +33,7 @@ internal static partial class Gate
         {
             OffScreen(window);
 
-            // (a) An empty Leases list is told where to go, by tab name.
+            // An empty Leases list is told where to go, by tab name.
             window.RouteToSection(Section.Leases);
             // The empty-state wording must name the tab, and the older "below" wording must be
             // gone.
@@ -46,7 +46,7 @@ internal static partial class Gate
             Check("D-316(a) ...and the charges note on it names the New lease tab",
                 HasHelpText("Lease charges") && FullText("on the New lease tab when you enter a lease") && !FullText("enter a lease below"), "");
 
-            // (c) A refused save: the banner leads the Leases screen, on the New lease tab.
+            // A refused save: the banner leads the Leases screen, on the New lease tab.
             window.RouteToTab(Section.Leases, "New lease");
             LeaseEntryVm form = window.LiveLeaseEntry!;
             // With a header alone and no cheques, the save is expected to be refused, keeping the
@@ -63,7 +63,7 @@ internal static partial class Gate
                 && Refusal()?.Parent is Panel bannerHost && bannerHost.Children.IndexOf(Refusal()) == 0;
             Check(refusedBanner, bannered, RefusalText());
 
-            // A clean save takes, and is told once what was saved (D-316(c)).
+            // A clean save takes, and is told once what was saved.
             form = window.LiveLeaseEntry!;
             // This adds four quarterly cheques, BN1 to BN4, each 31500, on 2026-01-01, 04-01,
             // 07-01 and 10-01. That gives "4 cheques in the register" for the twelve-month term.
@@ -84,7 +84,7 @@ internal static partial class Gate
             Check("D-316(f) with a lease, the run's tab reads Run lease accounting",
                 window.RoutedTabs.Contains("Run lease accounting"), string.Join(", ", window.RoutedTabs));
 
-            // (d) A term of 13 months and 11 days: the part month row and the words about it, on the New lease tab.
+            // A term of 13 months and 11 days: the part month row and the words about it, on the New lease tab.
             window.RouteToTab(Section.Leases, "New lease");
             form = window.LiveLeaseEntry!;
             Pay(form, 0, "Commercial rent", "2026-11-10", "PM1", "100000");
@@ -170,7 +170,7 @@ internal static partial class Gate
             finally { shown.Close(); }
         }
 
-        // D-316(o): a long text column wraps inside its cap and its row grows; a figure column never wraps.
+        // A long text column wraps inside its cap and its row grows; a figure column never wraps.
         DataGrid heights = Surfaces.Grid([new { Reason = new string('w', 300), Amount = "1.00" }], [("Reason", "Text", false, false, false), ("Amount", "Amount", true, false, true)]);
         Check("D-316(o) a long text column wraps inside its cap and its row grows; a figure column does not wrap",
             WrapOf(heights.Columns[0]) == TextWrapping.Wrap && WrapOf(heights.Columns[1]) == TextWrapping.NoWrap
@@ -229,7 +229,7 @@ internal static partial class Gate
         }
     }
 
-    // U-697 p.3(b), p.11(a) and p.41(b): the books line and Change password, at the word level.
+    // The books line and Change password, at the word level.
     private static void ChangePasswordAndBooksLine(string dir)
     {
         Console.WriteLine();
@@ -268,7 +268,7 @@ internal static partial class Gate
             OffScreen(window);
             window.RouteToSection(Section.Settings);
 
-            // Sheet 2 p.3(b): one books line, the name and path.
+            // One books line, the name and path.
             TextBlock? bookLine = VisualAll<TextBlock>(Content()).FirstOrDefault(t => Equals(t.Tag, "settings-books-line"));
             // Exactly one books line is allowed, and it joins the name and the full path with a
             // middle dot.
@@ -277,7 +277,7 @@ internal static partial class Gate
                     && VisualAll<TextBlock>(Content()).Count(t => Equals(t.Tag, "settings-books-line")) == 1,
                 bookLine?.Text ?? "none");
 
-            // D-315 amendment: that line stands outside the scroller, docked above it, so the cards and their demos scroll under it.
+            // That line stands outside the scroller, docked above it, so the cards and their demos scroll under it.
             Panel layout = (Panel)window.RoutedContent;
             bool onScreen = false;
             // This walks up from the books line to the layout panel. Any ScrollViewer on the way
@@ -295,7 +295,7 @@ internal static partial class Gate
                 bookLine is not null && !onScreen && frozen is not null && DockPanel.GetDock(frozen) == Dock.Top
                     && layout.Children.IndexOf(frozen) == layout.Children.Count - 2 && layout.Children[layout.Children.Count - 1] is ScrollViewer, "");
 
-            // Sheet 2 p.11(a): Change password, three masked boxes, and the finished button patterns already on the card.
+            // Change password, three masked boxes, and the finished button patterns already on the card.
             ButtonBase? changeButton = VisualAll<Button>(Content()).FirstOrDefault(b => LabelOf(b) == "Change password");
             // The help text and the tooltip must both say what the button does before it is
             // pressed.
@@ -421,7 +421,7 @@ internal static partial class Gate
         Check("(a) ...and the safety backup opens with the OLD password, not the new",
             backupPath is not null && Opens(backupPath, ScalePass) && !Opens(backupPath, "Nw-pass-7Q"), backupPath ?? "no backup");
 
-        // Sheet 2 p.41(b): the same two cards with no books open, neither repeated and neither left behind frozen.
+        // The same two cards with no books open, neither repeated and neither left behind frozen.
         MainWindow blank = new();
         try
         {

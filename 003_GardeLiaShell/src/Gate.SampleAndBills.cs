@@ -79,7 +79,7 @@ internal static partial class Gate
                 && books.GetJournal(original) is { IsReversal: false } o
                 && o.Lines.Sum(l => l.Debit.Value) == reversal.Lines.Sum(l => l.Credit.Value), reversal?.DocNo ?? "no reversal");
 
-            // The Leases screen (PRD 2.2): a register that renders and
+            // The Leases screen: a register that renders and
             // shows charges. Built the way the shell builds it, because a
             // surface that throws while loading shows an EMPTY grid and
             // the worked lease this sample exists to demonstrate disappears.
@@ -97,7 +97,7 @@ internal static partial class Gate
                 leases.ChargeRows.Any(r => r.Defers == "Yes") && leases.ChargeRows.Any(r => r.Treatment.Contains("Scope", StringComparison.OrdinalIgnoreCase)),
                 string.Join("; ", leases.ChargeRows.Select(r => $"{r.Code}/{r.Treatment}/{r.Defers}")));
 
-            // The Properties surface (PRD 2.3 / D-115): the asset register
+            // The Properties surface: the asset register
             // rides THIS page, under the schedule it reconciles to. Built
             // the way the shell builds it - a surface that throws while
             // loading shows an EMPTY grid and the register this sample
@@ -122,13 +122,13 @@ internal static partial class Gate
             Check("a life is named as a policy, never left looking like a missing value",
                 properties.AssetRows.All(r => r.Life.Length > 0 && r.Method.Length > 0 && r.State.Length > 0));
 
-            // The prepayment register (PRD S4.1 item 1 / D-121): the
+            // The prepayment register: the
             // section that PROVES he releases the rent he paid up-front,
             // undone at the year-end. It lives on Properties beside the
             // asset register it sits next to on the worksheet, and the ONLY
             // screen that shows the two reconcile is this one - so the
-            // sample has to carry a posted release (D-121 requires one
-            // before it will store a prepayment) and this page has to be
+            // sample has to carry a posted release (one is required
+            // before a prepayment is stored) and this page has to be
             // built the way the shell builds it.
             Check("the prepayment register is on Properties beside the assets, not on Purchases (D-121)",
                 properties.PrepaymentRows.Count == 1, $"{properties.PrepaymentRows.Count} prepayment row(s)");
@@ -148,7 +148,7 @@ internal static partial class Gate
                 !atQuarter.PrepaymentTies && atQuarter.PrepaymentTieText.Contains("4,500.00", StringComparison.Ordinal),
                 atQuarter.PrepaymentTieText);
 
-            // The collectability panel (PRD S4.2 / D-123): the advances
+            // The collectability panel: the advances
             // register rides Sales beside the receivables it reconciles
             // with. 6A.2's whole point is that an advance is traceable to
             // the invoice it was applied to - so the sample has to carry an
@@ -176,13 +176,13 @@ internal static partial class Gate
             Check("...and INV-2025-0402 is settled by it: 77,700 less 40,000 leaves 37,700",
                 inv402.Outstanding.ToMajor() == 37700m, inv402.Outstanding.ToString());
 
-            // The report catalogue (F3 / D-115): the movement schedule is an
+            // The report catalogue: the movement schedule is an
             // ENTRY in Reports' left list and prepayment is a SURFACE of it
             // beside its siblings.
             var reportNames = MoneyPath.BuildReports(uaeStatutory: true).Rows.Select(r => r.Name).ToList();
             Check("the Reports catalogue names W6's two reports (D-115 put the movement schedule here)",
                 reportNames.Contains("Fixed asset movement schedule") && reportNames.Contains("Prepayment register"), string.Join("; ", reportNames));
-            // ...and the Home chain too (PRD S5.2/S5.3 / D-117, D-119, D-120),
+            // ...and the Home chain too,
             // THROUGH the shell's own BuildHome over a book whose control
             // accounts do not sit at the constructor defaults - so "it never
             // asked the right account" is what this would now catch.
@@ -228,7 +228,7 @@ internal static partial class Gate
 
     private static void BillsDeriveTheirVat(string dir)
     {
-        // Five bills, five VAT canons (PRD 4.2): among them the split one
+        // Five bills, five VAT canons: among them the split one
         // that does not land on the fils, a bill that carries NO rate at
         // all, and a reverse charge on each side of the payable.
         Console.WriteLine();
@@ -362,7 +362,7 @@ internal static partial class Gate
             Check("...while a No VAT line needs no rate and still posts", vm.CanPost, vm.PreviewProblem);
         }
 
-        // ...and the return reads them (C4 / PRD 3.1): Box 13 carries the
+        // ...and the return reads them: Box 13 carries the
         // recoverable input VAT of every bill above - 1000.00 + 360.00 +
         // 8.34 + 450.00 from the reverse charge = 1818.34.
         Vat201 vat = Vat201Builder.Build(books, "BV", new DateOnly(2025, 1, 1), new DateOnly(2025, 3, 31));

@@ -8,7 +8,7 @@ using GardeLia.Rendering;
 namespace GardeLia.Shell;
 internal static partial class Gate
 {
-  /// <summary>Settings as cards on the Windows screen (D-290): every group, and the three books
+  /// <summary>Settings as cards on the Windows screen: every group, and the three books
   /// panels, is a card of its own, at one width.</summary>
   private static void SettingsCards(string dir)
   {
@@ -65,7 +65,7 @@ internal static partial class Gate
     Check("...no group heading is drawn outside its card",
       groups.All(name => !HasText(root, name) || cards.Any(c => SameText(SectionCardHeading(c)?.Text, name))));
 
-    // On the card: the Company group's setup fields are its rows (the 1.9 behaviour, inside the card).
+    // On the card: the Company group's setup fields are its rows (the company card's behaviour, inside the card).
     Border? company = cards.FirstOrDefault(c => SectionCardHeading(c)?.Text == "Company");
     // The name box is sought only inside the Company card, so a box outside the card would not
     // pass.

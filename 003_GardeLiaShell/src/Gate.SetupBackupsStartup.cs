@@ -18,7 +18,7 @@ namespace GardeLia.Shell;
 internal static partial class Gate
 {
 	/// <summary>
-	/// Queue 312's own checks: the findings of the final UAT round, each one's case put on screen in the real window.
+	/// The setup, backup and start-up checks, each one's case put on screen in the real window.
 	/// </summary>
 	private static void SetupBackupsStartupScreen(string dir)
 	{
@@ -26,7 +26,7 @@ internal static partial class Gate
 		Console.WriteLine("Queue 312's fix round, the Windows final UAT findings 1.1 to 1.8 (D-277):");
 		SetupBackupsStartupModels(dir);
 
-		// 1.1: the Company step sits in a scroller, and Continue stays outside it, inside the window.
+		// The Company step sits in a scroller, and Continue stays outside it, inside the window.
 		FirstRunVm entity = new() { Step = WizardStep.Entity };
 		FrameworkElement tall = LaidOutWizard(entity, 900, 420);
 		ScrollViewer? scroller = Descendants<ScrollViewer>(tall).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
@@ -60,7 +60,7 @@ internal static partial class Gate
 			AutomationProperties.GetName(b) is { } name
 			&& AppSurfaces.WizardSteps.Any(s => name.StartsWith(s.Item2 + ": ", StringComparison.Ordinal))).ToList();
 
-		// 1.1, the strip: in a narrow window the six bars share what is left; at full width each keeps 96.
+		// The strip: in a narrow window the six bars share what is left; at full width each keeps 96.
 		FrameworkElement narrow = LaidOutWizard(new FirstRunVm { Step = WizardStep.Welcome }, 550, 380);
 		List<Border> bars = Bars(narrow);
 		// NaN when no bars were found, which makes the edge comparison false, so an empty strip
@@ -75,7 +75,7 @@ internal static partial class Gate
 		Check("1.1: ...and at full width each bar is still 96 wide, as before the fix",
 			wide.Count == 6 && wide.All(b => Math.Abs(b.ActualWidth - 96) < 0.5), string.Join(", ", wide.Select(b => b.ActualWidth.ToString("0.#"))));
 
-		// 1.1: in a 480 wide window every Company field is drawn whole.
+		// In a 480 wide window every Company field is drawn whole.
 		FrameworkElement snapped = LaidOutWizard(new FirstRunVm { Step = WizardStep.Entity }, 480, 420);
 		ScrollViewer? snapScroller = Descendants<ScrollViewer>(snapped).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
 		// Only named text boxes and pickers count as Company fields; at least six are expected, so
@@ -86,7 +86,7 @@ internal static partial class Gate
 		Check("1.1: in a 480 wide window every Company field is drawn whole, its picker arrows inside the window",
 			fields.Count >= 6 && cut.Count == 0, $"{fields.Count} fields; cut: {string.Join(", ", cut)}");
 
-		// 1.1: on the Properties step an added property's Remove is reachable.
+		// On the Properties step an added property's Remove is reachable.
 		FrameworkElement properties = LaidOutWizard(new FirstRunVm { Step = WizardStep.Properties,
 			Properties = { new("MARINA", "Marina Heights Tower", "Dubai", 'R') } }, ClientW, ClientH);
 		ScrollViewer? listScroller = Descendants<ScrollViewer>(properties).FirstOrDefault(s => AutomationProperties.GetName(s) == "Setup questions");
@@ -95,7 +95,7 @@ internal static partial class Gate
 			remove is not null && remove.ActualWidth > 0 && StaysInside(remove, properties, listScroller),
 			remove is null ? "no Remove MARINA" : $"right edge {remove.TranslatePoint(new Point(remove.ActualWidth, 0), properties).X:0}");
 
-		// 1.2: the code is upper-cased and clamped to six as it is typed; a refusal outlines that box and no other, its line
+		// The code is upper-cased and clamped to six as it is typed; a refusal outlines that box and no other, its line
 		// sits beside Continue under the scroller, and the rule stays under the box it describes.
 		FirstRunVm entityM = new() { Step = WizardStep.Entity, NameEn = "Pearl Crescent Properties LLC" };
 		FrameworkElement entityView = LaidOutWizard(entityM, ClientW, ClientH);
@@ -126,7 +126,7 @@ internal static partial class Gate
 			rule.Count == 2 && inScroller == 1,
 			$"{rule.Count} lines, {inScroller} in the scroller");
 
-		// 1.2: the Password step outlines the box its refusal is about, not both.
+		// The Password step outlines the box its refusal is about, not both.
 		FirstRunVm securityRefusal = new() { Step = WizardStep.Security, Password = "short", PasswordConfirm = "short" };
 		// A short password matching its confirm is refused for its length, so only the first
 		// password box should carry the error border.
@@ -146,14 +146,14 @@ internal static partial class Gate
 			mBoxes.Count == 2 && !HasEndpaperBorder(mBoxes[0]) && HasEndpaperBorder(mBoxes[1]),
 			string.Join(", ", mBoxes.Select(m => m.BorderThickness.Top)));
 
-		// 1.3: the Type picker offers every kind, Corporation and Private company among them, and opens on no answer.
+		// The Type picker offers every kind, Corporation and Private company among them, and opens on no answer.
 		Selector? typeList = Combo(entityView, "Type");
 		Check("1.3: the Type picker offers Corporation and Private company, and opens on no answer",
 			typeList is not null && typeList.Items.Contains("Corporation") && typeList.Items.Contains("Private company")
 			&& typeList.Items.Count == Enum.GetValues<EntityKind>().Length && typeList.SelectedIndex == -1,
 			typeList is null ? "no picker" : string.Join(" | ", typeList.Items.Cast<object>()));
 
-		// 1.4: a click into a box selects its whole contents, so typing replaces it.
+		// A click into a box selects its whole contents, so typing replaces it.
 		TextBox? countries = Field(LaidOutWizard(new FirstRunVm { Step = WizardStep.Entity }, ClientW, ClientH), "Country");
 		if (countries is not null)
 		{
@@ -186,7 +186,7 @@ internal static partial class Gate
 		Check("CONTROL 1.4: a plain text box is not a picker, so a click there keeps the caret where it was put",
 			city is not null && city.SelectionLength == 0 && city.CaretIndex == 2, city is null ? "no box" : $"{city.SelectionLength} at {city.CaretIndex}");
 
-		// 1.7: the Settings backups card says the backups go beside the books, by this computer's clock.
+		// The Settings backups card says the backups go beside the books, by this computer's clock.
 		SettingsVm ss = new();
 		// The settings are loaded from a file in the gate's folder, so ticking the toggle below
 		// saves to that same file, and reading it back proves the save.
@@ -196,7 +196,7 @@ internal static partial class Gate
 		Check("1.7: the Settings backups card names where the backups go, beside the books, on screen",
 			HasText(backupsView, "beside your books file, in the same folder") && HasText(backupsView, "this computer's clock"), "");
 
-		// 1.8: starting opens the last books when asked to: a Settings toggle, and the wizard's last question.
+		// Starting opens the last books when asked to: a Settings toggle, and the wizard's last question.
 		CheckBox? backupsToggle = Descendants<CheckBox>(backupsView).FirstOrDefault(c => c.Content as string == "Open the last books when GardeLia starts");
 		// Only the toggle is ticked here; the check then reloads the file from disk rather than
 		// reading the view model.

@@ -8,7 +8,7 @@ using GardeLia.Kernel;
 
 namespace GardeLia.Shell;
 
-/// B-12 v3.1.2's areas, checked against the models. Chapter 9's gate, extended with chapter 9.2's: the
+/// Setup, company type, backup and start-up areas, checked against the models: the
 /// Setup refusals say what is wrong and name the box that holds the fault; the company types continue
 /// past Management firm; backups are named for the computer's clock; and the start-up question opens
 /// GardeLia at the books it had open. Nothing here is the screen.
@@ -16,7 +16,7 @@ internal static partial class Gate
 {
     private static void SetupBackupsStartupModels(string dir)
     {
-        // ---- 1. First run: what is refused, and which field a refusal names (working/spec/41 §2.6.3/§2.8)
+        // ---- 1. First run: what is refused, and which field a refusal names
         // The Company Code keeps letters and digits only, at most six: "GARDELIA-UAT" becomes "BOOKSR".
         Check("1.2: the Company Code box keeps letters and digits only, at most six: GARDELIA-UAT becomes BOOKSR",
               FirstRunVm.CompanyCodeTyped("GARDELIA-UAT") == "BOOKSR"
@@ -71,7 +71,7 @@ internal static partial class Gate
         Check("1.2: an answered step outlines nothing", answered.Next() && answered.FieldsInError.Count == 0,
               string.Join(", ", answered.FieldsInError));
 
-        // ---- 2. The company type (working/spec/41 §2.8.2): the three there were, two more, and no default
+        // ---- 2. The company type: the three there were, two more, and no default
         var offered = Enum.GetValues<EntityKind>().Select(k => SurfaceData.SplitCamel(k.ToString())).ToList();
         Check("1.3: the company types now include Corporation and Private company, after the three there were",
               offered.SequenceEqual(new[] { "Individual owner", "Family company", "Management firm", "Corporation", "Private company" }),
@@ -80,7 +80,7 @@ internal static partial class Gate
         // Individual owner.
         Check("1.3: ...and the type still opens unanswered, with no default", new FirstRunVm().Kind is null, "");
 
-        // ---- 3. Backups (working/spec/19 §5.7 as amended by 41 §1.7): named for this computer's clock, with its offset ----
+        // ---- 3. Backups: named for this computer's clock, with its offset ----
         string slip = Path.Combine(dir, "uat312-backups");
         Directory.CreateDirectory(slip);
         string books = Path.Combine(slip, "gardelia uat.books");
@@ -126,7 +126,7 @@ internal static partial class Gate
               pruned.Count == 1 && Path.GetFileName(pruned[0]) == existing[0] && File.Exists(fresh),
               string.Join(" | ", pruned.Select(Path.GetFileName)));
 
-        // ---- 4. Settings: where backups go and what they are called (9.2 A-1) ----
+        // ---- 4. Settings: where backups go and what they are called ----
         var vm = new SettingsVm();
         vm.Load(Path.Combine(dir, "uat312-backup-words.json")); // no file: defaults, and every one of these holds by default
         string sentence = vm.BackupBehaviourSentence();
@@ -138,7 +138,7 @@ internal static partial class Gate
         string named = vm.BackupBehaviourSentence();
         Check("1.7: ...or names the folder that was chosen", named.Contains($"into {Path.Combine(dir, "elsewhere")}", StringComparison.Ordinal), named);
 
-        // ---- 5. Start-up: the question, its default, and the one thing it remembers, and where it lives (9.2 C-2) ----
+        // ---- 5. Start-up: the question, its default, and the one thing it remembers, and where it lives ----
         string old = Path.Combine(dir, "uat312-old-settings.json");
         // The file lacks the toggle and last-books keys, so they must fall back to off and null
         // rather than fail the load.
@@ -182,7 +182,7 @@ internal static partial class Gate
         (path, skipped) = LastBooks.AtStart(read with { OpenLastAtStart = false }, _ => true);
         Check("1.8: ...and with the toggle off, it starts as before and says nothing", path is null && skipped is null, "");
 
-        // The wizard's start-up question opens unanswered (9.2 D-2).
+        // The wizard's start-up question opens unanswered.
         var fresh2 = new FirstRunVm();
         // Null means the question was never answered; false would be an answer and would change
         // the setting.

@@ -118,7 +118,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// §A.40: "Wherever the user is, the rail says so" — including screens reached without a rail
+    /// "Wherever the user is, the rail says so" — including screens reached without a rail
     /// button of their own, which light the section they are reached from.
     /// </summary>
     private static void RailLightsWhereTheUserIs(MainWindow window)
@@ -250,7 +250,7 @@ internal static partial class Gate
                 && items.Contains("Point (1,234.56)") && items.Contains("Code") && !items.Any(i => i.Contains("AED")) && items.Contains("Symbol"),
             string.Join(" | ", items));
 
-        // A settings page does not repeat its own name as a title sitting under the header (row 65).
+        // A settings page does not repeat its own name as a title sitting under the header.
         var settings = Surfaces.ContentOf((Panel)settingsTree);
         Check("Settings does not repeat its own name as a title under the header (row 65)",
             !TextsIn(settings).Any(t => t == "Settings"), "");
@@ -277,7 +277,7 @@ internal static partial class Gate
             scanDimmed ? "Contract scan is still dimmed" : $"{dimmed.Count} dimmed, no reason on: {string.Join(", ", untold)}");
     }
 
-    // ---- Master data as a real table (tester finding 33), read off the live tree ----
+    // ---- Master data as a real table, read off the live tree ----
     private static void MasterDataReadsAsATable(MainWindow window)
     {
         // A button's face (its template's "face" border) and its ink, as drawn; a missing button
@@ -308,7 +308,7 @@ internal static partial class Gate
             disabled != null && dullInk == ((SolidColorBrush)Surfaces.InkDisabledBrush).Color && dullFace != ((SolidColorBrush)Surfaces.AccentBrush).Color,
             disabled == null ? "no disabled Delete" : $"face {dullFace}, ink {dullInk}");
 
-        // S4: the table keeps every row within the shared grid height.
+        // The table keeps every row within the shared grid height.
         var tableRows = Descendants<StackPanel>(surface).Where(p =>
             p.Orientation == Orientation.Horizontal && p.Children.OfType<TextBlock>().Any(t => t.Text == "Active")).ToList();
         Check($"its table rows are the shared grid height ({tableRows.Count} rows, S4)",
@@ -363,7 +363,7 @@ internal static partial class Gate
         Check("control: a field with nothing but its name is caught as bare", !Hinted(box, "Name"), "");
     }
 
-    // ---- Reports (tester finding 57): the export button waits for a chosen report and names it ----
+    // ---- Reports: the export button waits for a chosen report and names it ----
     private static void ReportsExportOnlyWhatIsChosen(MainWindow window)
     {
         window.RouteTo(Section.Reports);
@@ -383,7 +383,7 @@ internal static partial class Gate
             HasText(tree, "protected spreadsheets") && !TextsIn(tree).Any(t => t.Contains("non-editable", StringComparison.Ordinal)), "");
     }
 
-    // ---- the refusal surface (tester finding 10): plain words, a way back that works, and a rail around it ----
+    // ---- the refusal surface: plain words, a way back that works, and a rail around it ----
     private static void RefusalHasAWayBack(string folder)
     {
         // This window opens without books, so routing to Journals brings up the refusal surface.
@@ -410,7 +410,7 @@ internal static partial class Gate
             AppSurfaces.AsSentence("period 2024-12 is closed") == "Period 2024-12 is closed.", "");
     }
 
-    /// <summary>The welcome cards are buttons (row 62): keyboard and accessibility see what was
+    /// <summary>The welcome cards are buttons: keyboard and accessibility see what was
     /// there.</summary>
     private static void WelcomeCardsAreButtons(string folder)
     {

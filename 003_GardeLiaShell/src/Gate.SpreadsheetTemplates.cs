@@ -25,7 +25,7 @@ internal static partial class Gate
             return added;
         }
 
-        // ---- D-296: spreadsheet templates for opening balances and for journals.
+        // ---- Spreadsheet templates for opening balances and for journals.
         Console.WriteLine();
         Console.WriteLine("Opening balances and journals from a spreadsheet (D-296):");
         var dirD = Path.Combine(dir, "d296-templates");
@@ -53,7 +53,7 @@ internal static partial class Gate
         Check("...headed Account code, Account name, Debit, Credit, listing every account the picker offers and no amount",
               hadHeadings && sheetRows == FirstRunVm.OpeningAccountOptions.Count && codesAsText && noAmounts,
               $"{sheetRows} rows against {FirstRunVm.OpeningAccountOptions.Count}");
-        // D-297: the account codes stored as text, and marked so Excel flags none of them as a
+        // The account codes stored as text, and marked so Excel flags none of them as a
         // number stored as text.
         var onz = XlsxTextAudit.Read(blank);
         Check("...its account codes stored as text, and marked so Excel flags none of them as a number stored as text",
@@ -89,7 +89,7 @@ internal static partial class Gate
                   Net("1100") == Fils.FromMajor(250000) && Net("2400") == Fils.FromMajor(-50000)
                   && Net("3900") == Fils.FromMajor(-212500.50m) && balances.TotalDebit == balances.TotalCredit
                   && openedBooks.GetJournalSources().Count(j => j.SourceType == "opening_balance") == 1, "");
-            // D-295: the financial year chosen before the import is the books' year.
+            // The financial year chosen before the import is the books' year.
             Check("...and the financial year chosen before the import is the books' year (D-295): a June year end",
                   FinancialYear.EndMonthOf(openedBooks, "OPN") == 6, FinancialYear.EndMonthOf(openedBooks, "OPN").ToString(System.Globalization.CultureInfo.InvariantCulture));
             // ...and the same balances set by hand give the same trial balance, row for row,
@@ -209,7 +209,7 @@ internal static partial class Gate
         }
         Check("...headed with its six columns, no lines, and the books' accounts and properties on a second sheet to copy from",
               headed && listed && helpSheet, "");
-        // D-297: the account codes as text and marked, and the journal's own code column with them.
+        // The account codes as text and marked, and the journal's own code column with them.
         var jz = XlsxTextAudit.Read(journalBlank);
         Check("...the listed codes stored as text and marked, with the journal's own code column, so Excel flags none of them",
               jz.Ranges == 3 && jz.Flaggable > 0 && jz.Uncovered.Count == 0, $"{jz.Flaggable} codes read as numbers, {jz.Uncovered.Count} unmarked, {jz.Ranges} range(s)");

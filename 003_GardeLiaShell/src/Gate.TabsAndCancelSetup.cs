@@ -31,7 +31,7 @@ namespace GardeLia.Shell
             // Blank and whitespace-only texts are dropped and duplicates fold into the set, so two
             // screens compare by which words show and not by how often they show.
             static HashSet<string> Texts(FrameworkElement root) { var set = new HashSet<string>(); foreach (var text in VisualAll<TextBlock>(root).Select(t => t.Text).Where(t => !string.IsNullOrWhiteSpace(t))) set.Add(text); return set; }
-            // D-291: every tabbed screen shows one tab per section. Demo books opened on 2025-06-30.
+            // Every tabbed screen shows one tab per section. Demo books opened on 2025-06-30.
             Console.WriteLine();
             Console.WriteLine("One tab per section on the Windows screen (D-291):");
             var tabsDir = Path.Combine(dir, "d291-tabs");
@@ -113,7 +113,7 @@ namespace GardeLia.Shell
                 // nothing left over from the other tabs.
                 Check($"{tabbed}: the first tab's button brings its contents back as they were", Texts(Routed()).SetEquals(baseline));
             }
-            // The ledger-first opening (D-287(c)): from another tab it returns Leases to its
+            // The ledger-first opening: from another tab it returns Leases to its
             // first tab with the lease open, and the pane starts inside the client area.
             var leaseVm = LeaseReviewVm.Build(file, "PCP", "L-MARINA-07");
             // The start is another tab on purpose, so the check shows that the ledger-first
@@ -196,7 +196,7 @@ namespace GardeLia.Shell
                 Step = WizardStep.Opening, EntityId = "PCP", NameEn = "Pearl Crescent Properties LLC",
                 Trn = "100000000000003", Password = "goodpass1", PasswordConfirm = "goodpass1",
             };
-            // D-292: Cancel setup sits in the wizard's header on every step and abandons
+            // Cancel setup sits in the wizard's header on every step and abandons
             // setup without a file, asking before anything is lost.
             Console.WriteLine();
             Console.WriteLine("Cancel setup on the Windows screen (D-292):");
@@ -306,7 +306,7 @@ namespace GardeLia.Shell
             reserved.StartWizardWith(failTier);
             ClickByText(reserved, "Create my books");
             var refused = HasText(Routed(reserved), "Your books could not be created");
-            // D-300: the wizard was at Security, so Back to the questions reopens
+            // The wizard was at Security, so Back to the questions reopens
             // at Security with Create my books.
             ClickByText(reserved, "Back to the questions");
             var reopened = Routed(reserved);

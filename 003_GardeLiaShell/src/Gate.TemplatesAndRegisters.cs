@@ -9,7 +9,7 @@ namespace GardeLia.Shell
     internal static partial class Gate
     {
 
-        // D-296. The spreadsheet panel goes through the window's own seams, so
+        // The spreadsheet panel goes through the window's own seams, so
         // the gate picks a file and a save location without a dialog opening.
         private static void SpreadsheetTemplatesScreen(string dir)
         {
@@ -159,7 +159,7 @@ namespace GardeLia.Shell
             }
         }
 
-        // D-297: the registers split into a history screen and an add-new
+        // The registers split into a history screen and an add-new
         // screen, the add's Back naming its destination, and the unsaved note
         // saying where the unsaved thing is kept and how to open it.
         private static void RegistersSplit(string dir)

@@ -11,7 +11,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // [vat D-232] the second rate runs through the shell. Two companies: one at 20% and 5% against
+    // The second rate runs through the shell. Two companies: one at 20% and 5% against
     // the same accounts, one at the UAE's 5%. On the one-rate set the second rate is not offered and
     // not shown. The residential lease, the commercial lease, the VAT the review queue waits on, the
     // VAT on Sales and on a bill, the VAT summary's rows and the Reports screen all run down here.
@@ -67,7 +67,7 @@ internal static partial class Gate
         Check("two rates: the review queue totals the VAT waiting by rate, 20% and 5% each on its own",
             rq.VatByRate.Select(v => v.Label + " " + v.Value).SequenceEqual(new[] { "VAT at 20% 20,000.00", "VAT at 5% 5,000.00" }),
             string.Join(" | ", rq.VatByRate.Select(v => v.Label + " " + v.Value)));
-        // [vat D-243, L13] the review queue says which of the two rents an invoice in the queue is
+        // The review queue says which of the two rents an invoice in the queue is
         // for, never a bare rent invoice.
         Check("[L13] two rates: the review queue says which rent each invoice is for, never a bare Rent invoice",
             rq.Items.Count == 2 && rq.Items.All(i => i.Source.EndsWith("rent invoice", StringComparison.OrdinalIgnoreCase) && i.Source != "Rent invoice"),
@@ -177,7 +177,7 @@ internal static partial class Gate
         }
     }
 
-    // [closing round 1 D-236] the minor rows: the setup wording off the UAE, a country typed but not
+    // The minor rows: the setup wording off the UAE, a country typed but not
     // chosen, the tax step's refusal, the VAT summary's export, the payment schedule, a lease save,
     // the review queue's and Sales' wording, derived document labels, 2200's name and the export
     // dialog's default period.
@@ -186,7 +186,7 @@ internal static partial class Gate
         Console.WriteLine();
         Console.WriteLine("N9 D-230 round 1, the minor rows (D-236):");
 
-        // ---- [L3] the wording the UAE does not own ----
+        // ---- the wording the UAE does not own ----
         var fresh = new FirstRunVm { Step = WizardStep.Entity };
         fresh.CountryShown = "United Kingdom";
         var kind = new FirstRunVm();
@@ -204,7 +204,7 @@ internal static partial class Gate
             !kind.Kind.HasValue
             && "Optional. Who keeps these books; it changes no posting.".StartsWith("Optional", StringComparison.Ordinal), "");
 
-        // ---- [L4] a country typed but not chosen is not a country yet, and the step redraws ----
+        // ---- a country typed but not chosen is not a country yet, and the step redraws ----
         var typingFirst = new FirstRunVm { Step = WizardStep.Entity };
         var shapeBefore = typingFirst.ShapeKey;
         // A partial name resolves to no country. ShapeKey must still change so that the step is
@@ -217,7 +217,7 @@ internal static partial class Gate
         Check("[L4] ...and choosing a country brings its questions back",
             typingFirst.IsUae && typingFirst.OffersArabic && typingFirst.CountryResolved, "");
 
-        // ---- [L5] off the UAE the tax step is about the tax rate, in the same two sentences ----
+        // ---- off the UAE the tax step is about the tax rate, in the same two sentences ----
         var offUk = new FirstRunVm { Step = WizardStep.Entity, EntityId = "GBX", NameEn = "Rates Ltd", CountryShown = "United Kingdom" };
         offUk.Next();
         offUk.VatRegistered = true;
@@ -241,7 +241,7 @@ internal static partial class Gate
         var inUae = new FirstRunVm { Step = WizardStep.Tax, VatRegistered = true, Trn = "100000000000003", CommercialRate = "" };
         Check("[L5] control: in the UAE it is the VAT rate", inUae.ValidateStep()?.Contains("VAT rate on commercial leases", StringComparison.Ordinal) ?? false, inUae.ValidateStep() ?? "advanced");
 
-        // ---- [L8] the VAT summary's export reads Recovered on the input side where Output reads Charged ----
+        // ---- the VAT summary's export reads Recovered on the input side where Output reads Charged ----
         var summaryFolder = Path.Combine(folder, "tworates-summary");
         // Any CSV under the folder may be the summary. The file is recognised by its output-side
         // wording, and an empty string stands for none found.
@@ -250,8 +250,8 @@ internal static partial class Gate
             csvText.Contains("Input tax recovered", StringComparison.Ordinal) && csvText.Contains("Recovered on costs", StringComparison.Ordinal)
             && !csvText.Contains("paid on costs", StringComparison.OrdinalIgnoreCase), csvText.Length == 0 ? "no csv" : "");
 
-        // [L9/L10] the payment schedule shows the rate beside the treatment, and 85,000.00 net over
-        // four cheques is one rent (D-321), a single rent step.
+        // The payment schedule shows the rate beside the treatment, and 85,000.00 net over
+        // four cheques is one rent, a single rent step.
         var perRent = NewLease(books, "yyyy-MM-dd", "TWO");
         perRent.LeaseId = "L-FLAT";
         perRent.PropertyId = "TP";
@@ -281,7 +281,7 @@ internal static partial class Gate
             && perRent.DerivedStepsText.Contains("one rent over the whole term", StringComparison.Ordinal),
             string.Join(" | ", perRent.DerivedSteps.Select(s => $"{s.Step}:{s.Months}@{s.MonthlyRent}")));
 
-        // ---- the save names both its problems and saves neither (catalogue 19.2) ----
+        // ---- the save names both its problems and saves neither ----
         var half = NewLease(books, "yyyy-MM-dd", "TWO");
         half.LeaseId = "L-HOLES";
         half.PropertyId = "TP";
@@ -297,7 +297,7 @@ internal static partial class Gate
             && both.Contains("Payment 2 needs its amount", StringComparison.Ordinal),
             string.Join(" | ", half.Problems().Select(p => $"{p.Row}:{p.Field}:{p.Message}")));
 
-        // [L13] the review queue's own word for each charge (D-257): a lease's service-charge or
+        // The review queue's own word for each charge: a lease's service-charge or
         // security-deposit invoice is named for the charge, not printed as a rent invoice.
         Check("[L13] the review queue names a lease invoice by its charge: a service charge is a service charge invoice",
             ReviewQueueVm.PreparedFrom("rent_invoice", "Service charge for Holes") == "Service charge invoice"
@@ -305,7 +305,7 @@ internal static partial class Gate
             && ReviewQueueVm.PreparedFrom("rent_recognition", "Rent recognised 2026-01") == "Revenue recognition",
             ReviewQueueVm.PreparedFrom("rent_invoice", "Service charge for Holes"));
 
-        // ---- [L21] naming the parties on lease invoices touches no journal ----
+        // ---- naming the parties on lease invoices touches no journal ----
         var sales = MoneyPath.BuildSales(books, "TWO", "1200", "2210", new DateOnly(2026, 6, 30));
         // Every lease invoice in these books belongs to a tenant whose name begins "Tenant L-".
         // Any other counterparty would mean the name came from somewhere other than the invoice.
@@ -314,8 +314,8 @@ internal static partial class Gate
             && !sales.OutstandingNote.Contains("no name recorded", StringComparison.Ordinal),
             string.Join(" | ", sales.Rows.Select(r => $"{r.Doc}={r.Counterparty}")) + " :: " + sales.OutstandingNote);
 
-        // ---- [L15] a derived number is labelled with the charge it names, and no other ----
-        // The number the growing books actually carry (D-271): a verbatim service-charge invoice,
+        // ---- a derived number is labelled with the charge it names, and no other ----
+        // The number the growing books actually carry: a verbatim service-charge invoice,
         // charge in the middle and '07' in it.
         var labels = DerivedDocs.Labels(books, "TWO");
         // The label comes from the charge named inside the number. The stored Doc is kept, and
@@ -334,18 +334,18 @@ internal static partial class Gate
             && DerivedDocs.LabelOf("REC-L-B-001", "Rent recognised 2026-01", labels) == ""
             && DerivedDocs.LabelOf("JV-7", "Accrual", labels) == "", "");
         var journals = SurfaceData.BuildJournals(books, "TWO");
-        // The Journals list reads the same stored number as everywhere else, unchanged (D-271): every
+        // The Journals list reads the same stored number as everywhere else, unchanged: every
         // row shows it.
         Check("[L15] the Journals list shows each row's number, with no label where the number names no charge",
             journals.Rows.Count > 0 && journals.Rows.All(r => r.DocShown.StartsWith(r.Doc, StringComparison.Ordinal)),
             string.Join(" | ", journals.Rows.Select(r => r.DocShown)));
 
-        // [L16] books created through setup: 2200's own name.
+        // Books created through setup: 2200's own name.
         Check("[L16] books created through setup name 2200 'Unearned rent and charges'",
             books.GetAccount("TWO", "2200")?.NameEn == "Unearned rent and charges",
             books.GetAccount("TWO", "2200")?.NameEn ?? "missing");
 
-        // ---- [L22] an export period report defaults to the last closed period, not the year so far ----
+        // ---- an export period report defaults to the last closed period, not the year so far ----
         var reportDate = new DateOnly(2026, 10, 16);
         // From a report date in mid-October, the last whole quarter ends on the previous quarter
         // end. A report date on that quarter end itself gives the same quarter.

@@ -14,7 +14,7 @@ using GardeLia.Rendering;
 namespace GardeLia.Shell;
 
 /// <summary>
-/// B3 gate: one PASS/FAIL per checkable exit criterion, stdout marked "gate:", exit code = failures.
+/// The gate: one PASS/FAIL per checkable exit criterion, stdout marked "gate:", exit code = failures.
 /// </summary>
 internal static partial class Gate
 {
@@ -32,8 +32,8 @@ internal static partial class Gate
         var work = Path.Combine(dir, "ux-rehearsal-models");
         Directory.CreateDirectory(work);
 
-        // 2. About and Settings described a downloadable pack; the models that read a contract
-        //    live in the app's own assemblies, nothing to download.
+        // About and Settings described a downloadable pack; the models that read a contract
+        // live in the app's own assemblies, nothing to download.
         var aboutSays = new AboutVm().LaterTouchpoints;
         var settingsGroups = new SettingsVm().Groups();
         // FirstOrDefault leaves null when no Packs group exists; the check reports that instead of
@@ -49,9 +49,9 @@ internal static partial class Gate
             && !packsGroup.Value.StartsWith("Bank formats, statutory versions, contract-reading models", StringComparison.Ordinal),
             packsGroup?.Value ?? "no Packs group");
 
-        // 3. The review queue offered its way back to Home only, regardless of where it was opened
-        //    from; its heading said "Lease accounting" under every back button. The word to say is
-        //    the home button's own label, one source (ReviewQueueVm.LabelOf).
+        // The review queue offered its way back to Home only, regardless of where it was opened
+        // from; its heading said "Lease accounting" under every back button. The word to say is
+        // the home button's own label, one source (ReviewQueueVm.LabelOf).
         Check("the review queue opened from Home names Home's flagged line",
             ReviewQueueVm.OpenedFrom(Section.Home)
                 == "You opened this from the \"flagged for review\" line on Home."
@@ -68,16 +68,16 @@ internal static partial class Gate
             && !ReviewQueueVm.OpenedFrom(Section.MonthlyRuns).Contains("Home", StringComparison.Ordinal),
             ReviewQueueVm.OpenedFrom(Section.MonthlyRuns));
 
-        // 4. Restore moved a books file aside and did not say it had: the safety copy is named in
-        //    local time with its offset, as a backup taken then is.
+        // Restore moved a books file aside and did not say it had: the safety copy is named in
+        // local time with its offset, as a backup taken then is.
         using var hub = LeaseBooks(work, "ux-models.books");
         // The registers here are empty in these fresh books, so the notes are the empty-register
         // text.
         var books = SurfaceData.BuildProperties(hub, "E1", new DateOnly(2026, 3, 31), "1230");
         var sales = MoneyPath.BuildSales(hub, "E1", "1200", "2210", new DateOnly(2026, 3, 31), null);
 
-        // 5. The asset, prepayment and advance registers said "the next version" where the form
-        //    a row below them saves working now.
+        // The asset, prepayment and advance registers said "the next version" where the form
+        // a row below them saves working now.
         var registerNotes = new[] { books.AssetNote, books.PrepaymentNote, sales.AdvanceNote };
         Check("the empty asset, prepayment and advance registers no longer say adding one comes in the next version",
             registerNotes.All(n => !n.Contains("next version", StringComparison.OrdinalIgnoreCase)),
@@ -88,8 +88,8 @@ internal static partial class Gate
             && sales.AdvanceNote.Contains("Record an advance, below, records one", StringComparison.Ordinal),
             string.Join(" | ", registerNotes));
 
-        // 6. Cheque clearance with nothing cleared or bounced read 0 cleared (0.00), 0 on hand and
-        //    (): the zero-count branch must fill its brackets too.
+        // Cheque clearance with nothing cleared or bounced read 0 cleared (0.00), 0 on hand and
+        // (): the zero-count branch must fill its brackets too.
         var cheques = ChequeClearanceVm.Build(hub, "E1", null);
         Check("cheque clearance with nothing cleared or bounced reads 0.00 in its brackets, not ()",
             cheques.Summary == "0 cleared (0.00), 0 deposited and waiting to clear, 0 on hand, 0 bounced (0.00)."
@@ -126,8 +126,8 @@ internal static partial class Gate
             && previewMoved.Contains(localSign + localNow.Duration().ToString("hhmm", CultureInfo.InvariantCulture) + ".books"),
             previewMoved);
 
-        // 8. Back up now says what it did: the backup's file name and the folder it went to, or
-        //    why it did not (D-343).
+        // Back up now says what it did: the backup's file name and the folder it went to, or
+        // why it did not.
         var taken1 = Path.Combine(work, "now", "demo.backup-20261105T103017+0400.books");
         var settings = new SettingsVm { TakeBackup = () => taken1 };
         var words = settings.BackUpNow();
@@ -141,8 +141,8 @@ internal static partial class Gate
         Check("...and with no books open it says to open them, rather than doing nothing",
             new SettingsVm().BackUpNow() == "Open a books file first: Back up now copies the books that are open.", "");
 
-        // 9. A payment row could be added and never taken out. The model under the screen: what
-        //    the button does, and that what it leaves is what the schedule saves.
+        // A payment row could be added and never taken out. The model under the screen: what
+        // the button does, and that what it leaves is what the schedule saves.
         var payable = NewLease(hub, "yyyy-MM-dd", "E1");
         payable.AddPayment();
         payable.AddPayment();
@@ -158,7 +158,7 @@ internal static partial class Gate
         Check("...and removing one no longer in the schedule changes nothing",
             payable.Payments.Count == rowCount - 1, "");
 
-        // 10. An account the chart does not hold is refused at entry, the fix named in the message.
+        // An account the chart does not hold is refused at entry, the fix named in the message.
         var prepayQueue = new ReviewQueue(hub);
         var openedBefore = hub.GetPrepayments("E1").Count;
         var pendingBefore = prepayQueue.PendingCount("E1");
@@ -185,7 +185,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// B3.2: the 2026-11-05 rehearsal's findings, checked on the routed screens of the demo books.
+    /// The 2026-11-05 rehearsal's findings, checked on the routed screens of the demo books.
     /// </summary>
     static void UxRehearsal(string dir)
     {
@@ -214,14 +214,14 @@ internal static partial class Gate
             // Kept off screen so the window lays out and routes without being shown to anyone.
             OffScreen(window);
 
-            // 1. The payment schedule hint is one sentence (D-338).
+            // The payment schedule hint is one sentence.
             window.RouteToTab(Section.Leases, "New lease");
             Check("the payment schedule's hint reads \"in a date cell, F4 or the cell's calendar mark opens the calendar\"",
                 HasText(Shown(), "in a date cell, F4 or the cell's calendar mark opens the calendar.")
                 && !HasText(Shown(), "in a date cell it,"), "");
 
-            // 8. A payment row could be added and never taken out. What the button does is said
-            //    before the click.
+            // A payment row could be added and never taken out. What the button does is said
+            // before the click.
             var lease = window.LiveLeaseEntry;
             // Without the entry form none of the payment or later checks in this block can run, so
             // one failure is recorded and the method returns.
@@ -257,9 +257,9 @@ internal static partial class Gate
                 $"{rowCount} -> {lease.Payments.Count}");
             Check("...and the grid redraws with one Remove fewer", Labelled("Remove").Count == rowCount - 1, "");
 
-            // 3. The review queue's back button went to Home regardless of where it was opened
-            //    from, and its heading said Lease accounting under every button (D-340). It now
-            //    names where it was opened from, and goes back there.
+            // The review queue's back button went to Home regardless of where it was opened
+            // from, and its heading said Lease accounting under every button. It now
+            // names where it was opened from, and goes back there.
             foreach (var origin in new[] { Section.Leases, Section.MonthlyRuns, Section.Home })
             {
                 var homeWord = ReviewQueueVm.LabelOf(origin);
@@ -278,8 +278,8 @@ internal static partial class Gate
             Check("control: opened from Home's line, it still names Home",
                 HasText(Shown(), ReviewQueueVm.OpenedFrom(Section.Home)), "");
 
-            // 7. Back up now, on the routed screen: it names the file it wrote and the folder it
-            //    went to (D-343).
+            // Back up now, on the routed screen: it names the file it wrote and the folder it
+            // went to.
             var backupsBefore = Directory.GetFiles(work, "demo.backup-*.books").Length;
             window.RouteToSection(Section.Settings);
             var backUpNow = Labelled("Back up now").FirstOrDefault();
@@ -304,9 +304,9 @@ internal static partial class Gate
             hub.Dispose();
         }
 
-        // 6. First Run offered the default books folder, which D-301 removed from Create: the
-        //    chosen destination always wins, the default is made on demand. The chooser is the
-        //    window's DestinationChooser seam.
+        // First Run offered the default books folder, which is now removed from Create: the
+        // chosen destination always wins, the default is made on demand. The chooser is the
+        // window's DestinationChooser seam.
         var saved = SampleBooks.FolderOverride;
         var defaultHome = Path.Combine(work, "default-never-made");
         // Pointing the default at a folder that does not exist lets the check prove it was never
@@ -353,8 +353,8 @@ internal static partial class Gate
     static readonly DateOnly ScaleAsOf = new(2026, 6, 30);
 
     /// <summary>
-    /// The accounting 1B listing's finished-means examples, mapped to the routed routes that
-    /// carry them (B3 revision b1, D-127). Every tile name and command label they name is
+    /// The accounting listing's finished-means examples, mapped to the routed routes that
+    /// carry them. Every tile name and command label they name is
     /// asserted present.
     /// </summary>
     static readonly ListingFeature[] ListingMap =
@@ -386,7 +386,7 @@ internal static partial class Gate
     ];
 
     /// <summary>
-    /// D-291 "there is always something there": every screen a practitioner can reach from the
+    /// "There is always something there": every screen a practitioner can reach from the
     /// Home tiles in the demo books must present rows, not the EmptyHelp text; an empty screen
     /// where the seed made rows reads as "this journey does not work".
     /// Reports shows rows too: a catalogue is what a person goes there to choose from.
@@ -417,14 +417,14 @@ internal static partial class Gate
     /// </summary>
     static readonly Regex PathOnScreen = new(@"(?<=^|\s)(?:[A-Za-z]:\\|~?/)\S*", RegexOptions.Compiled);
 
-    /// <summary>A routable wizard page, on its own (solution-v10.md B4b), nothing else.</summary>
+    /// <summary>A routable wizard page, on its own, nothing else.</summary>
     internal static FrameworkElement ShownWizardPage(WizardStep step)
         => AppSurfaces.Wizard(new FirstRunVm { Step = step, EntityId = "PCP", NameEn = "Pearl Crescent Properties LLC" });
 
     internal static List<string> ControlNames(IEnumerable<FrameworkElement> controls)
         => controls.Select(c => AutomationProperties.GetName(c) ?? "").Order(StringComparer.Ordinal).ToList();
 
-    /// <summary>Settings' author combo box, routed (solution-v10.md B7).</summary>
+    /// <summary>Settings' author combo box, routed.</summary>
 
 
     /// <summary>

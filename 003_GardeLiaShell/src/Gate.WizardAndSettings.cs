@@ -146,7 +146,7 @@ internal static partial class Gate
             !vm.Next() && (vm.ValidationError?.Contains("English name", StringComparison.OrdinalIgnoreCase) ?? false), vm.ValidationError ?? "");
         vm.NameEn = "Pearl Crescent Properties LLC";
 
-        // Company Code (D-277): 3 to 6 alphanumeric, and the message IS the rule.
+        // Company Code: 3 to 6 alphanumeric, and the message IS the rule.
         foreach (var (bad, why) in new[] { ("P C P", "a space"), ("PC", "two characters"), ("PCPPCPP", "seven characters"), ("PCP-1", "punctuation") })
         {
             // Each bad code is tried on the company step; the step never moves because Next
@@ -161,7 +161,7 @@ internal static partial class Gate
         // English name.
         Check("a 3-to-6 character alphanumeric Company Code advances", vm.Next() && vm.Step == WizardStep.Tax, "");
 
-        // TRN (D-16): required only when the entity is VAT-registered.
+        // TRN: required only when the entity is VAT-registered.
         vm.VatRegistered = true;
         Check("a VAT-registered entity must carry a TRN", !vm.Next(), "");
         vm.Trn = "12345";
@@ -228,7 +228,7 @@ internal static partial class Gate
             // Every migration the architecture has, applied — the file opens at the current schema.
             Check("the wizard creates a books file at the current schema version", books.ReadSchemaVersion() == 18, $"v{books.ReadSchemaVersion()}");
 
-            // The Arabic name is asserted after the round-trip, as §6 requires for Arabic writes.
+            // The Arabic name is asserted after the round-trip, as Arabic writes require.
             var entity = books.GetEntities().Single();
             Check("the entity is there, with its Arabic name and TRN",
                 entity is { Id: "PCP", Trn: "100000000000047" } && entity.NameAr.Length > 0, "");
@@ -247,7 +247,7 @@ internal static partial class Gate
             Check("the balance sheet balances from the first day", CoreReports.StatementNet(CoreReports.BalanceSheet(books, "PCP")).IsZero, "");
         }
 
-        // Encrypted at rest with the chosen password, and nothing but that password reads it (D-6).
+        // Encrypted at rest with the chosen password, and nothing but that password reads it.
         var opened = false;
         // Opening with the wrong password must throw a SqliteException; any other exception
         // escapes and stops the run, and a clean open leaves the flag false.
@@ -333,12 +333,12 @@ internal static partial class Gate
         Check("the licence group states the tier and says where to buy or restore",
             groups.Any(g => g.Name == "Licence" && g.Value.Contains("Free tier", StringComparison.Ordinal)), "");
 
-        // B8.1 (NFR-26): the settings file holds preferences only — never books data — and it lives in app-private
+        // The settings file holds preferences only — never books data — and it lives in app-private
         // storage, not beside a book the operator pointed it at.
         Check("settings never hold books data — app-private storage is under LocalApplicationData",
             AppSettings.AppPrivateDirectory.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringComparison.Ordinal), "");
 
-        // D-257: an off-screen render must not print a real machine user name, and a real window must keep
+        // An off-screen render must not print a real machine user name, and a real window must keep
         // showing the real app-private path.
         var tempRow = groups.First(g => g.Name == "Temporary files").Value;
         // The flag is static and shared; it is turned off again at once so later renders and
@@ -352,7 +352,7 @@ internal static partial class Gate
             && !tempRowOffScreen.Contains(Environment.UserName, StringComparison.OrdinalIgnoreCase) && tempRowOffScreen.EndsWith("GardeLia", StringComparison.Ordinal),
             tempRowOffScreen);
 
-        // Base currency is changeable only while no transaction has been posted (D-15).
+        // Base currency is changeable only while no transaction has been posted.
         using var currencyBooks = BooksFile.Create(Path.Combine(dir, "currency.books"), "gate-pass-phrase");
         currencyBooks.AddEntity(new Entity("E1", "Currency Co", "شركة", "AED", null));
         currencyBooks.AddProperty(new Kernel.Property("E1-P1", "E1", "Tower", "Dubai", 'C'));

@@ -5,7 +5,7 @@ namespace GardeLia.Shell;
 
 internal static partial class Gate
 {
-    // ==================== closing the year on Settings (D-247 G1, D-249) ====================
+    // ==================== closing the year on Settings ====================
     //
     // Every outcome of the year-close screen is exercised here: pick day / no year ended / ask / cancel /
     // post / close again / a year end in a closed month.
@@ -118,7 +118,7 @@ internal static partial class Gate
         D247YearCloseScreen(dir);
     }
 
-    // ==================== the company models (D-289) ====================
+    // ==================== the company models ====================
     private static void CompanyPageModels(string dir)
     {
         // These local helpers take the books as a parameter because each block below opens its own
@@ -142,7 +142,7 @@ internal static partial class Gate
         string forBooks = Path.Combine(dir, "d289-company");
         Directory.CreateDirectory(forBooks);
 
-        // 1.9. The card reads and writes the entities row: the Company Code is untouched on save, and a
+        // The card reads and writes the entities row: the Company Code is untouched on save, and a
         // refused save writes nothing at all.
         using (var os = BooksFile.Create(Path.Combine(forBooks, "demo.books"), ScalePass))
         {
@@ -222,7 +222,7 @@ internal static partial class Gate
                 $"{companyBefore.Name} {companyBefore.Kind} / {companyNow.Name} {companyNow.Kind}");
         }
 
-        // 1.10. Setup's No is kept on the books, and a Yes on the card registers from a dated day: the rate
+        // Setup's No is kept on the books, and a Yes on the card registers from a dated day: the rate
         // before the day stays charged, so nothing already posted is rewritten.
         var no = new FirstRunVm { Step = WizardStep.Tax, NameEn = "Harbour Lettings LLC", VatRegistered = false };
         using (BooksFile ss = CountryBooks(no, "HBL", Path.Combine(forBooks, "uae-not-registered.books")))
@@ -352,7 +352,7 @@ internal static partial class Gate
                 && EntityOf(gb, "TLL").Trn is null, asked.Item2);
         }
 
-        // D-298: the card corrects a recorded registration date. A date on or before the rate the books already
+        // The card corrects a recorded registration date. A date on or before the rate the books already
         // hold is refused in setup's own words, and the row moves with the date rather than being written twice.
         // An entry already posted from the new day is not changed, and the card says so. Once an entry is dated
         // on or after the recorded date, the date is locked, on the card and in the kernel.

@@ -107,7 +107,7 @@ internal static class Probes
             Check("the realised window is near the scrolled position, so the right rows are shown", after.Count > 0 && minAfter > rowCount / 4, $"min index {minAfter}");
         }
 
-        // A7.2: read the peak AFTER the layout so it reflects the whole run, not
+        // Read the peak AFTER the layout so it reflects the whole run, not
         // the state before it.
         var peak = System.Diagnostics.Process.GetCurrentProcess().PeakWorkingSet64 / (1024 * 1024);
         Check($"peak working set stays inside the A7.2 1.5 GB budget: {peak} MB", peak < 1536, $"{peak} MB");
@@ -148,7 +148,7 @@ internal static class Probes
     }
 
     /// <summary>
-    /// B5.3 says failure is loud. Exports a trial balance, opens it in Excel, then
+    /// Failure is loud. Exports a trial balance, opens it in Excel, then
     /// exports again over it: the second export must either fail loudly and leave
     /// the open file intact, or succeed and leave a whole file.
     /// </summary>
