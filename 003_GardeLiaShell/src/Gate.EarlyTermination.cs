@@ -106,18 +106,18 @@ internal static partial class Gate
             Form(books, RegisterForm.Termination, today, []).Fields[0].Choices.All(c => c.Code != "L-T1"), "");
 
         // The lease is read back as it now stands.
-        const string leaseCol = "the lease reads back with its early end";
+        const string readsBack = "the lease reads back with its early end";
         var reviewed = LeaseReviewVm.Build(books, "E1", "L-T1");
-        Check(leaseCol, reviewed is not null && reviewed.Term.Contains("ended early on 2025-06-30", StringComparison.Ordinal), "");
+        Check(readsBack, reviewed is not null && reviewed.Term.Contains("ended early on 2025-06-30", StringComparison.Ordinal), "");
 
         // Monthly runs proposes nothing for a lease after its last day.
         var catchUp = GardeLia.RealEstate.LeaseCatchUp.Plan(books, "E1", new DateOnly(2026, 12, 31), today).Proposed
             .Where(p => p.LeaseId == "L-T1").ToList();
-        const string doc = "Monthly runs proposes L-T1's six months to June and nothing after";
+        const string proposesSixMonths = "Monthly runs proposes L-T1's six months to June and nothing after";
         // Six recognitions and six receipts cover January to June 2025 only, because the lease
         // ended on 2025-06-30. Its contract runs 24 months. Any draft dated after the last day
         // would break this check.
-        Check(doc, catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.Recognition) == 6
+        Check(proposesSixMonths, catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.Recognition) == 6
             && catchUp.Count(p => p.Kind == GardeLia.RealEstate.CatchUpKind.StraightLining) == 6
             && catchUp.All(p => p.Draft.PostingDate <= new DateOnly(2025, 6, 30)),
             string.Join(", ", catchUp.Select(p => p.Draft.DocNo)));
@@ -193,10 +193,10 @@ internal static partial class Gate
 
         // Rejecting the true-up un-ends the lease.
         var rejection = trueUpSettle is null ? null : queue.Reject(trueUpSettle.Id, "wrong amount");
-        const string reV = "REJECTED true-up: the early end is struck, the lease runs to term again and is offered again";
+        const string rejectedSays = "REJECTED true-up: the early end is struck, the lease runs to term again and is offered again";
         // Rejecting the true-up must clear TerminatedOn and put L-T2 back among the leases offered
         // to end. The reply to the rejection has to say "struck".
-        Check(reV,
+        Check(rejectedSays,
             rejection is not null && rejection.Contains("struck", StringComparison.Ordinal)
             && books.GetLeases("E1").Single(l => l.Id == "L-T2").TerminatedOn is null
             && Form(books, RegisterForm.Termination, today, []).Fields[0].Choices.Any(c => c.Code == "L-T2"),

@@ -18,7 +18,7 @@ using GardeLia.RealEstate;
 
 internal static partial class Gate
 {
-    private sealed partial class ha
+    private sealed partial class SectionTabsCheck
         {
         public List<FrameworkElement> tabs;
         public Section section;

@@ -220,7 +220,7 @@ internal static partial class Gate
         static IEnumerable<string> PickerItems(FrameworkElement root) =>
             VisualAll<ComboBox>(root).SelectMany(c => c.Items.Cast<object>().Select(i => i?.ToString() ?? ""));
         // A rail row's accessible name, as assistive technology reads it.
-        static string aid(Border row) => AutomationProperties.GetName(row);
+        static string RailName(Border row) => AutomationProperties.GetName(row);
 
         foreach (var section in new[] { Section.Settings, Section.About, Section.Reports, Section.MasterData })
         {
@@ -266,12 +266,12 @@ internal static partial class Gate
         var rail = ((StackPanel)((Border)((DockPanel)window.RoutedContent!).Children[1]).Child).Children.OfType<Border>().ToList();
         Check("every rail row that is not a button lines its label up with the button rows (17 px in, row 61)",
             rail.Count > 0 && rail.All(b => Math.Abs(b.Padding.Left - 17) < .01), "");
-        // The name aid is used as it stands.
-        var scanDimmed = rail.Any(b => aid(b) == "Contract scan");
+        // The name RailName reads is used as it stands.
+        var scanDimmed = rail.Any(b => RailName(b) == "Contract scan");
         // Any row whose Background is not the same accent brush instance counts as dimmed, and
         // each of those must carry a string tooltip that gives the reason.
         var dimmed = rail.Where(b => !ReferenceEquals(b.Background, Surfaces.AccentBrush)).ToList();
-        var untold = dimmed.Where(b => string.IsNullOrEmpty(b.ToolTip as string)).Select(aid).ToList();
+        var untold = dimmed.Where(b => string.IsNullOrEmpty(b.ToolTip as string)).Select(RailName).ToList();
         Check("...Contract scan is a live entry, and any dimmed entry carries the reason it is dimmed",
             !scanDimmed && untold.Count == 0,
             scanDimmed ? "Contract scan is still dimmed" : $"{dimmed.Count} dimmed, no reason on: {string.Join(", ", untold)}");

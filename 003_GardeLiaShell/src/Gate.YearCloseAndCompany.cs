@@ -123,10 +123,10 @@ internal static partial class Gate
     {
         // These local helpers take the books as a parameter because each block below opens its own
         // books file.
-        Entity EntityOf(BooksFile by, string kv) => by.GetEntities().Single(lf => lf.Id == kv);
+        Entity EntityOf(BooksFile books, string id) => books.GetEntities().Single(entity => entity.Id == id);
         // Only "SR" rows are counted. Setup's nought row counts as one, so 1 means no registration
         // row was added and 2 means exactly one was.
-        int StandardRows(BooksFile ls, string ms) => ls.GetTaxRates(ms).Count(r => r.TaxCode == "SR");
+        int StandardRows(BooksFile books, string entityId) => books.GetTaxRates(entityId).Count(r => r.TaxCode == "SR");
         // This is a balanced two-line manual entry, 10000 fils debit and credit, posted under QLL.
         // Its date is what matters, because entries dated on or after the registration date lock
         // any correction.
@@ -144,10 +144,10 @@ internal static partial class Gate
 
         // The card reads and writes the entities row: the Company Code is untouched on save, and a
         // refused save writes nothing at all.
-        using (var os = BooksFile.Create(Path.Combine(forBooks, "demo.books"), ScalePass))
+        using (var books = BooksFile.Create(Path.Combine(forBooks, "demo.books"), ScalePass))
         {
-            DemoBooks.SeedDemoBooks(os);
-            var card = new CompanyCardVm(os, "PCP");
+            DemoBooks.SeedDemoBooks(books);
+            var card = new CompanyCardVm(books, "PCP");
             // The demo books carry no registration answer, and its TRN is on file: the card
             // reads "registered", from what is recorded.
             Check("1.9: the card opens on the company as the books hold it: names, TRN, registered",
@@ -158,7 +158,7 @@ internal static partial class Gate
             // No tax_registered setting is stored, so "registered" comes from the TRN alone.
             // Without a TRN these books would not read as registered.
             Check("...books with no registration row read it from what setup left: a TRN on file reads as registered",
-                os.GetSetting("PCP", "tax_registered") is null && card.RegistrationRecorded, "");
+                books.GetSetting("PCP", "tax_registered") is null && card.RegistrationRecorded, "");
 
             card.NameEn = "Pearl Crescent Real Estate LLC";
             card.Trn = "100000000000055";
@@ -166,16 +166,16 @@ internal static partial class Gate
             // Exactly one entity and Id "PCP" must remain after saving. This shows the save
             // updates the existing row in place and does not add a new entity.
             Check(corrected, card.Save() is null
-                && EntityOf(os, "PCP") is { NameEn: "Pearl Crescent Real Estate LLC", Trn: "100000000000055",
-                    Id: "PCP" } && os.GetEntities().Count == 1, "");
+                && EntityOf(books, "PCP") is { NameEn: "Pearl Crescent Real Estate LLC", Trn: "100000000000055",
+                    Id: "PCP" } && books.GetEntities().Count == 1, "");
 
-            var reopened = new CompanyCardVm(os, "PCP");
+            var reopened = new CompanyCardVm(books, "PCP");
             Check("...and a card opened afresh reads them back, as does the Company line in Settings",
                 reopened is not null && reopened.NameEn == "Pearl Crescent Real Estate LLC"
                 && reopened.Trn == "100000000000055"
-                && CompanyCardVm.Summary(os, "PCP").StartsWith("Pearl Crescent Real Estate LLC", StringComparison.Ordinal)
-                && CompanyCardVm.Summary(os, "PCP").Contains("registered, 100000000000055", StringComparison.Ordinal),
-                CompanyCardVm.Summary(os, "PCP"));
+                && CompanyCardVm.Summary(books, "PCP").StartsWith("Pearl Crescent Real Estate LLC", StringComparison.Ordinal)
+                && CompanyCardVm.Summary(books, "PCP").Contains("registered, 100000000000055", StringComparison.Ordinal),
+                CompanyCardVm.Summary(books, "PCP"));
 
             // The save's own checks, before any write: a TRN that is not 15 digits, and a blank name or TRN on
             // registered books, are refused in setup's words and the books keep the last save.
@@ -185,18 +185,18 @@ internal static partial class Gate
             // edits.
             string? short15 = reopened.Save();
             Check("1.9: a TRN that is not 15 digits is refused in setup's words, and the books keep the last one",
-                short15 == "A UAE TRN is 15 digits." && EntityOf(os, "PCP").Trn == "100000000000055", short15 ?? "written");
+                short15 == "A UAE TRN is 15 digits." && EntityOf(books, "PCP").Trn == "100000000000055", short15 ?? "written");
             reopened.Trn = "";
             Check("...and so is a blank one on registered books",
                 reopened.Save() == "A VAT-registered entity must carry its TRN."
-                && EntityOf(os, "PCP").Trn == "100000000000055", "");
+                && EntityOf(books, "PCP").Trn == "100000000000055", "");
             // The TRN is put back to a valid value first, so the blank-name refusal is the only
             // fault on the card.
             reopened.Trn = "100000000000055";
             reopened.NameEn = "  ";
             Check("...a blank name is refused with what it is for",
                 (reopened.Save()?.Contains("name", StringComparison.Ordinal) ?? false)
-                && EntityOf(os, "PCP").NameEn == "Pearl Crescent Real Estate LLC", "");
+                && EntityOf(books, "PCP").NameEn == "Pearl Crescent Real Estate LLC", "");
 
             // A registration on file is shown, not asked again, and no second row is added for it.
             const string noRowTwice = "1.9: a registration on file is shown, not asked again, and its button is not offered";
@@ -204,7 +204,7 @@ internal static partial class Gate
             // SR row.
             Check(noRowTwice, !reopened.RegistrationPending
                 && reopened.Register() is { Item1: false } again && again.Item2.Contains("already registered", StringComparison.Ordinal)
-                && StandardRows(os, "PCP") == 1, "");
+                && StandardRows(books, "PCP") == 1, "");
 
             // ...and Settings lists Company first.
             var shape = new SettingsVm();
@@ -213,7 +213,7 @@ internal static partial class Gate
             // once books are loaded.
             shape.Load(Path.Combine(forBooks, "settings-never-written.json"));
             var companyBefore = shape.Groups()[0];
-            shape.ReadBooksState(os, "PCP");
+            shape.ReadBooksState(books, "PCP");
             var companyNow = shape.Groups()[0];
             Check("Settings carries Company first: read-only with no books, editable once they are open",
                 companyBefore is { Name: "Company", Kind: SettingsGroupKind.ReadOnly, Value: "Set once a books file is open" }
@@ -225,20 +225,20 @@ internal static partial class Gate
         // Setup's No is kept on the books, and a Yes on the card registers from a dated day: the rate
         // before the day stays charged, so nothing already posted is rewritten.
         var no = new FirstRunVm { Step = WizardStep.Tax, NameEn = "Harbour Lettings LLC", VatRegistered = false };
-        using (BooksFile ss = CountryBooks(no, "HBL", Path.Combine(forBooks, "uae-not-registered.books")))
+        using (BooksFile books = CountryBooks(no, "HBL", Path.Combine(forBooks, "uae-not-registered.books")))
         {
             // The date is today's, not a fixed one. Setup's nought rate row must be the one in
             // force on any run date.
             var today = DateOnly.FromDateTime(DateTime.Today);
             const string noOption = "1.10: setup's No is now kept: the books record not registered, and charge nought";
-            Check(noOption, ss.GetSetting("HBL", "tax_registered") == "no"
-                && !TaxRegistration.IsRegistered(ss, "HBL", today)
-                && ss.GetTaxRate("HBL", "SR", today) is { RateBasisPoints: 0 }
-                && StandardRows(ss, "HBL") == 1, "");
+            Check(noOption, books.GetSetting("HBL", "tax_registered") == "no"
+                && !TaxRegistration.IsRegistered(books, "HBL", today)
+                && books.GetTaxRate("HBL", "SR", today) is { RateBasisPoints: 0 }
+                && StandardRows(books, "HBL") == 1, "");
 
             // Registered = true only makes the registration pending. No row is written until
             // Register is called.
-            var card = new CompanyCardVm(ss, "HBL") { Registered = true };
+            var card = new CompanyCardVm(books, "HBL") { Registered = true };
             Check("1.10: a Yes opens the registration: pending, its button labelled and saying what it adds before the click",
                 card.RegistrationPending && card.RegisterLabel == "Register for VAT from this date"
                 && card.RegisterSays.Contains("5% standard rate", StringComparison.Ordinal)
@@ -252,24 +252,24 @@ internal static partial class Gate
             (bool, string) answer = card.Register();
             Check("1.10: no date: refused, saying how to type it, and nothing added",
                 !answer.Item1 && answer.Item2.StartsWith("Not registered yet: Type the date", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 1, answer.Item2);
+                && StandardRows(books, "HBL") == 1, answer.Item2);
             card.RegisteredFromText = "2025-03-01";
             answer = card.Register();
             Check("1.10: a date but no TRN: refused in setup's words with where to type it, and nothing added",
                 !answer.Item1 && answer.Item2.Contains("must carry its TRN. Type it above.", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 1 && EntityOf(ss, "HBL").Trn is null, answer.Item2);
+                && StandardRows(books, "HBL") == 1 && EntityOf(books, "HBL").Trn is null, answer.Item2);
             // This TRN has 14 digits, one short of the 15-digit rule.
             card.Trn = "10012345670000";
             answer = card.Register();
             Check("1.10: a TRN of 14 digits is refused by setup's 15-digit rule, and nothing added",
                 !answer.Item1 && answer.Item2.Contains("A UAE TRN is 15 digits.", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 1 && EntityOf(ss, "HBL").Trn is null, answer.Item2);
+                && StandardRows(books, "HBL") == 1 && EntityOf(books, "HBL").Trn is null, answer.Item2);
             // This value is 15 characters long but has letters in it. It tests the digit rule
             // apart from the length rule.
             card.Trn = "1001234567000AB";
             const string digits = "...and so is 15 characters that are not all digits";
             Check(digits, !(answer = card.Register()).Item1 && answer.Item2.Contains("15 digits", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 1, "");
+                && StandardRows(books, "HBL") == 1, "");
 
             card.Trn = "100123456700003";
             // 2018-01-01 is the earliest rate the books hold here. A day on or before it would
@@ -278,7 +278,7 @@ internal static partial class Gate
             answer = card.Register();
             Check("1.10: a date on or before the rate the books already hold is refused, naming the day to choose after",
                 !answer.Item1 && answer.Item2.Contains("Choose a day after 2018-01-01", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 1, answer.Item2);
+                && StandardRows(books, "HBL") == 1, answer.Item2);
 
             // The date goes back to 2025-03-01 after the refused tries. By now the TRN is valid,
             // so this is the first call that can succeed.
@@ -286,38 +286,38 @@ internal static partial class Gate
             answer = card.Register();
             DateOnly registeredFrom = new DateOnly(2025, 3, 1);
             Check("1.10: registered from 1 March 2025: exactly one dated 5% row added, beside setup's nought row",
-                answer.Item1 && StandardRows(ss, "HBL") == 2
-                && ss.GetTaxRates("HBL").Count(r => r.TaxCode == "SR"
+                answer.Item1 && StandardRows(books, "HBL") == 2
+                && books.GetTaxRates("HBL").Count(r => r.TaxCode == "SR"
                     && r.EffectiveFrom == registeredFrom && r.RateBasisPoints == 500) == 1, answer.Item2);
             const string taxableFrom = "...the day before still charges nought and the day itself 5%: no posted rate is rewritten";
             // The day before charges 0 and the day itself charges 500 basis points. The new row
             // takes effect on its date, and the nought row still covers everything earlier.
-            Check(taxableFrom, ss.GetTaxRate("HBL", "SR", registeredFrom.AddDays(-1)) is { RateBasisPoints: 0 }
-                && ss.GetTaxRate("HBL", "SR", registeredFrom) is { RateBasisPoints: 500 }, "");
+            Check(taxableFrom, books.GetTaxRate("HBL", "SR", registeredFrom.AddDays(-1)) is { RateBasisPoints: 0 }
+                && books.GetTaxRate("HBL", "SR", registeredFrom) is { RateBasisPoints: 500 }, "");
             const string recorded = "...the TRN, the answer and the date are on the books, and the card says what happened";
-            Check(recorded, EntityOf(ss, "HBL").Trn == "100123456700003"
-                && ss.GetSetting("HBL", "tax_registered") == "yes"
-                && TaxRegistration.RegisteredFrom(ss, "HBL") == registeredFrom
+            Check(recorded, EntityOf(books, "HBL").Trn == "100123456700003"
+                && books.GetSetting("HBL", "tax_registered") == "yes"
+                && TaxRegistration.RegisteredFrom(books, "HBL") == registeredFrom
                 && answer.Item2.StartsWith("Registered from 2025-03-01: the standard rate of 5% applies", StringComparison.Ordinal), answer.Item2);
 
             // a second press, and a card opened afresh, do not duplicate the row or the record
             (bool, string) again = card.Register();
-            var reopenedCard = new CompanyCardVm(ss, "HBL");
+            var reopenedCard = new CompanyCardVm(books, "HBL");
             (bool, string) reopened = reopenedCard.Register();
             Check("1.10: setting it twice does not duplicate the row: the second press, and a card opened afresh, add nothing",
                 !again.Item1 && !reopened.Item1 && reopened.Item2.Contains("already registered from 2025-03-01", StringComparison.Ordinal)
-                && StandardRows(ss, "HBL") == 2
+                && StandardRows(books, "HBL") == 2
                 && reopenedCard is not null && reopenedCard.RegistrationRecorded
                 && reopenedCard.RegisteredShown == "Yes, from 2025-03-01", reopened.Item2);
             // TaxRegistration.RegisterFrom is called directly for the same day and must return
             // false. The screen and the kernel both guard against a second row.
-            Check("...nor does the kernel's own write, asked again for the same day", !TaxRegistration.RegisterFrom(ss, "HBL", registeredFrom, 500)
-                && StandardRows(ss, "HBL") == 2, "");
+            Check("...nor does the kernel's own write, asked again for the same day", !TaxRegistration.RegisterFrom(books, "HBL", registeredFrom, 500)
+                && StandardRows(books, "HBL") == 2, "");
 
             // ...and Settings' two surfaces, against these books
             var shown = new SettingsVm();
             shown.Load(Path.Combine(forBooks, "settings-never-written.json"));
-            shown.ReadBooksState(ss, "HBL");
+            shown.ReadBooksState(books, "HBL");
             Check("...and Settings' Tax rates and Company lines read the registration",
                 shown.Groups().First(g => g.Name == "Tax rates").Value.StartsWith("Standard rate 5% (SR)", StringComparison.Ordinal)
                 && shown.Groups()[0].Value.Contains("registered, 100123456700003", StringComparison.Ordinal), shown.Groups()[0].Value);
@@ -359,18 +359,18 @@ internal static partial class Gate
         Console.WriteLine();
         Console.WriteLine("The Company page, correcting a recorded registration date (D-298, Morwen's MCQ 2026-11-05):");
         var corr = new FirstRunVm { Step = WizardStep.Tax, NameEn = "Quay Lettings LLC", VatRegistered = false };
-        using (BooksFile os = CountryBooks(corr, "QLL", Path.Combine(forBooks, "uae-correct-date.books")))
+        using (BooksFile books = CountryBooks(corr, "QLL", Path.Combine(forBooks, "uae-correct-date.books")))
         {
             var march = new DateOnly(2025, 3, 1);
             var february = new DateOnly(2025, 2, 1);
             // The correction tests start from a registration on 1 March made on this card. This is
             // the only kind that records a date that can be corrected.
-            var card = new CompanyCardVm(os, "QLL") { Registered = true, Trn = "100123456700011", RegisteredFromText = "2025-03-01" };
+            var card = new CompanyCardVm(books, "QLL") { Registered = true, Trn = "100123456700011", RegisteredFromText = "2025-03-01" };
             Check("D-298 setup: registered from 2025-03-01 on the card, one dated 5% row beside setup's nought row",
-                card.Register() is { Item1: true } && StandardRows(os, "QLL") == 2
-                && TaxRegistration.RegisteredFrom(os, "QLL") == march, "");
+                card.Register() is { Item1: true } && StandardRows(books, "QLL") == 2
+                && TaxRegistration.RegisteredFrom(books, "QLL") == march, "");
 
-            var reopened = new CompanyCardVm(os, "QLL");
+            var reopened = new CompanyCardVm(books, "QLL");
             Check("D-298: with no entry posted, the recorded date is correctable and the button says what it moves before the click",
                 reopened is not null && reopened.CanCorrectDate && reopened.CorrectLockedRule is null
                 && reopened.CorrectFromLabel == "Correct the VAT registration date"
@@ -382,7 +382,7 @@ internal static partial class Gate
             (bool, string) blank = reopened.CorrectDate();
             Check("D-298: no date typed: refused, saying how to type it, and nothing moved",
                 !blank.Item1 && blank.Item2.StartsWith("Not corrected: Type the date", StringComparison.Ordinal)
-                && TaxRegistration.RegisteredFrom(os, "QLL") == march, blank.Item2);
+                && TaxRegistration.RegisteredFrom(books, "QLL") == march, blank.Item2);
 
             // The same date again is no change: nothing in the books moves.
             reopened.CorrectFromText = "2025-03-01";
@@ -396,37 +396,37 @@ internal static partial class Gate
             blank = reopened.CorrectDate();
             Check("...on or before setup's nought row: refused, naming the day to choose after, and nothing moved",
                 !blank.Item1 && blank.Item2.Contains("Choose a day after 2018-01-01", StringComparison.Ordinal)
-                && os.GetTaxRate("QLL", "SR", march) is { RateBasisPoints: 500 }, blank.Item2);
+                && books.GetTaxRate("QLL", "SR", march) is { RateBasisPoints: 500 }, blank.Item2);
 
             // One entry posted before the recorded day, then corrected: the row moves with the date (one row,
             // never twice), the books still charge nought from the day before and 5% from the day itself,
             // the audit log records the move, and the card says what changed, including that the posted
             // entry is not changed.
-            new PostingEngine(os).Post(Entry("GATE-298-1", new DateOnly(2025, 2, 10)));
+            new PostingEngine(books).Post(Entry("GATE-298-1", new DateOnly(2025, 2, 10)));
             Check("D-298: an entry dated before the recorded date leaves it correctable",
-                new CompanyCardVm(os, "QLL").CanCorrectDate, "");
+                new CompanyCardVm(books, "QLL").CanCorrectDate, "");
             // The audit count is taken before correcting. The move must be exactly one audited
             // write, and the kernel's refused move below must add none.
-            long auditBefore = os.AuditCount();
+            long auditBefore = books.AuditCount();
             reopened.CorrectFromText = "2025-02-01";
             blank = reopened.CorrectDate();
             // No row may remain at the old 1 March date. The 5% row is moved, not copied, so there
             // are still two SR rows.
             Check("D-298: corrected to 2025-02-01: the 5% row moves with the date, setup's nought row stays, still two rows",
-                blank.Item1 && StandardRows(os, "QLL") == 2 && TaxRegistration.RegisteredFrom(os, "QLL") == february
-                && os.GetTaxRate("QLL", "SR", february) is { RateBasisPoints: 500, EffectiveFrom: var moved }
+                blank.Item1 && StandardRows(books, "QLL") == 2 && TaxRegistration.RegisteredFrom(books, "QLL") == february
+                && books.GetTaxRate("QLL", "SR", february) is { RateBasisPoints: 500, EffectiveFrom: var moved }
                 && moved == february
-                && os.GetTaxRate("QLL", "SR", february.AddDays(-1)) is { RateBasisPoints: 0 }
-                && !os.GetTaxRates("QLL").Any(r => r.EffectiveFrom == march), blank.Item2);
+                && books.GetTaxRate("QLL", "SR", february.AddDays(-1)) is { RateBasisPoints: 0 }
+                && !books.GetTaxRates("QLL").Any(r => r.EffectiveFrom == march), blank.Item2);
             Check("...the card says what changed and names the entry already posted from the new day, which is not changed",
                 blank.Item2.StartsWith("Corrected: registered from 2025-02-01, not 2025-03-01.", StringComparison.Ordinal)
                 && blank.Item2.Contains("One entry already posted from that day was worked out without it and is not changed", StringComparison.Ordinal), blank.Item2);
             Check("...the move is one audited write, and a card opened afresh shows the corrected date",
-                os.AuditCount() == auditBefore + 1 && new CompanyCardVm(os, "QLL").RegisteredShown == "Yes, from 2025-02-01", "");
+                books.AuditCount() == auditBefore + 1 && new CompanyCardVm(books, "QLL").RegisteredShown == "Yes, from 2025-02-01", "");
 
             // Once an entry is dated on or after the recorded date (here GATE-298-1 itself): the field locks,
             // naming the reason in place of the button, and the kernel refuses the same move.
-            var locked = new CompanyCardVm(os, "QLL") { CorrectFromText = "2025-04-01" };
+            var locked = new CompanyCardVm(books, "QLL") { CorrectFromText = "2025-04-01" };
             const string lockedSays = "D-298: an entry now dated on or after the recorded date locks it: no field, and the reason shown in its place";
             Check(lockedSays, !locked.CanCorrectDate && locked.CorrectLockedRule is { } reason
                 && reason.StartsWith("This date can no longer be corrected: one entry is dated on or after 2025-02-01", StringComparison.Ordinal)
@@ -434,23 +434,23 @@ internal static partial class Gate
             blank = locked.CorrectDate();
             Check("...pressed anyway, it is refused with that reason, and nothing moves",
                 !blank.Item1 && blank.Item2.StartsWith("Not corrected: This date can no longer be corrected", StringComparison.Ordinal)
-                && TaxRegistration.RegisteredFrom(os, "QLL") == february
-                && os.GetTaxRate("QLL", "SR", february) is { RateBasisPoints: 500 }
-                && StandardRows(os, "QLL") == 2, blank.Item2);
+                && TaxRegistration.RegisteredFrom(books, "QLL") == february
+                && books.GetTaxRate("QLL", "SR", february) is { RateBasisPoints: 500 }
+                && StandardRows(books, "QLL") == 2, blank.Item2);
             bool locking = false;
             // CorrectFrom is called directly, skipping the card. The lock must hold in the kernel
             // for any caller, and the refusal is expected as an InvalidOperationException.
-            try { TaxRegistration.CorrectFrom(os, "QLL", new DateOnly(2025, 4, 1)); }
+            try { TaxRegistration.CorrectFrom(books, "QLL", new DateOnly(2025, 4, 1)); }
             catch (InvalidOperationException) { locking = true; }
             Check("...and the kernel refuses it too, so no screen can move a rate an entry was worked out on",
-                locking && TaxRegistration.RegisteredFrom(os, "QLL") == february
-                && os.AuditCount() == auditBefore + 1, "");
+                locking && TaxRegistration.RegisteredFrom(books, "QLL") == february
+                && books.AuditCount() == auditBefore + 1, "");
         }
 
-        using (BooksFile os = BooksFile.Create(Path.Combine(forBooks, "demo-correct.books"), ScalePass))
+        using (BooksFile books = BooksFile.Create(Path.Combine(forBooks, "demo-correct.books"), ScalePass))
         {
-            DemoBooks.SeedDemoBooks(os);
-            var card = new CompanyCardVm(os, "PCP");
+            DemoBooks.SeedDemoBooks(books);
+            var card = new CompanyCardVm(books, "PCP");
             // Books registered at setup record no date, so there is nothing to correct, and the card says why.
             const string nothingToCorrect = "D-298: a registration made at setup has no recorded date, so nothing is offered to correct";
             // The demo books were registered at setup with a TRN and have no recorded date.
