@@ -248,13 +248,13 @@ internal static partial class Gate
             // These sections run after the register checks, each on its own books under the same
             // directory.
             RegisterFormsScreen(dir);
-            D247Termination(dir);
+            EarlyTermination(dir);
             LeaseIsAmended(dir);
             ContractScanIntoLease(dir);
             ContractScanIntoLeaseScreen(dir);
             ListingFeaturesOnScreen(dir);
             OwnersMoney(dir);
-            D247YearClose(dir);
+            YearCloseOnSettings(dir);
             FtaAuditFileOnReports(dir);
             RestoreFromBackupScreen(dir);
         }

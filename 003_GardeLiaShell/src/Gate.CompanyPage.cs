@@ -8,13 +8,13 @@ using GardeLia.Rendering;
 namespace GardeLia.Shell;
 internal static partial class Gate
 {
-  private static void D289Company(string dir)
+  private static void CompanyPage(string dir)
   {
     // Raises Click directly on the control, so the handler runs without a window on screen and
     // without input simulation; a disabled button is pressed all the same.
     void Press(ButtonBase button) => button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 
-    // The Saved indicator the cards cite (N9 Decision 1): its text element, shown.
+    // The Saved indicator the cards cite: its text element, shown.
     bool SavedShown(FrameworkElement root)
     {
       // The first TextBlock reading exactly "Saved" is taken; a collapsed or hidden one counts as
@@ -27,7 +27,7 @@ internal static partial class Gate
     int TaxRateCount(BooksFile books) => books.GetTaxRates("HBL").Count;
 
     // The model-level checks run first, against the same directory, before any window is built.
-    D289CompanyModels(dir);
+    CompanyPageModels(dir);
     Console.WriteLine();
     Console.WriteLine("The Company page on the Windows Settings screen (D-289):");
     string cp = Path.Combine(dir, "d289-company-screen");

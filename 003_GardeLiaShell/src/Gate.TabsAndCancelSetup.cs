@@ -12,7 +12,7 @@ namespace GardeLia.Shell
 {
     internal static partial class Gate
     {
-        private static void D291Tabs(string dir)
+        private static void OneTabPerSection(string dir)
         {
             // Invoking an empty action at ApplicationIdle returns only after every queued
             // higher-priority item has run, so bindings, layout and routing that were posted are
@@ -31,7 +31,7 @@ namespace GardeLia.Shell
             // Blank and whitespace-only texts are dropped and duplicates fold into the set, so two
             // screens compare by which words show and not by how often they show.
             static HashSet<string> Texts(FrameworkElement root) { var set = new HashSet<string>(); foreach (var text in VisualAll<TextBlock>(root).Select(t => t.Text).Where(t => !string.IsNullOrWhiteSpace(t))) set.Add(text); return set; }
-            // D-291: every tabbed screen shows one tab per section. Demo books opened on 2025-06-30.
+            // Every tabbed screen shows one tab per section. Demo books opened on 2025-06-30.
             Console.WriteLine();
             Console.WriteLine("One tab per section on the Windows screen (D-291):");
             var tabsDir = Path.Combine(dir, "d291-tabs");
@@ -42,11 +42,11 @@ namespace GardeLia.Shell
             // The screen is re-read after pumping on every use, because pressing a tab or routing
             // can replace the element tree and an earlier reference would be stale.
             FrameworkElement Routed() { Pump(); return Measured(window.RoutedContent!); }
-            // Set equality means a section that gains or loses tabs without updating D291Screens
+            // Set equality means a section that gains or loses tabs without updating TabbedScreens
             // fails here, before the per-screen checks run.
             Check("the six screens Garnevan named are the tabbed ones, and no other",
-                ShellVm.TabbedSections.SetEquals(D291Screens.Select(s => s.Item1)), string.Join(", ", ShellVm.TabbedSections));
-            foreach (var (tabbed, first) in D291Screens)
+                ShellVm.TabbedSections.SetEquals(TabbedScreens.Select(s => s.Item1)), string.Join(", ", ShellVm.TabbedSections));
+            foreach (var (tabbed, first) in TabbedScreens)
             {
                 window.RouteTo(tabbed);
                 // Purchases opens on its list alone; entering a bill adds a tab of its own beside it.
@@ -113,7 +113,7 @@ namespace GardeLia.Shell
                 // nothing left over from the other tabs.
                 Check($"{tabbed}: the first tab's button brings its contents back as they were", Texts(Routed()).SetEquals(baseline));
             }
-            // The ledger-first opening (D-287(c)): from another tab it returns Leases to its
+            // The ledger-first opening: from another tab it returns Leases to its
             // first tab with the lease open, and the pane starts inside the client area.
             var leaseVm = LeaseReviewVm.Build(file, "PCP", "L-MARINA-07");
             // The start is another tab on purpose, so the check shows that the ledger-first
@@ -169,7 +169,7 @@ namespace GardeLia.Shell
             Check("the PDC register stays one screen, untabbed, cheque clearance (D-287(d)) under it", window.RoutedTabs.Count == 0 && HasText(Routed(), "Cheque clearance"));
         }
 
-        private static void D292CancelSetup(string dir)
+        private static void CancelSetupScreen(string dir)
         {
             void Pump() => Dispatcher.CurrentDispatcher.Invoke(() => { }, DispatcherPriority.ApplicationIdle);
             // The screen is taken to be a panel whose first child is a Border that wraps the
@@ -196,7 +196,7 @@ namespace GardeLia.Shell
                 Step = WizardStep.Opening, EntityId = "PCP", NameEn = "Pearl Crescent Properties LLC",
                 Trn = "100000000000003", Password = "goodpass1", PasswordConfirm = "goodpass1",
             };
-            // D-292: Cancel setup sits in the wizard's header on every step and abandons
+            // Cancel setup sits in the wizard's header on every step and abandons
             // setup without a file, asking before anything is lost.
             Console.WriteLine();
             Console.WriteLine("Cancel setup on the Windows screen (D-292):");
@@ -306,7 +306,7 @@ namespace GardeLia.Shell
             reserved.StartWizardWith(failTier);
             ClickByText(reserved, "Create my books");
             var refused = HasText(Routed(reserved), "Your books could not be created");
-            // D-300: the wizard was at Security, so Back to the questions reopens
+            // The wizard was at Security, so Back to the questions reopens
             // at Security with Create my books.
             ClickByText(reserved, "Back to the questions");
             var reopened = Routed(reserved);
