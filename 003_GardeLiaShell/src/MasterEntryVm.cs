@@ -23,12 +23,12 @@ public sealed class MasterEntryVm
         Kind = kind;
         EntityId = entityId;
         Columns = MasterCsv.Columns(kind);
-        Values = new string[Columns.Count];   // string-valued, the slice-128/killed-double lesson
+        Values = new string[Columns.Count];   // string-valued, not double
         for (var i = 0; i < Values.Length; i++) Values[i] = "";
     }
 
     /// <summary>
-    /// The form of a record that was saved before (slice 329): its company is fixed, its ledger id
+    /// The form of a record that was saved before: its company is fixed, its ledger id
     /// is echoed in the saved csv and locked on the form, and its fields are what was written. A
     /// record is never renamed - this is an edit of its other fields.
     /// </summary>
@@ -62,7 +62,7 @@ public sealed class MasterEntryVm
     /// <summary>A field set by the form itself; not counted as typed.</summary>
     public void Set(int index, string value) => Values[index] = value;
 
-    /// <summary>A field changed by the person; the form may then refill itself (the slice-270
+    /// <summary>A field changed by the person; the form may then refill itself (the
     /// "as you type" fill that earns its keep only while untouched).</summary>
     public void Type(int index, string value)
     {

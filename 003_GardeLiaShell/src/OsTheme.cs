@@ -5,7 +5,7 @@ using Microsoft.Win32;
 namespace GardeLia.Shell;
 
 /// <summary>
-/// The OS side of the shell's theme choice (slice 396). Windows Mode is the one setting that reads
+/// The OS side of the shell's theme choice. Windows Mode is the one setting that reads
 /// the OS at all: the user's AppsUseLightTheme. The title bar of every shell window follows the
 /// palette whatever the choice, so a Light-chosen app on a Dark Windows is not a dark strip above a
 /// light sheet.
@@ -42,7 +42,7 @@ internal static class OsTheme
         _ => Current(),
     };
 
-    /// <summary>Paints the shell's sheets to the saved theme choice (slice 396).</summary>
+    /// <summary>Paints the shell's sheets to the saved theme choice.</summary>
     internal static void Apply() => Surfaces.UseTheme(Resolve(AppSettings.Load(null).Item1.Theme));
 
     /// <summary>Hands a window's title bar the sheet's palette: DWMWA_USE_IMMERSIVE_DARK_MODE, attribute 20 with the older attribute 19 behind it.</summary>
