@@ -25,9 +25,9 @@ public static partial class AppSurfaces
     {
         // Brushes built here are frozen so they can be shared across the template's triggers and
         // instances without change notification; a frozen brush can't be altered afterwards.
-        SolidColorBrush Frozen(System.Windows.Media.Color g)
+        SolidColorBrush Frozen(System.Windows.Media.Color color)
         {
-            var b = new SolidColorBrush(g);
+            var b = new SolidColorBrush(color);
             b.Freeze();
             return b;
         }
@@ -56,23 +56,23 @@ public static partial class AppSurfaces
         template.VisualTree = face;
         // Builds a trigger that applies one setter while the given boolean property is true; every
         // trigger below targets the template part named "face".
-        Trigger Read(DependencyProperty property, DependencyProperty target, object value) => new()
+        Trigger FaceTrigger(DependencyProperty property, DependencyProperty target, object value) => new()
         {
             Property = property, Value = true, Setters = { new Setter(target, value, "face") },
         };
         // Hover darkens the card slightly (6% toward ink), and pressing darkens it further (14%)
         // below. Because the pressed trigger is added later, it wins while both apply.
-        template.Triggers.Add(Read(UIElement.IsMouseOverProperty, Border.BackgroundProperty,
+        template.Triggers.Add(FaceTrigger(UIElement.IsMouseOverProperty, Border.BackgroundProperty,
             Frozen(Toward(Surfaces.Card, Surfaces.Ink, 0.06))));
-        template.Triggers.Add(Read(UIElement.IsMouseOverProperty, Border.BorderBrushProperty,
+        template.Triggers.Add(FaceTrigger(UIElement.IsMouseOverProperty, Border.BorderBrushProperty,
             Surfaces.AccentBrush));
-        template.Triggers.Add(Read(ButtonBase.IsPressedProperty, Border.BackgroundProperty,
+        template.Triggers.Add(FaceTrigger(ButtonBase.IsPressedProperty, Border.BackgroundProperty,
             Frozen(Toward(Surfaces.Card, Surfaces.Ink, 0.14))));
         // Focus draws a thicker accent border, which stands in for the focus visual that is
         // switched off on the button.
-        template.Triggers.Add(Read(UIElement.IsKeyboardFocusedProperty, Border.BorderBrushProperty,
+        template.Triggers.Add(FaceTrigger(UIElement.IsKeyboardFocusedProperty, Border.BorderBrushProperty,
             Surfaces.AccentBrush));
-        template.Triggers.Add(Read(UIElement.IsKeyboardFocusedProperty, Border.BorderThicknessProperty,
+        template.Triggers.Add(FaceTrigger(UIElement.IsKeyboardFocusedProperty, Border.BorderThicknessProperty,
             new Thickness(2)));
         var action = new Border
         {
@@ -170,7 +170,7 @@ public static partial class AppSurfaces
     {
         public System.Windows.Controls.DataGrid proposals; public ReviewQueueVm vm;
         public System.Windows.Controls.TextBlock says;
-        public int n;
+        public int count;
         public System.Windows.Controls.StackPanel prompt; public System.Action onAcceptAll;
         public System.Windows.Controls.Button asked;
         public System.Windows.Controls.StackPanel rejectSaid; public System.Windows.Controls.TextBox reason;
@@ -203,11 +203,11 @@ public static partial class AppSurfaces
         {
             var ticked = vm.TickedDocs;
             // Describes in plain words what each button will do with the current ticks and the
-            // count n.
+            // count.
             says.Text = (ticked.Count == 0
                              ? "Post ticked posts only the entries you tick; nothing is ticked yet."
                              : "Post ticked posts " + string.Join(", ", ticked) + "; the rest stay here.")
-                      + (n > 1 ? $" Confirm all posts all {n} entries listed; the lines of each are shown above, and it asks before anything posts." : " Confirm all posts the 1 entry listed, after asking.");
+                      + (count > 1 ? $" Confirm all posts all {count} entries listed; the lines of each are shown above, and it asks before anything posts." : " Confirm all posts the 1 entry listed, after asking.");
         }
 
         internal void AskToPostAll()
@@ -215,13 +215,13 @@ public static partial class AppSurfaces
             // Clears any earlier prompt or cancellation note so only one question shows at a time.
             prompt.Children.Clear();
             string said;
-            if (n == 1)
+            if (count == 1)
             {
                 said = "Post the 1 entry, " + AllDocs() + "? It posts exactly as shown above.";
             }
             else
             {
-                said = $"Post all {n} entries? {AllDocs()}. Each posts exactly as shown above.";
+                said = $"Post all {count} entries? {AllDocs()}. Each posts exactly as shown above.";
             }
             var line = Surfaces.Line(said, Surfaces.FlagTint);
             line.FontFamily = Surfaces.BodySemiBold;
@@ -237,8 +237,8 @@ public static partial class AppSurfaces
         {
             prompt.Children.Clear();
             prompt.Children.Add(Surfaces.Line(
-                n == 1 ? "Cancelled. Nothing was posted; the entry is still waiting."
-                       : $"Cancelled. Nothing was posted; all {n} entries are still waiting.",
+                count == 1 ? "Cancelled. Nothing was posted; the entry is still waiting."
+                       : $"Cancelled. Nothing was posted; all {count} entries are still waiting.",
                 Colors.Transparent));
             // Focus returns to the button that asked, if one is recorded, so keyboard users land
             // back where they started.

@@ -1167,7 +1167,7 @@ public static partial class AppSurfaces
 
         var state = new ReviewQueueState
         {
-            vm = vm, n = vm.Items.Count, onAccept = onAcceptTicked!, onReject = onReject!, onAcceptAll = onAcceptAll!,
+            vm = vm, count = vm.Items.Count, onAccept = onAcceptTicked!, onReject = onReject!, onAcceptAll = onAcceptAll!,
         };
         state.proposals = ProposalGrid(vm, ctx);
         state.proposals.PreviewKeyDown += state.ToggleOnSpace;

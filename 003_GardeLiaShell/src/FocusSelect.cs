@@ -27,7 +27,7 @@ static class FocusSelect
             EventManager.RegisterClassHandler(t, UIElement.PreviewMouseUpEvent,
                 new MouseButtonEventHandler((_, _) => _pressed = false), true);
             EventManager.RegisterClassHandler(t, UIElement.GotKeyboardFocusEvent,
-                new KeyboardFocusChangedEventHandler(Got), true);
+                new KeyboardFocusChangedEventHandler(OnGotKeyboardFocus), true);
         }
         // Any key going down in any window clears the mouse flag, so a keyboard arrival is
         // not taken for a click.
@@ -57,7 +57,7 @@ static class FocusSelect
         }
     }
 
-    static void Got(object sender, KeyboardFocusChangedEventArgs e)
+    static void OnGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
         // Only the field that itself takes focus acts, not an ancestor the event passes through.
         // Focus arriving from outside the application, with no previous focus, selects nothing.

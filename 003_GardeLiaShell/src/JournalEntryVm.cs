@@ -308,19 +308,19 @@ public sealed partial class JournalEntryVm : ObservableObject
 
     public IReadOnlyList<EntryProblem> Problems()
     {
-        var out_ = new List<EntryProblem>();
+        var problems = new List<EntryProblem>();
         if (string.IsNullOrWhiteSpace(DocNo))
         {
             // Row -1 with no column marks a problem with the journal header rather than a line.
-            out_.Add(new EntryProblem(-1, null, "The journal needs a document number."));
+            problems.Add(new EntryProblem(-1, null, "The journal needs a document number."));
         }
         if (string.IsNullOrWhiteSpace(Description))
         {
-            out_.Add(new EntryProblem(-1, null, "The journal needs a description."));
+            problems.Add(new EntryProblem(-1, null, "The journal needs a description."));
         }
         if (PostingDate is null)
         {
-            out_.Add(new EntryProblem(-1, null,
+            problems.Add(new EntryProblem(-1, null,
                 PostingDateText.Trim().Length == 0
                     ? "The journal needs a date."
                     : $"\"{PostingDateText}\" is not a date. Write it as {DateFormat.ToLowerInvariant()}."));
@@ -328,7 +328,7 @@ public sealed partial class JournalEntryVm : ObservableObject
         var filled = Lines.Where(l => !l.IsBlank).ToList();
         if (filled.Count == 0)
         {
-            out_.Add(new EntryProblem(-1, null, "The journal has no lines."));
+            problems.Add(new EntryProblem(-1, null, "The journal has no lines."));
         }
         for (var r = 0; r < Lines.Count; r++)
         {
@@ -339,19 +339,19 @@ public sealed partial class JournalEntryVm : ObservableObject
             }
             if (!_accounts.ContainsKey(l.AccountCode))
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Account,
+                problems.Add(new EntryProblem(r, EntryColumn.Account,
                     l.AccountCode.Length == 0
                         ? "This line needs an account."
                         : $"There is no account {l.AccountCode}."));
             }
             if (l.PropertyId.Length == 0)
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Property,
+                problems.Add(new EntryProblem(r, EntryColumn.Property,
                     "Every line needs a property (or the overhead bucket)."));
             }
             else if (!_propertyIds.Contains(l.PropertyId))
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Property,
+                problems.Add(new EntryProblem(r, EntryColumn.Property,
                     $"There is no property {l.PropertyId}. Choose one from the list, or add " +
                     "it under Properties first."));
             }
@@ -359,17 +359,17 @@ public sealed partial class JournalEntryVm : ObservableObject
             var credit = ParseAmount(l.CreditText);
             if (debit is null)
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Debit, $"\"{l.DebitText}\" is not an amount."));
+                problems.Add(new EntryProblem(r, EntryColumn.Debit, $"\"{l.DebitText}\" is not an amount."));
             }
             if (credit is null)
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Credit, $"\"{l.CreditText}\" is not an amount."));
+                problems.Add(new EntryProblem(r, EntryColumn.Credit, $"\"{l.CreditText}\" is not an amount."));
             }
             // Both zero or both non-zero is refused; unreadable amounts are already reported, so
             // this check waits until both parse.
             if (debit is not null && credit is not null && debit.Value.IsZero == credit.Value.IsZero)
             {
-                out_.Add(new EntryProblem(r, EntryColumn.Debit,
+                problems.Add(new EntryProblem(r, EntryColumn.Debit,
                     "A line carries either a debit or a credit, not both and not neither."));
             }
         }
@@ -377,11 +377,11 @@ public sealed partial class JournalEntryVm : ObservableObject
         // two.
         if (filled.Count > 0 && !Difference.IsZero)
         {
-            out_.Add(new EntryProblem(-1, null,
+            problems.Add(new EntryProblem(-1, null,
                 "The journal is out of balance by " + DifferenceText +
                 ". Add a line for the difference (F9 fills it), or correct an amount."));
         }
-        return out_;
+        return problems;
     }
 
     public bool CanPost => Problems().Count == 0;

@@ -117,14 +117,14 @@ public static class PurchaseEntrySurface
                 ("Property", nameof(PurchaseDerivedLineVm.PropertyId), false, false, false),
                 ("Description", nameof(PurchaseDerivedLineVm.Description), false, false, false),
                 ("VAT", nameof(PurchaseDerivedLineVm.TaxLabel), false, false, false),
-                (Cur(currency, "Debit"), nameof(PurchaseDerivedLineVm.DebitText), true, false, true),
-                (Cur(currency, "Credit"), nameof(PurchaseDerivedLineVm.CreditText), true, false, true),
+                (WithCurrency(currency, "Debit"), nameof(PurchaseDerivedLineVm.DebitText), true, false, true),
+                (WithCurrency(currency, "Credit"), nameof(PurchaseDerivedLineVm.CreditText), true, false, true),
             ]));
             var summary = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
-            summary.Children.Add(Surfaces.Pair(Cur(currency, "Net"), entry.PreviewNetText));
+            summary.Children.Add(Surfaces.Pair(WithCurrency(currency, "Net"), entry.PreviewNetText));
             summary.Children.Add(Surfaces.Pair("VAT recoverable", entry.PreviewRecoverableVatText));
             summary.Children.Add(Surfaces.Pair("VAT expensed", entry.PreviewIrrecoverableVatText));
-            summary.Children.Add(Surfaces.Pair(Cur(currency, "Owed to supplier"), entry.PreviewPayableText));
+            summary.Children.Add(Surfaces.Pair(WithCurrency(currency, "Owed to supplier"), entry.PreviewPayableText));
             stack.Children.Add(summary);
         }
 
@@ -154,7 +154,7 @@ public static class PurchaseEntrySurface
     /// With no currency the heading stays bare. For example, "Net" with "EUR" becomes "Net (EUR)",
     /// and with "" it stays "Net".
     /// </summary>
-    private static string Cur(string currency, string heading) => currency.Length == 0 ? heading : $"{heading} ({currency})";
+    private static string WithCurrency(string currency, string heading) => currency.Length == 0 ? heading : $"{heading} ({currency})";
 
     private static TextBlock SectionHeading(string text, double top)
     {

@@ -450,7 +450,7 @@ public sealed class RegisterEntryVm
             .Select(i => new LookupItem(i.DocNo, $"{i.Counterparty}, {JournalEntryVm.Money(i.Outstanding)} outstanding"))];
 
     /// <summary>The trimmed value of the field with this label.</summary>
-    private string V(string label) => Values[Fields.ToList().FindIndex(f => f.Label == label)].Trim();
+    private string ValueOf(string label) => Values[Fields.ToList().FindIndex(f => f.Label == label)].Trim();
 
     /// <summary>
     /// Checks the typed entry and, when it reads as one, writes it and
@@ -552,10 +552,10 @@ public sealed class RegisterEntryVm
     private DateOnly? Date(string label, List<string> problems)
     {
         // A field that does not read as a date gives null, and the caller stops before using it.
-        DateOnly? parsed = DateInput.ParseDate(V(label), DateFormat, null);
+        DateOnly? parsed = DateInput.ParseDate(ValueOf(label), DateFormat, null);
         if (parsed is null)
         {
-            problems.Add($"{label}: \"{V(label)}\" is not a date. Write it as {DateFormat.ToLowerInvariant()}.");
+            problems.Add($"{label}: \"{ValueOf(label)}\" is not a date. Write it as {DateFormat.ToLowerInvariant()}.");
         }
         return parsed;
     }
@@ -564,9 +564,9 @@ public sealed class RegisterEntryVm
     {
         // An amount that does not read is reported and returns nil, so the caller still has a
         // value to carry while it collects the other problems.
-        if (JournalEntryVm.ParseAmount(V(label)) is not Fils amount)
+        if (JournalEntryVm.ParseAmount(ValueOf(label)) is not Fils amount)
         {
-            problems.Add($"{label}: \"{V(label)}\" is not an amount.");
+            problems.Add($"{label}: \"{ValueOf(label)}\" is not an amount.");
             return Fils.Zero;
         }
         // When positive is false, nil and negative amounts both pass. Callers that allow nil pass
@@ -584,7 +584,7 @@ public sealed class RegisterEntryVm
     /// </summary>
     private string Property(List<string> problems)
     {
-        string propertyId = V("Property");
+        string propertyId = ValueOf("Property");
         // Overhead is no property, so it skips the lookup. Any other id must exist in these books.
         if (propertyId != "__OVERHEAD__" && _books.GetProperty(propertyId) is null)
         {
@@ -614,7 +614,7 @@ public sealed class RegisterEntryVm
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildAsset(List<string> problems)
     {
         (string label, string costAccount, string accumulatedAccount, AssetKind kind) =
-            Categories.FirstOrDefault(c => c.Cost == V("Category"));
+            Categories.FirstOrDefault(c => c.Cost == ValueOf("Category"));
         // FirstOrDefault on the tuple list gives a default tuple whose label is null when no
         // category has that cost code.
         if (label is null)
@@ -627,7 +627,7 @@ public sealed class RegisterEntryVm
         Fils cost = Amount("Cost", problems);
         Fils residual = Amount("Residual value", problems, positive: false);
         DateOnly? inService = Date("Brought into use", problems);
-        if (!int.TryParse(V("Useful life in months"), NumberStyles.None, CultureInfo.InvariantCulture,
+        if (!int.TryParse(ValueOf("Useful life in months"), NumberStyles.None, CultureInfo.InvariantCulture,
                 out int life))
         {
             problems.Add("Useful life in months is a whole number of months, such as 60.");
@@ -648,11 +648,11 @@ public sealed class RegisterEntryVm
         }
         // Method is a closed choice that opens at its first code and is required. It always holds
         // one of the enum names, so Parse is given a name it can read.
-        DepreciationMethod method = Enum.Parse<DepreciationMethod>(V("Method"));
+        DepreciationMethod method = Enum.Parse<DepreciationMethod>(ValueOf("Method"));
         int rateBps = 0;
         if (method == DepreciationMethod.ReducingBalance)
         {
-            if (!decimal.TryParse(V("Annual rate %"), NumberStyles.AllowDecimalPoint,
+            if (!decimal.TryParse(ValueOf("Annual rate %"), NumberStyles.AllowDecimalPoint,
                     CultureInfo.InvariantCulture, out decimal percent) || percent <= 0 || percent > 100)
             {
                 problems.Add("Reducing balance needs its annual rate, such as 25.");
@@ -673,11 +673,11 @@ public sealed class RegisterEntryVm
         // counted against every asset in the register.
         string assetId = NextId(kind == AssetKind.Tangible ? "FA" : "IA", _books.GetAssets(EntityId).Select(a => a.Id));
         string chargeAccount = kind == AssetKind.Tangible ? "5500" : "5510";
-        var asset = new Asset(assetId, EntityId, propertyId, V("Description"), kind,
+        var asset = new Asset(assetId, EntityId, propertyId, ValueOf("Description"), kind,
             costAccount, accumulatedAccount, chargeAccount, cost, residual,
             inService!.Value, life, method, rateBps);
 
-        string credit = V("Credit the addition to");
+        string credit = ValueOf("Credit the addition to");
         // Without a credit account no addition is proposed, but the asset is still written to the
         // register. This keeps a supplier bill already coded to the cost account from being
         // counted twice.
@@ -693,7 +693,7 @@ public sealed class RegisterEntryVm
 
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildDisposal(List<string> problems)
     {
-        Asset? asset = _books.GetAssets(EntityId).FirstOrDefault(a => a.Id == V("Asset"));
+        Asset? asset = _books.GetAssets(EntityId).FirstOrDefault(a => a.Id == ValueOf("Asset"));
         if (asset is null)
         {
             problems.Add("Pick the asset to dispose of.");
@@ -710,7 +710,7 @@ public sealed class RegisterEntryVm
         var disposal = new AssetDisposal(asset.Id, disposedOn!.Value, proceeds);
         // The gain and loss accounts are passed with the proceeds account. The rule weighs the
         // proceeds against cost less accumulated depreciation.
-        JournalDraft draft = AssetRules.Dispose(asset, disposal, V("Proceeds into"), "4720", "5990");
+        JournalDraft draft = AssetRules.Dispose(asset, disposal, ValueOf("Proceeds into"), "4720", "5990");
         return ($"The disposal of {asset.Id} is recorded and its journal went to the review queue. "
                 + $"Depreciation stops at {disposedOn:yyyy-MM}.",
             [draft], () => _books.AddAssetDisposal(EntityId, disposal));
@@ -726,7 +726,7 @@ public sealed class RegisterEntryVm
         {
             problems.Add("Covers to is before covers from.");
         }
-        string expenseAccount = V("Expense account");
+        string expenseAccount = ValueOf("Expense account");
         // An empty expense account is left for the required check, so only a code that was typed
         // but is not in the chart is refused here.
         if (expenseAccount.Length > 0 && _books.GetAccount(EntityId, expenseAccount) is null)
@@ -741,10 +741,10 @@ public sealed class RegisterEntryVm
         }
 
         string id = NextId("PP", _books.GetPrepayments(EntityId).Select(a => a.Id));
-        var prepayment = new Prepayment(id, EntityId, propertyId, V("Description"), amount,
-            "1230", V("Expense account"), from!.Value, to!.Value, new DateOnly(Today.Year, Today.Month, 1));
+        var prepayment = new Prepayment(id, EntityId, propertyId, ValueOf("Description"), amount,
+            "1230", ValueOf("Expense account"), from!.Value, to!.Value, new DateOnly(Today.Year, Today.Month, 1));
 
-        string credit = V("Credit the opening entry to");
+        string credit = ValueOf("Credit the opening entry to");
         IReadOnlyList<JournalDraft> drafts = credit.Length == 0
             ? []
             : [PrepaymentRules.Recognise(prepayment, credit, Today)];
@@ -772,16 +772,16 @@ public sealed class RegisterEntryVm
         }
 
         string id = NextId("ADV", _books.GetAdvances(EntityId).Select(a => a.Id));
-        var advance = new Advance(id, EntityId, propertyId, V("Customer"), amount, receivedOn!.Value,
-            "2210", V("Note"));
+        var advance = new Advance(id, EntityId, propertyId, ValueOf("Customer"), amount, receivedOn!.Value,
+            "2210", ValueOf("Note"));
         return ($"Advance {id} from {advance.Counterparty} added to the register, and its receipt went to the review queue.",
-            [AdvanceRules.Receive(advance, V("Received into"), receivedOn!.Value)],
+            [AdvanceRules.Receive(advance, ValueOf("Received into"), receivedOn!.Value)],
             () => _books.AddAdvance(advance));
     }
 
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildApplication(List<string> problems)
     {
-        if (_books.GetAdvances(EntityId).FirstOrDefault(a => a.Id == V("Advance")) is not { } advance)
+        if (_books.GetAdvances(EntityId).FirstOrDefault(a => a.Id == ValueOf("Advance")) is not { } advance)
         {
             problems.Add("Pick the advance to apply.");
             return ("", [], null);
@@ -790,10 +790,10 @@ public sealed class RegisterEntryVm
         // application never asks for more than the invoice still owes.
         OpenItem? invoice = Subledger.OpenItems(
                 _books, EntityId, SubledgerKind.Receivable, "1200")
-            .FirstOrDefault(i => string.Equals(i.DocNo, V("Invoice"), StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(i => string.Equals(i.DocNo, ValueOf("Invoice"), StringComparison.OrdinalIgnoreCase));
         if (invoice is null)
         {
-            problems.Add($"There is no open invoice {V("Invoice")}.");
+            problems.Add($"There is no open invoice {ValueOf("Invoice")}.");
             return ("", [], null);
         }
         Fils amount = Amount("Amount", problems);
@@ -823,7 +823,7 @@ public sealed class RegisterEntryVm
 
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildTermination(List<string> problems)
     {
-        if (_books.GetLeases(EntityId).FirstOrDefault(l => l.Id == V("Lease")) is not { } master)
+        if (_books.GetLeases(EntityId).FirstOrDefault(l => l.Id == ValueOf("Lease")) is not { } master)
         {
             problems.Add("Pick the lease that ended.");
             return ("", [], null);
@@ -833,8 +833,8 @@ public sealed class RegisterEntryVm
         DateOnly? last = Date("Last day", problems);
         // Empty means not given. Nil is no penalty. Contractually due stays null, so the rent of
         // the months run into is used instead. Both fields take nil as a value.
-        Fils? due = V("Contractually due").Length == 0 ? null : Amount("Contractually due", problems, positive: false);
-        Fils penaltyAmount = V("Penalty").Length == 0 ? Fils.Zero : Amount("Penalty", problems, positive: false);
+        Fils? due = ValueOf("Contractually due").Length == 0 ? null : Amount("Contractually due", problems, positive: false);
+        Fils penaltyAmount = ValueOf("Penalty").Length == 0 ? Fils.Zero : Amount("Penalty", problems, positive: false);
         if (problems.Count > 0)
         {
             return ("", [], null);
@@ -876,7 +876,7 @@ public sealed class RegisterEntryVm
 
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildAmendment(List<string> problems, ReviewQueue queue)
     {
-        if (_books.GetLeases(EntityId).FirstOrDefault(l => l.Id == V("Lease")) is not { } master)
+        if (_books.GetLeases(EntityId).FirstOrDefault(l => l.Id == ValueOf("Lease")) is not { } master)
         {
             problems.Add("Pick the lease to amend.");
             return ("", [], null);
@@ -884,7 +884,7 @@ public sealed class RegisterEntryVm
         Lease lease = ReMasters.ToLease(master);
 
         DateOnly? from = Date("From month", problems);
-        IReadOnlyList<RentSegment> steps = RentSteps(V("New rent steps"), problems);
+        IReadOnlyList<RentSegment> steps = RentSteps(ValueOf("New rent steps"), problems);
         if (problems.Count > 0)
         {
             return ("", [], null);
@@ -1024,7 +1024,7 @@ public sealed class RegisterEntryVm
             return ("", [], null);
         }
         // The bank field is read only after the required check has passed, so it holds a code.
-        string bank = V(paid ? "Paid from" : "Received into");
+        string bank = ValueOf(paid ? "Paid from" : "Received into");
         if (paid)
         {
             Fils owed = OwedToOwner(_books, queue, EntityId, propertyId);
@@ -1039,8 +1039,8 @@ public sealed class RegisterEntryVm
         // queue both, so it never collides with one already proposed.
         string docNo = NextId(paid ? "OP" : "OC", TakenDocNos(queue));
         JournalDraft draft = paid
-            ? PostingRules.OwnerPayment(EntityId, docNo, propertyId, bank, amount, on!.Value, V("Note"))
-            : PostingRules.OwnerCollection(EntityId, docNo, propertyId, bank, amount, on!.Value, V("Note"));
+            ? PostingRules.OwnerPayment(EntityId, docNo, propertyId, bank, amount, on!.Value, ValueOf("Note"))
+            : PostingRules.OwnerCollection(EntityId, docNo, propertyId, bank, amount, on!.Value, ValueOf("Note"));
         return ((paid
                 ? $"Payment {docNo} of {JournalEntryVm.Money(amount)} to the owner of {propertyId} went to the review queue."
                 : $"Collection {docNo} of {JournalEntryVm.Money(amount)} for the owner of {propertyId} went to the review queue."),
@@ -1052,10 +1052,10 @@ public sealed class RegisterEntryVm
     {
         Fils fee = Amount("Fee", problems);
         DateOnly? on = Date("Charged on", problems);
-        Property? property = _books.GetProperty(V("Property"));
+        Property? property = _books.GetProperty(ValueOf("Property"));
         if (property is null)
         {
-            problems.Add($"There is no property {V("Property")} in these books.");
+            problems.Add($"There is no property {ValueOf("Property")} in these books.");
         }
         if (problems.Count > 0)
         {
@@ -1099,7 +1099,7 @@ public sealed class RegisterEntryVm
 
     private (string, IReadOnlyList<JournalDraft>, Action?) BuildAllocation(List<string> problems, ReviewQueue queue)
     {
-        string bank = V("Bank account");
+        string bank = ValueOf("Bank account");
         string propertyId = Property(problems);
         Fils amount = Amount("Amount", problems);
         DateOnly? on = Date("Allocated on", problems);

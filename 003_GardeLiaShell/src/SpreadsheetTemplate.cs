@@ -172,10 +172,10 @@ public static class SpreadsheetTemplate
                 // In an opening list a row without amounts is an account left unkeyed.
                 if (kind == TemplateKind.Opening && amountsAreEmpty) continue;
 
-                var debit = Amount(debitCell, out var dw);
-                var credit = Amount(creditCell, out var cw);
-                if (dw is not null) refusals.Add($"Row {r}: the debit {dw}");
-                if (cw is not null) refusals.Add($"Row {r}: the credit {cw}");
+                var debit = Amount(debitCell, out var debitWhy);
+                var credit = Amount(creditCell, out var creditWhy);
+                if (debitWhy is not null) refusals.Add($"Row {r}: the debit {debitWhy}");
+                if (creditWhy is not null) refusals.Add($"Row {r}: the credit {creditWhy}");
                 // When either amount failed its refusal is already added above, so the row is
                 // dropped without a second message.
                 if (debit is not null && credit is not null)
