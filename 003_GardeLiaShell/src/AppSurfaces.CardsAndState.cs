@@ -39,9 +39,6 @@ public static partial class AppSurfaces
                 (byte)Math.Round(from.R + ((to.R - from.R) * t)),
                 (byte)Math.Round(from.G + ((to.G - from.G) * t)),
                 (byte)Math.Round(from.B + ((to.B - from.B) * t)));
-        // The handler is copied once so that the enabled state and the click wiring both test the
-        // same value.
-        var act = onClick;
         // Own the whole face, and answer focus and mouse-over visibly.
         var template = new ControlTemplate(typeof(System.Windows.Controls.Button));
         var face = new FrameworkElementFactory(typeof(Border), "face");
@@ -96,7 +93,7 @@ public static partial class AppSurfaces
             HorizontalContentAlignment = HorizontalAlignment.Stretch, Cursor = Cursors.Hand,
             FocusVisualStyle = null,
             // Disabled while there is nothing to open into.
-            IsEnabled = act != null,
+            IsEnabled = onClick != null,
             Content = new DockPanel
             {
                 LastChildFill = false,
@@ -127,9 +124,9 @@ public static partial class AppSurfaces
         AutomationProperties.SetHelpText(block, blurb);
         // Tags the card with the product-control attached property from Surfaces.
         block.SetValue(Surfaces.ProductControlProperty, true);
-        if (act != null)
+        if (onClick != null)
         {
-            block.Click += delegate { act(); };
+            block.Click += delegate { onClick(); };
         }
         return block;
     }

@@ -405,7 +405,7 @@ public sealed partial class LeaseEntryVm : ObservableObject
         // long. For example, two segments of 10,000.00 for 6 months and 10,000.01 for 6 months sum
         // to 120,000.06.
         var paidThroughTheLastWholeMonth = lease.Segments.Aggregate(Fils.Zero,
-            (a, s) => a + new Fils((long)s.MonthlyCashRent.Value * s.Months));
+            (a, s) => a + new Fils(s.MonthlyCashRent.Value * s.Months));
 
         return $"The last month is {MoneyRowVm.Money(lease.Segments[^1].MonthlyCashRent)}, so the {lease.TotalMonths} months add up "
                + $"to {MoneyRowVm.Money(paidThroughTheLastWholeMonth)}. It is one flat rent, and nothing is straight-lined.";

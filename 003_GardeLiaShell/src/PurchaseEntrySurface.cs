@@ -315,7 +315,7 @@ public static class PurchaseEntrySurface
     {
         // With a picker wrapper, the wrapper goes into the layout, but the change handler stays on
         // the inner box, so typed or picked text still reaches the line.
-        var element = pick == null ? (FrameworkElement)box : pick(box);
+        var element = pick == null ? box : pick(box);
         box.TextChanged += (_, _) => set(box.Text);
         return element;
     }
