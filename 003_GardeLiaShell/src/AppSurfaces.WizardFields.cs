@@ -179,7 +179,7 @@ public static partial class AppSurfaces
                     new WizardField("City", vm.City, v => vm.City = v, Rule: "Optional."),
                     // The code is FORMATTED WHILE IT IS TYPED and held to six characters.
                     new WizardField("Company Code", vm.EntityId, v => vm.EntityId = FirstRunVm.NormaliseCompanyCode(v),
-                        Typed: FirstRunVm.CompanyCodeTyped, MaxLength: 6,
+                        Typed: FirstRunVm.CompanyCodeTyped, MaxLength: FirstRunVm.CompanyCodeMaxLength,
                         Rule: "3 to 6 letters or digits. It is stored in upper case and labels every posting."),
                     new WizardField(vm.NameLabel, vm.NameEn, v => vm.NameEn = v, Rule: vm.NameRule),
                     .. (vm.OffersArabic

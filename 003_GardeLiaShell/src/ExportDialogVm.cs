@@ -25,7 +25,7 @@ public sealed partial class ExportDialogVm : ObservableObject
     public const string DateExampleTag = "export-date-example";
 
     public ExportDialogVm(string reportName, DateOnly today,
-        string? dateFormat = null, int yearEndMonth = 12, string? folder = null)
+        string? dateFormat = null, int yearEndMonth = FinancialYear.DefaultEndMonth, string? folder = null)
     {
         ReportName = reportName;
         Spec = ReportRunner.Find(reportName);

@@ -69,7 +69,7 @@ public sealed partial class FirstRunVm : ObservableObject
     public const string CancelledNotice =
         "Setup was cancelled. Your answers were discarded and no books file was made. Choose an option below to start again.";
 
-    [ObservableProperty] private int _yearEndMonth = 12;
+    [ObservableProperty] private int _yearEndMonth = GardeLia.Kernel.FinancialYear.DefaultEndMonth;
 
     public static System.Collections.Generic.IReadOnlyList<string> YearEndOptions { get; } =
         [.. System.Linq.Enumerable.Range(1, 12).Select(GardeLia.Kernel.FinancialYear.EndWords)];

@@ -232,7 +232,7 @@ internal static class HistoryPanel
 
         // With more than 200 matches the list spans pages. Only then can the totals differ from
         // what the rows on screen add up to.
-        if (history.Total > 200)
+        if (history.Total > HistoryFilterVm.PageSize)
         {
             pager.Children.Add(LeaseSurfaces.Hint("The totals on this screen count every match, on every page, not only the rows shown.", double.NaN));
         }

@@ -72,7 +72,7 @@ public partial class SettingsVm : ObservableObject
     /// The company's financial year end month, 1 to 12, read from and kept
     /// on the company.
     /// </summary>
-    [ObservableProperty] private int _yearEndMonth = 12;
+    [ObservableProperty] private int _yearEndMonth = FinancialYear.DefaultEndMonth;
 
     /// <summary>
     /// Read from the vault each time it is asked for, so the count is never cached here.
