@@ -3,7 +3,7 @@ namespace GardeLia.ContractScan;
 // The identity field names. Only fields in this set are accepted as contract identity; anything
 // else models the source suggests is dropped at the contract boundary. `lease_type` was removed:
 // BERA's draft tags a commercial lease "Residential" — the same false value the enum and the
-// reference-model tag already close — so it is no longer read or emitted (Lease ADR 60).
+// reference-model tag already close — so it is no longer read or emitted.
 public static class ContractFields
 {
     /// <summary>
@@ -37,7 +37,7 @@ public static class ContractFields
     ];
 
     // Fields a posting cannot be built without — if any is low confidence the reader blocks the
-    // rail from emitting. `lease_type` was dropped (Lease ADR 60). The lease type (`property_usage`,
+    // rail from emitting. `lease_type` was dropped. The lease type (`property_usage`,
     // else `property_type`) is added to the posting check separately, via LeaseTypeField.
     public static readonly IReadOnlyList<string> PostingCritical =
         [StartDate, EndDate, AnnualRent, Currency, TenantNameEn];

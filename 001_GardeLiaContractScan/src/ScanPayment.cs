@@ -1,7 +1,7 @@
 namespace GardeLia.ContractScan;
 
 // One payment obligation read off the cheque roster (or, for none-cheque families, derived from
-// the rent terms). ONE per cheque slot — PAYMENT_SCHEDULE_ADR.md Field-set design decision 1, the
+// the rent terms). ONE per cheque slot — the
 // contract's #1 falsifiable invariant: the scan must yield exactly `cheque_count` of these. The
 // canonical posting key is `Sequence`, the cheque slot — the identity the Lease capsule reads;
 // `DueDate` is a field like any other, not the key (Lease obligation-set idempotency).
@@ -13,7 +13,7 @@ public sealed record ScanPayment(
     string ChequeNumber,
     string BankName,
     ScanConfidence Confidence,
-    // The reference model (PAYMENT_SCHEDULE_ADR.md Decision 2) carried through the posting
+    // The reference model carried through the posting
     // contract: a BERA cheque is one settlement across TWO charges:
     //   ChargeType    rent | utilities | service_charges | maintenance | security_deposit |
     //                 admin_fee | car_park | other | unknown
@@ -31,7 +31,7 @@ public sealed record ScanPayment(
     // VAT split carried out of the drafter's own two-column cheque roster — NOT an invited field
     // (ContractFields is a closed identity allowlist; these two columns are read positionally off
     // the roster row, exactly as the cheque number already is). Printed only observed, never
-    // computed (lease ADR 63). `Amount` above stays the authoritative line total;
+    // computed. `Amount` above stays the authoritative line total;
     // VatAmount/TotalAmount are the receivable's VAT-inclusive posting amount.
     string? VatAmount = null,
     string? TotalAmount = null,
@@ -45,7 +45,7 @@ public enum ScanPaymentOrigin { Extracted, Derived, Manual, Unknown }
 
 public enum ScanTier { TemplateText, TemplateOcr, Generic, Unknown, Validated }
 
-// Which input route produced a scan (lease ADR 53 + the template route). `Unknown` = legacy
+// Which input route produced a scan, the template route included. `Unknown` = legacy
 // constructions that named only the reading provenance.
 public enum ScanRoute { Text, Ocr, Unknown, CommercialLease }
 
@@ -60,9 +60,9 @@ public sealed record ScannedContract(
     IReadOnlyList<ScanField> Fields,   // fixed order: ContractFields.All
     IReadOnlyList<ScanFlag> Flags,
     IReadOnlyList<ScanPayment> Payments,
-    // Input route the reader took (lease ADR 53): `Text` = the one-pass digital-text read (the
+    // Input route the reader took: `Text` = the one-pass digital-text read (the
     // already-fast line, never a page render), `Ocr` = the min-DPI OCR read. Defaults to
-    // `Unknown` so every pre-ADR construction compiles unchanged.
+    // `Unknown` so every earlier construction compiles unchanged.
     ScanRoute Route = ScanRoute.Unknown)
 {
     /// <summary>
@@ -71,7 +71,7 @@ public sealed record ScannedContract(
     /// </summary>
     public ScanField? Field(string name) => Fields.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.Ordinal));
 
-    // Null when a value is absent OR blank — the detect-properties blanking rule (lease ADR 61).
+    // Null when a value is absent OR blank — the detect-properties blanking rule.
     // A blanked value must behave as absent downstream (LeaseTypeField,
     // LeaseReferenceModel.PeriodPosture).
     public string? Value(string name)
@@ -83,7 +83,7 @@ public sealed record ScannedContract(
     }
 
     // Minimum confidence across the critical fields a posting depends on — the reader blocks the
-    // rail's emit when this is Low (ADR 55 #4: "an unreadable doc is blocked, not mis-posted").
+    // rail's emit when this is Low ("an unreadable doc is blocked, not mis-posted").
     public ScanConfidence PostingConfidence()
     {
         // This filter checks the raw Value rather than Value(name), so a blank-but-present

@@ -13,7 +13,7 @@ public sealed record ChequePaymentOutcome(
     long? InvoiceReviewId = null);
 
 /// <summary>"Tenant X paid cheque N today" is one false move from posting rent revenue a second time,
-/// or from leaving the receivable standing on a tenant who is in fact current (PRD §7.6). This is the
+/// or from leaving the receivable standing on a tenant who is in fact current. This is the
 /// single place that sentence becomes a journal: the cheque is cleared in <c>PdcStateMachine</c>, the
 /// receipt is posted by the kernel, and the books are told the new state.</summary>
 public static class ChequePayments
@@ -21,7 +21,7 @@ public static class ChequePayments
     public static ChequePaymentOutcome Record(BooksFile books, ReviewQueue queue,
         string entityId, string chequeNo, DateOnly paidOn, Func<DateTime>? clock = null)
     {
-        // The books name the cheque and its lease (CONTRACT.md, Agreement 1).
+        // The books name the cheque and its lease.
         var master = books.GetPdcs(entityId)
             .FirstOrDefault(p => string.Equals(p.ChequeNo, chequeNo, StringComparison.OrdinalIgnoreCase));
         // Cheque numbers are matched without regard to case, and the first match wins.

@@ -2,7 +2,7 @@ using GardeLia.Kernel;
 
 namespace GardeLia.RealEstate;
 
-/// <summary>What ending a lease early does to its books (PRD §16.3): a <b>true-up</b> of the rent
+/// <summary>What ending a lease early does to its books: a <b>true-up</b> of the rent
 /// recognised so far against what was contractually due, and, when the tenant broke the contract, a
 /// <b>termination penalty</b> recognised whole on the day it happens.</summary>
 public static class LeaseTermination

@@ -3,7 +3,7 @@ using GardeLia.Kernel;
 namespace GardeLia.RealEstate;
 
 /// <summary>What has been raised against each rent cheque, asked of the books rather than believed of
-/// the cheque (CONTRACT.md, Agreement 4).
+/// the cheque.
 ///
 /// A rent invoice is found by its source document or by its <c>INV-</c> number naming a received
 /// cheque, and is then held against that cheque's lease and covered period, so every cheque for the

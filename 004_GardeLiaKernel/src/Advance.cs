@@ -1,8 +1,8 @@
 namespace GardeLia.Kernel;
 
 /// <summary>
-/// A money-on-account advance received from a customer against a future invoice. Per BR_5_7 §E
-/// (deposits / retainers / tenant-deposit transfers), the advance lives in the line entity it
+/// A money-on-account advance received from a customer against a future invoice. As with
+/// deposits, retainers and tenant-deposit transfers, the advance lives in the line entity it
 /// was paid into. PropertyId is optional so a vendor advance can also live here without Property
 /// context.
 /// </summary>

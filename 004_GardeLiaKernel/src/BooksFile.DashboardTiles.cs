@@ -2,7 +2,7 @@ namespace GardeLia.Kernel;
 
 public sealed partial class BooksFile
 {
-    /// <summary>Pin a figure to Home (Part XLVI). The only way in: in SQL a tile can name a
+    /// <summary>Pin a figure to Home. The only way in: in SQL a tile can name a
     /// figure the read-set cannot run, or a From on a report that takes no period, and Home would
     /// open every time waiting on a figure it has no way to compute.</summary>
     public void AddDashboardTile(DashboardTile t)

@@ -70,7 +70,7 @@ public sealed partial class BooksFile : IDisposable
         return prefix + "-" + next.ToString("D5", CultureInfo.InvariantCulture);
     }
 
-    // ---- record-history surface (§Views → record history) ------------------
+    // ---- record-history surface ------------------
     // Reads a file's structure from the file itself: its tables and their
     // columns; the columns that claim to be references to masters, and whether
     // anything still points at a given value.
@@ -138,7 +138,7 @@ public sealed partial class BooksFile : IDisposable
         return cmd.ExecuteNonQuery();
     }
 
-    /// <summary>A bank account's pinned GL code, for the books GL-cross-check (§9.5).</summary>
+    /// <summary>A bank account's pinned GL code, for the books GL-cross-check.</summary>
     public string? BankAccountGlCode(string entityId, string id)
     {
         using var cmd = Connection.CreateCommand();
@@ -148,7 +148,7 @@ public sealed partial class BooksFile : IDisposable
         return cmd.ExecuteScalar() as string;
     }
 
-    /// <summary>Whether a charge code is built-in — not deletable (§Masters). Missing → false (not built-in).</summary>
+    /// <summary>Whether a charge code is built-in — not deletable. Missing → false (not built-in).</summary>
     public bool IsBuiltInChargeCode(string entityId, string code)
     {
         using var cmd = Connection.CreateCommand();
@@ -230,9 +230,9 @@ public sealed partial class BooksFile : IDisposable
     // unfiltered queries.
 
     /// <summary>
-    /// The journals tab (chapter 10): document identity, AGGREGATED amount (sum of debit lines),
+    /// The journals tab: document identity, AGGREGATED amount (sum of debit lines),
     /// aggregated line count, and the "corrected ±" flag. Corrected = the document number appears in
-    /// some reversal journal's doc_no (reversal used in full: REV- + document number, §6.2) — the
+    /// some reversal journal's doc_no (reversal used in full: REV- + document number) — the
     /// amount is the document's own total, so both the grand and the original of a reverse-then-repost
     /// correction read the same; the flag names which lines are corrections.
     /// </summary>
@@ -338,7 +338,7 @@ WITH f AS (
                OR (coalesce(j.counterparty_name,'')='' AND j.description LIKE $party ESCAPE '\'))
         """;
 
-    /// <summary>The control tabs (chapter 10): one side of the named control account's lines in this
+    /// <summary>The control tabs: one side of the named control account's lines in this
     /// entity, with the journal's description; the filtered side-total is returned with the page for
     /// the drawer's ±{total} label.</summary>
     public HistoryPage<ControlLineRow> QueryControlLines(string entityId, string controlAccount,
@@ -379,9 +379,9 @@ WITH f AS ({ControlSet(side)})
         return new HistoryPage<ControlLineRow>(rows, total);
     }
 
-    /// <summary>The PDCs tab (chapter 10): register slice with tenant resolved from the lease, plus
+    /// <summary>The PDCs tab: register slice with tenant resolved from the lease, plus
     /// the filtered set's amounts and counts (on-hand = sum of OnHand gross; bounced carries its
-    /// stored amount, §3.14).</summary>
+    /// stored amount).</summary>
     public HistoryPage<(PdcMaster Pdc, string Tenant)> QueryPdcs(string entityId, HistoryCriteria c,
         out Fils onHand, out int bouncedCount, out Fils bounced)
     {

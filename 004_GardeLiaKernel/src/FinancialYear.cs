@@ -3,7 +3,7 @@ using System.Globalization;
 namespace GardeLia.Kernel;
 
 /// <summary>
-/// The fiscal year on the month-end rule (Year-End — spec, §The year-end rule is one rule, and one seam).
+/// The fiscal year on the month-end rule.
 /// </summary>
 /// <remarks>
 /// <para>▶ <b>Rule:</b> the fiscal year of a date is the year whose end falls on or after it; an end that does not exist in that year is taken on its last day. So the default, December, makes a calendar year, and February 29 leaves every other year ending on the 28th. Year 0 — the period before the first book — is not a fiscal year and lies outside every range this yields. A year that straddles a jurisdiction's civil-year statute changes nothing here: the draw still comes from the last day of the year, whatever that year starts or ends on.</para>
@@ -27,7 +27,7 @@ public static class FinancialYear
             ? end : DefaultEndMonth;
     }
 
-    /// <summary>Sets the entity's fiscal-year end month; validated <b>before</b> anything is written (spec §The one design constraint).</summary>
+    /// <summary>Sets the entity's fiscal-year end month; validated <b>before</b> anything is written.</summary>
     public static void SetEndMonth(BooksFile books, string entityId, int month)
     {
         // Checked before the write so an out-of-range month never reaches settings, where reading

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>Filters and a page window over the history-and-search plane.</summary>
 /// <remarks>
 /// <para>▶ <b>Rule:</b> all criteria are optional and independent; an omitted criterion filters nothing. The date range is inclusive at both ends; a date criterion restricts the base table, so certificates on engines that do not record their date (the tenant PDC register, the consolidator's) drop out of a dated query rather than defaulting to a predicate that guesses.</para>
-/// <para>◆ <b>Decision:</b> one record carries every criterion. The interface is a flag surface by nature — every record offers Print, and no operation is action-specific (WOS-0018) — so splitting this into a per-action criteria hierarchy would model a distinction the domain does not have and leave the next criterion nowhere to go without another record. New criteria are added here, as one new init property, with a default that filters nothing.</para>
+/// <para>◆ <b>Decision:</b> one record carries every criterion. The interface is a flag surface by nature — every record offers Print, and no operation is action-specific — so splitting this into a per-action criteria hierarchy would model a distinction the domain does not have and leave the next criterion nowhere to go without another record. New criteria are added here, as one new init property, with a default that filters nothing.</para>
 /// </remarks>
 /// <param name="From">Earliest date, inclusive.</param>
 /// <param name="To">Latest date, inclusive.</param>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace GardeLia.Kernel;
 
 /// <summary>
-/// PRE-1. One release journal per scheduled month; a catch-up month says in its narration how many months it covers.
+/// One release journal per scheduled month; a catch-up month says in its narration how many months it covers.
 /// </summary>
 public static class PrepaymentRules
 {
@@ -20,8 +20,7 @@ public static class PrepaymentRules
         for (var i = 0; i < schedule.Count; i++)
         {
             var r = schedule[i];
-            // Catch-up entries carry their months covered in the narration, as the PRE-1 rule
-            // requires.
+            // Catch-up entries carry their months covered in the narration.
             var note = r.IsCatchUp ? $" (catch-up: {r.CaughtUpMonths} months, none posted behind the month it was entered)" : "";
             // The key suffix is the schedule index padded to three digits (0 gives 000), so the
             // keys stay stable only while the schedule's order and length do not change.

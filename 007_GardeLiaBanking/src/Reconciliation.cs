@@ -60,7 +60,7 @@ public static class Reconciliation
     }
 
     /// <summary>
-    /// Bank ↔ GL reconciliation (BRD-C2): each line is tied to a posting of the same
+    /// Bank ↔ GL reconciliation: each line is tied to a posting of the same
     /// amount whose DocNo appears in the reference or narrative, or else to the single
     /// posting of that amount dated within the statement period. The rest goes to
     /// receipt matching; whatever is left then is suspense.
