@@ -63,9 +63,9 @@ public static class ChargeCodes
         // Each row is added under the setup's treatment rather than the table's, though a row the
         // table marks outside scope stays outside scope. Under the Uae baseline, residential rent
         // stays exempt and every other row not outside scope is standard-rated.
-        foreach (var (code, en, ar, treatment, account, deductible, registration) in BuiltIn)
+        foreach (var (code, en, ar, treatment, account, isRent, defers) in BuiltIn)
             books.AddChargeCode(new ChargeCode(
-                entityId, code, en, ar, setup.TreatmentFor(code, treatment), account, deductible, registration, true));
+                entityId, code, en, ar, setup.TreatmentFor(code, treatment), account, isRent, defers, true));
         // Rate rows exist only for SR and ZR, both from the same date, and are added even if no
         // seeded code uses them; exempt and outside-scope codes never get one here.
         books.AddTaxRate(new TaxRate(entityId, TaxCodeFor(VatTreatment.Standard),
@@ -102,7 +102,7 @@ public static class ChargeCodes
     };
 
     // Revenue accounts: split across treatments so the income statement says what it means.
-    private static readonly (string code, string en, string ar, VatTreatment treatment, string account, bool deductible, bool core)[] BuiltIn =
+    private static readonly (string code, string en, string ar, VatTreatment treatment, string account, bool isRent, bool defers)[] BuiltIn =
     {
         (RentResidential, "Residential rent", "إيجار سكني", VatTreatment.Exempt, "4100", true, true),
         (RentCommercial, "Commercial rent", "إيجار تجاري", VatTreatment.Standard, "4100", true, true),

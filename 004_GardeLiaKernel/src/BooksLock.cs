@@ -281,15 +281,15 @@ public sealed class BooksLock : IDisposable
             var read = s.Read(bytes, 0, bytes.Length);
             s.Position = position;
 
-            var lines = Encoding.UTF8.GetString(bytes, 0, read).Split('\t');
+            var fields = Encoding.UTF8.GetString(bytes, 0, read).Split('\t');
             // Fewer than six tab-separated fields, or a different first field, is treated as no
             // record rather than a parse error.
-            if (lines.Length < 6 || lines[0] != "gardelia-lock-1") return null;     // not ours, or overwritten by something else mid-race
+            if (fields.Length < 6 || fields[0] != "gardelia-lock-1") return null;     // not ours, or overwritten by something else mid-race
 
-            return new LockHolder(lines[1], lines[2],
-                int.Parse(lines[3], CultureInfo.InvariantCulture),
-                DateTime.Parse(lines[4], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
-                DateTime.Parse(lines[5], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+            return new LockHolder(fields[1], fields[2],
+                int.Parse(fields[3], CultureInfo.InvariantCulture),
+                DateTime.Parse(fields[4], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                DateTime.Parse(fields[5], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
         }
         catch (FormatException) { return null; }
         catch (IOException) { return null; }

@@ -391,10 +391,10 @@ public static class Exports
     public static void Vat201(BooksFile books, string entityId, DateOnly from, DateOnly to, string dir)
     {
         // Both VAT builders are passed the same two account codes.
-        var box = Vat201Builder.Build(books, entityId, from, to, "2300", "2310");
+        var vat201 = Vat201Builder.Build(books, entityId, from, to, "2300", "2310");
         var headers = new[] { "Box", "Label", "Amount (AED)", "VAT (AED)" };
-        var rows = box.Boxes.Select(b => new[] { b.Id, b.Label, b.Amount.ToString(), b.Vat.ToString() }).ToList();
-        var notes = box.Warnings.Select(w => new ReportNote(w.Title, w.Detail)).ToList();
+        var rows = vat201.Boxes.Select(b => new[] { b.Id, b.Label, b.Amount.ToString(), b.Vat.ToString() }).ToList();
+        var notes = vat201.Warnings.Select(w => new ReportNote(w.Title, w.Detail)).ToList();
         WriteReport(dir, "vat201-workings", "VAT201", "VAT201", $"VAT 201 Workings · {from:yyyy-MM-dd} to {to:yyyy-MM-dd}",
             headers, rows, numericCols: [2, 3], lastRowIsTotal: false, protect: true, notes: notes, entityName: NameOf(books, entityId));
         // The notices are written as their own CSV as well, so they can be read without opening
@@ -488,11 +488,11 @@ public static class Exports
     private static void AgingOf(BooksFile books, string entityId, DateOnly asOf, string dir,
         SubledgerKind kind, string account, string slug, string sheet, string table, string title)
     {
-        var rows0 = Subledger.AgeAll(Subledger.OpenItems(books, entityId, kind, account), asOf);
+        var aging = Subledger.AgeAll(Subledger.OpenItems(books, entityId, kind, account), asOf);
         var headers = new[] { "Counterparty", "Current", "1-30", "31-60", "61-90", "90+", "Total" };
         // The bucket amounts are taken in the order the aging returns them. They must line up with
         // the five bucket headers.
-        var rows = rows0.Select(a => new[] { a.Counterparty }.Concat(a.Buckets.Select(b => b.Amount.ToString())).Append(a.Total.ToString()).ToArray()).ToList();
+        var rows = aging.Select(a => new[] { a.Counterparty }.Concat(a.Buckets.Select(b => b.Amount.ToString())).Append(a.Total.ToString()).ToArray()).ToList();
         WriteReport(dir, slug, sheet, table, $"{title} · as at {asOf:yyyy-MM-dd}", headers, rows,
             numericCols: [1, 2, 3, 4, 5, 6], entityName: NameOf(books, entityId));
     }

@@ -443,11 +443,11 @@ public static class PdfExports
                                 return t.Cell().PaddingVertical(3);
                             }
 
-                            var en0 = Cell();
+                            var enCell = Cell();
                             var mid = Cell();
-                            var ar0 = Cell();
+                            var arCell = Cell();
 
-                            var enText = en0.Text(en);
+                            var enText = enCell.Text(en);
                             if (total)
                             {
                                 enText.Bold();
@@ -476,7 +476,7 @@ public static class PdfExports
 
                             // Arabic labels are right-aligned so they sit against the outer edge
                             // of the table.
-                            var arText = ar0.AlignRight().Text(ar);
+                            var arText = arCell.AlignRight().Text(ar);
                             if (total)
                             {
                                 arText.Bold();

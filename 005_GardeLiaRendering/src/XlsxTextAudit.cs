@@ -177,19 +177,19 @@ public static class XlsxTextAudit
     {
         column = 0;
         row = 0;
-        var letters = reference.Replace("$", "");
+        var plain = reference.Replace("$", "");
         var index = 0;
-        while (index < letters.Length && char.IsAsciiLetter(letters[index]))
+        while (index < plain.Length && char.IsAsciiLetter(plain[index]))
         {
             // Column letters are read as bijective base 26, so "AB" gives 1 × 26 + 2 = 28 and "A"
             // gives 1; "$" markers were removed first.
-            column = column * 26 + (char.ToUpperInvariant(letters[index]) - 'A' + 1);
+            column = column * 26 + (char.ToUpperInvariant(plain[index]) - 'A' + 1);
             index++;
         }
 
         // A reference needs at least one letter followed by a positive row of plain digits, so
         // "12", "A", "A0" and "A-1" all fail.
-        return index > 0 && index < letters.Length && int.TryParse(letters.AsSpan(index), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out row) && row > 0;
+        return index > 0 && index < plain.Length && int.TryParse(plain.AsSpan(index), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out row) && row > 0;
     }
 
     public static bool TryArea(string range, out (int FirstColumn, int FirstRow, int LastColumn, int LastRow) area)

@@ -8,12 +8,12 @@ public static class FafBuilder
     /// <summary>
     /// Commas would split fields and newlines would split rows, so both are replaced.
     /// </summary>
-    private static String San(String s) => s.Replace(',', ';').Replace("\r", "").Replace("\n", " ");
+    private static String CsvSafe(String s) => s.Replace(',', ';').Replace("\r", "").Replace("\n", " ");
     private static String Dmy(DateOnly d) => $"{d:dd-MM-yyyy}";
     /// <summary>
     /// Invariant culture keeps a dot decimal separator whatever the machine locale.
     /// </summary>
-    private static String M(Fils f) => f.ToMajor().ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+    private static String Money(Fils f) => f.ToMajor().ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Recognized output tax codes.</summary>
     internal static Boolean IsOutputCode(String? c) => c == "SR" || c == "SR-RES" || c == "ZR" || c == "EX" || c == "OS";
@@ -44,16 +44,16 @@ public static class FafBuilder
         Boolean IsOutputRelevant(PostedLine l) => HasOutputTaxLine(l) || IsOutputVatLine(l);
         Boolean IsPartyLine(PostedLine l) => l.TaxCode == null && IsCleanReportable(l);
 
-        var fil = new System.Text.StringBuilder();
-        fil.AppendLine("CompInfoStart");
-        fil.AppendLine(String.Join(",", new[]
+        var csv = new System.Text.StringBuilder();
+        csv.AppendLine("CompInfoStart");
+        csv.AppendLine(String.Join(",", new[]
         {
-            San(entity.NameEn), San(entity.NameAr), entity.Trn ?? "", "", "", "", "",
+            CsvSafe(entity.NameEn), CsvSafe(entity.NameAr), entity.Trn ?? "", "", "", "", "",
             Dmy(from), Dmy(to), Dmy(DateOnly.FromDateTime(DateTime.UtcNow)), "GardeLia 1.0", "FAFv1.0.0",
         }));
-        fil.AppendLine("CompInfoEnd");
+        csv.AppendLine("CompInfoEnd");
 
-        fil.AppendLine("PurcDataStart");
+        csv.AppendLine("PurcDataStart");
         var outNet = Fils.Zero; var inNet = Fils.Zero; Int32 outCount = 0;
         foreach (var g in lines.Where(IsReportable).GroupBy(l => l.JournalId))
         {
@@ -76,18 +76,18 @@ public static class FafBuilder
             // SR-BLOCKED is reported as SR.
             var taxCode = repLine.TaxCode == "SR-BLOCKED" ? "SR" : repLine.TaxCode!;
 
-            fil.AppendLine(String.Join(",", new[]
+            csv.AppendLine(String.Join(",", new[]
             {
-                San(h.DocNo ?? ""), "", Dmy(h.Item3), San(h.Description), "", "1",
-                San(repLine.Description),
-                M(outVat), M(inVat), taxCode, "XXX", "0.00", "0.00",
+                CsvSafe(h.DocNo ?? ""), "", Dmy(h.Item3), CsvSafe(h.Description), "", "1",
+                CsvSafe(repLine.Description),
+                Money(outVat), Money(inVat), taxCode, "XXX", "0.00", "0.00",
             }));
             outNet += outVat; inNet += inVat; outCount++;
         }
-        fil.AppendLine($"PurcDataEnd,{M(outNet)},{M(inNet)},{outCount}");
+        csv.AppendLine($"PurcDataEnd,{Money(outNet)},{Money(inNet)},{outCount}");
 
         var partyLines = lines.ToLookup(l => l.JournalId);
-        fil.AppendLine("SuppDataStart");
+        csv.AppendLine("SuppDataStart");
         var supDebit = Fils.Zero; var supCredit = Fils.Zero; Int32 supCount = 0;
         foreach (var g in lines.Where(IsOutputRelevant)
                                .GroupBy(l => l.JournalId))
@@ -110,36 +110,36 @@ public static class FafBuilder
                 .Aggregate(Fils.Zero, (a, l) => a + l.Credit - l.Debit);
             var rep = partyLegsInGroup.FirstOrDefault() ?? g.First();
             // Cannot fail: a group exists only when a line is HasOutputTaxLine or IsOutputVatLine.
-            var reportablTax = outputInGroup.FirstOrDefault()?.TaxCode
+            var reportableTax = outputInGroup.FirstOrDefault()?.TaxCode
                 ?? group.First(IsOutputVatLine).TaxCode;
-            fil.AppendLine(String.Join(",", new[]
+            csv.AppendLine(String.Join(",", new[]
             {
-                San(h.DocNo ?? ""), "", Dmy(h.Item3), San(h.Description), "1",
-                San(rep.Description), M(debit), M(credit), reportablTax,
+                CsvSafe(h.DocNo ?? ""), "", Dmy(h.Item3), CsvSafe(h.Description), "1",
+                CsvSafe(rep.Description), Money(debit), Money(credit), reportableTax,
                 "", "XXX", "0.00", "0.00",
             }));
             supDebit += debit; supCredit += credit; supCount++;
         }
-        fil.AppendLine($"SuppDataEnd,{M(supDebit)},{M(supCredit)},{supCount}");
+        csv.AppendLine($"SuppDataEnd,{Money(supDebit)},{Money(supCredit)},{supCount}");
 
-        fil.AppendLine("GLDataStart");
+        csv.AppendLine("GLDataStart");
         var glDebit = Fils.Zero; var glCredit = Fils.Zero; Int32 glCount = 0;
         foreach (var l in lines)
         {
             var h = headers[l.JournalId];
-            fil.AppendLine(String.Join(",", new[]
+            csv.AppendLine(String.Join(",", new[]
             {
-                Dmy(l.PostingDate), l.AccountCode, San(books.GetAccount(entity.Id, l.AccountCode).NameEn),
-                San(l.Description), San(h.DocNo ?? ""), h.Item5, San(h.Description),
-                M(l.Debit), M(l.Credit),
+                Dmy(l.PostingDate), l.AccountCode, CsvSafe(books.GetAccount(entity.Id, l.AccountCode).NameEn),
+                CsvSafe(l.Description), CsvSafe(h.DocNo ?? ""), h.Item5, CsvSafe(h.Description),
+                Money(l.Debit), Money(l.Credit),
             }));
             glDebit += l.Debit; glCredit += l.Credit; glCount++;
         }
         // The section totals cover every posted line for the entity in range, so debit and credit
         // should match when postings balance.
-        fil.AppendLine($"GLDataEnd,{M(glDebit)},{M(glCredit)},{glCount},AED");
+        csv.AppendLine($"GLDataEnd,{Money(glDebit)},{Money(glCredit)},{glCount},AED");
 
         var totals = new FafTotals(outNet, inNet, outCount, supDebit, supCredit, supCount, glDebit, glCredit, glCount);
-        return (fil.ToString(), totals);
+        return (csv.ToString(), totals);
     }
 }
