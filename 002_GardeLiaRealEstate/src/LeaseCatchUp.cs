@@ -27,8 +27,8 @@ public static class LeaseCatchUp
         // original key.
         foreach (var h in books.GetJournalHeaders())
         {
-            handled.Add((h.Item2, h.Item4));
-            handled.Add((h.Item2, h.Item3));
+            handled.Add((h.DocNo, h.PostingDate));
+            handled.Add((h.DocNo, h.DocDate));
         }
 
         // Every proposal already waiting in the queue counts as handled too, so deriving again cannot
@@ -140,7 +140,7 @@ public static class LeaseCatchUp
                 {
                     // Only the draft is used here; whatever the invoicing reports it could not
                     // read is dropped from the catch-up.
-                    invoice = LeaseDue.Invoice(books, lease, pdc, property, rentCode).Item1;
+                    invoice = LeaseDue.Invoice(books, lease, pdc, property, rentCode).Draft;
                 }
                 catch (PostingException ex)
                 {

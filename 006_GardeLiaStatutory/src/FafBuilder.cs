@@ -23,7 +23,7 @@ public static class FafBuilder
         String outputVatAccount = "2300", String inputVatAccount = "2310")
     {
         var headers = books.GetJournalHeaders()
-            .Where(h => h.Item4 >= from && h.Item4 <= to)
+            .Where(h => h.PostingDate >= from && h.PostingDate <= to)
             .ToDictionary(h => h.Id);
         var lines = books.GetAllPostedLines()
             .Where(l => l.EntityId == entity.Id && l.PostingDate >= from && l.PostingDate <= to)
@@ -57,7 +57,7 @@ public static class FafBuilder
         var outNet = Fils.Zero; var inNet = Fils.Zero; Int32 outCount = 0;
         foreach (var g in lines.Where(IsReportable).GroupBy(l => l.JournalId))
         {
-            // Header filtering uses Item4 while lines filter on PostingDate; a grouped journal
+            // Header filtering uses the journal's PostingDate while lines filter on their own; a grouped journal
             // whose header falls outside the range has no entry here and the lookup throws.
             var h = headers[g.Key];
             var linesInGroup = g.ToList();
@@ -78,7 +78,7 @@ public static class FafBuilder
 
             csv.AppendLine(String.Join(",", new[]
             {
-                CsvSafe(h.DocNo ?? ""), "", Dmy(h.Item3), CsvSafe(h.Description), "", "1",
+                CsvSafe(h.DocNo ?? ""), "", Dmy(h.DocDate), CsvSafe(h.Description), "", "1",
                 CsvSafe(repLine.Description),
                 Money(outVat), Money(inVat), taxCode, "XXX", "0.00", "0.00",
             }));
@@ -114,7 +114,7 @@ public static class FafBuilder
                 ?? group.First(IsOutputVatLine).TaxCode;
             csv.AppendLine(String.Join(",", new[]
             {
-                CsvSafe(h.DocNo ?? ""), "", Dmy(h.Item3), CsvSafe(h.Description), "1",
+                CsvSafe(h.DocNo ?? ""), "", Dmy(h.DocDate), CsvSafe(h.Description), "1",
                 CsvSafe(rep.Description), Money(debit), Money(credit), reportableTax,
                 "", "XXX", "0.00", "0.00",
             }));
@@ -130,7 +130,7 @@ public static class FafBuilder
             csv.AppendLine(String.Join(",", new[]
             {
                 Dmy(l.PostingDate), l.AccountCode, CsvSafe(books.GetAccount(entity.Id, l.AccountCode).NameEn),
-                CsvSafe(l.Description), CsvSafe(h.DocNo ?? ""), h.Item5, CsvSafe(h.Description),
+                CsvSafe(l.Description), CsvSafe(h.DocNo ?? ""), h.SourceType, CsvSafe(h.Description),
                 Money(l.Debit), Money(l.Credit),
             }));
             glDebit += l.Debit; glCredit += l.Credit; glCount++;
