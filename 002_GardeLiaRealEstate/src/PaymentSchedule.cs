@@ -368,7 +368,7 @@ public static partial class PaymentSchedule
             var net = dated.Aggregate(Fils.Zero, (a, r) => a + nets[r.P.Row]);
             // The day count runs from start to end inclusive, so a term of 1 January to 15
             // February is 46 days and the stub takes its share of the net by those days.
-            var monthlyCashRentInFils = stubDays > 0 ? SplitWithStub(net, months, (int)(end.DayNumber - start.DayNumber + 1)) : StraightLineEngine.EvenSplitFinalRemainder(net, months);
+            var monthlyCashRentInFils = stubDays > 0 ? SplitWithStub(net, months, end.DayNumber - start.DayNumber + 1) : StraightLineEngine.EvenSplitFinalRemainder(net, months);
             monthly.AddRange(monthlyCashRentInFils);
             if (months > 1 && monthlyCashRentInFils.Last() != monthlyCashRentInFils[0])
                 notes.Add(
@@ -384,7 +384,7 @@ public static partial class PaymentSchedule
                 var m = monthsOf[p.Row];
                 var net = nets[p.Row];
                 var monthlyCashRentInFils = (stubDays > 0 && p.Row == dated[dated.Count - 1].P.Row)
-                    ? SplitWithStub(net, m, (int)(p.CoveredTo!.Value.DayNumber - p.CoveredFrom!.Value.DayNumber + 1))
+                    ? SplitWithStub(net, m, p.CoveredTo!.Value.DayNumber - p.CoveredFrom!.Value.DayNumber + 1)
                     : StraightLineEngine.EvenSplitFinalRemainder(net, m);
                 monthly.AddRange(monthlyCashRentInFils);
                 if (m > 1 && monthlyCashRentInFils.Last() != monthlyCashRentInFils[0])

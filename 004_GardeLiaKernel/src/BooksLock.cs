@@ -255,7 +255,7 @@ public sealed class BooksLock : IDisposable
 
         // ownsHandle makes the FileStream close the descriptor. If building the stream fails, the
         // handle is disposed here so the descriptor does not leak.
-        var handle = new SafeFileHandle((IntPtr)descriptor, ownsHandle: true);
+        var handle = new SafeFileHandle(descriptor, ownsHandle: true);
         try { return new FileStream(handle, FileAccess.Read); }
         catch (Exception)
         {

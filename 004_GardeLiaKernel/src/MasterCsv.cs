@@ -114,7 +114,7 @@ public static class MasterCsv
         Property p => [p.Id, p.Name, p.Emirate ?? "", p.UseClass == 'C' ? "Commercial" : "Residential"],
         BankAccount b => [b.Id, b.GlAccountCode, b.Archetype.ToString(), b.LockedPropertyId ?? "", b.BankName ?? "", b.Iban is null ? "" : Iban.Printed(b.Iban)],
         ChargeCode c => [c.Code, c.LabelEn, c.LabelAr, c.Treatment.ToString(), c.AccountCode, YesNo(c.IsRent), YesNo(c.Defers)],
-        TaxRate t => [t.TaxCode, t.EffectiveFrom.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ((decimal)t.RateBasisPoints / 100m).ToString("0.##", CultureInfo.InvariantCulture)],
+        TaxRate t => [t.TaxCode, t.EffectiveFrom.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), (t.RateBasisPoints / 100m).ToString("0.##", CultureInfo.InvariantCulture)],
         _ => throw new ArgumentOutOfRangeException(nameof(record), $"no cells for {record.GetType().Name} ({kind})"),
     };
 

@@ -65,7 +65,7 @@ public static class Subledger
         // once per entity here.
         var namedLater = kind == SubledgerKind.Receivable
             ? books.LeaseTenantsOfUnnamedJournals(entityId)
-            : (IReadOnlyDictionary<long, string>)new Dictionary<long, string>();
+            : new Dictionary<long, string>();
         foreach (var l in lines)
         {
             // Throws if a posted line refers to a journal id with no header.
