@@ -48,8 +48,7 @@ public static class ContractScanIntake
                 "before the contract that sits on it");
         // Derivation runs before the lease is added, so a property or due-date failure throws
         // while the books are still untouched.
-        var (due, propertyNotes) = DeriveDue(books, proposal, property, asOf);
-        var postingNotes = propertyNotes;
+        var (due, postingNotes) = DeriveDue(books, proposal, property, asOf);
 
         // Postings that would land in a closed month are redated; the ones moved are reported.
         var (dated, redated) = ClosedMonthDating.Apply(books, lease.EntityId, due);
