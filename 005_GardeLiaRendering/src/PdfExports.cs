@@ -432,15 +432,15 @@ public static class PdfExports
                                 {
                                     // The total row carries a rule above only. Unlike report
                                     // totals, there is no rule below.
-                                    return RuledOnEdge(t.Cell(), TotalRuleAbove, 0, AccentRule).PaddingVertical(3);
+                                    return RuledOnEdge(t.Cell(), TotalRuleAbove, 0, AccentRule).PaddingVertical(InvoiceCellPadding);
                                 }
                                 if (rule)
                                 {
                                     // rule: true draws a 1 pt grey line above, separating the
                                     // description and amount groups.
-                                    return RuledOnEdge(t.Cell(), 1, 0, Colors.Grey.Medium).PaddingVertical(3);
+                                    return RuledOnEdge(t.Cell(), 1, 0, Colors.Grey.Medium).PaddingVertical(InvoiceCellPadding);
                                 }
-                                return t.Cell().PaddingVertical(3);
+                                return t.Cell().PaddingVertical(InvoiceCellPadding);
                             }
 
                             var enCell = Cell();

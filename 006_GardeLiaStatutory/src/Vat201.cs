@@ -73,8 +73,8 @@ public static class Vat201Builder
         var boxes = new List<Vat201Box>();
 
         // Boxes 1a-1g: standard rated supplies, net and output tax, one row per emirate.
-        var supplies = new Fils(0);
-        var outputTax = new Fils(0);
+        var supplies = Fils.Zero;
+        var outputTax = Fils.Zero;
         foreach (var (emirate, box) in EmirateBox)
         {
             // Only lines whose Emirate exactly matches a key in EmirateBox reach a 1a-1g row. Any
