@@ -432,22 +432,22 @@ public static class PdfExports
                                 {
                                     // The total row carries a rule above only. Unlike report
                                     // totals, there is no rule below.
-                                    return RuledOnEdge(t.Cell(), TotalRuleAbove, 0, AccentRule).PaddingVertical(3);
+                                    return RuledOnEdge(t.Cell(), TotalRuleAbove, 0, AccentRule).PaddingVertical(InvoiceCellPadding);
                                 }
                                 if (rule)
                                 {
                                     // rule: true draws a 1 pt grey line above, separating the
                                     // description and amount groups.
-                                    return RuledOnEdge(t.Cell(), 1, 0, Colors.Grey.Medium).PaddingVertical(3);
+                                    return RuledOnEdge(t.Cell(), 1, 0, Colors.Grey.Medium).PaddingVertical(InvoiceCellPadding);
                                 }
-                                return t.Cell().PaddingVertical(3);
+                                return t.Cell().PaddingVertical(InvoiceCellPadding);
                             }
 
-                            var en0 = Cell();
+                            var enCell = Cell();
                             var mid = Cell();
-                            var ar0 = Cell();
+                            var arCell = Cell();
 
-                            var enText = en0.Text(en);
+                            var enText = enCell.Text(en);
                             if (total)
                             {
                                 enText.Bold();
@@ -476,7 +476,7 @@ public static class PdfExports
 
                             // Arabic labels are right-aligned so they sit against the outer edge
                             // of the table.
-                            var arText = ar0.AlignRight().Text(ar);
+                            var arText = arCell.AlignRight().Text(ar);
                             if (total)
                             {
                                 arText.Bold();
