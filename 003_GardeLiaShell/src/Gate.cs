@@ -54,7 +54,7 @@ internal static partial class Gate
     /// </summary>
     private const string ScalePass = "gate";
 
-    /// <summary>One welcome pass: the book list plus three today-aware (D-290(h)) book loads.</summary>
+    /// <summary>One welcome pass: the book list plus three today-aware book loads.</summary>
     private const double HomeBandMs = 5_000;
 
     /// <summary>
@@ -181,14 +181,14 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-132(b) and D-132(d). The wizard asked what kind of entity it was holding with a
-    /// text box whose watermark was its only instruction (Shell.cs:1400 in the previous
+    /// The wizard asked what kind of entity it was holding with a
+    /// text box whose watermark was its only instruction (in the previous
     /// build), and rendered the company code, address and phone only when a step PRINTED
     /// an error. "tannas" came straight back from the entity step; "llc" was a company
     /// code it could never leave.
     ///
     /// Same standing correction as <see cref="ControlsRespond"/>: what it inspects is the
-    /// surface the runner builds (D-027) and the ENTRY-TAB relay measures (D-037).
+    /// surface the runner builds and the ENTRY-TAB relay measures.
     /// </summary>
     private static void WizardControlsAreReal()
     {
@@ -292,8 +292,8 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-226 (b), F5, against the controls and not the words: every password box in the
-    /// product has an eye, it has the same WIDTH with it and without it (D-027), and the
+    /// Against the controls and not the words: every password box in the
+    /// product has an eye, it has the same WIDTH with it and without it, and the
     /// box the operator is reading is the one that is filled in.
     /// </summary>
     private static void PasswordsCanBeShown()
@@ -346,7 +346,7 @@ internal static partial class Gate
                   !PasswordReveal.IsShown(box) && clear.Count == 0, $"{clear.Count} clear boxes left");
         }
 
-        // The warning leaves the introduction and lands on the step, highlighted (F5).
+        // The warning leaves the introduction and lands on the step, highlighted.
         var texts = Descendants<TextBlock>(security);
         var warning = texts.FirstOrDefault(t => AutomationProperties.GetName(t) == "Warning");
         // Exactly one mention is expected, and that one is the highlighted warning line. Two would
@@ -368,7 +368,7 @@ internal static partial class Gate
               && Below(create, warning, security),
               "out of order");
 
-        // D-226(b) is one rule for both boxes: the unlock prompt offers the same control.
+        // One rule for both boxes: the unlock prompt offers the same control.
         string? submitted = null;
         // The callback records what the prompt submits, so the check can see which text Open
         // actually sent.
@@ -391,13 +391,13 @@ internal static partial class Gate
                   submitted == "Open-me-2", "submitted \"" + submitted + "\"");
         }
 
-        // The count is only worth having because it is from the page (D-027):
+        // The count is only worth having because it is from the page:
         Check("control: the Tax step has no eye, so the count is of password boxes and not of buttons",
               Eyes(Measured(AppSurfaces.Wizard(new FirstRunVm { Step = WizardStep.Tax }))).Count == 0, "");
     }
 
     /// <summary>
-    /// F8 from the UAT, and the whole of the product's theming decision (D-226(b)): Light,
+    /// The whole of the product's theming decision: Light,
     /// Dark or System, chosen and remembered, following Windows by default. Proven as the
     /// operator proves it: choose it, and the window redraws.
     /// </summary>
@@ -425,7 +425,7 @@ internal static partial class Gate
             ComboBox? Theme(MainWindow m) => Descendants<ComboBox>(m.RoutedContent)
                 .FirstOrDefault(c => ((CollectionView)c.Items).Contains("Dark"));
 
-            // There is a place to choose it, offering all three and no others (F8):
+            // There is a place to choose it, offering all three and no others:
             ComboBox? theme = Theme(win);
             Check("Settings shows a Theme picker offering System, Light and Dark",
                   theme is not null && ((CollectionView)theme.Items).Count == 3 && (string)theme.Items[0]! == "System",
@@ -478,7 +478,7 @@ internal static partial class Gate
     }
 
     /// <summary>
-    /// D-226, F2: the product wears its mark. The brief is explicit that the mark belongs
+    /// The product wears its mark. The brief is explicit that the mark belongs
     /// to the product and not to the header - so the FRAME has it (Window.Icon is the
     /// title bar's icon and the taskbar's), and the welcome screen keeps the mark it
     /// always had, blue and white and used nowhere else (the window is almost all Ink now).
@@ -507,7 +507,7 @@ internal static partial class Gate
                   ? $"{(win.Icon as System.Windows.Media.Imaging.BitmapFrame)?.Decoder.Frames.Count} sizes" : "no icon");
 
         // Every surface carries the same mark: the routed section, and the chrome the
-        // operator sees before a book is in view (D-226, F7).
+        // operator sees before a book is in view.
         var samples = SampleBooks.Create(Path.Combine(dir, "mark"));
         using (var books = GardeLia.Kernel.BooksFile.Open(samples, "sample"))
         {
