@@ -622,7 +622,7 @@ internal sealed class MainWindow : Window
     // shown; false when the password or the file did not open them.
     private bool TryOpen(string booksPath, string password, bool remember)
     {
-        BooksFile books = null;
+        BooksFile? books = null;
         try
         {
             books = BooksFile.Open(booksPath, password);
