@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, written for GardeLia (no registry here serves QuestPDF). It holds only the
-// members 005_GardeLiaRendering/src/PdfExports.cs calls. This file: the layout elements. Each element
+// members GardeLia.Rendering/src/PdfExports.cs calls. This file: the layout elements. Each element
 // places what fits in the room it is given and hands back the rest for the next page.
 using QuestPDF.Infrastructure;
 using SkiaSharp;

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, written for GardeLia (no registry here serves QuestPDF). It holds only the
-// members 005_GardeLiaRendering/src/PdfExports.cs calls. This file: the fluent API that builds the
+// members GardeLia.Rendering/src/PdfExports.cs calls. This file: the fluent API that builds the
 // element tree (Elements.cs, Text.cs) and the PDF / PNG generation entry points (Output.cs).
 using QuestPDF.Elements;
 using QuestPDF.Helpers;

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, written for GardeLia (no registry here serves QuestPDF). It holds only the
-// members 005_GardeLiaRendering/src/PdfExports.cs calls. This file: settings, units, colours, page
+// members GardeLia.Rendering/src/PdfExports.cs calls. This file: settings, units, colours, page
 // sizes, text styles and font registration.
 using QuestPDF.Elements;
 using QuestPDF.Infrastructure;

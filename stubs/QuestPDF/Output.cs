@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, written for GardeLia (no registry here serves QuestPDF). It holds only the
-// members 005_GardeLiaRendering/src/PdfExports.cs calls. This file: pagination (header, content and
+// members GardeLia.Rendering/src/PdfExports.cs calls. This file: pagination (header, content and
 // footer on every page; "page n of total") and output: a PDF through SKDocument, or PNG pages.
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;

@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF, written for GardeLia (no registry here serves QuestPDF). It holds only the
-// members 005_GardeLiaRendering/src/PdfExports.cs calls. This file: registered fonts and glyph
+// members GardeLia.Rendering/src/PdfExports.cs calls. This file: registered fonts and glyph
 // fallback, shaping with HarfBuzz, line wrapping, right-to-left word order, and the text element.
 using System.Globalization;
 using System.Security.Cryptography;
