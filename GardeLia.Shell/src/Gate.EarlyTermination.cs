@@ -144,7 +144,7 @@ internal static partial class Gate
             income == GardeLia.Kernel.Fils.FromMajor(60000) && accrual == GardeLia.Kernel.Fils.Zero,
             $"income {income}, accrual {accrual}");
 
-        // A4.2 (D-035/D-248): the count a lease ran is the months the contract gave it, cut by the
+        // The count a lease ran is the months the contract gave it, cut by the
         // days it actually ran - so an early-ended lease counts while it has months left to recognise,
         // and stops being counted once its last day has been reached and recognised.
         var ended = GardeLia.RealEstate.ReMasters.ToLease(books.GetLeases("E1").Single(l => l.Id == "L-T1"));

@@ -12,7 +12,7 @@ namespace GardeLia.Shell;
 /// </summary>
 internal static partial class Gate
 {
-    /// <summary>D-211, A4.2: the free tier's five-lease limit and the licence.</summary>
+    /// <summary>The free tier's five-lease limit and the licence.</summary>
     private static void FreeTierLimit(string dir)
     {
         Console.WriteLine();
@@ -154,7 +154,7 @@ internal static partial class Gate
             // next check relies on.
             posting.Reverse(postId, oldFirstMonth.Month, "gate: undo the only recognition");
 
-            // ...and one whose only recognition was REVERSED back to zero (B11) does not.
+            // ...and one whose only recognition was REVERSED back to zero does not.
             Check("...and a reversed recognition is not a posted one",
                 !LeaseCap.ActiveLeaseIds(books, "E1", today).Contains("L-OLD")
                 && books.StandingJournalsBySource("rent_recognition").GetValueOrDefault("L-OLD", 0) == 0, "");
@@ -241,7 +241,7 @@ internal static partial class Gate
             Check("a damaged saved licence is the free tier, never a crash",
                 new LicenceService(new NoStore("Gate", "offline"), licence).Saved() == EntitlementView.FreeTier, "");
 
-            // The hot path reads the licence once, not on every keystroke (A4.3)
+            // The hot path reads the licence once, not on every keystroke
             store.Reads = 0;
             var once = new LicenceService(store, licence).RefreshAsync().GetAwaiter().GetResult();
             // CheckNew takes the resolved flag, not the service, so the loop itself cannot reach
