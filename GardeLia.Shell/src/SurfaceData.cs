@@ -243,7 +243,7 @@ public static class SurfaceData
                 InService = asset.InServiceDate.ToString("yyyy-MM-dd"),
                 Method = !asset.IsDepreciated ? "Held at cost"
                     : asset.Method == DepreciationMethod.ReducingBalance
-                        ? $"Reducing balance, {(decimal)asset.ReducingRateBasisPoints / 100m:0.##}% a year"
+                        ? $"Reducing balance, {asset.ReducingRateBasisPoints / 100m:0.##}% a year"
                         : "Straight line",
                 Life = asset.IsDepreciated ? LifeText(asset.UsefulLifeMonths) : "Not depreciated",
                 Cost = MoneyRowVm.Amount(asset.Cost),
