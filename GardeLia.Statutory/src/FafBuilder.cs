@@ -44,16 +44,16 @@ public static class FafBuilder
         Boolean IsOutputRelevant(PostedLine l) => HasOutputTaxLine(l) || IsOutputVatLine(l);
         Boolean IsPartyLine(PostedLine l) => l.TaxCode == null && IsCleanReportable(l);
 
-        var csv = new System.Text.StringBuilder();
-        csv.AppendLine("CompInfoStart");
-        csv.AppendLine(String.Join(",", new[]
+        var fil = new System.Text.StringBuilder();
+        fil.AppendLine("CompInfoStart");
+        fil.AppendLine(String.Join(",", new[]
         {
             CsvSafe(entity.NameEn), CsvSafe(entity.NameAr), entity.Trn ?? "", "", "", "", "",
             Dmy(from), Dmy(to), Dmy(DateOnly.FromDateTime(DateTime.UtcNow)), "GardeLia 1.0", "FAFv1.0.0",
         }));
-        csv.AppendLine("CompInfoEnd");
+        fil.AppendLine("CompInfoEnd");
 
-        csv.AppendLine("PurcDataStart");
+        fil.AppendLine("PurcDataStart");
         var outNet = Fils.Zero; var inNet = Fils.Zero; Int32 outCount = 0;
         foreach (var g in lines.Where(IsReportable).GroupBy(l => l.JournalId))
         {
@@ -76,7 +76,7 @@ public static class FafBuilder
             // SR-BLOCKED is reported as SR.
             var taxCode = repLine.TaxCode == "SR-BLOCKED" ? "SR" : repLine.TaxCode!;
 
-            csv.AppendLine(String.Join(",", new[]
+            fil.AppendLine(String.Join(",", new[]
             {
                 CsvSafe(h.DocNo ?? ""), "", Dmy(h.DocDate), CsvSafe(h.Description), "", "1",
                 CsvSafe(repLine.Description),
@@ -84,10 +84,10 @@ public static class FafBuilder
             }));
             outNet += outVat; inNet += inVat; outCount++;
         }
-        csv.AppendLine($"PurcDataEnd,{Money(outNet)},{Money(inNet)},{outCount}");
+        fil.AppendLine($"PurcDataEnd,{Money(outNet)},{Money(inNet)},{outCount}");
 
         var partyLines = lines.ToLookup(l => l.JournalId);
-        csv.AppendLine("SuppDataStart");
+        fil.AppendLine("SuppDataStart");
         var supDebit = Fils.Zero; var supCredit = Fils.Zero; Int32 supCount = 0;
         foreach (var g in lines.Where(IsOutputRelevant)
                                .GroupBy(l => l.JournalId))
@@ -112,7 +112,7 @@ public static class FafBuilder
             // Cannot fail: a group exists only when a line is HasOutputTaxLine or IsOutputVatLine.
             var reportableTax = outputInGroup.FirstOrDefault()?.TaxCode
                 ?? group.First(IsOutputVatLine).TaxCode;
-            csv.AppendLine(String.Join(",", new[]
+            fil.AppendLine(String.Join(",", new[]
             {
                 CsvSafe(h.DocNo ?? ""), "", Dmy(h.DocDate), CsvSafe(h.Description), "1",
                 CsvSafe(rep.Description), Money(debit), Money(credit), reportableTax,
@@ -120,14 +120,14 @@ public static class FafBuilder
             }));
             supDebit += debit; supCredit += credit; supCount++;
         }
-        csv.AppendLine($"SuppDataEnd,{Money(supDebit)},{Money(supCredit)},{supCount}");
+        fil.AppendLine($"SuppDataEnd,{Money(supDebit)},{Money(supCredit)},{supCount}");
 
-        csv.AppendLine("GLDataStart");
+        fil.AppendLine("GLDataStart");
         var glDebit = Fils.Zero; var glCredit = Fils.Zero; Int32 glCount = 0;
         foreach (var l in lines)
         {
             var h = headers[l.JournalId];
-            csv.AppendLine(String.Join(",", new[]
+            fil.AppendLine(String.Join(",", new[]
             {
                 Dmy(l.PostingDate), l.AccountCode, CsvSafe(books.GetAccount(entity.Id, l.AccountCode).NameEn),
                 CsvSafe(l.Description), CsvSafe(h.DocNo ?? ""), h.SourceType, CsvSafe(h.Description),
@@ -137,9 +137,9 @@ public static class FafBuilder
         }
         // The section totals cover every posted line for the entity in range, so debit and credit
         // should match when postings balance.
-        csv.AppendLine($"GLDataEnd,{Money(glDebit)},{Money(glCredit)},{glCount},AED");
+        fil.AppendLine($"GLDataEnd,{Money(glDebit)},{Money(glCredit)},{glCount},AED");
 
         var totals = new FafTotals(outNet, inNet, outCount, supDebit, supCredit, supCount, glDebit, glCredit, glCount);
-        return (csv.ToString(), totals);
+        return (fil.ToString(), totals);
     }
 }
